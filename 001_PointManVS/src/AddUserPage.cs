@@ -5,7 +5,6 @@ using System;
 using System.IO;
 using System.Runtime.Serialization.Json;
 using Xamarin.Forms;
-using Point = PointManVS.utils.Point;
 
 using PointManVS.db;
 using PointManVS.json;

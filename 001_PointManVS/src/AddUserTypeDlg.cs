@@ -84,7 +84,7 @@ namespace PointManVS
                 m_oOpt1Text             = new Label
                 {
                     Text                = "Create new local user for stand alone use",
-                    TextColor           = App.hexToColor("#000000"),
+                    TextColor           = Color.FromHex("#000000"),
                     FontSize            = 14,
                     HorizontalOptions   = LayoutOptions.StartAndExpand,
                     VerticalOptions     = LayoutOptions.Center,
@@ -114,7 +114,7 @@ namespace PointManVS
                 Label oOpt2Text         = new Label
                 {
                     Text                ="Add existing Transparent Earth user for sharing company data",
-                    TextColor           = App.hexToColor("#000000"),
+                    TextColor           = Color.FromHex("#000000"),
                     FontSize            = 14,
                     HorizontalOptions   = LayoutOptions.StartAndExpand,
                     VerticalOptions     = LayoutOptions.Center,

@@ -16,7 +16,6 @@ using System.Threading;
 using System.Linq;
 using System.Xml;
 using System.Net;
-using Brimeto.ITRF.Android;
 
 using PointManVS.model;
 using PointManVS.utils;
@@ -1382,7 +1381,7 @@ namespace PointManVS
             return "";
         }
 
-        public object getContext()      {   return m_oContext;          }
+        public Context getContext()     {   return (Context)m_oContext; }
         public object getActivity()     {   return m_oActivity;         }
 
         public AppSettings getAppSettings()             {   return m_oAppSettings;      }
@@ -1428,7 +1427,7 @@ namespace PointManVS
             {
                 if (!AppData.get().isLocalMode()) //server restrictions on geoids and epsg
                     return false; 
-                return (getLicenseMgr().getState() != LicenseMgr.LICENSE_STATE.VALID);
+                return (getLicenseMgr().getState() != LicenseMgr.STATE_OK);
             }
             catch (System.Exception e) {
                 App.e("App.isPointManFree", e);

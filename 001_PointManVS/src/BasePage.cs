@@ -250,7 +250,7 @@ namespace PointManVS
         //****************************
         // BuildActionBar
         //****************************
-        public StackLayoutEx BuildActionBar(PointManVS.ui.ButtonEx oIcon, String szTitle, Image[] aStatusIcons, PointManVS.ui.ButtonEx[] aCommands)
+        public StackLayoutEx BuildActionBar(PointManVS.ui.ButtonEx oIcon, String szTitle, Image[] aStatusIcons, params PointManVS.ui.ButtonEx[] aCommands)
         {
             try
             {

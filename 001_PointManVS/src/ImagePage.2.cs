@@ -401,7 +401,7 @@ namespace PointManVS
                 // without saving is reported as CANCELED.
                 bool bWasSaved = m_oArgs.m_bWasSaved;
                 ImagePageResult oResult = new ImagePageResult(m_oArgs,
-                    bWasSaved ? BasePageResult.PageResult.OK : BasePageResult.PageResult.CANCELED);
+                    bWasSaved ? BasePageResult.PageResult.OK : BasePageResult.PageResult.Cancel);
                 m_oApp.pop(oResult);
             }
             catch (Exception e)
@@ -498,7 +498,7 @@ namespace PointManVS
 
                     string szScriptUuid = UidUtils.globalUid();
                     string szHtmlFile = Path.Combine(szCacheDir, "viewer.html");
-                    if (oAppData.ReadMasterFormHtmlFile(oFormSource, szMasterFormID, szScriptUuid, szHtmlFile) == null)
+                    if (oAppData.ReadMasterFormHtmlFile(oFormSource, szMasterFormID, szScriptUuid, szHtmlFile, false) == null)
                     {
                         return false;
                     }
@@ -515,12 +515,12 @@ namespace PointManVS
                         // The check is case-sensitive, so ".PDF" takes the download path.
                         if (szFileName.EndsWith(".pdf"))
                         {
-                            if (oAppData.ReadPdfToJdfFormFile(oSource, szMasterFormID, szFileID, m_oArgs.m_szDataFile) == null)
+                            if (oAppData.ReadPdfToJdfFormFile(oSource, szMasterFormID, szFileID, m_oArgs.m_szDataFile, false) == null)
                             {
                                 return false;
                             }
                         }
-                        else if (oAppData.ReadMapFile(oSource, szDataUrl, null, m_oArgs.m_szDataFile) == null)
+                        else if (oAppData.ReadMapFile(oSource, szDataUrl, null, m_oArgs.m_szDataFile, false) == null)
                         {
                             return false;
                         }
@@ -542,7 +542,7 @@ namespace PointManVS
                     {
                         m_oArgs.m_szDataFile = Path.Combine(szCacheDir, "viewer.pdf");
                         string szDocUrl = AppDataLogin.GetMapFileUrlFromID(szFileID, oSource.m_szMapID);
-                        if (oAppData.ReadMapFile(oSource, szDocUrl, null, m_oArgs.m_szDataFile) == null)
+                        if (oAppData.ReadMapFile(oSource, szDocUrl, null, m_oArgs.m_szDataFile, false) == null)
                         {
                             return false;
                         }
@@ -566,7 +566,7 @@ namespace PointManVS
                     if (!m_oArgs.m_bImageIsNewAlwaysSave)
                     {
                         string szImageUrl = AppDataLogin.GetMapFileUrlFromID(szFileID, oSource.m_szMapID);
-                        if (oAppData.ReadMapFile(oSource, szImageUrl, null, m_oArgs.m_szDataFile) == null)
+                        if (oAppData.ReadMapFile(oSource, szImageUrl, null, m_oArgs.m_szDataFile, false) == null)
                         {
                             return false;
                         }

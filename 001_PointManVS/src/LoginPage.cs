@@ -3,17 +3,13 @@ using System.IO;
 using System.Text;
 using Xamarin.Forms;
 
-using PointManVS.app;
-using PointManVS.gps;
 using PointManVS.json;
 using PointManVS.db;
-using PointManVS.map;
 using PointManVS.model;
 using PointManVS.auth;
 using PointManVS.utils;
 using PointManVS.analytics;
 using PointManVS.ui;
-using PointManVS.ui.popup;
 using PointManVS.Droid;
 
 namespace PointManVS
@@ -553,8 +549,8 @@ namespace PointManVS
                 if (m_oDisclosureDlg == null)
                 {
                     m_oDisclosureDlg = new AppDlg(
-                        title: App.r("txt_background_location"),
-                        message: App.r("txt_background_location_disclosure")
+                        szTitle: App.r("txt_background_location"),
+                        szText: App.r("txt_background_location_disclosure")
                     );
 
                     m_oDisclosureDlg.SetCloseBtn(App.r("menu_close"), (object sender, EventArgs e) =>
@@ -683,9 +679,9 @@ namespace PointManVS
                     }
 
                     oAppData.Login(
-                        oAccount: oAccount,
+                        oUser: oAccount,
                         fnCallback: this.onLoginComplete,
-                        bOfflineMode: bOfflineMode
+                        bOffline: bOfflineMode
                     );
                 }
                 else
@@ -706,7 +702,7 @@ namespace PointManVS
         {
             try
             {
-                m_oApp.push(new SettingsPage(m_oApp));
+                m_oApp.push(new SettingsPage(m_oApp, null));
             }
             catch (Exception ex)
             {
@@ -861,9 +857,9 @@ namespace PointManVS
                         if (lastProjID != null && lastProjID.Length > 0 && oAppData.wasMapOpened(lastProjID))
                         {
                             oAppData.Login(
-                                oAccount: oAccount,
+                                oUser: oAccount,
                                 fnCallback: this.onLoginComplete,
-                                bOfflineMode: true
+                                bOffline: true
                             );
                             return;
                         }
@@ -1126,7 +1122,7 @@ namespace PointManVS
             {
                 try
                 {
-                    return App.get().getLicenseMgr().CheckLicense();
+                    return App.get().getLicenseMgr().CheckLicense(false);
                 }
                 catch (Exception ex)
                 {

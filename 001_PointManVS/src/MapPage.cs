@@ -250,10 +250,10 @@ namespace PointManVS
 				string szActionName = m_oApp.getServerName() + "\\" + m_oProject.m_szName;
 
 				StackLayoutEx oActionBar = BuildActionBar(
-					oLeftButton: m_oIconBtn,
-					szMiddleText: szActionName,
-					arMiddleRightIcons: new Image[] { m_oOfflineIcon },
-					arRightButtons: new ButtonEx[] { m_oMsgBtn, m_oSeachBtn, m_oNewBtn } );
+					oIcon: m_oIconBtn,
+					szTitle: szActionName,
+					aStatusIcons: new Image[] { m_oOfflineIcon },
+					aCommands: new ButtonEx[] { m_oMsgBtn, m_oSeachBtn, m_oNewBtn } );
 
 				m_oNewSeperator = GetSeperator(oActionBar, m_oNewBtn);
 				m_oNewSeperator.IsVisible = false;
@@ -1202,7 +1202,7 @@ namespace PointManVS
 					oArgs.m_szReportJSON = null;
 					oArgs.m_szNewRowJSON = null;
 
-					MapPageResult oResult = new MapPageResult(oMapArgs, bOK ? BasePageResult.PageResult.OK : BasePageResult.PageResult.CANCEL);
+					MapPageResult oResult = new MapPageResult(oMapArgs, bOK ? BasePageResult.PageResult.OK : BasePageResult.PageResult.Cancel);
 					m_oApp.swap(oResult, (BasePage)m_oActiveSearch);
 				}
 			}

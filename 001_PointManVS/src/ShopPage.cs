@@ -8,10 +8,7 @@ using HtmlAgilityPack;
 
 using PointManVS.model;
 using PointManVS.ui;
-using PointManVS.util;
 using PointManVS.json;
-using PointManVS.page;
-using PointManVS.page.container;
 
 namespace PointManVS
 {

@@ -7,10 +7,7 @@ using Xamarin.Essentials;
 
 using PointManVS.model;
 using PointManVS.ui;
-using PointManVS.util;
 using PointManVS.json;
-using PointManVS.page;
-using PointManVS.page.container;
 
 namespace PointManVS
 {

@@ -31,7 +31,7 @@ namespace PointManVS
                 Label oTitle = new Label
                 {
                     Text                = App.r("txt_about_header"),
-                    TextColor           = App.hexToColor("#000000"),
+                    TextColor           = Color.FromHex("#000000"),
                     FontSize            = 24,
                     FontAttributes      = FontAttributes.Bold,
                     HorizontalOptions   = LayoutOptions.StartAndExpand,
@@ -44,7 +44,7 @@ namespace PointManVS
                 Label oVersion = new Label
                 {
                     Text                = App.r("txt_about_version") + App.GetAppVersion() + "\n" + GetDeviceIdText(),
-                    TextColor           = App.hexToColor("#000000"),
+                    TextColor           = Color.FromHex("#000000"),
                     FontSize            = App.isIOS() ? 11 : 13,
                     MaxLines            = 2,
                     HorizontalOptions   = LayoutOptions.StartAndExpand,
@@ -57,7 +57,7 @@ namespace PointManVS
                 Label oLink = new Label
                 {
                     Text                = "https://www.vendor.example/privacy",
-                    TextColor           = App.hexToColor("#0645AD"),
+                    TextColor           = Color.FromHex("#0645AD"),
                     FontSize            = App.isIOS() ? 11 : 13,
                     HorizontalOptions   = LayoutOptions.StartAndExpand,
                     VerticalOptions     = LayoutOptions.Center,
@@ -76,7 +76,7 @@ namespace PointManVS
                 Label oFooter = new Label
                 {
                     Text                = App.r("txt_about_copy_footer"),
-                    TextColor           = App.hexToColor("#000000"),
+                    TextColor           = Color.FromHex("#000000"),
                     FontSize            = 8,
                     HorizontalOptions   = LayoutOptions.StartAndExpand,
                     VerticalOptions     = LayoutOptions.Center,
@@ -86,7 +86,7 @@ namespace PointManVS
                 StackLayoutEx oContentLayout  = new StackLayoutEx
                 {
                     WidthRequest        = 260,
-                    BackgroundColor     = App.hexToColor("#cccccc"),
+                    BackgroundColor     = Color.FromHex("#cccccc"),
                     Padding             = new Thickness(15, 5, 15, 0),
                     Spacing             = 15,
                     Children            = { oTitle, oVersion, oLink, oFooter },
@@ -100,7 +100,7 @@ namespace PointManVS
                     CornerRadius        = 10,
                     CornerRadiusLeftBottom  = false,
                     CornerRadiusRightBottom = false,
-                    BackgroundColor     = App.hexToColor("#cccccc"),
+                    BackgroundColor     = Color.FromHex("#cccccc"),
                     Padding             = new Thickness(5, 15, 5, 25),
                     Spacing             = 0,
                     Children            = { oLogoView, oContentLayout },
@@ -111,7 +111,7 @@ namespace PointManVS
                 // Zero padding and a matching background are set before base.Init so the dialog
                 // frame adds no border around the grey content.
                 m_oContentPadding           = new Thickness(0,0,0,0);
-                m_oContentBackgroundColor   = App.hexToColor("#cccccc");
+                m_oContentBackgroundColor   = Color.FromHex("#cccccc");
 
                 base.Init("", null, oContent);
                 // The close button and hidden title bar are applied after base.Init, once the

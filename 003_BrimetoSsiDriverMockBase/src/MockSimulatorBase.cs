@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using Brimeto.Ssi.Interfaces.Joystick;
 using Brimeto.Ssi.Interfaces.Tilt;
 
 namespace Brimeto.Ssi.Driver.MockBase
@@ -305,6 +306,29 @@ namespace Brimeto.Ssi.Driver.MockBase
             // A value of 0 makes the loop spin without waiting, and a negative value other than -1
             // makes Thread.Sleep throw on the timer thread.
             _instrumentTimerIntervalMs = ms;
+        }
+
+        /// <summary>
+        /// Starts the joystick movement in a preset direction.
+        /// </summary>
+        /// <param name="direction">The direction to turn in.</param>
+        /// <param name="speedPercent">Speed in percent of full speed, one radian per tick.</param>
+        public void StartJoystick(JoystickPresetDirection direction, int speedPercent)
+        {
+            double speed = speedPercent / 100.0;
+            _joystickHorizontalSpeed = direction == JoystickPresetDirection.Left ? -speed : direction == JoystickPresetDirection.Right ? speed : 0.0;
+            _joystickVerticalSpeed = direction == JoystickPresetDirection.Up ? -speed : direction == JoystickPresetDirection.Down ? speed : 0.0;
+        }
+
+        /// <summary>
+        /// Starts the joystick movement with the given speeds.
+        /// </summary>
+        /// <param name="horizontalSpeed">Horizontal speed in radians per tick.</param>
+        /// <param name="verticalSpeed">Vertical speed in radians per tick.</param>
+        public void StartJoystick(double horizontalSpeed, double verticalSpeed)
+        {
+            _joystickHorizontalSpeed = horizontalSpeed;
+            _joystickVerticalSpeed = verticalSpeed;
         }
 
         /// <summary>

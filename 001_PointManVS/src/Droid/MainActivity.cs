@@ -106,7 +106,7 @@ namespace PointManVS.Droid
                 // "message" extra. Other launch intents are ignored here.
                 if (oIntent?.Extras != null && oIntent.HasExtra("title") && oIntent.HasExtra("message"))
                 {
-                    ui.OSNotificationManager oManager = App.get().getOSNotificationMgr();
+                    PointManVS.ui.OSNotificationManager oManager = App.get().getOSNotificationMgr();
                     string szTitle = oIntent.Extras.GetString("title");
                     string szMessage = oIntent.Extras.GetString("message");
                     oManager.ReceiveNotification(szTitle, szMessage);

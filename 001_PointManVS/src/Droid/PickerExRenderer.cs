@@ -10,7 +10,6 @@ using Android.Graphics.Drawables.Shapes;
 using Android.Graphics;
 using PointManVS.model;
 using PointManVS.ui;
-using PointManVS.Droid.utils;
 using Android.Util;
 
 

@@ -39,7 +39,7 @@ namespace PointManVS.Droid
                 this.m_bIsNewFile = oArgs.m_bImageIsNewAlwaysSave;
                 this.m_bIsDoc = oArgs.m_bIsDoc;
 
-                String szCacheTopDir = db.AppData.get().getTopCacheDir();
+                String szCacheTopDir = PointManVS.db.AppData.get().getTopCacheDir();
                 // The folder name is utils.UidUtils.localUid() plus a ".dir" suffix, placed under
                 // the app's top cache directory.
                 String szCacheDir = utils.UidUtils.localUid() + ".dir";

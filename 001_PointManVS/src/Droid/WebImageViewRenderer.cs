@@ -883,7 +883,7 @@ namespace PointManVS.Droid
 
                     BurnMapPageArgs oArgs = oResult.Data;
                     // The callback gets true only when the map page both completed and was saved.
-                    string szOK = (oResult.Result == BurnMapPageResult.ResultType.COMPLETE && oArgs.m_bWasSaved) ? "true" : "false";
+                    string szOK = (oResult.Result == BasePageResult.PageResult.OK && oArgs.m_bWasSaved) ? "true" : "false";
                     string szAnnID = oArgs.m_szAnnID;
                     string szRemoteFileName = szAnnID + ".jpg";
 

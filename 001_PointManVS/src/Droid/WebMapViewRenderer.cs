@@ -599,7 +599,7 @@ namespace PointManVS.Droid
                     // The callback gets true with the written feature JSON only when the page
                     // returned OK and something was saved. Every other outcome calls back false
                     // with null.
-                    if (oResult.Result == PageResult.OK && oArgs.m_bWasSaved)
+                    if (oResult.Result == BasePageResult.PageResult.OK && oArgs.m_bWasSaved)
                     {
                         if (oArgs.m_bIsForm)
                         {

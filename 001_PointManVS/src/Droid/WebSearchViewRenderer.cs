@@ -15,7 +15,7 @@ using static Android.Media.SoundPool;
 using PointManVS.json;
 using PointManVS.db;
 
-[assembly: ExportRenderer(typeof(WebSearchView), typeof(WebSearchViewRenderer))]
+[assembly: ExportRenderer(typeof(WebSearchView), typeof(PointManVS.Droid.WebSearchViewRenderer))]
 namespace PointManVS.Droid
 {
     public class WebSearchViewRenderer : ViewRenderer<WebSearchView, WebViewEx>

@@ -4,7 +4,6 @@ using Android.Webkit;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using PointManVS.model;
-using PointManVS.Droid.model.Attributes;
 using PointManVS.utils;
 using PointManVS.json;
 using PointManVS.db;
@@ -16,10 +15,8 @@ using System.IO;
 using Mono.Data.Sqlite;
 using PointManVS.Droid.db;
 using PointManVS.analytics;
-using PointManVS.UoM;
 using PointManVS.brimeto;
 using Xamarin.Essentials;
-using PointManVS.Droid.db.attributes;
 using PointManVS.ui;
 
 namespace PointManVS.Droid

@@ -1,10 +1,8 @@
 using System;
 using Android.Telephony;
 using HtmlAgilityPack;
-using PointManVS.appconfig;
 using PointManVS.db;
 using PointManVS.json;
-using PointManVS.preferences;
 using PointManVS.ui;
 using PointManVS.utils;
 using Xamarin.Forms;

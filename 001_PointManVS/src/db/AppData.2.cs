@@ -7,7 +7,6 @@ using System.Text;
 using System.Collections.Generic;
 using System.IO;
 using static PointManVS.db.AppDataCore;
-using PointManVS.exception;
 
 namespace PointManVS.db
 {
@@ -19,35 +18,8 @@ namespace PointManVS.db
     /// online data service.
     /// 
     /// </summary>
-    public class AppData : AppDataLogin
+    public partial class AppData : AppDataLogin
     {
-        public const string MIME_JSON = "application/json";
-        public const string HTTP_POST = "POST";
-        public const string HTTP_PUT = "PUT";
-        public const string HTTP_DELETE = "DELETE";
-
-        protected const string FEATURE_NEW_FN2 = "FeaturesInsert";
-        protected const string FEATURE_UPDATE_FN2 = "FeaturesUpdate";
-        protected const string FEATURE_DELETE_FN2 = "FeaturesDelete";
-
-        protected const string AWS_FEATURE_FN = "rest/features/";
-
-        /// <summary>
-        /// Tile edge in pixels. It has to match the WIDTH and HEIGHT of 256 that GetAwsMTileUrl
-        /// asks the WMS server for, or the bounding box and the image will not line up.
-        /// </summary>
-        public const double TILE_SIZE = 256.0;
-        /// <summary>
-        /// Ground metres per pixel at zoom 0, where a single 256-pixel tile covers the whole Web
-        /// Mercator world. GetAwsMTileUrl halves it once per zoom level.
-        /// </summary>
-        public const double INITIAL_RESOLUTION = 156543.03392804097;
-        /// <summary>
-        /// Half the Web Mercator world width in metres. Subtracting it moves tile-grid metres,
-        /// which start at the lower-left corner, to coordinates centred on 0,0.
-        /// </summary>
-        public const double ORIGIN_SHIFT = 20037508.342789244;
-
         /// <summary>
         /// Get search report delete record url
         /// </summary>
@@ -453,11 +425,11 @@ namespace PointManVS.db
         // get an external layer's M tile
         protected string GetLayerTileUrl(GeoSource oSource, int x, int y, int z)
         {
-            if (oSource.m_nService == GeoSource.SERVICE_OPENMAP)
+            if (oSource.m_nService == GeoSource.SERVICE_OPENMAPS_API)
             {
                 return OPENMAP_API_URL + z.ToString() + "/" + x.ToString() + "/" + y.ToString() + ".png";
             }
-            else if (oSource.m_nService == GeoSource.SERVICE_ESRI)
+            else if (oSource.m_nService == GeoSource.SERVICE_QUATATO_API)
             {
                 string szUrl = GetBaseUrl() + "GTile/" + StrUtils.encodeUrl(oSource.m_szTableID);
                 szUrl += "?z=" + z.ToString() + "&x=" + x.ToString() + "&y=" + y.ToString();
@@ -539,7 +511,7 @@ namespace PointManVS.db
                 App.e("AppData.GetServers", szUrl);
 
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(szUrl));
-                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.GET, AppDataRequest.NETCOMM_DEFAULT, oRequest, fnCallback);
+                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, AppDataRequest.OBJECT_SERVER, oRequest, fnCallback);
                 // Marks the request as one that is still made when the app runs in local mode.
                 oPkg.m_bLocalModeServerRequest = true;
 
@@ -572,11 +544,11 @@ namespace PointManVS.db
             try
             {
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(this.GetUpdateUrl(szMapID)));
-                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.GET, AppDataRequest.NETCOMM_GETAPKUPDATE, oRequest, fnCallback);
+                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, AppDataRequest.OBJECT_APKUPDATE, oRequest, fnCallback);
                 // The map ID is stored in the package arguments as well, so the request handler
                 // can see it.
                 oPkg.m_oArgs.put("MapID", szMapID);
-                oPkg.m_nUseCache = AppDataRequest.CACHE_BOTH;
+                oPkg.m_nUseCache = AppDataRequest.USE_CACHE_SESSION;
                 oPkg.m_bLocalModeServerRequest = true;
 
                 if (fnCallback != null)
@@ -609,11 +581,11 @@ namespace PointManVS.db
             JSONObject oResult = null;
             try
             {
-                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.POST_JSON, AppDataRequest.NETCOMM_GETAPKUPDATE, null, null);
+                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_APKUPDATE, null, null);
                 oPkg.m_oArgs.put("MapID", szMapID);
                 oPkg.m_oArgs.put("URL", szUrl);
                 oPkg.m_oData = oFile;
-                oPkg.m_nUseCache = AppDataRequest.CACHE_BOTH;
+                oPkg.m_nUseCache = AppDataRequest.USE_CACHE_SESSION;
                 oPkg.m_bLocalModeServerRequest = true;
 
                 oResult = this.ReadMapFile(oPkg, false, true);
@@ -642,9 +614,9 @@ namespace PointManVS.db
             try
             {
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(this.GetLicenseUrl(szUserName,szEmail,szDeviceID,szInstallID,szDeviceName)));
-                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.POST_JSON, AppDataRequest.NETCOMM_GETLICENSE, oRequest, fnCallback);
-                oPkg.m_nUseCache = AppDataRequest.CACHE_BOTH;
-                oPkg.m_nSaveCache = AppDataRequest.SAVECACHE_BOTH;
+                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_LICENSE, oRequest, fnCallback);
+                oPkg.m_nUseCache = AppDataRequest.USE_CACHE_SESSION;
+                oPkg.m_nSaveCache = AppDataRequest.SAVE_CACHE;
                 oPkg.m_bLocalModeServerRequest = true;
 
                 if (fnCallback != null)
@@ -701,9 +673,9 @@ namespace PointManVS.db
                 // because the send step uses the request as it was configured here.
                 AddAuthorization(oRequest);
                 AddCompression(oRequest as HttpWebRequest);
-                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.POST_JSON, AppDataRequest.NETCOMM_GETLICENSE, oRequest, fnCallback);
-                oPkg.m_nUseCache = AppDataRequest.CACHE_BOTH;
-                oPkg.m_nSaveCache = AppDataRequest.SAVECACHE_BOTH;
+                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.ACTION_CREATE, AppDataRequest.OBJECT_LICENSE, oRequest, fnCallback);
+                oPkg.m_nUseCache = AppDataRequest.USE_CACHE_SESSION;
+                oPkg.m_nSaveCache = AppDataRequest.SAVE_CACHE;
                 oPkg.m_bLocalModeServerRequest = true;
                 // The body is carried in the package and is not written here, so it is sent when
                 // the request goes out, whether that is synchronous or asynchronous.
@@ -757,9 +729,9 @@ namespace PointManVS.db
 
                 AddAuthorization(oRequest);
                 AddCompression(oRequest as HttpWebRequest);
-                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.POST_JSON, AppDataRequest.NETCOMM_WORKSPACEADD, oRequest, null);
-                oPkg.m_nUseCache = AppDataRequest.CACHE_BOTH;
-                oPkg.m_nSaveCache = AppDataRequest.SAVECACHE_BOTH;
+                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.ACTION_CREATE, AppDataRequest.OBJECT_WORKSPACE, oRequest, null);
+                oPkg.m_nUseCache = AppDataRequest.USE_CACHE_SESSION;
+                oPkg.m_nSaveCache = AppDataRequest.SAVE_CACHE;
                 oPkg.m_aPostData = aData;
 
                 oResult = this.SendRequest(oPkg);
@@ -793,9 +765,9 @@ namespace PointManVS.db
 
                 AddAuthorization(oRequest);
                 AddCompression(oRequest as HttpWebRequest);
-                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.POST_JSON, AppDataRequest.NETCOMM_WORKSPACEADD, oRequest, null);
-                oPkg.m_nUseCache = AppDataRequest.CACHE_BOTH;
-                oPkg.m_nSaveCache = AppDataRequest.SAVECACHE_BOTH;
+                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.ACTION_DELETE, AppDataRequest.OBJECT_WORKSPACE, oRequest, null);
+                oPkg.m_nUseCache = AppDataRequest.USE_CACHE_SESSION;
+                oPkg.m_nSaveCache = AppDataRequest.SAVE_CACHE;
 
                 oResult = this.SendRequest(oPkg);
             }
@@ -839,9 +811,9 @@ namespace PointManVS.db
 
                 AddAuthorization(oRequest);
                 AddCompression(oRequest as HttpWebRequest);
-                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.POST_TABLE, AppDataRequest.NETCOMM_PROJECTADD, oRequest, null);
-                oPkg.m_nUseCache = AppDataRequest.CACHE_BOTH;
-                oPkg.m_nSaveCache = AppDataRequest.SAVECACHE_BOTH;
+                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.ACTION_CREATE, AppDataRequest.OBJECT_PROJECT, oRequest, null);
+                oPkg.m_nUseCache = AppDataRequest.USE_CACHE_SESSION;
+                oPkg.m_nSaveCache = AppDataRequest.SAVE_CACHE;
                 oPkg.m_aPostData = aData;
 
                 oResult = this.SendRequest(oPkg);
@@ -885,9 +857,9 @@ namespace PointManVS.db
 
                 AddAuthorization(oRequest);
                 AddCompression(oRequest as HttpWebRequest);
-                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.PUT_TABLE, AppDataRequest.NETCOMM_PROJECTADD, oRequest, null);
-                oPkg.m_nUseCache = AppDataRequest.CACHE_BOTH;
-                oPkg.m_nSaveCache = AppDataRequest.SAVECACHE_BOTH;
+                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_PROJECT, oRequest, null);
+                oPkg.m_nUseCache = AppDataRequest.USE_CACHE_SESSION;
+                oPkg.m_nSaveCache = AppDataRequest.SAVE_CACHE;
                 oPkg.m_aPostData = aData;
 
                 oResult = this.SendRequest(oPkg);
@@ -920,9 +892,9 @@ namespace PointManVS.db
 
                 AddAuthorization(oRequest);
                 AddCompression(oRequest as HttpWebRequest);
-                AppDataRequest oPkg = new AppDataRequest(6, AppDataRequest.NETCOMM_PROJECTADD, oRequest, null);
-                oPkg.m_nUseCache = AppDataRequest.CACHE_BOTH;
-                oPkg.m_nSaveCache = AppDataRequest.SAVECACHE_BOTH;
+                AppDataRequest oPkg = new AppDataRequest(6, AppDataRequest.OBJECT_PROJECT, oRequest, null);
+                oPkg.m_nUseCache = AppDataRequest.USE_CACHE_SESSION;
+                oPkg.m_nSaveCache = AppDataRequest.SAVE_CACHE;
 
                 oResult = this.SendRequest(oPkg);
             }
@@ -947,10 +919,10 @@ namespace PointManVS.db
             {
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(this.GetDictionariesUrl());
                 this.AddCompression(oRequest as HttpWebRequest);
-                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.GET, AppDataRequest.NETCOMM_DICTSLIST,
+                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, AppDataRequest.OBJECT_DICTIONARY,
                     oRequest, null);
                 oPkg.m_oRawResult = oRawResult;
-                oPkg.m_nUseCache = AppDataRequest.CACHE_BOTH;
+                oPkg.m_nUseCache = AppDataRequest.USE_CACHE_SESSION;
                 this.SendRequest(oPkg);
             }
             catch (Exception oE)
@@ -975,12 +947,12 @@ namespace PointManVS.db
             {
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(this.GetDictionaryUrl(szDictUUID));
                 this.AddCompression(oRequest as HttpWebRequest);
-                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.POST_JSON, AppDataRequest.NETCOMM_DICTSLIST,
+                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_DICTIONARY,
                     oRequest, null);
                 oPkg.m_oArgs.put("DictUUID", szDictUUID);
 
                 oPkg.m_oRawResult = oRawResult;
-                oPkg.m_nUseCache = AppDataRequest.CACHE_BOTH;
+                oPkg.m_nUseCache = AppDataRequest.USE_CACHE_SESSION;
                 this.SendRequest(oPkg);
             }
             catch (Exception oE)

@@ -6,7 +6,6 @@ using System.Text;
 using PointManVS.json;
 using PointManVS.model;
 using PointManVS.utils;
-using static PointManVS.model.AppDataCache;
 using static PointManVS.utils.JsonUtils;
 
 namespace PointManVS.db
@@ -47,7 +46,7 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_NEW, 28, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, 28, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 // The copied dictionary's UUID is stored in the args so that whatever handles the
                 // reply can find it. It does not go in the body.
@@ -57,7 +56,7 @@ namespace PointManVS.db
                 oDataRequest.m_aPostData = postBytes;
                 // Writes are never answered from cache. m_nSaveCache = 1 still lets the reply be
                 // stored.
-                oDataRequest.m_nUseCache = CACHE_NEVER;
+                oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
                 oDataRequest.m_nSaveCache = 1;
                 SendRequest(oDataRequest);
             }
@@ -92,13 +91,13 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_UPDATE, 28, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, 28, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("DictUUID", szDictUUID);
                 oDataRequest.m_oData = oData;
                 oDataRequest.m_bTransaction = false;
                 oDataRequest.m_aPostData = postBytes;
-                oDataRequest.m_nUseCache = CACHE_NEVER;
+                oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
                 oDataRequest.m_nSaveCache = 1;
                 SendRequest(oDataRequest);
             }
@@ -132,13 +131,13 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_NEW, 29, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, 29, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("SystemUUID", szSystemUUID);
                 oDataRequest.m_oData = oData;
                 oDataRequest.m_bTransaction = false;
                 oDataRequest.m_aPostData = postBytes;
-                oDataRequest.m_nUseCache = CACHE_NEVER;
+                oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
                 oDataRequest.m_nSaveCache = 1;
                 SendRequest(oDataRequest);
             }
@@ -170,13 +169,13 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_UPDATE, 29, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, 29, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("SystemUUID", szSystemUUID);
                 oDataRequest.m_oData = oData;
                 oDataRequest.m_bTransaction = false;
                 oDataRequest.m_aPostData = postBytes;
-                oDataRequest.m_nUseCache = CACHE_NEVER;
+                oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
                 oDataRequest.m_nSaveCache = 1;
                 SendRequest(oDataRequest);
             }
@@ -216,13 +215,13 @@ namespace PointManVS.db
 
                 // Reorder requests use their own request-type number, separate from the one used
                 // for creating, updating or deleting the same kind of item.
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_UPDATE, 33, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, 33, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("DictUUID", szDictUUID);
                 oDataRequest.m_oData = oData;
                 oDataRequest.m_bTransaction = false;
                 oDataRequest.m_aPostData = postBytes;
-                oDataRequest.m_nUseCache = CACHE_NEVER;
+                oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
                 oDataRequest.m_nSaveCache = 1;
                 SendRequest(oDataRequest);
             }
@@ -253,10 +252,10 @@ namespace PointManVS.db
 
                 // Delete reuses the same request-type number as new and update for systems. Only
                 // the method constant tells them apart.
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_DELETE, 29, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, 29, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("SystemUUID", szSystemUUID);
-                oDataRequest.m_nUseCache = CACHE_NEVER;
+                oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
                 oDataRequest.m_nSaveCache = 1;
                 SendRequest(oDataRequest);
             }
@@ -285,13 +284,13 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_NEW, 30, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, 30, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("ComponentUUID", szComponentUUID);
                 oDataRequest.m_oData = oData;
                 oDataRequest.m_bTransaction = false;
                 oDataRequest.m_aPostData = postBytes;
-                oDataRequest.m_nUseCache = CACHE_NEVER;
+                oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
                 oDataRequest.m_nSaveCache = 1;
                 SendRequest(oDataRequest);
             }
@@ -321,13 +320,13 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_UPDATE, 30, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, 30, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("ComponentUUID", szComponentUUID);
                 oDataRequest.m_oData = oData;
                 oDataRequest.m_bTransaction = false;
                 oDataRequest.m_aPostData = postBytes;
-                oDataRequest.m_nUseCache = CACHE_NEVER;
+                oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
                 oDataRequest.m_nSaveCache = 1;
                 SendRequest(oDataRequest);
             }
@@ -360,13 +359,13 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_UPDATE, 34, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, 34, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("SystemUUID", szSystemUUID);
                 oDataRequest.m_oData = oData;
                 oDataRequest.m_bTransaction = false;
                 oDataRequest.m_aPostData = postBytes;
-                oDataRequest.m_nUseCache = CACHE_NEVER;
+                oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
                 oDataRequest.m_nSaveCache = 1;
                 SendRequest(oDataRequest);
             }
@@ -391,10 +390,10 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_DELETE, 30, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, 30, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("ComponentUUID", szComponentUUID);
-                oDataRequest.m_nUseCache = CACHE_NEVER;
+                oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
                 oDataRequest.m_nSaveCache = 1;
                 SendRequest(oDataRequest);
             }
@@ -423,13 +422,13 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_NEW, 31, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, 31, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("AttributeUUID", szAttributeUUID);
                 oDataRequest.m_oData = oData;
                 oDataRequest.m_bTransaction = false;
                 oDataRequest.m_aPostData = postBytes;
-                oDataRequest.m_nUseCache = CACHE_NEVER;
+                oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
                 oDataRequest.m_nSaveCache = 1;
                 SendRequest(oDataRequest);
             }
@@ -459,13 +458,13 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_UPDATE, 31, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, 31, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("AttributeUUID", szAttributeUUID);
                 oDataRequest.m_oData = oData;
                 oDataRequest.m_bTransaction = false;
                 oDataRequest.m_aPostData = postBytes;
-                oDataRequest.m_nUseCache = CACHE_NEVER;
+                oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
                 oDataRequest.m_nSaveCache = 1;
                 SendRequest(oDataRequest);
             }
@@ -498,13 +497,13 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_UPDATE, 35, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, 35, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("ComponentUUID", szComponentUUID);
                 oDataRequest.m_oData = oData;
                 oDataRequest.m_bTransaction = false;
                 oDataRequest.m_aPostData = postBytes;
-                oDataRequest.m_nUseCache = CACHE_NEVER;
+                oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
                 oDataRequest.m_nSaveCache = 1;
                 SendRequest(oDataRequest);
             }
@@ -529,10 +528,10 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_DELETE, 31, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, 31, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("AttributeUUID", szAttributeUUID);
-                oDataRequest.m_nUseCache = CACHE_NEVER;
+                oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
                 oDataRequest.m_nSaveCache = 1;
                 SendRequest(oDataRequest);
             }
@@ -565,13 +564,13 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_NEW, 32, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, 32, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("PickListUUID", szPickListUUID);
                 oDataRequest.m_oData = oData;
                 oDataRequest.m_bTransaction = false;
                 oDataRequest.m_aPostData = postBytes;
-                oDataRequest.m_nUseCache = CACHE_NEVER;
+                oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
                 oDataRequest.m_nSaveCache = 1;
                 SendRequest(oDataRequest);
             }
@@ -601,13 +600,13 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_UPDATE, 32, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, 32, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("PickListUUID", szPickListUUID);
                 oDataRequest.m_oData = oData;
                 oDataRequest.m_bTransaction = false;
                 oDataRequest.m_aPostData = postBytes;
-                oDataRequest.m_nUseCache = CACHE_NEVER;
+                oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
                 oDataRequest.m_nSaveCache = 1;
                 SendRequest(oDataRequest);
             }
@@ -632,10 +631,10 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_DELETE, 32, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, 32, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("PickListUUID", szPickListUUID);
-                oDataRequest.m_nUseCache = CACHE_NEVER;
+                oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
                 oDataRequest.m_nSaveCache = 1;
                 SendRequest(oDataRequest);
             }
@@ -669,7 +668,7 @@ namespace PointManVS.db
                     // is removed once it has been read.
                     string szZipDestinationAbsolutePath = Path.Combine(getDocumentsDir(), szZipDestinationRelativePath);
 
-                    AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_GET, 20, null, null);
+                    AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, 20, null, null);
                     oDataRequest.m_oArgs.put("MapID", szMapID);
                     oDataRequest.m_oArgs.put("URL", szURL);
                     // For this request m_oData holds the destination path of the zip rather than
@@ -698,7 +697,7 @@ namespace PointManVS.db
                 // local mode, this presumably reads from the files just unpacked.
                 var request = (HttpWebRequest)WebRequest.Create(new Uri(GetMapUrl(szMapID)));
 
-                AppDataRequest oDataRequest2 = new AppDataRequest(AppDataRequest.METHOD_GET, 1, request, null);
+                AppDataRequest oDataRequest2 = new AppDataRequest(AppDataRequest.ACTION_READ, 1, request, null);
                 oDataRequest2.m_oArgs.put("MapID", szMapID);
                 oData = SendRequest(oDataRequest2);
             }
@@ -726,7 +725,7 @@ namespace PointManVS.db
 
                 var request = (HttpWebRequest)WebRequest.Create(new Uri(GetMapUrl(szMapID)));
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_GET, 1, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, 1, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("MapID", szMapID);
                 SendRequest(oDataRequest);
@@ -757,7 +756,7 @@ namespace PointManVS.db
             {
                 var request = (HttpWebRequest)WebRequest.Create(new Uri(GetLayerUrl(szLayerID, szLayerUUID, szMapID)));
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_GET, 2, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, 2, request, null);
                 oDataRequest.m_oArgs.put("MapID", szMapID);
                 oDataRequest.m_oArgs.put("LayerID", szLayerID);
                 oDataRequest.m_oArgs.put("LayerUUID", szLayerUUID);
@@ -781,7 +780,7 @@ namespace PointManVS.db
             {
                 var request = (HttpWebRequest)WebRequest.Create(new Uri(GetTableUrl(oSource.m_szTableID, oSource.m_szUUID, oSource.m_szMapID)));
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.METHOD_GET, 3, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, 3, request, null);
                 // AddSource copies the source's identifying fields into the request args, which
                 // the caching layer needs to file the reply.
                 AddSource(oSource, oDataRequest);

@@ -15,17 +15,8 @@ namespace PointManVS.db
     /// arguments from a URL query string and fills an AppDataRawResult. Neither form lets an
     /// exception escape: the message is kept in m_szLastError and logged.
     /// </summary>
-    public class AppData : AppDataLogin
+    public partial class AppData : AppDataLogin
     {
-        public const string MIME_JSON = "application/json";
-        public const string HTTP_POST = "POST";
-
-        public const int TILE_DATA_ZOOM_MAIN = 15;
-
-        public const string AWS_SEARCH_REPORT_ID = "5558165c-c558-4346-8b32-439eecacb90b";
-        public const string AWS_SEARCH_PICK_REPORT_ID = "6668165c-c558-4346-8b32-439eecacb90b";
-        public const string AWS_SEARCH_SUB_REPORT_ID = "7778165c-c558-4346-8b32-439eecacb90b";
-        public const string AWS_SEARCH_FIELD_PICK_REPORT_ID = "8888165c-c558-4346-8b32-439eecacb90b";
         public AppDataRawResult GetSearchReportsRaw(int nID, string szWorkspaceID, Uri oUrl)
         {
             AppDataRawResult oResult = new AppDataRawResult();

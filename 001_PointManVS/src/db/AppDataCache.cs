@@ -357,7 +357,7 @@ namespace PointManVS.db
 								JSONObject child = JsonUtils.getChild(reports, j);
 								if (child != null)
 								{
-									SearchReport searchReport = ((GeoReader)appData.getAppDataReader()).GetSearchReport(child, innerReport: false);
+									SearchReport searchReport = ((GeoReader)appData.getAppDataReader()).GetSearchReport(child, bBaseData: false);
 									if (searchReport != null)
 									{
 										(oDataRequest.m_bLocalModeServerRequest ? appData.getLocalSearchReportDB() : appData.getSearchReportDB()).initSearchReport(searchReport);
@@ -588,7 +588,7 @@ namespace PointManVS.db
 							// Form status for pre-filled data lives in the feature cache of the
 							// fixed "data-forms-pre-data" layer and table.
 							szFile = CombineInDir(getFeatureDir(szMapID, "data-forms-pre-data", "data-forms-pre-data"), szFormPreDataID + ".txt");
-							m_oCacheWriter.WriteFeaturePropertyUpdate(szFile, PlaceMarkData.ToFieldName("Form Status"), newValue, checkExisting: true);
+							m_oCacheWriter.WriteFeaturePropertyUpdate(szFile, PlaceMarkData.ToFieldName("Form Status"), newValue, bMustExist: true);
 						}
 						break;
 					}
@@ -600,7 +600,7 @@ namespace PointManVS.db
 						{
 							szFile = CombineInDir(getFeatureDir(szMapID, "data-forms-pre-data", "data-forms-pre-data"), szFormPreDataID + ".txt");
 							// Deleting a submitted form returns its pre-data record to "Pending".
-							m_oCacheWriter.WriteFeaturePropertyUpdate(szFile, PlaceMarkData.ToFieldName("Form Status"), "Pending", checkExisting: true);
+							m_oCacheWriter.WriteFeaturePropertyUpdate(szFile, PlaceMarkData.ToFieldName("Form Status"), "Pending", bMustExist: true);
 						}
 						break;
 					}
@@ -895,7 +895,7 @@ namespace PointManVS.db
 								JSONObject child = JsonUtils.getChild(reports, i);
 								if (child != null)
 								{
-									SearchReport searchReport = ((GeoReader)appData.getAppDataReader()).GetSearchReport(child, innerReport: false);
+									SearchReport searchReport = ((GeoReader)appData.getAppDataReader()).GetSearchReport(child, bBaseData: false);
 									if (searchReport != null)
 									{
 										(oDataRequest.m_bLocalModeServerRequest ? appData.getLocalSearchReportDB() : appData.getSearchReportDB()).initSearchReport(searchReport);

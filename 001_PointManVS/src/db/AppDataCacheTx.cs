@@ -136,7 +136,7 @@ namespace PointManVS.db
                     // when the whole queue drained. A partial replay keeps the map offline.
                     if (bResult)
                     {
-                        m_oCache.m_oTxLog.m_nMode = AppData.TX_MODE_ONLINE;
+                        m_oCache.m_oTxLog.m_nMode = TransactionLog.MODE_NONE;
                         m_oCache.setMapOffline(m_oCache.m_oTxLog.m_szMapID, false, false);
                     }
                     if (m_oAppDataListener != null)
@@ -215,9 +215,9 @@ namespace PointManVS.db
                 // Hard offline is checked first because going hard offline creates both marker
                 // files. Soft offline alone means only the soft file exists.
                 if (isMapHardOffline(szMapID)) {
-                    m_oTxLog.m_nMode = AppData.TX_MODE_OFFLINE;
+                    m_oTxLog.m_nMode = TransactionLog.MODE_HARD_OFFLINE;
                 } else if (isMapSoftOffline(szMapID)) {
-                    m_oTxLog.m_nMode = AppData.TX_MODE_SOFT_OFFLINE;
+                    m_oTxLog.m_nMode = TransactionLog.MODE_SOFT_OFFLINE;
                 }
              } catch (Exception ex) {
                  App.e("AppDataCacheTx.InitTxLog", ex);
@@ -228,7 +228,7 @@ namespace PointManVS.db
             try {
                 // Only soft offline reconnects on its own when the network returns. Hard offline
                 // waits for an explicit GoOnline.
-                if (bIsInternetConnected && m_oTxLog.m_nMode == AppData.TX_MODE_SOFT_OFFLINE) {
+                if (bIsInternetConnected && m_oTxLog.m_nMode == TransactionLog.MODE_SOFT_OFFLINE) {
                     GoOnline(false, null);
                 }
              } catch (Exception ex) {
@@ -322,7 +322,7 @@ namespace PointManVS.db
         public bool isDBSoftOffline()
         {
             try {
-                return m_oTxLog.m_nMode == AppData.TX_MODE_SOFT_OFFLINE;
+                return m_oTxLog.m_nMode == TransactionLog.MODE_SOFT_OFFLINE;
              } catch (Exception ex) {
                  App.e("AppDataCacheTx.isDBSoftOffline", ex);
              }
@@ -359,7 +359,7 @@ namespace PointManVS.db
 
     public override bool isOffline()
         {
-        return m_oTxLog.m_nMode != AppData.TX_MODE_ONLINE;
+        return m_oTxLog.m_nMode != TransactionLog.MODE_NONE;
         }
 
         protected bool hasPending() {
@@ -372,16 +372,16 @@ namespace PointManVS.db
                 // Returning null sends them on to the normal path.
                 if (oDataRequest.m_bTransaction)
                     return null;
-                // While online and not serving locally, a request that only asks to read from the
+                // While online and not serving locally, a request that never uses the
                 // cache gets null, so it goes to the server.
-                if (!isOffline() && !isAppLocalModeLocalRequest(oDataRequest) && oDataRequest.m_nUseCache == AppDataRequest.CACHE_READ) {
+                if (!isOffline() && !isAppLocalModeLocalRequest(oDataRequest) && oDataRequest.m_nUseCache == AppDataRequest.USE_CACHE_NEVER) {
                     return null;
                 }
 
                 JSONObject oResult;
                 // Reads and lists are served from the cache even when the result is null. Nothing
                 // is queued for them.
-                if (oDataRequest.m_nAction == AppDataRequest.ACT_READ || oDataRequest.m_nAction == AppDataRequest.ACT_LIST) {
+                if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ || oDataRequest.m_nAction == AppDataRequest.ACTION_READ_LIST) {
                     // If the cache can't find it just give up and try to do it
                     oResult = ReadFromCache(oDataRequest);
                     return oResult;
@@ -418,13 +418,13 @@ namespace PointManVS.db
                 // false, as if the server had accepted the change. The real server response comes
                 // later during replay.
                 oResult = new JSONObject();
-                if (oDataRequest.m_nObject == AppDataRequest.OBJ_MAPFILE) {
+                if (oDataRequest.m_nObject == AppDataRequest.OBJECT_MAPFILE) {
                     oResult.Put("Error", false);
                     oResult.Put("Message", "OK");
-                    // The outer check already ensures OBJ_MAPFILE. This adds the ACT_NEW condition
+                    // The outer check already ensures OBJECT_MAPFILE. This adds the ACTION_CREATE condition
                     // so a URL is built for the client-chosen NewID before the file is ever
                     // uploaded.
-                    if (oDataRequest.m_nObject == AppDataRequest.OBJ_MAPFILE && oDataRequest.m_nAction == AppDataRequest.ACT_NEW) {
+                    if (oDataRequest.m_nObject == AppDataRequest.OBJECT_MAPFILE && oDataRequest.m_nAction == AppDataRequest.ACTION_CREATE) {
                         string szMapID = oDataRequest.m_oArgs.get("MapID");
                         string szURL = AppDataLogin.GetMapFileUrlFromID(oDataRequest.m_oArgs.get("NewID"), szMapID);
                         oResult.Put("URL", szURL);
@@ -472,7 +472,7 @@ namespace PointManVS.db
                 AppData oData = AppData.get();
                 AppDataRequest oRequest = m_oCacheReader.ReadRequest(szTxFile, szTxDataFile);
                 switch (oRequest.m_nObject) {
-                    case AppDataRequest.OBJ_FEATURE:
+                    case AppDataRequest.OBJECT_FEATURE:
                         string szWorkspaceID = oRequest.m_oArgs.get("WorkspaceID");
                         string szMapID = oRequest.m_oArgs.get("MapID");
                         string szLayerID = oRequest.m_oArgs.get("LayerID");
@@ -480,7 +480,7 @@ namespace PointManVS.db
                         string szFeatureID = oRequest.m_oArgs.get("FeatureID");
                         string szTileIDs = oRequest.m_oArgs.get("TileIDs");
 
-                        GeoSource oSource = new GeoSource(GeoSource.OBJ_FEATURE, GeoSource.FORMAT_GEOJSON, szWorkspaceID, szMapID, szLayerID, szTableID, "", true);
+                        GeoSource oSource = new GeoSource(GeoSource.SERVICE_QUATATO_API, GeoSource.TYPE_TABLE, szWorkspaceID, szMapID, szLayerID, szTableID, "", true);
                         oSource.m_bDirectWrite = true;
 
                         string szFilterLayerID = oRequest.m_oArgs.get("FilterLayerID");
@@ -493,55 +493,55 @@ namespace PointManVS.db
                             oSource = GeoSourceFilter.fromGeoSource(oSource, szFilterX);
                         }
                         switch (oRequest.m_nAction) {
-                            case AppDataRequest.ACT_NEW:
+                            case AppDataRequest.ACTION_CREATE:
                                 oResult = oData.NewTableFeature(oSource, szFeatureID, (JSONObject)oRequest.m_oData, true, null);
                                 break;
-                            case AppDataRequest.ACT_UPDATE:
+                            case AppDataRequest.ACTION_UPDATE:
                                 oResult = oData.UpdateTableFeature(oSource, szFeatureID, (JSONObject)oRequest.m_oData, true, null);
                                 break;
-                            case AppDataRequest.ACT_DELETE:
+                            case AppDataRequest.ACTION_DELETE:
                                 oResult = oData.DeleteTableFeature(oSource, szFeatureID, (JSONObject)oRequest.m_oData, true, null);
                                 break;
                         }
                     break;
-                    case AppDataRequest.OBJ_NOTIFICATION:
+                    case AppDataRequest.OBJECT_NOTIFICATION:
                         szMapID = oRequest.m_oArgs.get("MapID");
                         string szMessageID = oRequest.m_oArgs.get("MessageID");
                         
                         switch (oRequest.m_nAction) {
-                            case AppDataRequest.ACT_UPDATE:
+                            case AppDataRequest.ACTION_UPDATE:
                                 // Read is true only when the stored argument is exactly "1". A
                                 // missing argument throws and the entry stays queued.
                                 bool bRead = oRequest.m_oArgs.get("Read").CompareTo("1") == 0;
                                 oResult = oData.UpdateNotification(szMapID, szMessageID, bRead, null);
                                 break;
-                            case AppDataRequest.ACT_DELETE:
+                            case AppDataRequest.ACTION_DELETE:
                                 oResult = oData.DeleteNotification(szMapID, szMessageID, null);
                                 break;
                         }
                         break;
-                    case AppDataRequest.OBJ_SEARCHREPORT:
+                    case AppDataRequest.OBJECT_SEARCHREPORT_RECORD:
                         szMapID = oRequest.m_oArgs.get("MapID");
                         string szReportID = oRequest.m_oArgs.get("ReportID");
                         switch (oRequest.m_nAction) {
-                            case AppDataRequest.ACT_NEW:
+                            case AppDataRequest.ACTION_CREATE:
                                 oResult = oData.NewSearchReportRecord(szReportID, szMapID, (JSONObject)oRequest.m_oData, true, null);
                                 break;
-                            case AppDataRequest.ACT_UPDATE:
+                            case AppDataRequest.ACTION_UPDATE:
                                 oResult = oData.UpdateSearchReportRecord(szReportID, szMapID, (JSONObject)oRequest.m_oData, true, null);
                             
                             break;
-                            case AppDataRequest.ACT_SEARCH:
+                            case AppDataRequest.ACTION_UPDATE_LIST:
                                 oResult = oData.UpdateSearchReportRecords(szReportID, szMapID, (JSONObject)oRequest.m_oData, true, null);
                                 break;
-                            case AppDataRequest.ACT_DELETE:
+                            case AppDataRequest.ACTION_DELETE:
                                 oResult = oData.DeleteSearchReportRecord(szReportID, szMapID, (JSONObject)oRequest.m_oData, true, null);
                                 break;
                         }
                     break;
-                    case AppDataRequest.OBJ_FORMDATA:
+                    case AppDataRequest.OBJECT_FORM_DATA:
                         switch (oRequest.m_nAction) {
-                            case AppDataRequest.ACT_UPDATE:
+                            case AppDataRequest.ACTION_UPDATE:
                                 szMapID = oRequest.m_oArgs.get("MapID");
                                 string szMasterFormID = oRequest.m_oArgs.get("MasterFormID");
                                 string szFID = oRequest.m_oArgs.get("FID");
@@ -550,7 +550,7 @@ namespace PointManVS.db
                                 string szFormStatus = oRequest.m_oArgs.get("FormStatus");
                                 oResult = oData.UpdateFormData(szMapID, szMasterFormID, szFID, szMapFile, (string)oRequest.m_oData, szFormPreDataID, szFormStatus, true, null);
                                 break;
-                            case AppDataRequest.ACT_DELETE:
+                            case AppDataRequest.ACTION_DELETE:
                                 szMapID = oRequest.m_oArgs.get("MapID");
                                 szMasterFormID = oRequest.m_oArgs.get("MasterFormID");
                                 szFID = oRequest.m_oArgs.get("FID");
@@ -559,9 +559,9 @@ namespace PointManVS.db
                                 break;
                         }
                         break;
-                    case AppDataRequest.OBJ_MAPFILE:
+                    case AppDataRequest.OBJECT_MAPFILE:
                         switch (oRequest.m_nAction) {
-                            case AppDataRequest.ACT_NEW:
+                            case AppDataRequest.ACTION_CREATE:
                                 szWorkspaceID = oRequest.m_oArgs.get("WorkspaceID");
                                 szMapID = oRequest.m_oArgs.get("MapID");
                                 szLayerID = oRequest.m_oArgs.get("LayerID");
@@ -569,8 +569,8 @@ namespace PointManVS.db
                                 string szMapFileName = oRequest.m_oArgs.get("FileName");
                                 string szMimeType = oRequest.m_oArgs.get("MimeType");
                                 string szMapFileID = oRequest.m_oArgs.get("NewID");
-                                oResult = oData.NewMapFile(new GeoSource(GeoSource.OBJ_FEATURE, 
-                                                                         GeoSource.FORMAT_GEOJSON, 
+                                oResult = oData.NewMapFile(new GeoSource(GeoSource.SERVICE_QUATATO_API, 
+                                                                         GeoSource.TYPE_TABLE, 
                                                                          szWorkspaceID,
                                                                          szMapID,
                                                                          szLayerID,
@@ -578,15 +578,15 @@ namespace PointManVS.db
                                                                          "",
                                                                          true), szMapFileID, szMapFileName, (string)oRequest.m_oData, szMimeType, true, null);
                                 break;
-                            case AppDataRequest.ACT_ROTATE:
+                            case AppDataRequest.ACTION_UPDATE_ROTATE:
                                 szWorkspaceID = oRequest.m_oArgs.get("WorkspaceID");
                                 szMapID = oRequest.m_oArgs.get("MapID");
                                 szLayerID = oRequest.m_oArgs.get("LayerID");
                                 szTableID = oRequest.m_oArgs.get("TableID");
                                 string szDegrees = oRequest.m_oArgs.get("Degrees");
                                 szMapFileID = oRequest.m_oArgs.get("MapFileID");
-                                oResult = oData.RotateMapFile(new GeoSource(GeoSource.OBJ_FEATURE,
-                                                                            GeoSource.FORMAT_GEOJSON, 
+                                oResult = oData.RotateMapFile(new GeoSource(GeoSource.SERVICE_QUATATO_API,
+                                                                            GeoSource.TYPE_TABLE, 
                                                                             szWorkspaceID,
                                                                             szMapID,
                                                                             szLayerID,
@@ -594,7 +594,7 @@ namespace PointManVS.db
                                                                             "",
                                                                             true), (string)oRequest.m_oData, szMapFileID, szDegrees, true, null);
                                 break;
-                            case AppDataRequest.ACT_UPDATE:
+                            case AppDataRequest.ACTION_UPDATE:
                                 szWorkspaceID = oRequest.m_oArgs.get("WorkspaceID");
                                 szMapID = oRequest.m_oArgs.get("MapID");
                                 szLayerID = oRequest.m_oArgs.get("LayerID");
@@ -602,8 +602,8 @@ namespace PointManVS.db
                                 szMapFileID = oRequest.m_oArgs.get("MapFileID");
                                 szMapFileName = oRequest.m_oArgs.get("FileName");
                                 szMimeType = oRequest.m_oArgs.get("MimeType");
-                                oResult = oData.UpdateMapFile(new GeoSource(GeoSource.OBJ_FEATURE,
-                                                                            GeoSource.FORMAT_GEOJSON, 
+                                oResult = oData.UpdateMapFile(new GeoSource(GeoSource.SERVICE_QUATATO_API,
+                                                                            GeoSource.TYPE_TABLE, 
                                                                             szWorkspaceID,
                                                                             szMapID,
                                                                             szLayerID,
@@ -611,14 +611,14 @@ namespace PointManVS.db
                                                                             "",
                                                                             true), szMapFileID, szMapFileName, (string)oRequest.m_oData, szMimeType, true, null);
                                 break;
-                            case AppDataRequest.ACT_DELETE:
+                            case AppDataRequest.ACTION_DELETE:
                                 szWorkspaceID = oRequest.m_oArgs.get("WorkspaceID");
                                 szMapID = oRequest.m_oArgs.get("MapID");
                                 szLayerID = oRequest.m_oArgs.get("LayerID");
                                 szTableID = oRequest.m_oArgs.get("TableID");
                                 szMapFileID = oRequest.m_oArgs.get("MapFileID");
-                                oResult = oData.DeleteMapFile(new GeoSource(GeoSource.OBJ_FEATURE,
-                                                                            GeoSource.FORMAT_GEOJSON,
+                                oResult = oData.DeleteMapFile(new GeoSource(GeoSource.SERVICE_QUATATO_API,
+                                                                            GeoSource.TYPE_TABLE,
                                                                             szWorkspaceID,
                                                                             szMapID,
                                                                             szLayerID,
@@ -683,9 +683,9 @@ namespace PointManVS.db
                     return;
                 }
 
-                m_oTxLog.m_nMode = AppData.TX_MODE_OFFLINE;
+                m_oTxLog.m_nMode = TransactionLog.MODE_HARD_OFFLINE;
                 if (bSoft)
-                    m_oTxLog.m_nMode = AppData.TX_MODE_SOFT_OFFLINE;
+                    m_oTxLog.m_nMode = TransactionLog.MODE_SOFT_OFFLINE;
                 setMapOffline(m_oTxLog.m_szMapID, true, bSoft /* bSoftOnly */);
 
                 if (oListener != null) {

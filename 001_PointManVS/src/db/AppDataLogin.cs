@@ -308,8 +308,8 @@ namespace PointManVS.db
 						// "Auth_Principle_" or "Auth_Services_" followed by server, "_" and user.
 						lock (AppSettings)
 						{
-                            String szServer = Droid.auth.ZalbeZoAuth.getServerName(m_oDB.m_oLoginAccount.m_szName);
-                            String szUser = Droid.auth.ZalbeZoAuth.getUserName(m_oDB.m_oLoginAccount.m_szName);
+                            String szServer = ZalbeZoAuthData.getServerName(m_oDB.m_oLoginAccount.m_szName);
+                            String szUser = ZalbeZoAuthData.getUserName(m_oDB.m_oLoginAccount.m_szName);
                             String szPrinciple = AppSettings.GetString("Auth_Principle_" + szServer + "_" + szUser, "");
                             String szServices = AppSettings.GetString("Auth_Services_" + szServer + "_" + szUser, "");
 

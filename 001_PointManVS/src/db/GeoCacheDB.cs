@@ -3,7 +3,6 @@ using System.Data;
 using System.IO;
 using System.Text;
 using PointManVS.json;
-using PointManVS.geo;
 using PointManVS.utils;
 using PointManVS.model;
 using Mono.Data.Sqlite;

@@ -46,7 +46,7 @@ namespace PointManVS.db
                     return false;
                 // Only GME and AWS table sources are read here. Any other source type returns
                 // false before any server call is made.
-                if (oSource.m_nType != GeoSource.TYPE_GME && oSource.m_nType != GeoSource.TYPE_AWS)
+                if (oSource.m_nType != GeoSource.TYPE_GME && oSource.m_nType != GeoSource.TYPE_TABLE)
                     return false;
 
                 AppData oAppData = AppData.get();
@@ -465,11 +465,11 @@ namespace PointManVS.db
                     if (oFile.m_szFileID.Length == 0)
                         continue;
 
-                    oFile.m_nFileType = HelpFile.DFV_TYPE_HTML;
+                    oFile.m_nFileType = HelpFile.TYPE_HTML;
                     // Only this exact content type marks a file as a zip. Every other value,
                     // including a missing one, is treated as HTML.
                     if (JsonUtils.getString(oNode, "contentType").CompareTo("application/x-zip-compressed") == 0)
-                        oFile.m_nFileType = HelpFile.DFV_TYPE_ZIP;
+                        oFile.m_nFileType = HelpFile.TYPE_HTMLZIP;
 
                     oFile.m_szFileUrl = AppDataLogin.GetMapFileUrlFromID(oFile.m_szFileID, szMapID);
                     oFiles.Add(oFile);
@@ -838,49 +838,49 @@ namespace PointManVS.db
 
                 String _szType = JsonUtils.getString(oColumnNode, "type");
                 if ("text".CompareTo(_szType) == 0)
-                    oColumn.m_nType = SearchReport.TYPE_STRING;
+                    oColumn.m_nType = SearchReportColumnBase.TYPE_TEXT;
                 else if ("timestamp".CompareTo(_szType) == 0)
-                    oColumn.m_nType = SearchReport.TYPE_TIMESTAMP;
+                    oColumn.m_nType = SearchReportColumnBase.TYPE_TIMESTAMP;
                 else if ("date".CompareTo(_szType) == 0)
-                    oColumn.m_nType = SearchReport.TYPE_DATE;
+                    oColumn.m_nType = SearchReportColumnBase.TYPE_DATE;
                 else if ("time".CompareTo(_szType) == 0)
-                    oColumn.m_nType = SearchReport.TYPE_TIME;
+                    oColumn.m_nType = SearchReportColumnBase.TYPE_TIME;
                 else if ("int".CompareTo(_szType) == 0)
-                    oColumn.m_nType = SearchReport.TYPE_INT;
+                    oColumn.m_nType = SearchReportColumnBase.TYPE_INT;
                 else if ("double".CompareTo(_szType) == 0)
-                    oColumn.m_nType = SearchReport.TYPE_DOUBLE;
+                    oColumn.m_nType = SearchReportColumnBase.TYPE_DOUBLE;
                 else if ("bool".CompareTo(_szType) == 0)
-                    oColumn.m_nType = SearchReport.TYPE_BOOL;
+                    oColumn.m_nType = SearchReportColumnBase.TYPE_BOOLEAN;
 
                 String _szSubType = JsonUtils.getString(oColumnNode, "subtype");
                 if ("photo".CompareTo(_szSubType) == 0)
-                    oColumn.m_nSubType = SearchReport.SUBTYPE_PHOTO;
+                    oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_PHOTO;
                 else if ("photo_fid".CompareTo(_szSubType) == 0)
-                    oColumn.m_nSubType = SearchReport.SUBTYPE_PHOTO_MEDIA_FILE;
+                    oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_PHOTO_FID;
                 else if ("note".CompareTo(_szSubType) == 0)
-                    oColumn.m_nSubType = SearchReport.SUBTYPE_NOTE;
+                    oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_NOTE;
                 else if ("pick_edit".CompareTo(_szSubType) == 0)
-                    oColumn.m_nSubType = SearchReport.SUBTYPE_PICK_EDIT;
+                    oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_PICKLIST_EDIT;
                 else if ("time_15m".CompareTo(_szSubType) == 0)
-                    oColumn.m_nSubType = SearchReport.SUBTYPE_TIME_15M;
+                    oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_TIME_15M;
                 else if ("station".CompareTo(_szSubType) == 0)
-                    oColumn.m_nSubType = SearchReport.SUBTYPE_STATION;
+                    oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_STATION;
                 else if ("pos_increment".CompareTo(_szSubType) == 0)
-                    oColumn.m_nSubType = SearchReport.SUBTYPE_INCR;
+                    oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_POSINCREMENT;
                 else if ("patrol_no".CompareTo(_szSubType) == 0)
-                    oColumn.m_nSubType = SearchReport.SUBTYPE_PATROL_NO;
+                    oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_PATROL_NO;
                 else if ("tag".CompareTo(_szSubType) == 0)
-                    oColumn.m_nSubType = SearchReport.SUBTYPE_TAG;
+                    oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_TAG;
 
                 String _szDisplay = JsonUtils.getString(oColumnNode, "show");
                 if ("gone".CompareTo(_szDisplay) == 0)
-                    oColumn.m_nDisplay = SearchReport.DISPLAY_GONE;
+                    oColumn.m_nDisplay = SearchReportColumnBase.DISPLAY_GONE;
                 else if ("hide".CompareTo(_szDisplay) == 0)
-                    oColumn.m_nDisplay = SearchReport.DISPLAY_SEARCH;
+                    oColumn.m_nDisplay = SearchReportColumnBase.DISPLAY_HIDE;
                 else if ("show".CompareTo(_szDisplay) == 0)
-                    oColumn.m_nDisplay = SearchReport.DISPLAY_SHOW;
+                    oColumn.m_nDisplay = SearchReportColumnBase.DISPLAY_SHOW;
                 else if ("desc".CompareTo(_szDisplay) == 0)
-                    oColumn.m_nDisplay = SearchReport.DISPLAY_DESC;
+                    oColumn.m_nDisplay = SearchReportColumnBase.DISPLAY_SHOW_DESC;
 
                 String _szSearch = JsonUtils.getString(oColumnNode, "defaultsearch");
                 if (_szSearch.Length > 0)
@@ -905,12 +905,12 @@ namespace PointManVS.db
                 {
                     // Order matters here. A picklist makes the column a pick unless it is
                     // pick_edit, and a picklist ID then overrides both with pick-forms.
-                    if (oColumn.m_nSubType != SearchReport.SUBTYPE_PICK_EDIT)
-                        oColumn.m_nSubType = SearchReport.SUBTYPE_PICK;
+                    if (oColumn.m_nSubType != SearchReportColumnBase.SUBTYPE_PICKLIST_EDIT)
+                        oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_PICKLIST;
 
                     oColumn.m_oPickListHash = new ListHash<List<String>>();
                     if (oColumn.m_szPickListID.Length > 0)
-                        oColumn.m_nSubType = SearchReport.SUBTYPE_PICK_FORMS;
+                        oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_PICKLIST_SEARCH;
 
                     for (int j = 0; j < aValues.Length(); j++)
                     {
@@ -1011,49 +1011,49 @@ namespace PointManVS.db
 
                 String _szType = JsonUtils.getString(oColumnNode, "type");
                 if ("text".CompareTo(_szType) == 0)
-                    oColumn.m_nType = SearchReport.TYPE_STRING;
+                    oColumn.m_nType = SearchReportColumnBase.TYPE_TEXT;
                 else if ("timestamp".CompareTo(_szType) == 0)
-                    oColumn.m_nType = SearchReport.TYPE_TIMESTAMP;
+                    oColumn.m_nType = SearchReportColumnBase.TYPE_TIMESTAMP;
                 else if ("date".CompareTo(_szType) == 0)
-                    oColumn.m_nType = SearchReport.TYPE_DATE;
+                    oColumn.m_nType = SearchReportColumnBase.TYPE_DATE;
                 else if ("time".CompareTo(_szType) == 0)
-                    oColumn.m_nType = SearchReport.TYPE_TIME;
+                    oColumn.m_nType = SearchReportColumnBase.TYPE_TIME;
                 else if ("int".CompareTo(_szType) == 0)
-                    oColumn.m_nType = SearchReport.TYPE_INT;
+                    oColumn.m_nType = SearchReportColumnBase.TYPE_INT;
                 else if ("double".CompareTo(_szType) == 0)
-                    oColumn.m_nType = SearchReport.TYPE_DOUBLE;
+                    oColumn.m_nType = SearchReportColumnBase.TYPE_DOUBLE;
                 else if ("bool".CompareTo(_szType) == 0)
-                    oColumn.m_nType = SearchReport.TYPE_BOOL;
+                    oColumn.m_nType = SearchReportColumnBase.TYPE_BOOLEAN;
 
                 String _szSubType = JsonUtils.getString(oColumnNode, "subtype");
                 if ("photo".CompareTo(_szSubType) == 0)
-                    oColumn.m_nSubType = SearchReport.SUBTYPE_PHOTO;
+                    oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_PHOTO;
                 else if ("photo_fid".CompareTo(_szSubType) == 0)
-                    oColumn.m_nSubType = SearchReport.SUBTYPE_PHOTO_MEDIA_FILE;
+                    oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_PHOTO_FID;
                 else if ("note".CompareTo(_szSubType) == 0)
-                    oColumn.m_nSubType = SearchReport.SUBTYPE_NOTE;
+                    oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_NOTE;
                 else if ("pick_edit".CompareTo(_szSubType) == 0)
-                    oColumn.m_nSubType = SearchReport.SUBTYPE_PICK_EDIT;
+                    oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_PICKLIST_EDIT;
                 else if ("time_15m".CompareTo(_szSubType) == 0)
-                    oColumn.m_nSubType = SearchReport.SUBTYPE_TIME_15M;
+                    oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_TIME_15M;
                 else if ("station".CompareTo(_szSubType) == 0)
-                    oColumn.m_nSubType = SearchReport.SUBTYPE_STATION;
+                    oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_STATION;
                 else if ("pos_increment".CompareTo(_szSubType) == 0)
-                    oColumn.m_nSubType = SearchReport.SUBTYPE_INCR;
+                    oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_POSINCREMENT;
                 else if ("patrol_no".CompareTo(_szSubType) == 0)
-                    oColumn.m_nSubType = SearchReport.SUBTYPE_PATROL_NO;
+                    oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_PATROL_NO;
                 else if ("tag".CompareTo(_szSubType) == 0)
-                    oColumn.m_nSubType = SearchReport.SUBTYPE_TAG;
+                    oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_TAG;
 
                 String _szDisplay = JsonUtils.getString(oColumnNode, "view");
                 if ("gone".CompareTo(_szDisplay) == 0)
-                    oColumn.m_nDisplay = SearchReport.DISPLAY_GONE;
+                    oColumn.m_nDisplay = SearchReportColumnBase.DISPLAY_GONE;
                 else if ("readonly".CompareTo(_szDisplay) == 0)
-                    oColumn.m_nDisplay = SearchReport.DISPLAY_READONLY;
+                    oColumn.m_nDisplay = SearchReportColumnBase.DISPLAY_READ_ONLY;
                 else if ("show".CompareTo(_szDisplay) == 0)
-                    oColumn.m_nDisplay = SearchReport.DISPLAY_SHOW;
+                    oColumn.m_nDisplay = SearchReportColumnBase.DISPLAY_SHOW;
                 else if ("desc".CompareTo(_szDisplay) == 0)
-                    oColumn.m_nDisplay = SearchReport.DISPLAY_DESC;
+                    oColumn.m_nDisplay = SearchReportColumnBase.DISPLAY_SHOW_DESC;
 
                 oColumn.m_szAddDefault = JsonUtils.getString(oColumnNode, "add_default");
                 JSONArray aAdd = JsonUtils.getArray(oColumnNode, "add");
@@ -1070,12 +1070,12 @@ namespace PointManVS.db
                 JSONArray aValues = JsonUtils.getArray(oColumnNode, "picklist");
                 if (aValues != null)
                 {
-                    if (oColumn.m_nSubType != SearchReport.SUBTYPE_PICK_EDIT)
-                        oColumn.m_nSubType = SearchReport.SUBTYPE_PICK;
+                    if (oColumn.m_nSubType != SearchReportColumnBase.SUBTYPE_PICKLIST_EDIT)
+                        oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_PICKLIST;
 
                     oColumn.m_oPickListHash = new ListHash<List<String>>();
                     if (oColumn.m_szPickListID.Length > 0)
-                        oColumn.m_nSubType = SearchReport.SUBTYPE_PICK_FORMS;
+                        oColumn.m_nSubType = SearchReportColumnBase.SUBTYPE_PICKLIST_SEARCH;
 
                     for (int j = 0; j < aValues.Length(); j++)
                     {
@@ -1574,49 +1574,49 @@ namespace PointManVS.db
                 String _szGeoType = JsonUtils.getString(oGeoNode, "type");
                 if ("LineString".Equals(_szGeoType))
                 {
-                    oData.m_aGeoTypes = new int[1] { PlaceMarkData.GEO_TYPE_LINE };
-                    oData.m_nType = PlaceMarkData.GEO_TYPE_LINE;
+                    oData.m_aGeoTypes = new int[1] { PlaceMarkData.TYPE_LINE };
+                    oData.m_nType = PlaceMarkData.TYPE_LINE;
                     ParseCoordinates(oData, oProject, oGeoNode, oData.m_nType, 0, oPedegreeHash);
                 }
                 else if ("MultiLineString".Equals(_szGeoType))
                 {
-                    oData.m_nType = PlaceMarkData.GEO_TYPE_MULTI;
+                    oData.m_nType = PlaceMarkData.TYPE_MULTI;
                     JSONArray aCoords = JsonUtils.getArray(oGeoNode, "coordinates");
                     {
                         oData.m_aGeoTypes = new int[aCoords.Length()];
                         // Outside AWS, a single-part multi geometry becomes a plain line. AWS
                         // keeps the multi type even for one part.
                         if (!oProject.m_bAWS && aCoords.Length() == 1)
-                            oData.m_nType = PlaceMarkData.GEO_TYPE_LINE;
+                            oData.m_nType = PlaceMarkData.TYPE_LINE;
                         for (int i = 0; i < aCoords.Length(); i++)
                         {
-                            oData.m_aGeoTypes[i] = PlaceMarkData.GEO_TYPE_LINE;
-                            ParseCoordinates(oData, oProject, oGeoNode, PlaceMarkData.GEO_TYPE_MULTI_LINE, i, oPedegreeHash);
+                            oData.m_aGeoTypes[i] = PlaceMarkData.TYPE_LINE;
+                            ParseCoordinates(oData, oProject, oGeoNode, PlaceMarkData.TYPE_MULTI_LINE, i, oPedegreeHash);
                         }
                     }
                 }
                 else if ("Point".Equals(_szGeoType))
                 {
-                    oData.m_aGeoTypes = new int[1] { PlaceMarkData.GEO_TYPE_POINT };
-                    oData.m_nType = PlaceMarkData.GEO_TYPE_POINT;
+                    oData.m_aGeoTypes = new int[1] { PlaceMarkData.TYPE_POINT };
+                    oData.m_nType = PlaceMarkData.TYPE_POINT;
                     ParseCoordinates(oData, oProject, oGeoNode, oData.m_nType, 0, oPedegreeHash);
                 }
                 else if ("Polygon".Equals(_szGeoType))
                 {
-                    oData.m_aGeoTypes = new int[1] { PlaceMarkData.GEO_TYPE_POLY };
+                    oData.m_aGeoTypes = new int[1] { PlaceMarkData.TYPE_POLY };
                     // The circle type set from metadata "center" is kept, so a circle's polygon
                     // ring stays marked as a circle.
-                    if (oData.m_nType != PlaceMarkData.GEO_TYPE_CIRCLE)
-                        oData.m_nType = PlaceMarkData.GEO_TYPE_POLY;
+                    if (oData.m_nType != PlaceMarkData.TYPE_POLY_CIRCLE)
+                        oData.m_nType = PlaceMarkData.TYPE_POLY;
                     ParseCoordinates(oData, oProject, oGeoNode, oData.m_nType, 0, oPedegreeHash);
                 }
                 else if ("MultiPolygon".Equals(_szGeoType))
                 {
                     // The circle or polygon choice is captured before m_nType is changed to multi,
                     // because the change would lose the circle flag.
-                    int p = oData.m_nType == PlaceMarkData.GEO_TYPE_CIRCLE ? PlaceMarkData.GEO_TYPE_CIRCLE : PlaceMarkData.GEO_TYPE_POLY;
+                    int p = oData.m_nType == PlaceMarkData.TYPE_POLY_CIRCLE ? PlaceMarkData.TYPE_POLY_CIRCLE : PlaceMarkData.TYPE_POLY;
 
-                    oData.m_nType = PlaceMarkData.GEO_TYPE_MULTI;
+                    oData.m_nType = PlaceMarkData.TYPE_MULTI;
                     JSONArray aCoords = JsonUtils.getArray(oGeoNode, "coordinates");
                     oData.m_aGeoTypes = new int[aCoords.Length()];
                     if (!oProject.m_bAWS && aCoords.Length() == 1)
@@ -1624,12 +1624,12 @@ namespace PointManVS.db
                     for (int i = 0; i < aCoords.Length(); i++)
                     {
                         oData.m_aGeoTypes[i] = p;
-                        ParseCoordinates(oData, oProject, oGeoNode, PlaceMarkData.GEO_TYPE_MULTI_POLY, i, oPedegreeHash);
+                        ParseCoordinates(oData, oProject, oGeoNode, PlaceMarkData.TYPE_MULTI_POLY, i, oPedegreeHash);
                     }
                 }
                 else if ("GeometryCollection".Equals(_szGeoType))
                 {
-                    oData.m_nType = PlaceMarkData.GEO_TYPE_MULTI;
+                    oData.m_nType = PlaceMarkData.TYPE_MULTI;
                     JSONArray aCoords = JsonUtils.getArray(oGeoNode, "geometries");
                     oData.m_aGeoTypes = new int[aCoords.Length()];
                     for (int i = 0; i < aCoords.Length(); i++)
@@ -1640,22 +1640,22 @@ namespace PointManVS.db
                         _szGeoType = JsonUtils.getString(oGeoNode, "type");
                         if ("LineString".Equals(_szGeoType))
                         {
-                            oData.m_aGeoTypes[i] = PlaceMarkData.GEO_TYPE_LINE;
+                            oData.m_aGeoTypes[i] = PlaceMarkData.TYPE_LINE;
                         }
                         else if ("Point".Equals(_szGeoType))
                         {
-                            oData.m_aGeoTypes[i] = PlaceMarkData.GEO_TYPE_POINT;
+                            oData.m_aGeoTypes[i] = PlaceMarkData.TYPE_POINT;
                         }
                         else if ("Polygon".Equals(_szGeoType))
                         {
-                            oData.m_aGeoTypes[i] = PlaceMarkData.GEO_TYPE_POLY;
+                            oData.m_aGeoTypes[i] = PlaceMarkData.TYPE_POLY;
                         }
                         else
                         {
                             // Member types other than line, point or polygon are parsed as multi.
                             // They then fall to the default switch path, which reads the
                             // coordinates array directly as points.
-                            oData.m_aGeoTypes[i] = PlaceMarkData.GEO_TYPE_MULTI;
+                            oData.m_aGeoTypes[i] = PlaceMarkData.TYPE_MULTI;
                         }
                         ParseCoordinates(oData, oProject, oGeoNode, oData.m_aGeoTypes[i], 0, oPedegreeHash);
                     }
@@ -1765,7 +1765,7 @@ namespace PointManVS.db
                 List<GeoPointEx> aGeoList = new List<GeoPointEx>();
                 oData.m_aGeoList.Add(aGeoList);
 
-                if (nType == PlaceMarkData.GEO_TYPE_POINT)
+                if (nType == PlaceMarkData.TYPE_POINT)
                 {
                     JSONArray aCoords = JsonUtils.getArray(oGeoNode, "coordinates");
                     if (aCoords != null && aCoords.Length() > 1)
@@ -1809,17 +1809,17 @@ namespace PointManVS.db
                         return;
                     switch (nType)
                     {
-                        case PlaceMarkData.GEO_TYPE_POLY:
-                        case PlaceMarkData.GEO_TYPE_CIRCLE:
-                        case PlaceMarkData.GEO_TYPE_MULTI_LINE:
-                        case PlaceMarkData.GEO_TYPE_MULTI_POLY:
+                        case PlaceMarkData.TYPE_POLY:
+                        case PlaceMarkData.TYPE_POLY_CIRCLE:
+                        case PlaceMarkData.TYPE_MULTI_LINE:
+                        case PlaceMarkData.TYPE_MULTI_POLY:
                             // For a polygon, only ring nLevel is read, which is the outer ring at
                             // level 0. For a multi polygon, part nLevel and then its outer ring 0
                             // are read, so holes are not read.
                             aCoords = JsonUtils.getArray(aCoords, nLevel);
                             if (aCoords == null)
                                 return;
-                            if (nType == PlaceMarkData.GEO_TYPE_MULTI_POLY)
+                            if (nType == PlaceMarkData.TYPE_MULTI_POLY)
                             {
                                 aCoords = JsonUtils.getArray(aCoords, 0);
                                 if (aCoords == null)
@@ -1867,30 +1867,30 @@ namespace PointManVS.db
                 List<List<GeoPointEx>> aJSON = new List<List<GeoPointEx>>();
                 aJSON.Add(aGeoList);
 
-                int nType = PlaceMarkData.GEO_TYPE_POINT;
+                int nType = PlaceMarkData.TYPE_POINT;
                 String _szGeoType = JsonUtils.getString(oGeoNode, "type");
                 if ("LineString".Equals(_szGeoType))
                 {
-                    nType = PlaceMarkData.GEO_TYPE_LINE;
+                    nType = PlaceMarkData.TYPE_LINE;
                 }
                 else if ("MultiLineString".Equals(_szGeoType))
                 {
-                    nType = PlaceMarkData.GEO_TYPE_MULTI_LINE;
+                    nType = PlaceMarkData.TYPE_MULTI_LINE;
                 }
                 else if ("Point".Equals(_szGeoType))
                 {
-                    nType = PlaceMarkData.GEO_TYPE_POINT;
+                    nType = PlaceMarkData.TYPE_POINT;
                 }
                 else if ("Polygon".Equals(_szGeoType))
                 {
-                    nType = PlaceMarkData.GEO_TYPE_POLY;
+                    nType = PlaceMarkData.TYPE_POLY;
                 }
                 else if ("MultiPolygon".Equals(_szGeoType))
                 {
-                    nType = PlaceMarkData.GEO_TYPE_MULTI_POLY;
+                    nType = PlaceMarkData.TYPE_MULTI_POLY;
                 }
 
-                if (nType == PlaceMarkData.GEO_TYPE_POINT)
+                if (nType == PlaceMarkData.TYPE_POINT)
                 {
                     JSONArray aCoords = JsonUtils.getArray(oGeoNode, "coordinates");
                     if (aCoords != null && aCoords.Length() > 1)
@@ -1906,14 +1906,14 @@ namespace PointManVS.db
                         return null;
                     switch (nType)
                     {
-                        case PlaceMarkData.GEO_TYPE_POLY:
-                        case PlaceMarkData.GEO_TYPE_CIRCLE:
-                        case PlaceMarkData.GEO_TYPE_MULTI_LINE:
-                        case PlaceMarkData.GEO_TYPE_MULTI_POLY:
+                        case PlaceMarkData.TYPE_POLY:
+                        case PlaceMarkData.TYPE_POLY_CIRCLE:
+                        case PlaceMarkData.TYPE_MULTI_LINE:
+                        case PlaceMarkData.TYPE_MULTI_POLY:
                             aCoords = JsonUtils.getArray(aCoords, 0);
                             if (aCoords == null)
                                 return null;
-                            if (nType == PlaceMarkData.GEO_TYPE_MULTI_POLY)
+                            if (nType == PlaceMarkData.TYPE_MULTI_POLY)
                             {
                                 aCoords = JsonUtils.getArray(aCoords, 0);
                                 if (aCoords == null)
@@ -2114,32 +2114,32 @@ namespace PointManVS.db
                 String _szGeoType = JsonUtils.getString(oGeoNode, "type");
                 if ("LineString".Equals(_szGeoType))
                 {
-                    FilterNode(oGeoNode, PlaceMarkData.GEO_TYPE_LINE, 0, oBBox);
+                    FilterNode(oGeoNode, PlaceMarkData.TYPE_LINE, 0, oBBox);
                 }
                 else if ("MultiLineString".Equals(_szGeoType))
                 {
                     JSONArray aCoords = JsonUtils.getArray(oGeoNode, "coordinates");
                     for (int i = 0; i < aCoords.Length(); i++)
                     {
-                        FilterNode(oGeoNode, PlaceMarkData.GEO_TYPE_MULTI_LINE, i, oBBox);
+                        FilterNode(oGeoNode, PlaceMarkData.TYPE_MULTI_LINE, i, oBBox);
                     }
                 }
                 else if ("Point".Equals(_szGeoType))
                 {
-                    FilterNode(oGeoNode, PlaceMarkData.GEO_TYPE_POINT, 0, oBBox);
+                    FilterNode(oGeoNode, PlaceMarkData.TYPE_POINT, 0, oBBox);
                 }
                 else if ("Polygon".Equals(_szGeoType))
                 {
                     // This result is discarded, so the call only reads the array.
                     JsonUtils.getArray(oGeoNode, "coordinates");
-                    FilterNode(oGeoNode, PlaceMarkData.GEO_TYPE_POLY, 0, oBBox);
+                    FilterNode(oGeoNode, PlaceMarkData.TYPE_POLY, 0, oBBox);
                 }
                 else if ("MultiPolygon".Equals(_szGeoType))
                 {
                     JSONArray aCoords = JsonUtils.getArray(oGeoNode, "coordinates");
                     for (int i = 0; i < aCoords.Length(); i++)
                     {
-                        FilterNode(oGeoNode, PlaceMarkData.GEO_TYPE_MULTI_POLY, i, oBBox);
+                        FilterNode(oGeoNode, PlaceMarkData.TYPE_MULTI_POLY, i, oBBox);
                     }
                 }
                 else if ("GeometryCollection".Equals(_szGeoType))
@@ -2151,19 +2151,19 @@ namespace PointManVS.db
                         _szGeoType = JsonUtils.getString(oGeoNode, "type");
                         if ("LineString".Equals(_szGeoType))
                         {
-                            FilterNode(oGeoNode, PlaceMarkData.GEO_TYPE_LINE, 0, oBBox);
+                            FilterNode(oGeoNode, PlaceMarkData.TYPE_LINE, 0, oBBox);
                         }
                         else if ("Point".Equals(_szGeoType))
                         {
-                            FilterNode(oGeoNode, PlaceMarkData.GEO_TYPE_POINT, 0, oBBox);
+                            FilterNode(oGeoNode, PlaceMarkData.TYPE_POINT, 0, oBBox);
                         }
                         else if ("Polygon".Equals(_szGeoType))
                         {
-                            FilterNode(oGeoNode, PlaceMarkData.GEO_TYPE_POLY, 0, oBBox);
+                            FilterNode(oGeoNode, PlaceMarkData.TYPE_POLY, 0, oBBox);
                         }
                         else
                         {
-                            FilterNode(oGeoNode, PlaceMarkData.GEO_TYPE_MULTI, 0, oBBox);
+                            FilterNode(oGeoNode, PlaceMarkData.TYPE_MULTI, 0, oBBox);
                         }
                     }
                 }
@@ -2180,7 +2180,7 @@ namespace PointManVS.db
         {
             try
             {
-                if (nType == PlaceMarkData.GEO_TYPE_POINT)
+                if (nType == PlaceMarkData.TYPE_POINT)
                 {
                     JSONArray aCoords = JsonUtils.getArray(oGeoNode, "coordinates");
                     if (aCoords == null || aCoords.Length() < 2)
@@ -2212,14 +2212,14 @@ namespace PointManVS.db
                         return false;
                     switch (nType)
                     {
-                        case PlaceMarkData.GEO_TYPE_POLY:
-                        case PlaceMarkData.GEO_TYPE_CIRCLE:
-                        case PlaceMarkData.GEO_TYPE_MULTI_LINE:
-                        case PlaceMarkData.GEO_TYPE_MULTI_POLY:
+                        case PlaceMarkData.TYPE_POLY:
+                        case PlaceMarkData.TYPE_POLY_CIRCLE:
+                        case PlaceMarkData.TYPE_MULTI_LINE:
+                        case PlaceMarkData.TYPE_MULTI_POLY:
                             aCoords = JsonUtils.getArray(aCoords, nLevel);
                             if (aCoords == null)
                                 return false;
-                            if (nType == PlaceMarkData.GEO_TYPE_MULTI_POLY)
+                            if (nType == PlaceMarkData.TYPE_MULTI_POLY)
                             {
                                 aCoords = JsonUtils.getArray(aCoords, 0);
                                 if (aCoords == null)
@@ -2300,7 +2300,7 @@ namespace PointManVS.db
                     // A center makes the placemark a circle. The center is [lon, lat], like
                     // GeoJSON coordinates.
                     oData.m_oCircleCenter = new GeoPointEx(nLat, nLon);
-                    oData.m_nType = PlaceMarkData.GEO_TYPE_CIRCLE;
+                    oData.m_nType = PlaceMarkData.TYPE_POLY_CIRCLE;
                 }
 
                 // File Meta

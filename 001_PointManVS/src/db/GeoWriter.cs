@@ -3,9 +3,8 @@ using PointManVS.json;
 using PointManVS.model;
 using System;
 using System.Collections.Generic;
-using AppDataCore;
+using static PointManVS.db.AppDataCore;
 using System.IO;
-using PointManVS.dao;
 
 namespace PointManVS.db
 {

@@ -3,7 +3,6 @@ using System.IO;
 using Android.Content;
 using Android.Database;
 using Mono.Data.Sqlite;
-using PointManVS.factory;
 using PointManVS.json;
 using PointManVS.model;
 using PointManVS.utils;

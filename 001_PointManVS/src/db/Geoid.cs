@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using PointManVS.utils.PointManGeodtic.Algo;
 using PointManVS.utils;
 using System.IO;
 

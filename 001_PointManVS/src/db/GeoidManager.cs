@@ -1,6 +1,5 @@
 using System;
 using PointManVS.utils;
-using PointManVS.utils.PointManGeodtic.Algo;
 
 namespace PointManVS.db {
     /// <summary>

@@ -9,7 +9,6 @@ using MathNet.Numerics.LinearAlgebra;
 using Mono.Data.Sqlite;
 using PointManVS.json;
 using PointManVS.model;
-using PointManVS.model.ogc;
 using PointManVS.utils;
 
 namespace PointManVS.db

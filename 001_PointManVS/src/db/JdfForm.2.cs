@@ -210,7 +210,7 @@ namespace PointManVS.db
 
                     // Image and signature-image annotations each get a stamp entry named <id>.jpg
                     // in the temp directory. Save reads the image bytes from that file.
-                    if (oAnnot.m_nType == Annotation.A_IMAGE || oAnnot.m_nType == Annotation.A_SIGN_IMAGE)
+                    if (oAnnot.m_nType == Annotation.TYPE_IMAGE || oAnnot.m_nType == Annotation.TYPE_SIGN_IMAGE)
                     {
                         JdfFormImgStamp oStamp = new JdfFormImgStamp();
                         oStamp.m_szID = oAnnot.m_szID;
@@ -338,19 +338,19 @@ namespace PointManVS.db
             {
                 JSONObject oAnnObj = new JSONObject();
                 // Any type not listed below is written as "oval". On load, "oval" matches no
-                // branch and becomes A_NONE, so such types do not survive a round trip.
+                // branch and stays TYPE_OVAL.
                 string szType = "oval";
-                if (oAnn.m_nType == Annotation.A_RECT) szType = "rect";
-                else if (oAnn.m_nType == Annotation.A_LINE) szType = "line";
-                else if (oAnn.m_nType == Annotation.A_CHECK) szType = "check";
-                else if (oAnn.m_nType == Annotation.A_CIRC_VALVE) szType = "circ_valve";
-                else if (oAnn.m_nType == Annotation.A_CIRC_METER) szType = "circ_meter";
-                else if (oAnn.m_nType == Annotation.A_CIRC_TEE) szType = "circ_tee";
-                else if (oAnn.m_nType == Annotation.A_CIRC_ELBOW) szType = "circ_elbow";
-                else if (oAnn.m_nType == Annotation.A_IMAGE) szType = "image";
-                else if (oAnn.m_nType == Annotation.A_SIGNATURE) szType = "signature";
-                else if (oAnn.m_nType == Annotation.A_FREEDRAW) szType = "pencil";
-                else if (oAnn.m_nType == Annotation.A_SIGN_IMAGE) szType = "sign_image";
+                if (oAnn.m_nType == Annotation.TYPE_RECT) szType = "rect";
+                else if (oAnn.m_nType == Annotation.TYPE_LINE) szType = "line";
+                else if (oAnn.m_nType == Annotation.TYPE_CHECK) szType = "check";
+                else if (oAnn.m_nType == Annotation.TYPE_CIRC_VALVE) szType = "circ_valve";
+                else if (oAnn.m_nType == Annotation.TYPE_CIRC_METER) szType = "circ_meter";
+                else if (oAnn.m_nType == Annotation.TYPE_CIRC_TEE) szType = "circ_tee";
+                else if (oAnn.m_nType == Annotation.TYPE_CIRC_ELBOW) szType = "circ_elbow";
+                else if (oAnn.m_nType == Annotation.TYPE_IMAGE) szType = "image";
+                else if (oAnn.m_nType == Annotation.TYPE_SIGNATURE) szType = "signature";
+                else if (oAnn.m_nType == Annotation.TYPE_PENCIL) szType = "pencil";
+                else if (oAnn.m_nType == Annotation.TYPE_SIGN_IMAGE) szType = "sign_image";
 
                 string szColor = Annotation.ToHtmlColor(oAnn.m_nColor);
                 oAnnObj.Put ("id", oAnn.m_szID);
@@ -498,19 +498,19 @@ namespace PointManVS.db
                 Annotation oAnn = new Annotation();
                 oAnn.m_szID = JsonUtils.getString(oAnnJson, "id");
                 string szType = JsonUtils.getString (oAnnJson, "type");
-                // Unknown type strings fall back to A_NONE.
-                oAnn.m_nType = Annotation.A_NONE;
-                if ("rect".Equals(szType)) oAnn.m_nType = Annotation.A_RECT;
-                else if ("line".Equals(szType)) oAnn.m_nType = Annotation.A_LINE;
-                else if ("check".Equals(szType)) oAnn.m_nType = Annotation.A_CHECK;
-                else if ("circ_valve".Equals(szType)) oAnn.m_nType = Annotation.A_CIRC_VALVE;
-                else if ("circ_meter".Equals(szType)) oAnn.m_nType = Annotation.A_CIRC_METER;
-                else if ("circ_tee".Equals(szType)) oAnn.m_nType = Annotation.A_CIRC_TEE;
-                else if ("circ_elbow".Equals(szType)) oAnn.m_nType = Annotation.A_CIRC_ELBOW;
-                else if ("image".Equals(szType)) oAnn.m_nType = Annotation.A_IMAGE;
-                else if ("signature".Equals(szType)) oAnn.m_nType = Annotation.A_SIGNATURE;
-                else if ("pencil".Equals(szType)) oAnn.m_nType = Annotation.A_FREEDRAW;
-                else if ("sign_image".Equals(szType)) oAnn.m_nType = Annotation.A_SIGN_IMAGE;
+                // Unknown type strings fall back to TYPE_OVAL.
+                oAnn.m_nType = Annotation.TYPE_OVAL;
+                if ("rect".Equals(szType)) oAnn.m_nType = Annotation.TYPE_RECT;
+                else if ("line".Equals(szType)) oAnn.m_nType = Annotation.TYPE_LINE;
+                else if ("check".Equals(szType)) oAnn.m_nType = Annotation.TYPE_CHECK;
+                else if ("circ_valve".Equals(szType)) oAnn.m_nType = Annotation.TYPE_CIRC_VALVE;
+                else if ("circ_meter".Equals(szType)) oAnn.m_nType = Annotation.TYPE_CIRC_METER;
+                else if ("circ_tee".Equals(szType)) oAnn.m_nType = Annotation.TYPE_CIRC_TEE;
+                else if ("circ_elbow".Equals(szType)) oAnn.m_nType = Annotation.TYPE_CIRC_ELBOW;
+                else if ("image".Equals(szType)) oAnn.m_nType = Annotation.TYPE_IMAGE;
+                else if ("signature".Equals(szType)) oAnn.m_nType = Annotation.TYPE_SIGNATURE;
+                else if ("pencil".Equals(szType)) oAnn.m_nType = Annotation.TYPE_PENCIL;
+                else if ("sign_image".Equals(szType)) oAnn.m_nType = Annotation.TYPE_SIGN_IMAGE;
 
                 string szColor = JsonUtils.getString (oAnnJson, "color");
                 // Color is expected as "#" followed by hex digits, for example "#FF0000" parses to

@@ -5,7 +5,6 @@ using System.IO.Compression;
 using PointManVS.json;
 using PointManVS.model;
 using PointManVS.utils;
-using PointManVS.geo;
 
 namespace PointManVS.db
 {

@@ -1,7 +1,6 @@
 using Android.Net;
 using Android.Util;
 using PointManVS.json;
-using PointManVS.net;
 using PointManVS.utils;
 using PointManVS.ui;
 using Javax.Net.Ssl;
@@ -779,7 +778,7 @@ namespace PointManVS.db
                 var osNotifyMgr = mainApp.getOSNotificationMgr();
                 var appSettings = mainApp.getAppSettings();
 
-                osNotifyMgr.CancelNotification(OSNotificationManager.NOTICE_LICENSE);
+                osNotifyMgr.CancelNotification(OSNotificationTags.LICENSE_NOTIFICATION_TAG);
 
                 var nWarningDays = getWarningDays();
 
@@ -815,7 +814,7 @@ namespace PointManVS.db
                 var szType = (m_nSubState == SUBSTATE_NEW_TRIAL) ? App.r("txt_trial_license_expiring") : App.r("txt_plus_license_expiring");
                 var szMessage = App.r("txt_license_expiring_msg");
 
-                var szIdType = OSNotificationManager.NOTICE_LICENSE;
+                var szIdType = OSNotificationTags.LICENSE_NOTIFICATION_TAG;
 
                 osNotifyMgr.ScheduleNotification(nSecs, szIdType, szType, szMessage);
             }
@@ -832,7 +831,7 @@ namespace PointManVS.db
                 var mainApp = App.get();
                 var osNotifyMgr = mainApp.getOSNotificationMgr();
 
-                osNotifyMgr.CancelNotification(OSNotificationManager.NOTICE_LICENSE);
+                osNotifyMgr.CancelNotification(OSNotificationTags.LICENSE_NOTIFICATION_TAG);
             }
             catch (Exception oEx)
             {

@@ -5,6 +5,8 @@ using System.Text;
 
 using Xamarin.Forms;
 
+using Brimeto.Ssi.NtripClient.Describe;
+
 using PointManVS.auth;
 using PointManVS.model;
 using PointManVS.utils;

@@ -7,7 +7,6 @@ using PointManVS.json;
 using PointManVS.model;
 using PointManVS.db;
 using System.Text.RegularExpressions;
-using PointManVS.controls;
 using System.Runtime.Serialization.Json;
 using System.Globalization;
 
@@ -558,13 +557,13 @@ namespace PointManVS.db
 
             int nGeoType = 0;
             if ("Point".Equals(szGeo))
-              nGeoType = GeoDBOpenHelper.GEOM_TYPE_POINT;
+              nGeoType = PlaceMarkData.TYPE_POINT;
             else if ("Line".Equals(szGeo))
-              nGeoType = GeoDBOpenHelper.GEOM_TYPE_LINE;
+              nGeoType = PlaceMarkData.TYPE_LINE;
             else if ("Poly".Equals(szGeo))
-              nGeoType = GeoDBOpenHelper.GEOM_TYPE_POLYGON;
+              nGeoType = PlaceMarkData.TYPE_POLY;
             else if ("Circle".Equals(szGeo))
-              nGeoType = GeoDBOpenHelper.GEOM_TYPE_CIRCLE;
+              nGeoType = PlaceMarkData.TYPE_POLY_CIRCLE;
 
             if (szPropID.Length > 0)
             {
@@ -605,12 +604,12 @@ namespace PointManVS.db
         // using all rows and the session cache.
         if (oData.m_szSiteCalibrationLayer != null && oData.m_szSiteCalibrationLayer.Length > 0)
         {
-          GeoSource oCalSource = new GeoSource(GeoSource.STORAGE_POINTS, GeoSource.TYPE_TABLE, oData.m_szWorkspaceID, 
+          GeoSource oCalSource = new GeoSource(GeoSource.SERVICE_QUATATO_API, GeoSource.TYPE_TABLE, oData.m_szWorkspaceID, 
             szMapID, oData.m_szSiteCalibrationLayer, oData.m_szSiteCalibrationLayer, oData.m_szSiteCalibrationLayer, true);
           LayerMapTile tile = LayerMapTile.getTile(0, 0, 0);
           long nTime = StrUtils.getTimeMillisLong();
           JSONObject data = moAppData.GetTableFeatures(oData, oCalSource, tile,
-            GeoSource.CACHE_SESSION, GeoSource.FILTER_ALL_ROWS, null, nTime);
+            null, null, null, nTime);
 
           if (data != null)
           {
@@ -676,9 +675,9 @@ namespace PointManVS.db
           int nColSubType = toColumnSubTypeDD(oAttr);
           ListHash<List<string>> gColPicklist = toColumnPickListDD(oAttr);
           string szDefaultValue = toDefaultValueDD(nColType, JsonUtils.getString(oAttr, "defaultValue"));
-          searchReportDD.m_aColumns.put(szColID, new SearchReportColumn(szColID, szColName, SearchReport.COL_TYPE_SRDD, nColType, nColSubType, gColPicklist));
-          searchReportDD.m_aInsert.put(szColID, new SearchReportUpdateColumn(szColID, szColName, SearchReport.COL_TYPE_SRDD, nColType, nColSubType, gColPicklist, szDefaultValue));
-          searchReportDD.m_aUpdate.put(szColID, new SearchReportUpdateColumn(szColID, szColName, SearchReport.COL_TYPE_SRDD, nColType, nColSubType, gColPicklist, ""));
+          searchReportDD.m_aColumns.put(szColID, new SearchReportColumn(szColID, szColName, SearchReportColumnBase.DISPLAY_SHOW, nColType, nColSubType, gColPicklist));
+          searchReportDD.m_aInsert.put(szColID, new SearchReportUpdateColumn(szColID, szColName, SearchReportColumnBase.DISPLAY_SHOW, nColType, nColSubType, gColPicklist, szDefaultValue));
+          searchReportDD.m_aUpdate.put(szColID, new SearchReportUpdateColumn(szColID, szColName, SearchReportColumnBase.DISPLAY_SHOW, nColType, nColSubType, gColPicklist, ""));
         }
 
         return searchReportDD;
@@ -706,26 +705,26 @@ namespace PointManVS.db
           // string column.
           string szType = JsonUtils.getString(oType, "name").ToLower();
           if (szType == "text")
-            return SearchReport.COL_TYPE_STRING;
+            return SearchReportColumnBase.TYPE_TEXT;
           else if (szType == "boolean")
-            return SearchReport.COL_TYPE_BOOLEAN;
+            return SearchReportColumnBase.TYPE_BOOLEAN;
           else if (szType == "int")
-            return SearchReport.COL_TYPE_INT;
+            return SearchReportColumnBase.TYPE_INT;
           else if (szType == "double")
-            return SearchReport.COL_TYPE_DOUBLE;
+            return SearchReportColumnBase.TYPE_DOUBLE;
           else if (szType == "timestamp")
-            return SearchReport.COL_TYPE_TIMESTAMP;
+            return SearchReportColumnBase.TYPE_TIMESTAMP;
           else if (szType == "date")
-            return SearchReport.COL_TYPE_DATE;
+            return SearchReportColumnBase.TYPE_DATE;
           else if (szType == "time")
-            return SearchReport.COL_TYPE_TIME;
+            return SearchReportColumnBase.TYPE_TIME;
         }
       }
       catch (Exception e)
       {
         App.e("ProjectReader.toColumnTypeDD", e);
       }
-      return SearchReport.COL_TYPE_STRING;
+      return SearchReportColumnBase.TYPE_TEXT;
     }
 
     /// <summary>
@@ -741,11 +740,11 @@ namespace PointManVS.db
         {
           string szType = JsonUtils.getString(oType, "name").ToLower();
           if (szType == "pick list")
-            return SearchReport.COL_TYPE_PICKLIST;
+            return SearchReportColumnBase.SUBTYPE_PICKLIST;
           else if (szType == "pick list edit")
-            return SearchReport.COL_TYPE_PICKLISTEDIT;
+            return SearchReportColumnBase.SUBTYPE_PICKLIST_EDIT;
           else if (szType == "note")
-            return SearchReport.COL_FORMAT_ICONS;
+            return SearchReportColumnBase.SUBTYPE_NOTE;
         }
       }
       catch (Exception e)
@@ -797,7 +796,7 @@ namespace PointManVS.db
         if (szDefaultValue != null && szDefaultValue.Length > 0)
         {
           // AWS default value for a time is "09:00" in military time
-          if (nType == SearchReport.COL_TYPE_TIME)
+          if (nType == SearchReportColumnBase.TYPE_TIME)
           {
             string[] szaTime = szDefaultValue.Split(':');
             int nHours = int.Parse(szaTime[0]);
@@ -817,7 +816,7 @@ namespace PointManVS.db
             return szHours + szMinutes + szAmPm;
           }
           // AWS default value for a date is "2017-06-06" in year month day
-          else if (nType == SearchReport.COL_TYPE_DATE)
+          else if (nType == SearchReportColumnBase.TYPE_DATE)
           {
             string[] szaDate = szDefaultValue.Split('-');
             if (szaDate.Length > 2)
@@ -831,12 +830,12 @@ namespace PointManVS.db
             }
           }
           // AWS default value for a timestamp is a date and a time separated by 'T'
-          else if (nType == SearchReport.COL_TYPE_TIMESTAMP)
+          else if (nType == SearchReportColumnBase.TYPE_TIMESTAMP)
           {
             string[] szaTimestamp = szDefaultValue.Split('T');
             // A timestamp without 'T' throws on index 1 and is returned unchanged by the catch.
-            return toDefaultValueDD(SearchReport.COL_TYPE_DATE, szaTimestamp[0]) +
-              " " + toDefaultValueDD(SearchReport.COL_TYPE_TIME, szaTimestamp[1]);
+            return toDefaultValueDD(SearchReportColumnBase.TYPE_DATE, szaTimestamp[0]) +
+              " " + toDefaultValueDD(SearchReportColumnBase.TYPE_TIME, szaTimestamp[1]);
           }
         }
       }
@@ -865,7 +864,7 @@ namespace PointManVS.db
           return false;
 
         AppData moAppData = AppData.get();
-        int nWorkspaceType = GeoSource.STORAGE_POINTS;
+        int nWorkspaceType = GeoSource.SERVICE_QUATATO_API;
         string szWorkspaceID = oData.m_szWorkspaceID;
         string szProjectID = oData.m_szID;
         JSONObject oMap = moAppData.GetMap(szProjectID);
@@ -1016,26 +1015,26 @@ namespace PointManVS.db
                 // Any other table is treated as pre-loaded data that is always cached.
                 if (szLayerID.Contains("_p1"))
                 {
-                  oSource.m_nDataStorageType = GeoSource.STORAGE_POINTS;
+                  oSource.m_nDataStorageType = GeoSource.DATA_STORE_TYPE_POINT;
                   oSource.m_bCanEdit = false;
-                  oSource.m_nUseCache = GeoSource.CACHE_SESSION;
+                  oSource.m_nUseCache = AppDataRequest.USE_CACHE_SESSION;
                 }
                 else if (szLayerID.Contains("_p2"))
                 {
-                  oSource.m_nDataStorageType = GeoSource.STORAGE_LINES;
+                  oSource.m_nDataStorageType = GeoSource.DATA_STORE_TYPE_LINE;
                   oSource.m_bCanEdit = false;
-                  oSource.m_nUseCache = GeoSource.CACHE_SESSION;
+                  oSource.m_nUseCache = AppDataRequest.USE_CACHE_SESSION;
                 }
                 else if (szLayerID.Contains("_p3"))
                 {
-                  oSource.m_nDataStorageType = GeoSource.STORAGE_POLYS;
+                  oSource.m_nDataStorageType = GeoSource.DATA_STORE_TYPE_POLY;
                   oSource.m_bCanEdit = false;
-                  oSource.m_nUseCache = GeoSource.CACHE_SESSION;
+                  oSource.m_nUseCache = AppDataRequest.USE_CACHE_SESSION;
                 }
                 else
                 {
                   oSource.m_nType = GeoSource.TYPE_PRE_DATA;
-                  oSource.m_nUseCache = GeoSource.CACHE_ALWAYS;
+                  oSource.m_nUseCache = AppDataRequest.USE_CACHE_ALWAYS;
                 }
               }
               oData.m_oGeoSources.Add(oSource);
@@ -1077,7 +1076,7 @@ namespace PointManVS.db
         double y2 = 85;
         oSource.m_oBBox1 = new GeoPointEx(y2, x1);
         oSource.m_oBBox2 = new GeoPointEx(y1, x2);
-        oSource.m_nUseCache = GeoSource.CACHE_ALWAYS;
+        oSource.m_nUseCache = AppDataRequest.USE_CACHE_ALWAYS;
         if (moAppData.isOffline())
         {
           oSource.m_bDisplayLayer = oAppSettings.m_bOpenStreetMapLayerOffline;
@@ -1104,7 +1103,7 @@ namespace PointManVS.db
         string szWorkspaceID = oData.m_szWorkspaceID;
         string szProjectID = oData.m_szID;
         GeoSource oSource =
-            new GeoSource(GeoSource.STORAGE_POINTS, GeoSource.TYPE_TABLE, szWorkspaceID, szProjectID, 
+            new GeoSource(GeoSource.SERVICE_QUATATO_API, GeoSource.TYPE_TABLE, szWorkspaceID, szProjectID, 
                           "data-forms-pre-data", "data-forms-pre-data", "Data Forms Pre Data", true);
 
         double x1 = -180;
@@ -1114,7 +1113,7 @@ namespace PointManVS.db
         oSource.m_oBBox1 = new GeoPointEx(y2, x1);
         oSource.m_oBBox2 = new GeoPointEx(y1, x2);
         oSource.m_bOpenSchema = true;
-        oSource.m_nUseCache = GeoSource.CACHE_SESSION;
+        oSource.m_nUseCache = AppDataRequest.USE_CACHE_SESSION;
         oData.m_oFormDataSource = oSource;
 
         return true;
@@ -1134,7 +1133,7 @@ namespace PointManVS.db
         string szWorkspaceID = oData.m_szWorkspaceID;
         string szProjectID = oData.m_szID;
         GeoSource oSource =
-            new GeoSource(GeoSource.STORAGE_POINTS, GeoSource.TYPE_TABLE, szWorkspaceID, szProjectID,
+            new GeoSource(GeoSource.SERVICE_QUATATO_API, GeoSource.TYPE_TABLE, szWorkspaceID, szProjectID,
                           "help", "help", "Help Files Data", true);
 
         double x1 = -180;
@@ -1144,7 +1143,7 @@ namespace PointManVS.db
         oSource.m_oBBox1 = new GeoPointEx(y2, x1);
         oSource.m_oBBox2 = new GeoPointEx(y1, x2);
         oSource.m_bOpenSchema = true;
-        oSource.m_nUseCache = GeoSource.CACHE_ALWAYS;
+        oSource.m_nUseCache = AppDataRequest.USE_CACHE_ALWAYS;
         oData.m_oHelpDataSource = oSource;
 
         return true;

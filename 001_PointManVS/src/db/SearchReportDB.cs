@@ -110,7 +110,7 @@ namespace PointManVS.db
                     // separate pick list table. The insert, update and other column sets below
                     // follow the same rule, and a pick list that appears in several sets maps to
                     // the same table.
-                    if (oInfo.m_nSubType == SearchReportColumnBase.TYPE_LLIST && oInfo.m_aPickListColumns != null)
+                    if (oInfo.m_nSubType == SearchReportColumnBase.SUBTYPE_PICKLIST_SEARCH && oInfo.m_aPickListColumns != null)
                     {
                         string szPickListID = toTableName(oInfo.m_szPickListID);
                         addTable(szTable + "_" + szPickListID, oInfo.m_aPickListColumns);
@@ -120,7 +120,7 @@ namespace PointManVS.db
                 for (int nI = 0; nI < oReport.m_aInsert.size(); nI++)
                 {
                     SearchReportUpdateColumn oInfo = oReport.m_aInsert.get(nI);
-                    if (oInfo.m_nSubType == SearchReportColumnBase.TYPE_LLIST && oInfo.m_aPickListColumns != null)
+                    if (oInfo.m_nSubType == SearchReportColumnBase.SUBTYPE_PICKLIST_SEARCH && oInfo.m_aPickListColumns != null)
                     {
                         string szPickListID = toTableName(oInfo.m_szPickListID);
                         addTable(szTable + "_" + szPickListID, oInfo.m_aPickListColumns);
@@ -130,7 +130,7 @@ namespace PointManVS.db
                 for (int nI = 0; nI < oReport.m_aUpdate.size(); nI++)
                 {
                     SearchReportUpdateColumn oInfo = oReport.m_aUpdate.get(nI);
-                    if (oInfo.m_nSubType == SearchReportColumnBase.TYPE_LLIST && oInfo.m_aPickListColumns != null)
+                    if (oInfo.m_nSubType == SearchReportColumnBase.SUBTYPE_PICKLIST_SEARCH && oInfo.m_aPickListColumns != null)
                     {
                         string szPickListID = toTableName(oInfo.m_szPickListID);
                         addTable(szTable + "_" + szPickListID, oInfo.m_aPickListColumns);
@@ -140,7 +140,7 @@ namespace PointManVS.db
                 for (int nI = 0; nI < oReport.m_aOther.size(); nI++)
                 {
                     SearchReportUpdateColumn oInfo = oReport.m_aOther.get(nI);
-                    if (oInfo.m_nSubType == SearchReportColumnBase.TYPE_LLIST && oInfo.m_aPickListColumns != null)
+                    if (oInfo.m_nSubType == SearchReportColumnBase.SUBTYPE_PICKLIST_SEARCH && oInfo.m_aPickListColumns != null)
                     {
                         string szPickListID = toTableName(oInfo.m_szPickListID);
                         addTable(szTable + "_" + szPickListID, oInfo.m_aPickListColumns);
@@ -298,17 +298,17 @@ namespace PointManVS.db
                         if (nI > 0) { sql += ", "; }
                         SearchReportColumn oColInfo = aColumns.get(nI);
                         sql += "\"" + toColumnName(oColInfo.m_szColumnID) + "\" ";
-                        // Text maps to text, and dates, lists and booleans map to integer, with
-                        // dates stored as Unix timestamps. Numbers map to real. Any other type
+                        // Text maps to text, and dates, times, ints and booleans map to integer, with
+                        // dates stored as Unix timestamps. Doubles map to real. Any other type
                         // gets no declared type.
                         if (oColInfo.m_nType == SearchReportColumnBase.TYPE_TEXT) { sql += "text"; }
                         else if (oColInfo.m_nType == SearchReportColumnBase.TYPE_DATE
-                            || oColInfo.m_nType == SearchReportColumnBase.TYPE_DATE_UPDATED
-                            || oColInfo.m_nType == SearchReportColumnBase.TYPE_DATE_CREATED
-                            || oColInfo.m_nType == SearchReportColumnBase.TYPE_LIST
+                            || oColInfo.m_nType == SearchReportColumnBase.TYPE_TIMESTAMP
+                            || oColInfo.m_nType == SearchReportColumnBase.TYPE_TIME
+                            || oColInfo.m_nType == SearchReportColumnBase.TYPE_INT
                             || oColInfo.m_nType == SearchReportColumnBase.TYPE_BOOLEAN)
                         { sql += "integer"; }
-                        else if (oColInfo.m_nType == SearchReportColumnBase.TYPE_NUMBER)
+                        else if (oColInfo.m_nType == SearchReportColumnBase.TYPE_DOUBLE)
                         { sql += "real"; }
                         // The first column is always the primary key. REPLACE in UpdateResult and
                         // the delete in DeleteResult both depend on this.
@@ -380,7 +380,7 @@ namespace PointManVS.db
                         int nColType = rdr.GetInt32(1);
                         string szColFormat = rdr.GetString(2);
                         aType.put(szColName, nColType);
-                        if (nColType == SearchReportColumnBase.TYPE_DATE || nColType == SearchReportColumnBase.TYPE_DATE_UPDATED || nColType == SearchReportColumnBase.TYPE_DATE_CREATED)
+                        if (nColType == SearchReportColumnBase.TYPE_DATE || nColType == SearchReportColumnBase.TYPE_TIMESTAMP || nColType == SearchReportColumnBase.TYPE_TIME)
                         {
                             aFormats.put(szColName, SearchReportColumnBase.getDateFormat(szColFormat, nColType));
                         }
@@ -464,12 +464,12 @@ namespace PointManVS.db
                                     long lTime = StrUtils.ToUnixTimestamp(DateTime.Parse(sParam, m_oEnUS));
                                     cmd.Parameters.AddWithValue(sName, lTime);
                                 }
-                                else if (nColType == SearchReportColumnBase.TYPE_DATE_UPDATED)
+                                else if (nColType == SearchReportColumnBase.TYPE_TIMESTAMP)
                                 {
                                     long lTime = StrUtils.ToUnixTimestamp(DateTime.Parse(sParam, m_oEnUS));
                                     cmd.Parameters.AddWithValue(sName, lTime);
                                 }
-                                else if (nColType == SearchReportColumnBase.TYPE_DATE_CREATED)
+                                else if (nColType == SearchReportColumnBase.TYPE_TIME)
                                 {
                                     long lTime = StrUtils.ToUnixTimestamp(DateTime.Parse(sParam, m_oEnUS));
                                     cmd.Parameters.AddWithValue(sName, lTime);
@@ -483,12 +483,12 @@ namespace PointManVS.db
                                     { nV = 1; }
                                     cmd.Parameters.AddWithValue(sName, nV);
                                 }
-                                else if (nColType == SearchReportColumnBase.TYPE_LIST)
+                                else if (nColType == SearchReportColumnBase.TYPE_INT)
                                 {
                                     int nV = int.Parse(sParam);
                                     cmd.Parameters.AddWithValue(sName, nV);
                                 }
-                                else if (nColType == SearchReportColumnBase.TYPE_NUMBER)
+                                else if (nColType == SearchReportColumnBase.TYPE_DOUBLE)
                                 {
                                     double dV = double.Parse(sParam);
                                     cmd.Parameters.AddWithValue(sName, dV);
@@ -554,8 +554,8 @@ namespace PointManVS.db
                         aType.put(szColName, nColType);
                         aFormats.put(szColName, szColFormat);
                         if (nColType == SearchReportColumnBase.TYPE_DATE
-                            || nColType == SearchReportColumnBase.TYPE_DATE_UPDATED
-                            || nColType == SearchReportColumnBase.TYPE_DATE_CREATED)
+                            || nColType == SearchReportColumnBase.TYPE_TIMESTAMP
+                            || nColType == SearchReportColumnBase.TYPE_TIME)
                         {
                             aDataFormats.put(szColName, SearchReportColumnBase.getDateFormat(szColFormat, nColType));
                         }
@@ -588,13 +588,13 @@ namespace PointManVS.db
                             long lTime = StrUtils.ToUnixTimestamp(DateTime.Parse(sVal, m_oEnUS));
                             cmd.Parameters.AddWithValue(sCmdParam, lTime);
                         }
-                        else if (nColType == SearchReportColumnBase.TYPE_DATE_UPDATED)
+                        else if (nColType == SearchReportColumnBase.TYPE_TIMESTAMP)
                         {
                             string sDbFmt = aDataFormats.get(szColName);
                             long lTime = StrUtils.ToUnixTimestamp(DateTime.Parse(sVal, m_oEnUS));
                             cmd.Parameters.AddWithValue(sCmdParam, lTime);
                         }
-                        else if (nColType == SearchReportColumnBase.TYPE_DATE_CREATED)
+                        else if (nColType == SearchReportColumnBase.TYPE_TIME)
                         {
                             string sDbFmt = aDataFormats.get(szColName);
                             long lTime = StrUtils.ToUnixTimestamp(DateTime.Parse(sVal, m_oEnUS));
@@ -607,12 +607,12 @@ namespace PointManVS.db
                             { nV = 1; }
                             cmd.Parameters.AddWithValue(sCmdParam, nV);
                         }
-                        else if (nColType == SearchReportColumnBase.TYPE_LIST)
+                        else if (nColType == SearchReportColumnBase.TYPE_INT)
                         {
                             int nV = int.Parse(sVal);
                             cmd.Parameters.AddWithValue(sCmdParam, nV);
                         }
-                        else if (nColType == SearchReportColumnBase.TYPE_NUMBER)
+                        else if (nColType == SearchReportColumnBase.TYPE_DOUBLE)
                         {
                             double dV = double.Parse(sVal);
                             cmd.Parameters.AddWithValue(sCmdParam, dV);
@@ -741,8 +741,8 @@ namespace PointManVS.db
                         aColType.put(szColName, nColType);
                         aColFormat.put(szColName, szColFormat);
                         if (nColType == SearchReportColumnBase.TYPE_DATE
-                            || nColType == SearchReportColumnBase.TYPE_DATE_UPDATED
-                            || nColType == SearchReportColumnBase.TYPE_DATE_CREATED)
+                            || nColType == SearchReportColumnBase.TYPE_TIMESTAMP
+                            || nColType == SearchReportColumnBase.TYPE_TIME)
                         {
                             aColDataFmt.put(szColName, SearchReportColumnBase.getDateFormat(szColFormat, nColType));
                         }
@@ -806,14 +806,14 @@ namespace PointManVS.db
                                 string sJson = string.Format("{0:" + sFormat + "}", dtTime);
                                 oRow.Put(sJson);
                             }
-                            else if (nType == SearchReportColumnBase.TYPE_DATE_UPDATED)
+                            else if (nType == SearchReportColumnBase.TYPE_TIMESTAMP)
                             {
                                 DateTime dtTime = StrUtils.ToDateTime(rdr.GetInt64(nC));
                                 string sFormat = aColDataFmt.get(aColType.getKey(nC));
                                 string sJson = string.Format("{0:" + sFormat + "}", dtTime);
                                 oRow.Put(sJson);
                             }
-                            else if (nType == SearchReportColumnBase.TYPE_DATE_CREATED)
+                            else if (nType == SearchReportColumnBase.TYPE_TIME)
                             {
                                 DateTime dtTime = StrUtils.ToDateTime(rdr.GetInt64(nC));
                                 string sFormat = aColDataFmt.get(aColType.getKey(nC));
@@ -828,14 +828,14 @@ namespace PointManVS.db
                                 { sJson = "true"; }
                                 oRow.Put(sJson);
                             }
-                            else if (nType == SearchReportColumnBase.TYPE_LIST)
+                            else if (nType == SearchReportColumnBase.TYPE_INT)
                             {
                                 int nD = rdr.GetInt32(nC);
                                 string szFormat = aColFormat.get(nC);
                                 string sJson = SearchReportColumnBase.formatNumber(nD, szFormat);
                                 oRow.Put(sJson);
                             }
-                            else if (nType == SearchReportColumnBase.TYPE_NUMBER)
+                            else if (nType == SearchReportColumnBase.TYPE_DOUBLE)
                             {
                                 double lD = rdr.GetDouble(nC);
                                 string szFormat = aColFormat.get(nC);
@@ -937,13 +937,13 @@ namespace PointManVS.db
                             long lTime = StrUtils.ToUnixTimestamp(DateTime.Parse(szTerm, m_oEnUS));
                             oWhere.Append(lTime);
                         }
-                        else if (nType == SearchReportColumnBase.TYPE_DATE_UPDATED)
+                        else if (nType == SearchReportColumnBase.TYPE_TIMESTAMP)
                         {
                             string sFmt = aColumnsDateFmt.get(szColumn);
                             long lTime = StrUtils.ToUnixTimestamp(DateTime.Parse(szTerm, m_oEnUS));
                             oWhere.Append(lTime);
                         }
-                        else if (nType == SearchReportColumnBase.TYPE_DATE_CREATED)
+                        else if (nType == SearchReportColumnBase.TYPE_TIME)
                         {
                             string sFmt = aColumnsDateFmt.get(szColumn);
                             long lTime = StrUtils.ToUnixTimestamp(DateTime.Parse(szTerm, m_oEnUS));
@@ -958,12 +958,12 @@ namespace PointManVS.db
                             { nV = 1; }
                             oWhere.Append(nV);
                         }
-                        else if (nType == SearchReportColumnBase.TYPE_LIST)
+                        else if (nType == SearchReportColumnBase.TYPE_INT)
                         {
                             int nV = int.Parse(szTerm);
                             oWhere.Append(nV);
                         }
-                        else if (nType == SearchReportColumnBase.TYPE_NUMBER)
+                        else if (nType == SearchReportColumnBase.TYPE_DOUBLE)
                         {
                             double dV = double.Parse(szTerm);
                             oWhere.Append(dV);

@@ -7,9 +7,11 @@ namespace PointManVS.model
 	/// </summary>
 	public class GeoSource
 	{
+		public const int TYPE_GME = 1;
 		public const int TYPE_TABLE = 2;
 		public const int TYPE_IMAGERY = 3;
 		public const int TYPE_TABLE_IMAGERY = 4;
+		public const int TYPE_PRE_DATA = 5;
 		public const int DATA_STORE_TYPE_NONE = 0;
 		public const int DATA_STORE_TYPE_POINT = 1;
 		public const int DATA_STORE_TYPE_LINE = 2;

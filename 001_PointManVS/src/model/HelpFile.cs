@@ -10,6 +10,7 @@ namespace PointManVS.model
 		public const int TYPE_UNKNOWN = 0;
 		public const int TYPE_PDF = 1;
 		public const int TYPE_HTMLZIP = 2;
+		public const int TYPE_HTML = 3;
 		public int m_nFileType;
 		public string m_szHelpFileID = "";
 		public string m_szName = "";

@@ -8,7 +8,6 @@ using Android.Widget;
 
 
 using PointManVS.db;
-using PointManVS.ntrip;
 using PointManVS.utils;
 
 namespace PointManVS.model

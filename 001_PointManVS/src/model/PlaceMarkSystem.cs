@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using PointManVS.utils;
-using PointManVS.ntrip;
 using PointManVS.json;
 
 using Android.App;

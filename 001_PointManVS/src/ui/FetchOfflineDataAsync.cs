@@ -228,7 +228,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.onMapTileRequestComplete", e);
+                App.e("FetchOfflineDataAsync.onMapTileRequestComplete", e);
             }
         }
         #endregion
@@ -253,13 +253,13 @@ namespace PointManVS.ui
                 {
                     m_oProgDlg.Show("Saving Offline Data");
                 }
-                App.AddLog("FetchOfflineDataAsync.onPreExecute", "Go Offline Start");
+                App.e("FetchOfflineDataAsync.onPreExecute", "Go Offline Start");
                 // The reader must be running before RunInBackground queues any request.
                 m_oGoOfflineReader.start();
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.onPreExecute", e);
+                App.e("FetchOfflineDataAsync.onPreExecute", e);
             }
         }
         #endregion
@@ -340,7 +340,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getFeaturesTileList", e);
+                App.e("FetchOfflineDataAsync.getFeaturesTileList", e);
             }
             return false;
         }
@@ -389,7 +389,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getFeaturesTileList", e);
+                App.e("FetchOfflineDataAsync.getFeaturesTileList", e);
             }
             return false;
         }
@@ -460,7 +460,7 @@ namespace PointManVS.ui
                 }
                 else
                 {
-                    App.AddLog("FetchOfflineDataAsync.getFeatureComplete", "Read Fail: " + oRequest.m_oSource.m_szLayerID);
+                    App.e("FetchOfflineDataAsync.getFeatureComplete", "Read Fail: " + oRequest.m_oSource.m_szLayerID);
                 }
 
                 if (m_bDisplayUI)
@@ -479,7 +479,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getFeatureComplete", e);
+                App.e("FetchOfflineDataAsync.getFeatureComplete", e);
             }
         }
 
@@ -500,7 +500,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.onNext", e);
+                App.e("FetchOfflineDataAsync.onNext", e);
             }
         }
 
@@ -551,7 +551,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getFeatureMeta", e);
+                App.e("FetchOfflineDataAsync.getFeatureMeta", e);
             }
             return false;
         }
@@ -566,7 +566,7 @@ namespace PointManVS.ui
             {
                 if (oRequest.m_aResultRows == null)
                 {
-                    App.AddLog("FetchOfflineDataAsync.getFeatureMeta", "Read Fail: " + oRequest.m_szReportID);
+                    App.e("FetchOfflineDataAsync.getFeatureMeta", "Read Fail: " + oRequest.m_szReportID);
                 }
 
                 if (oRequest.m_bMoreData)
@@ -592,7 +592,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getFeatureMetaComplete", e);
+                App.e("FetchOfflineDataAsync.getFeatureMetaComplete", e);
             }
         }
         #endregion
@@ -642,7 +642,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getPhotos", e);
+                App.e("FetchOfflineDataAsync.getPhotos", e);
             }
             return false;
         }
@@ -656,7 +656,7 @@ namespace PointManVS.ui
             {
                 if (oRequest.m_aResultRows == null)
                 {
-                    App.AddLog("FetchOfflineDataAsync.getPhotosComplete", "Read Fail: " + oRequest.m_szUrl);
+                    App.e("FetchOfflineDataAsync.getPhotosComplete", "Read Fail: " + oRequest.m_szUrl);
                 }
 
                 if (m_bDisplayUI)
@@ -671,7 +671,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getPhotosComplete", e);
+                App.e("FetchOfflineDataAsync.getPhotosComplete", e);
             }
         }
         #endregion
@@ -691,7 +691,7 @@ namespace PointManVS.ui
                 // requests are queued and no wait happens.
                 if (!oReader.ParseForms(oSource, m_oProject, aList, null))
                 {
-                    App.AddLog("FetchOfflineDataAsync.getForms", "Failed to download forms list!");
+                    App.e("FetchOfflineDataAsync.getForms", "Failed to download forms list!");
                 }
 
                 m_nFetchAt = 0;
@@ -732,7 +732,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getForms", e);
+                App.e("FetchOfflineDataAsync.getForms", e);
             }
             return false;
         }
@@ -743,7 +743,7 @@ namespace PointManVS.ui
             {
                 if (oRequest.m_aResultRows == null)
                 {
-                    App.AddLog("FetchOfflineDataAsync.getFormComplete", "Read Fail: " + oRequest.m_oSource.m_szLayerID);
+                    App.e("FetchOfflineDataAsync.getFormComplete", "Read Fail: " + oRequest.m_oSource.m_szLayerID);
                 }
 
                 if (m_bDisplayUI)
@@ -758,7 +758,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getFormComplete", e);
+                App.e("FetchOfflineDataAsync.getFormComplete", e);
             }
         }
         #endregion
@@ -823,7 +823,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getFormDataList", e);
+                App.e("FetchOfflineDataAsync.getFormDataList", e);
             }
             return false;
         }
@@ -868,7 +868,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getFormData", e);
+                App.e("FetchOfflineDataAsync.getFormData", e);
             }
             return false;
         }
@@ -897,7 +897,7 @@ namespace PointManVS.ui
                 }
                 else
                 {
-                    App.AddLog("FetchOfflineDataAsync.getFormDataComplete", "Read Fail: " + oRequest.m_oSource.m_szLayerID);
+                    App.e("FetchOfflineDataAsync.getFormDataComplete", "Read Fail: " + oRequest.m_oSource.m_szLayerID);
                 }
 
                 if (m_bDisplayUI)
@@ -912,7 +912,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getFormDataComplete", e);
+                App.e("FetchOfflineDataAsync.getFormDataComplete", e);
             }
         }
         #endregion
@@ -987,7 +987,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getImageTileList", e);
+                App.e("FetchOfflineDataAsync.getImageTileList", e);
             }
             return false;
         }
@@ -1032,7 +1032,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getImageTiles", e);
+                App.e("FetchOfflineDataAsync.getImageTiles", e);
             }
             return false;
         }
@@ -1069,7 +1069,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getPatrolsTileList", e);
+                App.e("FetchOfflineDataAsync.getPatrolsTileList", e);
             }
             return false;
         }
@@ -1119,7 +1119,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getPatrolTiles", e);
+                App.e("FetchOfflineDataAsync.getPatrolTiles", e);
             }
             return false;
         }
@@ -1133,7 +1133,7 @@ namespace PointManVS.ui
             {
                 if (oRequest.m_aResultRows == null)
                 {
-                    App.AddLog("FetchOfflineDataAsync.getFeaturePatrolsComplete", "Read Fail: ");
+                    App.e("FetchOfflineDataAsync.getFeaturePatrolsComplete", "Read Fail: ");
                 }
 
                 if (oRequest.m_bMoreData)
@@ -1162,7 +1162,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getFeaturePatrolsComplete", e);
+                App.e("FetchOfflineDataAsync.getFeaturePatrolsComplete", e);
             }
         }
 
@@ -1176,7 +1176,7 @@ namespace PointManVS.ui
             {
                 if (oRequest.m_oResultFile == null)
                 {
-                    App.AddLog("FetchOfflineDataAsync.getImageTileComplete", "Read Fail: " + oRequest.m_oSource.m_szLayerID);
+                    App.e("FetchOfflineDataAsync.getImageTileComplete", "Read Fail: " + oRequest.m_oSource.m_szLayerID);
                 }
 
                 if (m_bDisplayUI)
@@ -1191,7 +1191,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getImageTileComplete", e);
+                App.e("FetchOfflineDataAsync.getImageTileComplete", e);
             }
         }
         #endregion
@@ -1263,7 +1263,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getFeatureImageTileList", e);
+                App.e("FetchOfflineDataAsync.getFeatureImageTileList", e);
             }
             return false;
         }
@@ -1308,7 +1308,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getFeatureImageTiles", e);
+                App.e("FetchOfflineDataAsync.getFeatureImageTiles", e);
             }
             return false;
         }
@@ -1322,7 +1322,7 @@ namespace PointManVS.ui
             {
                 if (oRequest.m_oResultFile == null)
                 {
-                    App.AddLog("FetchOfflineDataAsync.getFeatureImageTileComplete", "Read Fail: " + oRequest.m_oSource.m_szLayerID);
+                    App.e("FetchOfflineDataAsync.getFeatureImageTileComplete", "Read Fail: " + oRequest.m_oSource.m_szLayerID);
                 }
 
                 if (m_bDisplayUI)
@@ -1337,7 +1337,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getFeatureImageTileComplete", e);
+                App.e("FetchOfflineDataAsync.getFeatureImageTileComplete", e);
             }
         }
         #endregion
@@ -1373,7 +1373,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getReportList", e);
+                App.e("FetchOfflineDataAsync.getReportList", e);
             }
             return false;
         }
@@ -1546,7 +1546,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getReportData", e);
+                App.e("FetchOfflineDataAsync.getReportData", e);
             }
             return false;
         }
@@ -1564,7 +1564,7 @@ namespace PointManVS.ui
 
             try
             {
-                App.AddLog("getReportData", szReportID + " : " + szPickListID);
+                App.e("getReportData", szReportID + " : " + szPickListID);
 
                 AppData oAppData = AppData.get();
                 SearchReportDB oDB = oAppData.getSearchReportDB();
@@ -1672,7 +1672,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.getReportData", e);
+                App.e("FetchOfflineDataAsync.getReportData", e);
             }
             return false;
         }
@@ -1879,7 +1879,7 @@ namespace PointManVS.ui
 				}
 				catch (Exception e)
 				{
-					App.Exception("FetchOfflineDataAsync.doInBackground", e);
+					App.e("FetchOfflineDataAsync.doInBackground", e);
 				}
 			}
             return false;
@@ -1891,7 +1891,7 @@ namespace PointManVS.ui
         {
             try
             {
-                App.AddLog("FetchOfflineDataAsync.onPreExecute", "Go Offline End");
+                App.e("FetchOfflineDataAsync.onPreExecute", "Go Offline End");
                 // Stopping the reader here means it is stopped whether the run succeeded, failed
                 // or stopped early.
                 m_oGoOfflineReader.stop();
@@ -1910,7 +1910,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.onPostExecute", e);
+                App.e("FetchOfflineDataAsync.onPostExecute", e);
             }
         }
         #endregion
@@ -1972,7 +1972,7 @@ namespace PointManVS.ui
             }
             catch (Exception e)
             {
-                App.Exception("FetchOfflineDataAsync.OnProgress", e);
+                App.e("FetchOfflineDataAsync.OnProgress", e);
             }
         }
         #endregion

@@ -139,7 +139,7 @@ namespace PointManVS.ui
                             else
                             {
                                 Toast.Show(App.r("txt_no_save"));
-                                App.PlaySound(SoundType.Error);
+                                App.PlaySound(App.SOUND_ERROR);
                             }
                         }
                     );

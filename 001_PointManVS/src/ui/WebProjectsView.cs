@@ -62,7 +62,7 @@ namespace PointManVS.ui
         {
             try
             {
-                AppConfig oConfig = App.get().getAppSettings();
+                AppSettings oConfig = App.get().getAppSettings();
                 AppData dm = AppData.get();
                 ProjectReader oReader = dm.getProjectReader();
 

@@ -88,9 +88,9 @@ namespace PointManVS.ui {
                 // precedence over a quick search.
                 if (oPrevPageResult != null && oPrevPageResult is MapPageResult) {
                     MapPageResult oRes = oPrevPageResult as MapPageResult;
-                    if (oRes.Result == BasePageResult.ResultCodes.Success && oRes.Data.m_bNewReportFeature) {
+                    if (oRes.Result == BasePageResult.PageResult.OK && oRes.Data.m_bNewReportFeature) {
                         OnNewReportFeatureComplete?.Invoke(oRes.Data.m_szNewReportRowJSON);
-                    } else if (oRes.Result == BasePageResult.ResultCodes.Success && oRes.Data.m_szQuickSearch != null) {
+                    } else if (oRes.Result == BasePageResult.PageResult.OK && oRes.Data.m_szQuickSearch != null) {
                         OnQuickSearch?.Invoke(oRes.Data.m_szQuickSearch);
                     }
                 }
@@ -149,7 +149,7 @@ namespace PointManVS.ui {
                 // Only this one report is fetched offline.
                 oSearchReportIDs.Add(oReport.m_szSearchReportID);
 
-                FetchOfflineDataAsync oTask = new FetchOfflineDataAsync(true, Project, false, false, false, false, false, false, 1, 1, true, oSearchReportIDs);
+                FetchOfflineDataAsync oTask = new FetchOfflineDataAsync(true, Project, false, false, false, false, false, false, 1, 1, true, oSearchReportIDs, null);
                 oTask.start();
 
             } catch (Exception ex) {

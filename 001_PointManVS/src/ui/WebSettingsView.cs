@@ -8,6 +8,7 @@ using PointManVS.utils;
 using PointManVS.model;
 using PointManVS.analytics;
 using Xamarin.Forms;
+using PointManVS.brimeto;
 #if ANDROID
 using PointManVS.brimeto;
 using PointManVS.Droid;
@@ -1499,7 +1500,7 @@ namespace PointManVS.ui
                 }
 
                 AppSettings oAppSettings = App.get().getAppSettings();
-                GeoPointPedigree loc = PlaceMarkData.getGpsPoint(oAppSettings.bShowPedigreeOptions, oAppSettings, m_oGpsReader, m_oLastLocation);
+                GeoPointPedigree loc = PlaceMarkData.getGpsPoint(oAppSettings.bShowPedigreeOptions, oAppSettings, m_oGpsReader, m_oLastLocation, null);
 
                 if (bPaused)
                 {

@@ -4,7 +4,6 @@ using System.Globalization;
 using Android.Locations;
 using PointManVS.model;
 using MathNet.Numerics.LinearAlgebra.Double;
-using App = PointManVS.helper.Application;
 
 namespace PointManVS.utils
 {

@@ -83,11 +83,11 @@ namespace MockGnssDriver
                     // The cast throws InvalidCastException if an external-typed antenna is not an
                     // AntennaExternal instance.
                     var externalAntenna = (AntennaExternal)antenna;
-                    this._sensor.Simulator.SetAntennaTypeLastSet(externalAntenna.ID, externalAntenna.SerialNumber);
+                    this._sensor.Simulator.SetAntennaInfo(externalAntenna.ID, externalAntenna.SerialNumber);
                     this._sensor.Simulator.SetAntennaHeight(antenna.HeightConfiguration);
                     break;
                 default:
-                    this._sensor.Simulator.SetAntennaHeightMethod(antenna.HeightConfiguration);
+                    this._sensor.Simulator.SetInternalAntennaHeight(antenna.HeightConfiguration);
                     break;
             }
         }

@@ -37,7 +37,7 @@ namespace MockGnssDriver
         public override TiltValues GetTiltValues()
         {
             this._sensor.ThrowSensorErrors();
-            return this._sensor.Simulator.GetTiltValues();
+            return this._sensor.Simulator.CreateTiltValues();
         }
 
         /// <see cref="Brimeto.Ssi.Interfaces.Gnss.ElectronicBubble.ISsiElectronicBubble.SetCalibrationAgeLimit"/>
@@ -45,7 +45,7 @@ namespace MockGnssDriver
         {
             // Unlike the getters, this skips ThrowSensorErrors, so the limit is stored even while
             // the sensor is in a simulated error state.
-            this._sensor.Simulator.SetCalibrationAgeLimit(calibrationAgeLimit);
+            this._sensor.Simulator.SetHoursLimit(calibrationAgeLimit);
         }
 
         /// <see cref="Brimeto.Ssi.Interfaces.Gnss.ElectronicBubble.ISsiElectronicBubble.GetCalibrationAgeInformation"/>
@@ -54,7 +54,7 @@ namespace MockGnssDriver
             this._sensor.ThrowSensorErrors();
             // Age and limit are read in two separate calls, so a limit set in between can pair
             // with an older age.
-            return new CalibrationAgeInformation(this._sensor.Simulator.GetCalibrationAge(), this._sensor.Simulator.GetCalibrationAgeLimit());
+            return new CalibrationAgeInformation(this._sensor.Simulator.GetCurrentTime(), this._sensor.Simulator.GetHoursLimit());
         }
     }
 }

@@ -30,7 +30,7 @@ namespace MockGnssDriver
             }
 
             this._sensor.ThrowSensorErrors();
-            this._sensor.Simulator.InstallOptionCode(code);
+            this._sensor.Simulator.ApplyOptionCode(code);
         }
     }
 }

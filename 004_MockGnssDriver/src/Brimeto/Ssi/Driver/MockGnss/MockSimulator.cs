@@ -298,7 +298,7 @@ namespace Brimeto.Ssi.Driver.MockGnss
                 var lat = double.Parse(matches[0].Groups[1].Value, CultureInfo.InvariantCulture);
                 var lon = double.Parse(matches[0].Groups[2].Value, CultureInfo.InvariantCulture);
                 var hgt = double.Parse(matches[0].Groups[3].Value, CultureInfo.InvariantCulture);
-                this.coordinate = new Coordinates(lon, lat, hgt);
+                this.coordinate = new Coordinates(lat, lon, hgt);
                 return;
             }
             // This exact code is accepted and changes nothing.

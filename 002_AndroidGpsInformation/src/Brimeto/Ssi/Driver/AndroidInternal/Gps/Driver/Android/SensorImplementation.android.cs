@@ -374,8 +374,8 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
 		public void OnLocationChanged( global::Android.Locations.Location location )
 		{
 			var coordinates = new Brimeto.Ssi.Interfaces.Gnss.Coordinates(
-				ConvertFromDegreeToRadian( location.Longitude ),
 				ConvertFromDegreeToRadian( location.Latitude ),
+				ConvertFromDegreeToRadian( location.Longitude ),
 				location.HasAltitude ? location.Altitude : 0 );
 
 			// Fixes without a "satellites" extra report zero satellites used.

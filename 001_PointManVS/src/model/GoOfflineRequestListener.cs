@@ -1,0 +1,10 @@
+namespace PointManVS.model
+{
+    /// <summary>
+    /// Told by GoOfflineReader when a queued GoOfflineRequest has been served.
+    /// </summary>
+    public interface GoOfflineRequestListener
+    {
+        void onMapTileRequestComplete(GoOfflineRequest oRequest);
+    }
+}

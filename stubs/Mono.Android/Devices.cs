@@ -1,0 +1,343 @@
+// Stand-in for Mono.Android's device services: Android.Locations, Android.Bluetooth,
+// Android.Hardware.Camera2, Android.Media and Android.Net. Plain behaviour: the location manager
+// delivers to its registered listeners what is fed to it (SetTestProviderLocation, as Android's
+// test providers do), on the main looper; Bluetooth has no paired devices; there is no camera; media
+// players play nothing; the network is connected.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Android.Content;
+using Android.OS;
+
+namespace Android.Locations
+{
+    public enum Availability { OutOfService = 0, TemporarilyUnavailable = 1, Available = 2 }
+    public enum GpsEvent { Started = 1, Stopped = 2, FirstFix = 3, SatelliteStatus = 4 }
+
+    public interface ILocationListener
+    {
+        void OnLocationChanged(Location location);
+        void OnProviderDisabled(string provider);
+        void OnProviderEnabled(string provider);
+        void OnStatusChanged(string provider, Availability status, Bundle extras);
+    }
+
+    public class Location : Java.Lang.Object
+    {
+        private double m_dAltitude;
+        private float m_dAccuracy, m_dVerticalAccuracy;
+        public Location(string szProvider) { Provider = szProvider; }
+        public string Provider { get; }
+        public double Latitude { get; set; }
+        public double Longitude { get; set; }
+        /// <summary>Milliseconds since 1970-01-01 UTC.</summary>
+        public long Time { get; set; }
+        public Bundle Extras { get; set; }
+        public bool HasAltitude { get; private set; }
+        public double Altitude { get => m_dAltitude; set { m_dAltitude = value; HasAltitude = true; } }
+        public bool HasAccuracy { get; private set; }
+        public float Accuracy { get => m_dAccuracy; set { m_dAccuracy = value; HasAccuracy = true; } }
+        public bool HasVerticalAccuracy { get; private set; }
+        public float VerticalAccuracyMeters { get => m_dVerticalAccuracy; set { m_dVerticalAccuracy = value; HasVerticalAccuracy = true; } }
+    }
+
+    public class GpsSatellite : Java.Lang.Object
+    {
+        private readonly bool m_bUsedInFix;
+        public GpsSatellite(int nPrn, float dAzimuth, float dElevation, float dSnr, bool bUsedInFix)
+        {
+            Prn = nPrn; Azimuth = dAzimuth; Elevation = dElevation; Snr = dSnr; m_bUsedInFix = bUsedInFix;
+        }
+        public int Prn { get; }
+        public float Azimuth { get; }
+        public float Elevation { get; }
+        public float Snr { get; }
+        public bool UsedInFix() => m_bUsedInFix;
+    }
+
+    public class GpsStatus : Java.Lang.Object
+    {
+        public interface IListener { void OnGpsStatusChanged(GpsEvent e); }
+        public interface INmeaListener { void OnNmeaReceived(long timestamp, string nmea); }
+        internal GpsStatus(IEnumerable<GpsSatellite> aSatellites) { Satellites = new Java.Lang.ListIterable(aSatellites); }
+        public Java.Lang.IIterable Satellites { get; }
+    }
+
+    public static class GpsStatusExtensions
+    {
+        /// <summary>The satellites of GpsStatus.Satellites as a .NET sequence.</summary>
+        public static IEnumerable<GpsSatellite> ToEnumerable(this Java.Lang.IIterable oSatellites)
+        {
+            for (Java.Util.IIterator i = oSatellites.Iterator(); i.HasNext;) yield return (GpsSatellite)i.Next();
+        }
+    }
+
+    /// <summary>Providers are enabled; what is fed to a provider goes to its listeners on the main looper.</summary>
+    public class LocationManager : Java.Lang.Object
+    {
+        public const string GpsProvider = "gps";
+        public const string NetworkProvider = "network";
+
+        private readonly object m_oLock = new object();
+        private readonly List<(string, ILocationListener)> m_aListeners = new List<(string, ILocationListener)>();
+        private readonly List<GpsStatus.IListener> m_aStatusListeners = new List<GpsStatus.IListener>();
+        private readonly List<GpsStatus.INmeaListener> m_aNmeaListeners = new List<GpsStatus.INmeaListener>();
+        private readonly HashSet<string> m_aDisabled = new HashSet<string>();
+        private List<GpsSatellite> m_aSatellites = new List<GpsSatellite>();
+
+        public bool IsProviderEnabled(string szProvider) { lock (m_oLock) return !m_aDisabled.Contains(szProvider); }
+
+        public void RequestLocationUpdates(string szProvider, long nMinTime, float dMinDistance, ILocationListener oListener)
+        {
+            lock (m_oLock) { m_aListeners.RemoveAll(o => o.Item2 == oListener && o.Item1 == szProvider); m_aListeners.Add((szProvider, oListener)); }
+        }
+        public void RemoveUpdates(ILocationListener oListener) { lock (m_oLock) m_aListeners.RemoveAll(o => o.Item2 == oListener); }
+        public bool AddGpsStatusListener(GpsStatus.IListener oListener) { lock (m_oLock) { if (!m_aStatusListeners.Contains(oListener)) m_aStatusListeners.Add(oListener); } return true; }
+        public void RemoveGpsStatusListener(GpsStatus.IListener oListener) { lock (m_oLock) m_aStatusListeners.Remove(oListener); }
+        public bool AddNmeaListener(GpsStatus.INmeaListener oListener) { lock (m_oLock) { if (!m_aNmeaListeners.Contains(oListener)) m_aNmeaListeners.Add(oListener); } return true; }
+        public void RemoveNmeaListener(GpsStatus.INmeaListener oListener) { lock (m_oLock) m_aNmeaListeners.Remove(oListener); }
+        public GpsStatus GetGpsStatus(GpsStatus oStatus) { lock (m_oLock) return new GpsStatus(m_aSatellites); }
+
+        /// <summary>Turns a provider on or off, telling its listeners.</summary>
+        public void SetTestProviderEnabled(string szProvider, bool bEnabled)
+        {
+            List<ILocationListener> aListeners;
+            lock (m_oLock)
+            {
+                if (bEnabled) m_aDisabled.Remove(szProvider); else m_aDisabled.Add(szProvider);
+                aListeners = m_aListeners.Where(o => o.Item1 == szProvider).Select(o => o.Item2).ToList();
+            }
+            foreach (ILocationListener o in aListeners) Looper.MainLooper.Post(() => { if (bEnabled) o.OnProviderEnabled(szProvider); else o.OnProviderDisabled(szProvider); });
+        }
+
+        /// <summary>A fix of the provider: given to each of its listeners.</summary>
+        public void SetTestProviderLocation(string szProvider, Location oLocation)
+        {
+            List<ILocationListener> aListeners;
+            lock (m_oLock) aListeners = m_aListeners.Where(o => o.Item1 == szProvider && !m_aDisabled.Contains(szProvider)).Select(o => o.Item2).ToList();
+            foreach (ILocationListener o in aListeners) Looper.MainLooper.Post(() => o.OnLocationChanged(oLocation));
+        }
+
+        /// <summary>The satellites the GPS engine sees now: a SatelliteStatus event to each status listener.</summary>
+        public void SetTestSatellites(IEnumerable<GpsSatellite> aSatellites)
+        {
+            List<GpsStatus.IListener> aListeners;
+            lock (m_oLock) { m_aSatellites = aSatellites.ToList(); aListeners = m_aStatusListeners.ToList(); }
+            foreach (GpsStatus.IListener o in aListeners) Looper.MainLooper.Post(() => o.OnGpsStatusChanged(GpsEvent.SatelliteStatus));
+        }
+
+        /// <summary>An NMEA sentence of the GPS engine: given to each NMEA listener.</summary>
+        public void SetTestNmea(long nTimestamp, string szNmea)
+        {
+            List<GpsStatus.INmeaListener> aListeners;
+            lock (m_oLock) aListeners = m_aNmeaListeners.ToList();
+            foreach (GpsStatus.INmeaListener o in aListeners) Looper.MainLooper.Post(() => o.OnNmeaReceived(nTimestamp, szNmea));
+        }
+    }
+}
+
+namespace Android.Bluetooth
+{
+    public class BluetoothSocket : Java.Lang.Object
+    {
+        public System.IO.Stream InputStream { get; private set; }
+        public System.IO.Stream OutputStream { get; private set; }
+        public bool IsConnected { get; private set; }
+        /// <summary>No device answers on this host.</summary>
+        public void Connect() => throw new Java.IO.IOException("read failed, socket might closed or timeout");
+        public void Close() => IsConnected = false;
+    }
+
+    public class BluetoothServerSocket : Java.Lang.Object
+    {
+        /// <summary>No device connects on this host: the wait times out.</summary>
+        public BluetoothSocket Accept(int nTimeout)
+        {
+            System.Threading.Thread.Sleep(nTimeout);
+            throw new Java.IO.IOException("Try again");
+        }
+        public void Close() { }
+    }
+
+    public class BluetoothDevice : Java.Lang.Object
+    {
+        public BluetoothDevice(string szName, string szAddress) { Name = szName; Address = szAddress; }
+        public string Name { get; }
+        public string Address { get; }
+        public BluetoothSocket CreateRfcommSocketToServiceRecord(Java.Util.UUID oUuid) => new BluetoothSocket();
+        public BluetoothSocket CreateInsecureRfcommSocketToServiceRecord(Java.Util.UUID oUuid) => new BluetoothSocket();
+    }
+
+    /// <summary>An enabled adapter with no paired devices.</summary>
+    public class BluetoothAdapter : Java.Lang.Object
+    {
+        public static BluetoothAdapter DefaultAdapter { get; } = new BluetoothAdapter();
+        public bool IsEnabled => true;
+        public ICollection<BluetoothDevice> BondedDevices => new List<BluetoothDevice>();
+        public bool CancelDiscovery() => true;
+        public BluetoothDevice GetRemoteDevice(string szAddress) => new BluetoothDevice(null, szAddress);
+        public BluetoothServerSocket ListenUsingInsecureRfcommWithServiceRecord(string szName, Java.Util.UUID oUuid) => new BluetoothServerSocket();
+    }
+}
+
+namespace Android.Hardware.Camera2
+{
+    public enum CameraError { CameraInUse = 1, MaxCamerasInUse = 2, CameraDisabled = 3, CameraDevice = 4, CameraService = 5 }
+
+    public class CameraDevice : Java.Lang.Object
+    {
+        public abstract class StateCallback : Java.Lang.Object
+        {
+            public abstract void OnOpened(CameraDevice camera);
+            public abstract void OnDisconnected(CameraDevice camera);
+            public abstract void OnError(CameraDevice camera, CameraError error);
+        }
+        public void Close() { }
+    }
+
+    public class CameraCaptureSession : Java.Lang.Object
+    {
+        public abstract class StateCallback : Java.Lang.Object
+        {
+            public abstract void OnConfigured(CameraCaptureSession session);
+            public abstract void OnConfigureFailed(CameraCaptureSession session);
+        }
+        public abstract class CaptureCallback : Java.Lang.Object
+        {
+            public virtual void OnCaptureCompleted(CameraCaptureSession session, CaptureRequest request, TotalCaptureResult result) { }
+            public virtual void OnCaptureProgressed(CameraCaptureSession session, CaptureRequest request, CaptureResult partialResult) { }
+        }
+    }
+
+    public class CaptureRequest : Java.Lang.Object
+    {
+        public class Key : Java.Lang.Object { internal Key(string szName) { Name = szName; } public string Name { get; } }
+        public static Key ControlAfMode { get; } = new Key("android.control.afMode");
+    }
+
+    public class CaptureResult : Java.Lang.Object
+    {
+        public class Key : Java.Lang.Object { internal Key(string szName) { Name = szName; } public string Name { get; } }
+        public static Key ControlAeState { get; } = new Key("android.control.aeState");
+        public static Key ControlAfState { get; } = new Key("android.control.afState");
+        private readonly Dictionary<string, Java.Lang.Object> m_aValues = new Dictionary<string, Java.Lang.Object>();
+        public Java.Lang.Object Get(Key oKey) => m_aValues.TryGetValue(oKey.Name, out Java.Lang.Object o) ? o : null;
+    }
+
+    public class TotalCaptureResult : CaptureResult { }
+}
+
+namespace Android.Media
+{
+    public enum Stream { Music = 3 }
+
+    public class AudioAttributes : Java.Lang.Object
+    {
+        public Stream LegacyStreamType { get; private set; }
+        public class Builder : Java.Lang.Object
+        {
+            private readonly AudioAttributes m_o = new AudioAttributes();
+            public Builder SetLegacyStreamType(Stream e) { m_o.LegacyStreamType = e; return this; }
+            public AudioAttributes Build() => m_o;
+        }
+    }
+
+    /// <summary>A player of a raw resource; this host has no audio output, so playing ends at once.</summary>
+    public class MediaPlayer : Java.Lang.Object
+    {
+        private MediaPlayer(int nResId) { ResourceId = nResId; }
+        public int ResourceId { get; }
+        public AudioAttributes AudioAttributes { get; private set; }
+        public bool IsPlaying => false;
+        public int CurrentPosition { get; private set; }
+        public static MediaPlayer Create(Context oContext, int nResId) => new MediaPlayer(nResId);
+        public void SetAudioAttributes(AudioAttributes o) => AudioAttributes = o;
+        public void Start() { }
+        public void Pause() { }
+        public void SeekTo(int nMsec) => CurrentPosition = nMsec;
+    }
+
+    /// <summary>EXIF tags of a JPEG file; a file without them gives the default.</summary>
+    public class ExifInterface : Java.Lang.Object
+    {
+        public const string TagOrientation = "Orientation";
+        private readonly string m_szPath;
+        public ExifInterface(string szPath) { m_szPath = szPath; }
+        public int GetAttributeInt(string szTag, int nDefault) => nDefault;
+    }
+
+    public class Image : Java.Lang.Object
+    {
+        public class Plane : Java.Lang.Object
+        {
+            public Plane(byte[] aData) { Buffer = new Java.Nio.ByteBuffer(aData); }
+            public Java.Nio.ByteBuffer Buffer { get; }
+        }
+        private readonly Plane[] m_aPlanes;
+        public Image(params Plane[] aPlanes) { m_aPlanes = aPlanes; }
+        public Plane[] GetPlanes() => m_aPlanes;
+        public void Close() { }
+    }
+
+    public class ImageReader : Java.Lang.Object
+    {
+        public interface IOnImageAvailableListener { void OnImageAvailable(ImageReader reader); }
+        private readonly Queue<Image> m_aImages = new Queue<Image>();
+        public Image AcquireNextImage() { lock (m_aImages) return m_aImages.Count > 0 ? m_aImages.Dequeue() : null; }
+    }
+}
+
+namespace Android.Net
+{
+    public enum NetCapability { Internet = 12 }
+    public enum TransportType { Cellular = 0, Wifi = 1 }
+
+    public class Uri : Java.Lang.Object, IParcelable
+    {
+        private readonly System.Uri m_oUri;
+        private readonly string m_sz;
+        private Uri(string sz) { m_sz = sz; System.Uri.TryCreate(sz, UriKind.RelativeOrAbsolute, out m_oUri); }
+        public static Uri Parse(string sz) => new Uri(sz);
+        public static Uri FromFile(Java.IO.File oFile) => new Uri("file://" + oFile.AbsolutePath);
+        public bool IsAbsolute => m_oUri != null && m_oUri.IsAbsoluteUri;
+        public string Scheme => IsAbsolute ? m_oUri.Scheme : null;
+        public string Authority => IsAbsolute ? m_oUri.Authority : null;
+        public string Path => IsAbsolute ? System.Uri.UnescapeDataString(m_oUri.AbsolutePath) : m_sz;
+        public override string ToString() => m_sz;
+    }
+
+    public class Network : Java.Lang.Object { }
+
+    public class NetworkInfo : Java.Lang.Object
+    {
+        public bool IsConnected => true;
+    }
+
+    public class NetworkRequest : Java.Lang.Object
+    {
+        public List<NetCapability> Capabilities { get; } = new List<NetCapability>();
+        public List<TransportType> Transports { get; } = new List<TransportType>();
+        public class Builder : Java.Lang.Object
+        {
+            private readonly NetworkRequest m_o = new NetworkRequest();
+            public Builder AddCapability(NetCapability e) { m_o.Capabilities.Add(e); return this; }
+            public Builder AddTransportType(TransportType e) { m_o.Transports.Add(e); return this; }
+            public NetworkRequest Build() => m_o;
+        }
+    }
+
+    /// <summary>One connected network; a request for a network is answered with it.</summary>
+    public class ConnectivityManager : Java.Lang.Object
+    {
+        public const string ConnectivityAction = "android.net.conn.CONNECTIVITY_CHANGE";
+        private readonly Network m_oNetwork = new Network();
+        public NetworkInfo ActiveNetworkInfo { get; } = new NetworkInfo();
+        public Network BoundNetwork { get; private set; }
+        public bool BindProcessToNetwork(Network oNetwork) { BoundNetwork = oNetwork; return true; }
+        public void RequestNetwork(NetworkRequest oRequest, NetworkCallback oCallback) => Looper.MainLooper.Post(() => oCallback.OnAvailable(m_oNetwork));
+        public class NetworkCallback : Java.Lang.Object
+        {
+            public virtual void OnAvailable(Network network) { }
+        }
+    }
+}
