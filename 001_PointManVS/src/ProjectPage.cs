@@ -208,7 +208,6 @@ namespace PointManVS
 
                 oAppData.OpenMap(oProject.m_szID);
                 m_oApp.pop(null, null, new MapPage(m_oApp, oProject), true, false);
-                m_oApp.setOpen(true);
             }
             catch (Exception e)
             {

@@ -1,8 +1,9 @@
 // Stand-in for the Brimeto SSI sensor SDK (the maker's; served nowhere): the driver management of the
 // Android SDK (Brimeto.Ssi.DriverManagement.Android). It finds the drivers of the loaded assemblies
-// by their [SensorDriver] attribute and creates one through its non-public constructor.
+// by their [SensorDriver] attribute (loading the app's assemblies first) and creates one through its non-public constructor.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using Brimeto.Ssi.DriverCommon;
@@ -41,6 +42,7 @@ namespace Brimeto.Ssi.DriverManagement.Android
 
         private static IEnumerable<KeyValuePair<Type, IDriverInformation>> FindDriverTypes()
         {
+            LoadAppAssemblies();
             foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
                 Type[] types;
@@ -62,6 +64,28 @@ namespace Brimeto.Ssi.DriverManagement.Android
                         yield return new KeyValuePair<Type, IDriverInformation>(type,
                             (IDriverInformation)Activator.CreateInstance(attribute.DriverInformationType));
                     }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The drivers ship as assemblies beside the app: those not loaded yet are loaded, so that
+        /// their drivers can be found.
+        /// </summary>
+        private static void LoadAppAssemblies()
+        {
+            HashSet<string> loaded = new HashSet<string>(AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetName().Name));
+            foreach (string path in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
+            {
+                try
+                {
+                    AssemblyName name = AssemblyName.GetAssemblyName(path);
+                    if (!loaded.Contains(name.Name))
+                        Assembly.Load(name);
+                }
+                catch (Exception)
+                {
+                    // Not a managed assembly, or one that can't be loaded here: it holds no driver.
                 }
             }
         }

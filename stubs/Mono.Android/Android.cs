@@ -164,8 +164,6 @@ namespace Android.OS
         public void PutParcelable(string szKey, IParcelable oValue) => m_aValues[szKey] = oValue;
         public void PutInt(string szKey, int nValue) => m_aValues[szKey] = nValue;
         public void PutFloat(string szKey, float dValue) => m_aValues[szKey] = dValue;
-        public void PutIntArray(string szKey, int[] aValue) => m_aValues[szKey] = aValue;
-        public void PutBooleanArray(string szKey, bool[] aValue) => m_aValues[szKey] = aValue;
         internal void Put(string szKey, object oValue) => m_aValues[szKey] = oValue;
         internal object Get(string szKey) => m_aValues.TryGetValue(szKey, out object o) ? o : null;
         public string GetString(string szKey) => Get<string>(szKey, null);
@@ -576,15 +574,33 @@ namespace Android.Accounts
         public abstract Bundle UpdateCredentials(AccountAuthenticatorResponse response, Account account, string authTokenType, Bundle options);
     }
 
-    /// <summary>Accounts, passwords and auth tokens kept in memory for the life of the process.</summary>
+    /// <summary>
+    /// Accounts and their passwords, kept as Android keeps them across restarts (in the data
+    /// folder, system/accounts.txt: type, name and password a line, tab-separated); auth tokens
+    /// are kept in memory for the life of the process.
+    /// </summary>
     public class AccountManager : Java.Lang.Object
     {
-        private static readonly AccountManager g_oThis = new AccountManager();
+        private static readonly Lazy<AccountManager> g_oThis = new Lazy<AccountManager>(() => new AccountManager());
         private readonly List<Account> m_aAccounts = new List<Account>();
         private readonly Dictionary<string, string> m_aPasswords = new Dictionary<string, string>();
         private readonly Dictionary<string, string> m_aTokens = new Dictionary<string, string>();
+        private readonly string m_szFile = System.IO.Path.Combine(Android.OS.Environment.Folder("system").AbsolutePath, "accounts.txt");
 
-        public static AccountManager Get(Context oContext) => g_oThis;
+        private AccountManager()
+        {
+            if (!System.IO.File.Exists(m_szFile)) return;
+            foreach (string[] a in System.IO.File.ReadAllLines(m_szFile).Select(sz => sz.Split('\t')).Where(a => a.Length == 3))
+            {
+                Account oAccount = new Account(a[1], a[0]);
+                m_aAccounts.Add(oAccount);
+                m_aPasswords[Key(oAccount)] = a[2];
+            }
+        }
+
+        private void Save() => System.IO.File.WriteAllLines(m_szFile, m_aAccounts.Select(o => o.Type + "\t" + o.Name + "\t" + GetPassword(o)));
+
+        public static AccountManager Get(Context oContext) => g_oThis.Value;
 
         private static string Key(Account oAccount) => oAccount.Type + "/" + oAccount.Name;
 
@@ -600,13 +616,14 @@ namespace Android.Accounts
                 if (m_aAccounts.Any(o => Key(o) == Key(oAccount))) return false;
                 m_aAccounts.Add(oAccount);
                 m_aPasswords[Key(oAccount)] = szPassword;
+                Save();
                 return true;
             }
         }
 
         public void SetPassword(Account oAccount, string szPassword)
         {
-            lock (m_aAccounts) m_aPasswords[Key(oAccount)] = szPassword;
+            lock (m_aAccounts) { m_aPasswords[Key(oAccount)] = szPassword; Save(); }
         }
 
         public string GetPassword(Account oAccount)
@@ -620,7 +637,9 @@ namespace Android.Accounts
             {
                 m_aPasswords.Remove(Key(oAccount));
                 foreach (string szKey in m_aTokens.Keys.Where(sz => sz.StartsWith(Key(oAccount) + "/")).ToList()) m_aTokens.Remove(szKey);
-                return m_aAccounts.RemoveAll(o => Key(o) == Key(oAccount)) > 0;
+                bool bRemoved = m_aAccounts.RemoveAll(o => Key(o) == Key(oAccount)) > 0;
+                Save();
+                return bRemoved;
             }
         }
 

@@ -142,7 +142,6 @@ namespace Android.App
         internal readonly List<Fragment> m_aFragments = new List<Fragment>();
         public IList<Fragment> Fragments { get { lock (m_aFragments) return m_aFragments.ToList(); } }
         public FragmentTransaction BeginTransaction() => new FragmentTransaction(this);
-        public Fragment FindFragmentByTag(string szTag) { lock (m_aFragments) return m_aFragments.FirstOrDefault(o => o.Tag == szTag); }
     }
 
     /// <summary>Fragment operations, applied together on Commit.</summary>

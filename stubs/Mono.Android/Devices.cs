@@ -76,7 +76,6 @@ namespace Android.Locations
     public class LocationManager : Java.Lang.Object
     {
         public const string GpsProvider = "gps";
-        public const string NetworkProvider = "network";
 
         private readonly object m_oLock = new object();
         private readonly List<(string, ILocationListener)> m_aListeners = new List<(string, ILocationListener)>();
@@ -180,9 +179,43 @@ namespace Android.Bluetooth
     }
 }
 
+namespace Android.Hardware.Camera2.Params
+{
+    public class StreamConfigurationMap : Java.Lang.Object
+    {
+        public Android.Util.Size[] GetOutputSizes(int nFormat) => new Android.Util.Size[0];
+        public Android.Util.Size[] GetOutputSizes(Java.Lang.Class oClass) => new Android.Util.Size[0];
+    }
+}
+
 namespace Android.Hardware.Camera2
 {
     public enum CameraError { CameraInUse = 1, MaxCamerasInUse = 2, CameraDisabled = 3, CameraDevice = 4, CameraService = 5 }
+    public enum CameraTemplate { Preview = 1, StillCapture = 2 }
+
+    public class CameraAccessException : Java.Lang.Exception
+    {
+        public CameraAccessException(string szMessage) : base(szMessage) { }
+    }
+
+    /// <summary>This host has no camera: the list of cameras is empty.</summary>
+    public class CameraManager : Java.Lang.Object
+    {
+        public string[] GetCameraIdList() => new string[0];
+        public CameraCharacteristics GetCameraCharacteristics(string szCameraId) => throw new CameraAccessException("Unknown camera ID " + szCameraId);
+        public void OpenCamera(string szCameraId, CameraDevice.StateCallback oCallback, Handler oHandler) => throw new CameraAccessException("Unknown camera ID " + szCameraId);
+    }
+
+    public class CameraCharacteristics : Java.Lang.Object
+    {
+        public class Key : Java.Lang.Object { internal Key(string szName) { Name = szName; } public string Name { get; } }
+        public static Key LensFacing { get; } = new Key("android.lens.facing");
+        public static Key ScalerStreamConfigurationMap { get; } = new Key("android.scaler.streamConfigurationMap");
+        public static Key SensorOrientation { get; } = new Key("android.sensor.orientation");
+        public static Key FlashInfoAvailable { get; } = new Key("android.flash.info.available");
+        private readonly Dictionary<string, Java.Lang.Object> m_aValues = new Dictionary<string, Java.Lang.Object>();
+        public Java.Lang.Object Get(Key oKey) => m_aValues.TryGetValue(oKey.Name, out Java.Lang.Object o) ? o : null;
+    }
 
     public class CameraDevice : Java.Lang.Object
     {
@@ -192,11 +225,17 @@ namespace Android.Hardware.Camera2
             public abstract void OnDisconnected(CameraDevice camera);
             public abstract void OnError(CameraDevice camera, CameraError error);
         }
+        public CaptureRequest.Builder CreateCaptureRequest(CameraTemplate eTemplate) => new CaptureRequest.Builder();
+        public void CreateCaptureSession(IList<Android.Views.Surface> aOutputs, CameraCaptureSession.StateCallback oCallback, Handler oHandler) => throw new CameraAccessException("CAMERA_DISCONNECTED");
         public void Close() { }
     }
 
     public class CameraCaptureSession : Java.Lang.Object
     {
+        public int Capture(CaptureRequest oRequest, CaptureCallback oListener, Handler oHandler) => throw new CameraAccessException("CAMERA_DISCONNECTED");
+        public int SetRepeatingRequest(CaptureRequest oRequest, CaptureCallback oListener, Handler oHandler) => throw new CameraAccessException("CAMERA_DISCONNECTED");
+        public void StopRepeating() { }
+        public void Close() { }
         public abstract class StateCallback : Java.Lang.Object
         {
             public abstract void OnConfigured(CameraCaptureSession session);
@@ -213,6 +252,19 @@ namespace Android.Hardware.Camera2
     {
         public class Key : Java.Lang.Object { internal Key(string szName) { Name = szName; } public string Name { get; } }
         public static Key ControlAfMode { get; } = new Key("android.control.afMode");
+        public static Key ControlAfTrigger { get; } = new Key("android.control.afTrigger");
+        public static Key ControlAeMode { get; } = new Key("android.control.aeMode");
+        public static Key ControlAePrecaptureTrigger { get; } = new Key("android.control.aePrecaptureTrigger");
+        public static Key JpegOrientation { get; } = new Key("android.jpeg.orientation");
+        internal readonly Dictionary<string, Java.Lang.Object> m_aValues = new Dictionary<string, Java.Lang.Object>();
+        internal readonly List<Android.Views.Surface> m_aTargets = new List<Android.Views.Surface>();
+        public class Builder : Java.Lang.Object
+        {
+            private readonly CaptureRequest m_o = new CaptureRequest();
+            public void AddTarget(Android.Views.Surface oSurface) => m_o.m_aTargets.Add(oSurface);
+            public void Set(Key oKey, Java.Lang.Object oValue) => m_o.m_aValues[oKey.Name] = oValue;
+            public CaptureRequest Build() => m_o;
+        }
     }
 
     public class CaptureResult : Java.Lang.Object
@@ -279,12 +331,24 @@ namespace Android.Media
         public void Close() { }
     }
 
+    public enum ImageFormatType { Jpeg = 256 }
+
+    /// <summary>Images of a camera stream: none come on this host (no camera).</summary>
     public class ImageReader : Java.Lang.Object
     {
         public interface IOnImageAvailableListener { void OnImageAvailable(ImageReader reader); }
         private readonly Queue<Image> m_aImages = new Queue<Image>();
+        private ImageReader(int nWidth, int nHeight) { Width = nWidth; Height = nHeight; Surface = new Android.Views.Surface(null); }
+        public int Width { get; }
+        public int Height { get; }
+        public Android.Views.Surface Surface { get; }
+        public static ImageReader NewInstance(int nWidth, int nHeight, ImageFormatType eFormat, int nMaxImages) => new ImageReader(nWidth, nHeight);
+        public void SetOnImageAvailableListener(IOnImageAvailableListener oListener, Handler oHandler) { }
         public Image AcquireNextImage() { lock (m_aImages) return m_aImages.Count > 0 ? m_aImages.Dequeue() : null; }
+        public void Close() { }
     }
+
+    public class SoundPool : Java.Lang.Object { }
 }
 
 namespace Android.Net

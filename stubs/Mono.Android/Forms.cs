@@ -5,7 +5,8 @@
 // registers the system resources and the [assembly: ExportRenderer] and [assembly: Dependency]
 // attributes of the loaded assemblies. LoadApplication sets Application.Current and shows its
 // MainPage: the registered renderer of each element of the page is created and given its element
-// (OnElementChanged), as Android does.
+// (OnElementChanged), as Android does. The platform's own renderers (Button, Label, Image, Picker,
+// ListView) are registered by this assembly, as Xamarin.Forms' Android assembly does.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -50,7 +51,8 @@ namespace Xamarin.Forms
             Device.PlatformServices = new AndroidPlatformServices();
             Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
-            foreach (Assembly oAssembly in AppDomain.CurrentDomain.GetAssemblies().Where(o => !o.IsDynamic))
+            // The platform's own renderers first, so that the app's registrations replace them.
+            foreach (Assembly oAssembly in AppDomain.CurrentDomain.GetAssemblies().Where(o => !o.IsDynamic).OrderBy(o => o == typeof(Forms).Assembly ? 0 : 1))
             {
                 foreach (ExportRendererAttribute o in oAssembly.GetCustomAttributes<ExportRendererAttribute>())
                 {
@@ -275,6 +277,7 @@ namespace Xamarin.Forms.Platform.Android
         {
             if (oElement is VisualElement oVisual && GetRenderer(oVisual) == null)
             {
+                oVisual.IsPlatformEnabled = true;
                 Type oType = Registrar.Registered.GetHandlerTypeForObject(oVisual);
                 if (oType != null && typeof(IVisualElementRenderer).IsAssignableFrom(oType))
                 {

@@ -100,7 +100,6 @@ namespace Java.Lang
     {
         private readonly long m_n;
         public Long(long n) { m_n = n; }
-        public long LongValue() => m_n;
         public static int Signum(long n) => System.Math.Sign(n);
         public override string ToString() => m_n.ToString(CultureInfo.InvariantCulture);
     }
@@ -154,10 +153,8 @@ namespace Java.IO
         public File ParentFile => Parent == null ? null : new File(Parent);
         public bool IsDirectory => System.IO.Directory.Exists(Path);
         public bool IsHidden => Name.StartsWith(".");
-        public bool Exists() => System.IO.File.Exists(Path) || System.IO.Directory.Exists(Path);
-        public bool CanRead() => Exists();
+        public bool CanRead() => System.IO.File.Exists(Path) || System.IO.Directory.Exists(Path);
         public long Length() => System.IO.File.Exists(Path) ? new System.IO.FileInfo(Path).Length : 0;
-        public bool Mkdirs() { System.IO.Directory.CreateDirectory(Path); return true; }
         public string[] List(IFilenameFilter oFilter)
         {
             if (!IsDirectory) return null;

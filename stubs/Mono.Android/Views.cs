@@ -139,12 +139,6 @@ namespace Android.Views
         public virtual bool DispatchKeyEvent(KeyEvent oEvent) => false;
         public T FindViewById<T>(int nId) where T : View => (T)FindViewTraversal(nId);
         internal virtual View FindViewTraversal(int nId) => Id == nId ? this : null;
-        /// <summary>Delivers a touch as Android does: to the Touch handlers first, else to OnTouchEvent.</summary>
-        public bool DispatchTouchEvent(MotionEvent oEvent)
-        {
-            if (Touch != null) { var oArgs = new TouchEventArgs(true, oEvent); Touch(this, oArgs); if (oArgs.Handled) return true; }
-            return OnTouchEvent(oEvent);
-        }
         public void GetLocationInWindow(int[] aLocation)
         {
             int x = 0, y = 0;
@@ -277,6 +271,19 @@ namespace Android.Widget
     public class FrameLayout : ViewGroup
     {
         public FrameLayout(Context oContext) : base(oContext) { }
+        /// <summary>As big as its biggest child.</summary>
+        protected override void OnMeasure(int nWidthSpec, int nHeightSpec)
+        {
+            int nWidth = 0, nHeight = 0;
+            for (int i = 0; i < ChildCount; i++)
+            {
+                View oChild = GetChildAt(i);
+                oChild.Measure(nWidthSpec, nHeightSpec);
+                nWidth = Math.Max(nWidth, oChild.MeasuredWidth);
+                nHeight = Math.Max(nHeight, oChild.MeasuredHeight);
+            }
+            SetMeasuredDimension(DefaultSize(nWidth, nWidthSpec), DefaultSize(nHeight, nHeightSpec));
+        }
     }
 
     public class LinearLayout : ViewGroup
@@ -326,7 +333,6 @@ namespace Android.Widget
     {
         public Button(Context oContext) : base(oContext) { }
         public event EventHandler Click;
-        public bool PerformClick() { Click?.Invoke(this, EventArgs.Empty); return Click != null; }
     }
     public class ImageView : View { public ImageView(Context oContext) : base(oContext) { } }
     public class ListView : ViewGroup { public ListView(Context oContext) : base(oContext) { } }

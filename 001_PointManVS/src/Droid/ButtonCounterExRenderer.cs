@@ -9,6 +9,8 @@ using Xamarin.Forms.Platform.Android;
 
 using PointManVS.ui;
 
+[assembly: ExportRenderer(typeof(PointManVS.ui.ButtonCounterEx), typeof(PointManVS.Droid.ButtonCounterExRenderer))]
+
 namespace PointManVS.Droid
 {
     /// <summary>

@@ -11,6 +11,8 @@ using Xamarin.Forms.Platform.Android;
 
 using PointManVS.ui;
 
+[assembly: ExportRenderer(typeof(PointManVS.ui.GridEx), typeof(PointManVS.Droid.GridExRenderer))]
+
 namespace PointManVS.Droid
 {
     /// <summary>

@@ -4,6 +4,8 @@ using Xamarin.Forms.Platform.Android;
 
 using PointManVS.ui;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(PointManVS.ui.LabelEx), typeof(PointManVS.Droid.LabelExRenderer))]
+
 namespace PointManVS.Droid
 {
     /// <summary>

@@ -22,6 +22,9 @@ namespace PointManVS.Droid
         public static Drawable create9PatchDrawable(Context oContext, Stream oPngStream, string szSrcName)
         {
             Bitmap oRaw = BitmapFactory.DecodeStream(oPngStream);
+            // An image that does not decode gives no drawable, as Drawable.CreateFromStream.
+            if (oRaw == null)
+                return null;
             int nWidth = oRaw.Width - 2;
             int nHeight = oRaw.Height - 2;
 

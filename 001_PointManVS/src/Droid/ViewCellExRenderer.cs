@@ -8,6 +8,8 @@ using Xamarin.Forms.Platform.Android;
 
 using PointManVS.ui;
 
+[assembly: ExportRenderer(typeof(PointManVS.ui.ViewCellEx), typeof(PointManVS.Droid.ViewCellExRenderer))]
+
 namespace PointManVS.Droid
 {
     /// <summary>

@@ -17,6 +17,8 @@ using Path = System.IO.Path;
 using RectF = PointManVS.utils.RectF;
 using AsyncTask = PointManVS.utils.AsyncTask;
 
+[assembly: ExportRenderer(typeof(PointManVS.ui.WebImageView), typeof(PointManVS.Droid.WebImageViewRenderer))]
+
 namespace PointManVS.Droid
 {
 

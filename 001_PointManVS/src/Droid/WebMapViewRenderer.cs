@@ -20,6 +20,8 @@ using MathNet.Numerics.Statistics;
 using PointManVS.db;
 
 
+[assembly: ExportRenderer(typeof(PointManVS.ui.WebMapView), typeof(PointManVS.Droid.WebMapViewRenderer))]
+
 namespace PointManVS.Droid
 {
     public class WebMapViewRenderer : Xamarin.Forms.Platform.Android.ViewRenderer<PointManVS.ui.WebMapView, PointManVS.Droid.ui.WebViewEx>

@@ -16,6 +16,8 @@ using Xamarin.Forms.Platform.Android;
 using JavaObject = Java.Lang.Object;
 using WebView = Android.Webkit.WebView;
 
+[assembly: ExportRenderer(typeof(PointManVS.ui.WebProjectsView), typeof(PointManVS.Droid.WebProjectsViewRenderer))]
+
 namespace PointManVS.Droid
 {
 	/// <summary>

@@ -19,6 +19,8 @@ using PointManVS.brimeto;
 using Xamarin.Essentials;
 using PointManVS.ui;
 
+[assembly: ExportRenderer(typeof(PointManVS.ui.WebSettingsView), typeof(PointManVS.Droid.WebSettingsViewRenderer))]
+
 namespace PointManVS.Droid
 {
     public class WebSettingsViewRenderer : Xamarin.Forms.Platform.Android.ViewRenderer<WebSettingsView, Droid.ui.WebViewEx>

@@ -17,6 +17,8 @@ using String = System.String;
 using View = Android.Views.View;
 using WebView = Android.Webkit.WebView;
 
+[assembly: ExportRenderer(typeof(PointManVS.ui.WebShopView), typeof(PointManVS.Droid.WebShopViewRenderer))]
+
 namespace PointManVS.Droid
 {
     /// <summary>

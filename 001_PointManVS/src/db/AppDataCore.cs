@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using PointManVS.utils;
 using System.IO;
 using PointManVS.db;
+using Uri = System.Uri;
 
 namespace PointManVS.db
 {

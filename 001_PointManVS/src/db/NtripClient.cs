@@ -243,7 +243,7 @@ namespace PointManVS.db
 						try {
 							nRead = m_oSocket.Receive (aBytes);
 						} catch (SocketException ex) {
-							if (ex.SocketErrorCode != SocketError.WouldBlock) {
+							if (ex.SocketErrorCode != SocketError.WouldBlock && ex.SocketErrorCode != SocketError.TimedOut) {
 								throw ex;
 							}
 						}
@@ -308,7 +308,7 @@ namespace PointManVS.db
 							nRead = m_oSocket.Receive (aBytes);
 							lLastReceived = Environment.TickCount & Int32.MaxValue;
 						} catch (SocketException ex) {
-							if (ex.SocketErrorCode != SocketError.WouldBlock) {
+							if (ex.SocketErrorCode != SocketError.WouldBlock && ex.SocketErrorCode != SocketError.TimedOut) {
 								throw ex;
 							}
 						}
@@ -364,7 +364,7 @@ namespace PointManVS.db
 							nRead = m_oSocket.Receive (aBytes);
 							lLastReceived = Environment.TickCount & Int32.MaxValue;
 						} catch (SocketException ex) {
-							if (ex.SocketErrorCode != SocketError.WouldBlock) {
+							if (ex.SocketErrorCode != SocketError.WouldBlock && ex.SocketErrorCode != SocketError.TimedOut) {
 								throw ex;
 							}
 						}
@@ -434,7 +434,7 @@ namespace PointManVS.db
 						try {
 							nRead = m_oSocket.Receive (aBytes);
 						} catch (SocketException ex) {
-							if (ex.SocketErrorCode != SocketError.WouldBlock) {
+							if (ex.SocketErrorCode != SocketError.WouldBlock && ex.SocketErrorCode != SocketError.TimedOut) {
 								throw ex;
 							}
 						}

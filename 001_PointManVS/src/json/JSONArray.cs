@@ -54,7 +54,7 @@ namespace PointManVS.json
         /// </summary>
         /// <param name="nIndex"></param>
         /// <returns></returns>
-        public new object Remove(int nIndex)
+        public object Remove(int nIndex)
         {
             object oValue = this[nIndex];
 

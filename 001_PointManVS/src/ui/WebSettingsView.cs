@@ -8,7 +8,6 @@ using PointManVS.utils;
 using PointManVS.model;
 using PointManVS.analytics;
 using Xamarin.Forms;
-using PointManVS.brimeto;
 #if ANDROID
 using PointManVS.brimeto;
 using PointManVS.Droid;

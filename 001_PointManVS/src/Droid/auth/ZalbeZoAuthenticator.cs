@@ -40,8 +40,11 @@ namespace PointManVS.Droid.auth
                     oResult.PutString("authtoken", "local");
                     return oResult;
                 }
-                string szPass = ZalbeZoAuthCrypto.decrypt(AccountManager.Get(m_oContext).GetPassword(oAccount));
-                JSONObject oReturn = ZalbeZoAuthData.Authenticate(ZalbeZoAuthData.getAuthenticate(szServer, szUser, szPass));
+                // Without a stored password the account cannot sign in, as with a wrong one.
+                string szStored = AccountManager.Get(m_oContext).GetPassword(oAccount);
+                JSONObject oReturn = null;
+                if (szStored != null)
+                    oReturn = ZalbeZoAuthData.Authenticate(ZalbeZoAuthData.getAuthenticate(szServer, szUser, ZalbeZoAuthCrypto.decrypt(szStored)));
                 string szSessionId = (oReturn != null) ? oReturn.OptString("sessionId", null) : null;
                 if (szSessionId == null)
                 {

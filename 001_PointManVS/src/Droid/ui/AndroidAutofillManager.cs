@@ -11,6 +11,8 @@ using PointManVS.ui;
 using AutofillManager = Android.Views.Autofill.AutofillManager;
 using Class = Java.Lang.Class;
 
+[assembly: Xamarin.Forms.Dependency(typeof(PointManVS.Droid.ui.AndroidAutofillManager))]
+
 namespace PointManVS.Droid.ui
 {
 	public class AndroidAutofillManager : CrossAutofillManager

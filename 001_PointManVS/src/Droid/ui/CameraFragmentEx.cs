@@ -229,6 +229,7 @@ namespace PointManVS.Droid.ui
         /// </summary>
         public void OpenCamera(int nWidth, int nHeight)
         {
+            bool bLocked = false;
             try
             {
                 Activity oActivity = Activity;
@@ -242,10 +243,15 @@ namespace PointManVS.Droid.ui
                 ConfigureTransform(nWidth, nHeight);
                 if (!m_oCameraOpenCloseLock.TryAcquire(2500, Java.Util.Concurrent.TimeUnit.Milliseconds))
                     throw new Exception("Time out waiting to lock camera opening.");
+                bLocked = true;
+                // CameraStateListener releases the lock once the camera answers.
                 oManager.OpenCamera(m_szCameraId, m_oStateCallback, m_oBackgroundHandler);
             }
             catch (Exception oEx)
             {
+                // The camera will not answer, so the lock is given back here.
+                if (bLocked)
+                    m_oCameraOpenCloseLock.Release();
                 App.e("CameraFragmentEx.OpenCamera", oEx);
             }
         }

@@ -6,6 +6,8 @@ using Android.OS;
 using Android.Graphics;
 using Android.Content.PM;
 
+[assembly: ExportRenderer(typeof(Xamarin.Forms.ListView), typeof(PointManVS.Droid.ui.ListViewRendererEx))]
+
 namespace PointManVS.Droid.ui
 {
     public class ListViewRendererEx : ListViewRenderer

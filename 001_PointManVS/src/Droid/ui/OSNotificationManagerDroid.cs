@@ -12,6 +12,8 @@ using PointManVS.ui;
 using PointManVS.utils;
 using NotificationManager = Android.App.NotificationManager;
 
+[assembly: Xamarin.Forms.Dependency(typeof(PointManVS.Droid.ui.OSNotificationManagerDroid))]
+
 namespace PointManVS.Droid.ui
 {
 	/// <summary>

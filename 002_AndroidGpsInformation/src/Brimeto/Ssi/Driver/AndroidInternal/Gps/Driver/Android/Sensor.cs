@@ -24,7 +24,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
         protected override Logger Logger { get => _logger; }
 
         private SensorImplementation _implementation;
-        internal SensorImplementation Implementation
+        internal SensorImplementation e
         {
             get => _implementation;
 
@@ -35,7 +35,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
         {
             Driver = driver;
             _logger = null;
-            Implementation = implementation;
+            e = implementation;
         }
 
         /// <summary>

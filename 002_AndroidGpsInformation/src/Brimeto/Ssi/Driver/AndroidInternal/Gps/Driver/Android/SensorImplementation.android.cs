@@ -240,6 +240,16 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
 
 		private EventHandler<SatelliteUpdateEventArgs> newSatelliteValues;
 
+		public void StartSatelliteStreaming()
+		{
+			// Set before posting, as for positioning, so the handler-thread action sees the need.
+			satelliteStreaming = true;
+
+			RunInHandlerThread( AddGpsStatusListenerOnHandlerThread );
+
+			StartListener();
+		}
+
 		public void StopSatelliteStreaming()
 		{
 			// Cleared before StopListener so that, with positioning also off, the location updates
