@@ -107,28 +107,12 @@ namespace PointManVS.json
         public bool OptBoolean(string szKey, bool bDefault)
         {
             object oValue;
+            bool bValue;
 
-            if (TryGetValue(szKey, out oValue) == false)
+            if (TryGetValue(szKey, out oValue) && tryBool(oValue, out bValue))
             {
-                return bDefault;
+                return bValue;
             }
-
-            if (oValue is bool)
-            {
-                return (bool)oValue;
-            }
-
-            string szValue = toValueString(oValue);
-            if ("true".Equals(szValue, StringComparison.OrdinalIgnoreCase))
-            {
-                return true;
-            }
-
-            if ("false".Equals(szValue, StringComparison.OrdinalIgnoreCase))
-            {
-                return false;
-            }
-
             return bDefault;
         }
 
@@ -277,23 +261,26 @@ namespace PointManVS.json
         /// <returns></returns>
         internal static bool toBool(object oValue, string szName)
         {
+            bool bValue;
+
+            if (tryBool(oValue, out bValue))
+            {
+                return bValue;
+            }
+            throw new JSONException("JSON value " + szName + " is not a Boolean.");
+        }
+
+        private static bool tryBool(object oValue, out bool bValue)
+        {
             if (oValue is bool)
             {
-                return (bool)oValue;
-            }
-
-            string szValue = toValueString(oValue);
-            if ("true".Equals(szValue, StringComparison.OrdinalIgnoreCase))
-            {
+                bValue = (bool)oValue;
                 return true;
             }
 
-            if ("false".Equals(szValue, StringComparison.OrdinalIgnoreCase))
-            {
-                return false;
-            }
-
-            throw new JSONException("JSON value " + szName + " is not a Boolean.");
+            string szValue = toValueString(oValue);
+            bValue = "true".Equals(szValue, StringComparison.OrdinalIgnoreCase);
+            return bValue || "false".Equals(szValue, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
