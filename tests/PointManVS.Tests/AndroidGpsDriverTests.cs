@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
-using System.Reflection;
 using Android.Locations;
 using Android.OS;
 using Brimeto.Ssi;
@@ -29,7 +28,6 @@ namespace PointManVS.Tests
         /// </summary>
         private static ISensor connectPhoneGps(out LocationManager oLocationManager)
         {
-            Assembly.Load("AndroidGpsInformation");
             IDriverInformation oInfo = DriverManager.ListDrivers().Single(d => d.DisplayName == "Brimeto Controller GPS");
             ISensor oSensor = DriverManager.CreateDriver(oInfo.UniqueId, null).CreateSensor();
             var oParameter = (ConnectionParameterAndroidServiceSettings)oSensor.CreateConnectionParameter(ConnectionParameterType.AndroidServiceSettings);

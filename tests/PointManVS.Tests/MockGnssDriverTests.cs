@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Brimeto.Ssi;
@@ -34,7 +33,6 @@ namespace PointManVS.Tests
         /// </summary>
         private static ISensor connectMockGnss()
         {
-            Assembly.Load("MockGnssDriver");
             IDriverInformation oInfo = DriverManager.ListDrivers().Single(d => d.DisplayName == "Brimeto Mock Gnss");
             ISensor oSensor = DriverManager.CreateDriver(oInfo.UniqueId, null).CreateSensor();
             oSensor.Connect(new ConnectionSettings());
