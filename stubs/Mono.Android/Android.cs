@@ -2,7 +2,12 @@
 // (+ PM, Res), Android.App, Android.Accounts, Android.Database, Android.Util, Android.Provider and
 // the namespaces the app only imports. Plain behaviour: one data folder (POINTMAN_DATA, or a temp
 // folder when unset) holds every storage folder; one main looper thread runs what is posted to it;
-// shared preferences and accounts keep what is put in them; every permission is granted.
+// shared preferences are kept as Android keeps them, a file a store under
+// data/com.lorvadex.pointman/shared_prefs, and accounts in the data folder too; every permission is
+// granted; the app's resources are read from the assembly that declares their ids. An intent the
+// app starts for another app is recorded (Intent.StartedIntents, Intent.Started) and taken by the
+// stock phone's app for it (a browser, maps, mail, a file viewer, the settings, the chooser); an
+// intent no installed app takes throws ActivityNotFoundException, as on Android.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -109,6 +114,7 @@ namespace Android.OS
         private readonly BlockingCollection<Action> m_aQueue = new BlockingCollection<Action>();
         private readonly Thread m_oThread;
         private static readonly Lazy<Looper> g_oMain = new Lazy<Looper>(() => new Looper("main"));
+        [ThreadStatic] private static Looper g_oCurrent;
 
         internal Looper(string szName)
         {
@@ -116,14 +122,22 @@ namespace Android.OS
             m_oThread.Start();
         }
         public static Looper MainLooper => g_oMain.Value;
+        /// <summary>The looper of the calling thread, or null.</summary>
+        public static Looper MyLooper() => g_oCurrent;
         public Thread Thread => m_oThread;
         public bool IsCurrentThread => Thread.CurrentThread == m_oThread;
-        internal void Post(Action oAction) => m_aQueue.Add(oAction);
+        /// <summary>Queues the action; false once the looper has quit, as Android's Handler.post.</summary>
+        internal bool Post(Action oAction)
+        {
+            try { m_aQueue.Add(oAction); return true; }
+            catch (InvalidOperationException) { return false; }
+        }
         /// <summary>Ends the loop once the messages already posted have run.</summary>
         public void QuitSafely() => m_aQueue.CompleteAdding();
 
         private void Loop()
         {
+            g_oCurrent = this;
             foreach (Action oAction in m_aQueue.GetConsumingEnumerable())
             {
                 try { oAction(); }
@@ -136,7 +150,7 @@ namespace Android.OS
     {
         private readonly Looper m_oLooper;
         public Handler(Looper oLooper) { m_oLooper = oLooper; }
-        public bool Post(Action oAction) { m_oLooper.Post(oAction); return true; }
+        public bool Post(Action oAction) => m_oLooper.Post(oAction);
         public bool Post(Java.Lang.IRunnable oRunnable) => Post(oRunnable.Run);
     }
 
@@ -165,7 +179,9 @@ namespace Android.OS
         public void PutInt(string szKey, int nValue) => m_aValues[szKey] = nValue;
         public void PutFloat(string szKey, float dValue) => m_aValues[szKey] = dValue;
         internal void Put(string szKey, object oValue) => m_aValues[szKey] = oValue;
-        internal object Get(string szKey) => m_aValues.TryGetValue(szKey, out object o) ? o : null;
+        /// <summary>The value of the key as it was put (a string, int, bool, parcelable or list of parcelables), or null.</summary>
+        public object Get(string szKey) => m_aValues.TryGetValue(szKey, out object o) ? o : null;
+        public ICollection<string> KeySet() => m_aValues.Keys.ToList();
         public string GetString(string szKey) => Get<string>(szKey, null);
         public string GetString(string szKey, string szDefault) => Get(szKey, szDefault);
         public int GetInt(string szKey) => Get(szKey, 0);
@@ -232,6 +248,33 @@ namespace Android.Content.PM
 
     public class PackageManager : Java.Lang.Object
     {
+        /// <summary>
+        /// The apps of a stock phone that take other apps' intents, in the order they are asked:
+        /// the system's chooser and settings, maps (geo: and Google Maps links), a browser (http,
+        /// https), mail (send) and a file viewer (content:, file:). Nothing else is installed: an
+        /// app's own action such as com.brimeto.tmm.LOGIN finds no activity.
+        /// </summary>
+        private static readonly (string, string, Func<Intent, bool>)[] g_aInstalled =
+        {
+            ("android", "com.android.internal.app.ChooserActivity", o => o.Action == Intent.ActionChooser),
+            ("com.android.settings", "com.android.settings.Settings", o => o.Action != null && o.Action.StartsWith("android.settings.")),
+            ("com.google.android.apps.maps", "com.google.android.maps.MapsActivity", o => o.Action == Intent.ActionView && (o.Data?.Scheme == "geo"
+                || ((o.Data?.Scheme == "https" || o.Data?.Scheme == "http") && (o.Data.Authority == "www.google.com" || o.Data.Authority == "maps.google.com") && o.Data.Path.StartsWith("/maps")))),
+            ("com.android.chrome", "com.google.android.apps.chrome.Main", o => o.Action == Intent.ActionView && (o.Data?.Scheme == "https" || o.Data?.Scheme == "http")),
+            ("com.google.android.gm", "com.google.android.gm.ComposeActivityGmailExternal", o => o.Action == Intent.ActionSend || o.Action == Intent.ActionSendMultiple),
+            ("com.google.android.apps.docs", "com.google.android.apps.docs.app.DocumentOpenerActivity", o => o.Action == Intent.ActionView && (o.Data?.Scheme == "content" || o.Data?.Scheme == "file")),
+        };
+
+        /// <summary>The first installed activity that takes the intent (of its package, when it names one), or null.</summary>
+        internal static ComponentName Resolve(Intent oIntent)
+        {
+            foreach ((string szPackage, string szClass, Func<Intent, bool> fnTakes) in g_aInstalled)
+            {
+                if ((oIntent.Package == null || oIntent.Package == szPackage) && fnTakes(oIntent)) return new ComponentName(szPackage, szClass);
+            }
+            return null;
+        }
+
         /// <summary>The version of this host's one package (the entry assembly's).</summary>
         public PackageInfo GetPackageInfo(string szPackageName, PackageInfoFlags eFlags)
         {
@@ -250,22 +293,70 @@ namespace Android.Content.Res
         public int[] Colors { get; }
     }
 
+    /// <summary>
+    /// The app's resources: an id of a generated Resource class (Resource.Drawable.icon) names the
+    /// file Resources/drawable/icon.png, read from the embedded resources of the assembly that
+    /// declares the id (a resource name ending in drawable.icon.png, or drawable/icon.png).
+    /// </summary>
     public class Resources : Java.Lang.Object
     {
         public class Theme : Java.Lang.Object { }
+
+        private static Dictionary<int, (System.Reflection.Assembly, string, string)> g_aIds;
 
         public Android.Util.DisplayMetrics DisplayMetrics { get; } = new Android.Util.DisplayMetrics();
         /// <summary>This host has no compiled resources: an unknown name gives 0, as on Android.</summary>
         public int GetIdentifier(string szName, string szDefType, string szDefPackage) => 0;
         public int GetDimensionPixelSize(int nId) => (int)(14 * DisplayMetrics.Density);
-        public Android.Graphics.Drawables.Drawable GetDrawable(int nId, Theme oTheme) => new Android.Graphics.Drawables.Drawable();
+        /// <summary>A drawable resource at the display's density; a blank drawable when the file is not in the app.</summary>
+        public Android.Graphics.Drawables.Drawable GetDrawable(int nId, Theme oTheme)
+        {
+            Android.Graphics.Bitmap oBitmap = Android.Graphics.BitmapFactory.DecodeResource(this, nId, new Android.Graphics.BitmapFactory.Options { InScaled = false });
+            return oBitmap == null ? new Android.Graphics.Drawables.Drawable() : new Android.Graphics.Drawables.BitmapDrawable(oBitmap, DisplayMetrics.Density);
+        }
+
+        /// <summary>The bytes of the resource file of the id, or null.</summary>
+        internal static byte[] ReadResource(int nId)
+        {
+            if (g_aIds == null)
+            {
+                var aIds = new Dictionary<int, (System.Reflection.Assembly, string, string)>();
+                foreach (System.Reflection.Assembly oAssembly in AppDomain.CurrentDomain.GetAssemblies().Where(o => !o.IsDynamic && o.GetManifestResourceNames().Length > 0))
+                {
+                    Type[] aTypes;
+                    try { aTypes = oAssembly.GetTypes(); }
+                    catch (System.Reflection.ReflectionTypeLoadException e) { aTypes = e.Types.Where(t => t != null).ToArray(); }
+                    foreach (Type oKind in aTypes.Where(t => t.IsNested && t.DeclaringType.Name == "Resource" && !t.DeclaringType.IsNested))
+                    {
+                        foreach (System.Reflection.FieldInfo o in oKind.GetFields().Where(f => f.IsLiteral && f.FieldType == typeof(int)))
+                            aIds[(int)o.GetRawConstantValue()] = (oAssembly, oKind.Name.ToLowerInvariant(), o.Name);
+                    }
+                }
+                g_aIds = aIds;
+            }
+            if (!g_aIds.TryGetValue(nId, out var oId)) return null;
+            string szPrefix = "." + oId.Item2 + "." + oId.Item3 + ".";
+            string szName = oId.Item1.GetManifestResourceNames().FirstOrDefault(sz =>
+            {
+                string szDotted = "." + sz.Replace('/', '.').Replace('\\', '.');
+                int n = szDotted.LastIndexOf(szPrefix, StringComparison.Ordinal);
+                return n >= 0 && szDotted.IndexOf('.', n + szPrefix.Length) < 0;
+            });
+            if (szName == null) return null;
+            using (System.IO.Stream oStream = oId.Item1.GetManifestResourceStream(szName))
+            using (System.IO.MemoryStream oData = new System.IO.MemoryStream())
+            {
+                oStream.CopyTo(oData);
+                return oData.ToArray();
+            }
+        }
     }
 }
 
 namespace Android.Content
 {
     public enum FileCreationMode { Private = 0 }
-    [Flags] public enum ActivityFlags { GrantReadUriPermission = 0x1, NewTask = 0x10000000 }
+    [Flags] public enum ActivityFlags { GrantReadUriPermission = 0x1, GrantWriteUriPermission = 0x2, ClearTop = 0x4000000, NewTask = 0x10000000 }
 
     public class ActivityNotFoundException : Java.Lang.RuntimeException
     {
@@ -288,23 +379,101 @@ namespace Android.Content
         ISharedPreferencesEditor PutInt(string szKey, int nValue);
         ISharedPreferencesEditor PutString(string szKey, string szValue);
         bool Commit();
+        void Apply();
     }
 
-    /// <summary>Preferences kept in memory for the life of the process.</summary>
-    internal class SharedPreferences : Java.Lang.Object, ISharedPreferences, ISharedPreferencesEditor
+    /// <summary>
+    /// A preferences store, kept as Android keeps it: an XML file of its name in the app's
+    /// shared_prefs folder (NAME.xml, Android's format), read at first use. An editor gathers its
+    /// puts; Commit or Apply puts them in the store and writes the file. Reads see committed values.
+    /// </summary>
+    internal class SharedPreferences : Java.Lang.Object, ISharedPreferences
     {
-        private readonly ConcurrentDictionary<string, object> m_aValues = new ConcurrentDictionary<string, object>();
-        private T Get<T>(string szKey, T oDefault) => m_aValues.TryGetValue(szKey, out object o) && o is T t ? t : oDefault;
+        private readonly string m_szFile;
+        private readonly Dictionary<string, object> m_aValues = new Dictionary<string, object>();
+
+        public SharedPreferences(string szFile)
+        {
+            m_szFile = szFile;
+            if (!System.IO.File.Exists(szFile)) return;
+            try
+            {
+                foreach (System.Xml.Linq.XElement o in System.Xml.Linq.XDocument.Load(szFile).Root.Elements())
+                {
+                    string szKey = (string)o.Attribute("name"), szValue = (string)o.Attribute("value");
+                    switch (o.Name.LocalName)
+                    {
+                        case "string": m_aValues[szKey] = o.Value; break;
+                        case "boolean": m_aValues[szKey] = szValue == "true"; break;
+                        case "int": m_aValues[szKey] = int.Parse(szValue, System.Globalization.CultureInfo.InvariantCulture); break;
+                        case "float": m_aValues[szKey] = float.Parse(szValue, System.Globalization.CultureInfo.InvariantCulture); break;
+                        case "long": m_aValues[szKey] = long.Parse(szValue, System.Globalization.CultureInfo.InvariantCulture); break;
+                    }
+                }
+            }
+            catch (Exception oEx) when (oEx is System.Xml.XmlException || oEx is FormatException)
+            {
+                Android.Util.Log.Error("SharedPreferences", "Cannot read " + szFile + ": " + oEx.Message);
+            }
+        }
+
+        private T Get<T>(string szKey, T oDefault) { lock (m_aValues) return m_aValues.TryGetValue(szKey, out object o) && o is T t ? t : oDefault; }
         public bool GetBoolean(string szKey, bool bDefault) => Get(szKey, bDefault);
         public float GetFloat(string szKey, float dDefault) => Get(szKey, dDefault);
         public int GetInt(string szKey, int nDefault) => Get(szKey, nDefault);
         public string GetString(string szKey, string szDefault) => Get(szKey, szDefault);
-        public ISharedPreferencesEditor Edit() => this;
-        public ISharedPreferencesEditor PutBoolean(string szKey, bool bValue) { m_aValues[szKey] = bValue; return this; }
-        public ISharedPreferencesEditor PutFloat(string szKey, float dValue) { m_aValues[szKey] = dValue; return this; }
-        public ISharedPreferencesEditor PutInt(string szKey, int nValue) { m_aValues[szKey] = nValue; return this; }
-        public ISharedPreferencesEditor PutString(string szKey, string szValue) { m_aValues[szKey] = szValue; return this; }
-        public bool Commit() => true;
+        public ISharedPreferencesEditor Edit() => new Editor(this);
+
+        /// <summary>Puts the changes (a null value removes its key) and writes the file, replacing it whole.</summary>
+        private bool Commit(Dictionary<string, object> aChanges)
+        {
+            lock (m_aValues)
+            {
+                foreach (KeyValuePair<string, object> o in aChanges)
+                {
+                    if (o.Value == null) m_aValues.Remove(o.Key); else m_aValues[o.Key] = o.Value;
+                }
+                var oMap = new System.Xml.Linq.XElement("map", m_aValues.Select(o =>
+                {
+                    string szType = o.Value is string ? "string" : o.Value is bool ? "boolean" : o.Value is int ? "int" : o.Value is float ? "float" : "long";
+                    var oElement = new System.Xml.Linq.XElement(szType, new System.Xml.Linq.XAttribute("name", o.Key));
+                    if (o.Value is string sz) oElement.Value = sz;
+                    else oElement.Add(new System.Xml.Linq.XAttribute("value", o.Value is bool b ? (b ? "true" : "false") : Convert.ToString(o.Value, System.Globalization.CultureInfo.InvariantCulture)));
+                    return oElement;
+                }));
+                try
+                {
+                    string szTemp = m_szFile + ".bak";
+                    new System.Xml.Linq.XDocument(new System.Xml.Linq.XDeclaration("1.0", "utf-8", "yes"), oMap).Save(szTemp);
+                    System.IO.File.Move(szTemp, m_szFile, true);
+                    return true;
+                }
+                catch (System.IO.IOException oEx)
+                {
+                    Android.Util.Log.Error("SharedPreferences", "Cannot write " + m_szFile + ": " + oEx.Message);
+                    return false;
+                }
+            }
+        }
+
+        private class Editor : Java.Lang.Object, ISharedPreferencesEditor
+        {
+            private readonly SharedPreferences m_oStore;
+            private readonly Dictionary<string, object> m_aChanges = new Dictionary<string, object>();
+            public Editor(SharedPreferences oStore) { m_oStore = oStore; }
+            private ISharedPreferencesEditor Put(string szKey, object oValue) { lock (m_aChanges) m_aChanges[szKey] = oValue; return this; }
+            public ISharedPreferencesEditor PutBoolean(string szKey, bool bValue) => Put(szKey, bValue);
+            public ISharedPreferencesEditor PutFloat(string szKey, float dValue) => Put(szKey, dValue);
+            public ISharedPreferencesEditor PutInt(string szKey, int nValue) => Put(szKey, nValue);
+            public ISharedPreferencesEditor PutString(string szKey, string szValue) => Put(szKey, szValue);
+            public bool Commit()
+            {
+                Dictionary<string, object> aChanges;
+                lock (m_aChanges) { aChanges = new Dictionary<string, object>(m_aChanges); m_aChanges.Clear(); }
+                return m_oStore.Commit(aChanges);
+            }
+            public void Apply() => Commit();
+        }
     }
 
     /// <summary>An application environment. All contexts share the one process's services.</summary>
@@ -332,7 +501,10 @@ namespace Android.Content
         public virtual Permission CheckSelfPermission(string szPermission) => Permission.Granted;
         public virtual ContentResolver ContentResolver { get; } = new ContentResolver();
 
-        public virtual ISharedPreferences GetSharedPreferences(string szName, FileCreationMode eMode) => g_aPreferences.GetOrAdd(szName, _ => new SharedPreferences());
+        public virtual ISharedPreferences GetSharedPreferences(string szName, FileCreationMode eMode)
+        {
+            return g_aPreferences.GetOrAdd(szName, _ => new SharedPreferences(System.IO.Path.Combine(Android.OS.Environment.Folder("data", PackageName, "shared_prefs").Path, szName + ".xml")));
+        }
 
         public virtual Java.Lang.Object GetSystemService(string szName)
         {
@@ -374,8 +546,11 @@ namespace Android.Content
             foreach (BroadcastReceiver oReceiver in aReceivers) Looper.MainLooper.Post(() => oReceiver.OnReceive(this, oIntent));
         }
 
-        /// <summary>No other activity is installed on this host, so nothing is started.</summary>
-        public virtual void StartActivity(Intent oIntent) { }
+        /// <summary>
+        /// Hands the intent to the installed app that takes it (see PackageManager), recorded in
+        /// Intent.StartedIntents; when no app takes it, ActivityNotFoundException, as on Android.
+        /// </summary>
+        public virtual void StartActivity(Intent oIntent) => Intent.Start(oIntent, -1);
     }
 
     public class ContextWrapper : Context
@@ -385,11 +560,37 @@ namespace Android.Content
 
     public class Intent : Java.Lang.Object, IParcelable
     {
+        public const string ActionChooser = "android.intent.action.CHOOSER";
         public const string ActionSend = "android.intent.action.SEND";
+        public const string ActionSendMultiple = "android.intent.action.SEND_MULTIPLE";
         public const string ActionView = "android.intent.action.VIEW";
+        public const string ExtraIntent = "android.intent.extra.INTENT";
         public const string ExtraStream = "android.intent.extra.STREAM";
         public const string ExtraSubject = "android.intent.extra.SUBJECT";
         public const string ExtraText = "android.intent.extra.TEXT";
+        public const string ExtraTitle = "android.intent.extra.TITLE";
+
+        private static readonly List<Intent> g_aStarted = new List<Intent>();
+
+        /// <summary>
+        /// The intents the app has started for other apps (StartActivity, StartActivityForResult,
+        /// Device.OpenUri, Launcher.OpenAsync), oldest first, each with the app that took it
+        /// (HandledBy) and, for a result, its RequestCode. A chooser's target is its ExtraIntent.
+        /// </summary>
+        public static IReadOnlyList<Intent> StartedIntents { get { lock (g_aStarted) return g_aStarted.ToList(); } }
+        /// <summary>Raised for each intent started for another app, on the thread that starts it, before it is handed on.</summary>
+        public static event Action<Intent> Started;
+
+        /// <summary>Records the intent and hands it on; with no app to take it, ActivityNotFoundException.</summary>
+        internal static void Start(Intent oIntent, int nRequestCode)
+        {
+            oIntent.RequestCode = nRequestCode;
+            oIntent.HandledBy = oIntent.ResolveActivity(null);
+            if (oIntent.GetParcelableExtra(ExtraIntent) is Intent oTarget) oTarget.HandledBy = oTarget.ResolveActivity(null);
+            lock (g_aStarted) g_aStarted.Add(oIntent);
+            Started?.Invoke(oIntent);
+            if (oIntent.HandledBy == null) throw new ActivityNotFoundException("No Activity found to handle " + oIntent);
+        }
 
         public Intent() { }
         public Intent(string szAction) { Action = szAction; }
@@ -403,6 +604,10 @@ namespace Android.Content
         public Type Component { get; }
         public ActivityFlags Flags { get; private set; }
         public Bundle Extras { get; private set; }
+        /// <summary>The app that took the started intent (the chooser: "android"), or null when no installed app takes it.</summary>
+        public ComponentName HandledBy { get; private set; }
+        /// <summary>The request code of StartActivityForResult; -1 for StartActivity.</summary>
+        public int RequestCode { get; private set; } = -1;
 
         private Intent Put(string szName, object oValue)
         {
@@ -419,18 +624,47 @@ namespace Android.Content
         public string GetStringExtra(string szName) => Extras?.GetString(szName);
         public int GetIntExtra(string szName, int nDefault) => Extras == null ? nDefault : Extras.GetInt(szName, nDefault);
         public Java.Lang.Object GetParcelableExtra(string szName) => Extras?.Get(szName) as Java.Lang.Object;
+        public IList<IParcelable> GetParcelableArrayListExtra(string szName) => Extras?.Get(szName) as IList<IParcelable>;
         public Intent SetAction(string szAction) { Action = szAction; return this; }
         public Intent SetDataAndType(Android.Net.Uri oUri, string szType) { Data = oUri; Type = szType; return this; }
         public Intent SetType(string szType) { Type = szType; return this; }
         public Intent SetPackage(string szPackage) { Package = szPackage; return this; }
         public Intent SetFlags(ActivityFlags eFlags) { Flags = eFlags; return this; }
         public Intent AddFlags(ActivityFlags eFlags) { Flags |= eFlags; return this; }
-        /// <summary>No other activity is installed on this host: nothing resolves.</summary>
-        public ComponentName ResolveActivity(PackageManager oPm) => null;
-        public static Intent CreateChooser(Intent oTarget, string szTitle) => new Intent("android.intent.action.CHOOSER").Put(ExtraText, szTitle).PutExtra("android.intent.extra.INTENT", oTarget.Action);
+        /// <summary>The activity that takes the intent: an activity of this app, else the installed app's (see PackageManager), or null.</summary>
+        public ComponentName ResolveActivity(PackageManager oPm) => Component != null ? new ComponentName("com.lorvadex.pointman", Component.FullName) : PackageManager.Resolve(this);
+        /// <summary>The system's chooser of the target, which keeps the target's URI grants.</summary>
+        public static Intent CreateChooser(Intent oTarget, string szTitle)
+        {
+            Intent oChooser = new Intent(ActionChooser).Put(ExtraIntent, oTarget).Put(ExtraTitle, szTitle);
+            oChooser.Flags = oTarget.Flags & (ActivityFlags.GrantReadUriPermission | ActivityFlags.GrantWriteUriPermission);
+            return oChooser;
+        }
+
+        /// <summary>As Android prints an intent, with its extras in full: Intent { act=... dat=... typ=... flg=0x... pkg=... extras={...} }.</summary>
+        public override string ToString()
+        {
+            string Value(object o) => o is string sz ? sz : o is bool b ? (b ? "true" : "false") : o is System.Collections.IEnumerable a ? "[" + string.Join(", ", a.Cast<object>().Select(Value)) + "]" : o?.ToString() ?? "null";
+            var aParts = new List<string>();
+            if (Action != null) aParts.Add("act=" + Action);
+            if (Data != null) aParts.Add("dat=" + Data);
+            if (Type != null) aParts.Add("typ=" + Type);
+            if (Flags != 0) aParts.Add("flg=0x" + ((int)Flags).ToString("x"));
+            if (Package != null) aParts.Add("pkg=" + Package);
+            if (Component != null) aParts.Add("cmp=" + Component.FullName);
+            if (Extras != null) aParts.Add("extras={" + string.Join(", ", Extras.KeySet().Select(sz => sz + "=" + Value(Extras.Get(sz)))) + "}");
+            return "Intent { " + string.Join(" ", aParts) + " }";
+        }
     }
 
-    public class ComponentName : Java.Lang.Object { }
+    public class ComponentName : Java.Lang.Object
+    {
+        public ComponentName(string szPackageName, string szClassName) { PackageName = szPackageName; ClassName = szClassName; }
+        public string PackageName { get; }
+        public string ClassName { get; }
+        public string FlattenToShortString() => PackageName + "/" + (ClassName.StartsWith(PackageName + ".") ? ClassName.Substring(PackageName.Length) : ClassName);
+        public override string ToString() => "ComponentInfo{" + FlattenToShortString() + "}";
+    }
     public class ContentResolver : Java.Lang.Object { }
 
     public class IntentFilter : Java.Lang.Object

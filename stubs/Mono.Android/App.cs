@@ -1,8 +1,10 @@
 // Stand-in for Mono.Android's Android.App (Activity, Application, fragments, alarms, notifications)
 // and the support library's Android.Support.V4.App.NotificationCompat. Plain behaviour: an activity
 // is driven through its lifecycle by the host (Perform*); permission requests are answered
-// "granted" on the main looper; alarms fire their broadcast at their time; no other activity is
-// installed, so starting one for a result fails with ActivityNotFoundException as on a phone without it.
+// "granted" on the main looper; alarms fire their broadcast at their time. An activity started for
+// a result is recorded as StartActivity's are (Intent.StartedIntents); one that no installed app
+// takes (the Brimeto login) fails with ActivityNotFoundException, as on a phone without that app,
+// and the host gives back the result of one that is taken (PerformActivityResult).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -96,6 +98,8 @@ namespace Android.App
         public void PerformStop() => OnStop();
         public void PerformDestroy() => OnDestroy();
         public void PerformNewIntent(Intent oIntent) { Intent = oIntent; OnNewIntent(oIntent); }
+        /// <summary>The result of an activity started for a result, as the other app returns it.</summary>
+        public void PerformActivityResult(int nRequestCode, Result eResultCode, Intent oData) => OnActivityResult(nRequestCode, eResultCode, oData);
 
         public void RequestPermissions(string[] aPermissions, int nRequestCode)
         {
@@ -103,7 +107,8 @@ namespace Android.App
             Looper.MainLooper.Post(() => OnRequestPermissionsResult(nRequestCode, aPermissions, aResults));
         }
         public bool ShouldShowRequestPermissionRationale(string szPermission) => false;
-        public virtual void StartActivityForResult(Intent oIntent, int nRequestCode) => throw new ActivityNotFoundException("No Activity found to handle " + oIntent.Action);
+        /// <summary>Hands the intent on as StartActivity does; its result comes back through OnActivityResult.</summary>
+        public virtual void StartActivityForResult(Intent oIntent, int nRequestCode) => Intent.Start(oIntent, nRequestCode);
         public void Finish() => IsFinishing = true;
     }
 

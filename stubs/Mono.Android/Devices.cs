@@ -1,8 +1,10 @@
 // Stand-in for Mono.Android's device services: Android.Locations, Android.Bluetooth,
 // Android.Hardware.Camera2, Android.Media and Android.Net. Plain behaviour: the location manager
 // delivers to its registered listeners what is fed to it (SetTestProviderLocation, as Android's
-// test providers do), on the main looper; Bluetooth has no paired devices; there is no camera; media
-// players play nothing; the network is connected.
+// test providers do), on the main looper; Bluetooth has no paired devices; one back camera ("0")
+// opens, focuses and exposes at once, shows a blank preview and captures blank (black) JPEG
+// frames of the size asked of it, handed through its ImageReader as Camera2 does; media players
+// play nothing; the network is connected.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -181,10 +183,12 @@ namespace Android.Bluetooth
 
 namespace Android.Hardware.Camera2.Params
 {
+    /// <summary>The camera's output sizes: 4:3 JPEG stills up to 4000x3000, preview sizes up to 1920x1080.</summary>
     public class StreamConfigurationMap : Java.Lang.Object
     {
-        public Android.Util.Size[] GetOutputSizes(int nFormat) => new Android.Util.Size[0];
-        public Android.Util.Size[] GetOutputSizes(Java.Lang.Class oClass) => new Android.Util.Size[0];
+        private static Android.Util.Size[] Sizes(params int[] a) => Enumerable.Range(0, a.Length / 2).Select(i => new Android.Util.Size(a[2 * i], a[2 * i + 1])).ToArray();
+        public Android.Util.Size[] GetOutputSizes(int nFormat) => nFormat == (int)Android.Media.ImageFormatType.Jpeg ? Sizes(4000, 3000, 2592, 1944, 1920, 1440, 1280, 960, 640, 480) : new Android.Util.Size[0];
+        public Android.Util.Size[] GetOutputSizes(Java.Lang.Class oClass) => Sizes(1920, 1080, 1440, 1080, 1280, 960, 1280, 720, 640, 480);
     }
 }
 
@@ -198,12 +202,27 @@ namespace Android.Hardware.Camera2
         public CameraAccessException(string szMessage) : base(szMessage) { }
     }
 
-    /// <summary>This host has no camera: the list of cameras is empty.</summary>
+    /// <summary>One camera, "0": it faces back, its sensor is turned 90 degrees, it has a flash.</summary>
     public class CameraManager : Java.Lang.Object
     {
-        public string[] GetCameraIdList() => new string[0];
-        public CameraCharacteristics GetCameraCharacteristics(string szCameraId) => throw new CameraAccessException("Unknown camera ID " + szCameraId);
-        public void OpenCamera(string szCameraId, CameraDevice.StateCallback oCallback, Handler oHandler) => throw new CameraAccessException("Unknown camera ID " + szCameraId);
+        public string[] GetCameraIdList() => new[] { "0" };
+        public CameraCharacteristics GetCameraCharacteristics(string szCameraId)
+        {
+            if (szCameraId != "0") throw new CameraAccessException("Unknown camera ID " + szCameraId);
+            CameraCharacteristics o = new CameraCharacteristics();
+            o.Set(CameraCharacteristics.LensFacing, new Java.Lang.Integer(1));
+            o.Set(CameraCharacteristics.ScalerStreamConfigurationMap, new Params.StreamConfigurationMap());
+            o.Set(CameraCharacteristics.SensorOrientation, new Java.Lang.Integer(90));
+            o.Set(CameraCharacteristics.FlashInfoAvailable, new Java.Lang.Boolean(true));
+            return o;
+        }
+        /// <summary>Opens the camera: the callback is told on the handler.</summary>
+        public void OpenCamera(string szCameraId, CameraDevice.StateCallback oCallback, Handler oHandler)
+        {
+            if (szCameraId != "0") throw new CameraAccessException("Unknown camera ID " + szCameraId);
+            CameraDevice oDevice = new CameraDevice();
+            CameraDevice.Post(oHandler, () => oCallback.OnOpened(oDevice));
+        }
     }
 
     public class CameraCharacteristics : Java.Lang.Object
@@ -214,6 +233,7 @@ namespace Android.Hardware.Camera2
         public static Key SensorOrientation { get; } = new Key("android.sensor.orientation");
         public static Key FlashInfoAvailable { get; } = new Key("android.flash.info.available");
         private readonly Dictionary<string, Java.Lang.Object> m_aValues = new Dictionary<string, Java.Lang.Object>();
+        internal void Set(Key oKey, Java.Lang.Object oValue) => m_aValues[oKey.Name] = oValue;
         public Java.Lang.Object Get(Key oKey) => m_aValues.TryGetValue(oKey.Name, out Java.Lang.Object o) ? o : null;
     }
 
@@ -225,17 +245,54 @@ namespace Android.Hardware.Camera2
             public abstract void OnDisconnected(CameraDevice camera);
             public abstract void OnError(CameraDevice camera, CameraError error);
         }
-        public CaptureRequest.Builder CreateCaptureRequest(CameraTemplate eTemplate) => new CaptureRequest.Builder();
-        public void CreateCaptureSession(IList<Android.Views.Surface> aOutputs, CameraCaptureSession.StateCallback oCallback, Handler oHandler) => throw new CameraAccessException("CAMERA_DISCONNECTED");
-        public void Close() { }
+        internal bool IsClosed { get; private set; }
+        /// <summary>Runs the callback on the handler, else on the calling thread's looper, else on the main looper, as Camera2 does.</summary>
+        internal static void Post(Handler oHandler, Action oAction)
+        {
+            if (oHandler != null) oHandler.Post(oAction);
+            else new Handler(Looper.MyLooper() ?? Looper.MainLooper).Post(oAction);
+        }
+        public CaptureRequest.Builder CreateCaptureRequest(CameraTemplate eTemplate) => new CaptureRequest.Builder(eTemplate);
+        /// <summary>A session for the outputs: configured at once (the callback is told on the handler).</summary>
+        public void CreateCaptureSession(IList<Android.Views.Surface> aOutputs, CameraCaptureSession.StateCallback oCallback, Handler oHandler)
+        {
+            if (IsClosed) throw new CameraAccessException("CAMERA_DISCONNECTED");
+            CameraCaptureSession oSession = new CameraCaptureSession(this);
+            Post(oHandler, () => oCallback.OnConfigured(oSession));
+        }
+        public void Close() => IsClosed = true;
     }
 
+    /// <summary>
+    /// The capture session. A capture completes at once: autofocus is locked when triggered and the
+    /// exposure has converged; a request with an ImageReader's surface gets a blank JPEG frame of the
+    /// reader's size. A repeating request shows the blank preview and reports no frames.
+    /// </summary>
     public class CameraCaptureSession : Java.Lang.Object
     {
-        public int Capture(CaptureRequest oRequest, CaptureCallback oListener, Handler oHandler) => throw new CameraAccessException("CAMERA_DISCONNECTED");
-        public int SetRepeatingRequest(CaptureRequest oRequest, CaptureCallback oListener, Handler oHandler) => throw new CameraAccessException("CAMERA_DISCONNECTED");
-        public void StopRepeating() { }
-        public void Close() { }
+        private readonly CameraDevice m_oDevice;
+        private bool m_bClosed;
+        internal CameraCaptureSession(CameraDevice oDevice) { m_oDevice = oDevice; }
+        public CaptureRequest RepeatingRequest { get; private set; }
+        public int Capture(CaptureRequest oRequest, CaptureCallback oListener, Handler oHandler)
+        {
+            if (m_bClosed || m_oDevice.IsClosed) throw new CameraAccessException("CAMERA_DISCONNECTED");
+            int nAfTrigger = oRequest.GetInt(CaptureRequest.ControlAfTrigger);
+            TotalCaptureResult oResult = new TotalCaptureResult();
+            oResult.Set(CaptureResult.ControlAfState, new Java.Lang.Integer(nAfTrigger == 1 ? 4 : nAfTrigger == 2 ? 0 : 2));
+            oResult.Set(CaptureResult.ControlAeState, new Java.Lang.Integer(2));
+            foreach (Android.Media.ImageReader oReader in oRequest.m_aTargets.Select(o => o.Reader).Where(o => o != null)) oReader.Capture();
+            if (oListener != null) CameraDevice.Post(oHandler, () => oListener.OnCaptureCompleted(this, oRequest, oResult));
+            return 0;
+        }
+        public int SetRepeatingRequest(CaptureRequest oRequest, CaptureCallback oListener, Handler oHandler)
+        {
+            if (m_bClosed || m_oDevice.IsClosed) throw new CameraAccessException("CAMERA_DISCONNECTED");
+            RepeatingRequest = oRequest;
+            return 0;
+        }
+        public void StopRepeating() => RepeatingRequest = null;
+        public void Close() => m_bClosed = true;
         public abstract class StateCallback : Java.Lang.Object
         {
             public abstract void OnConfigured(CameraCaptureSession session);
@@ -258,12 +315,22 @@ namespace Android.Hardware.Camera2
         public static Key JpegOrientation { get; } = new Key("android.jpeg.orientation");
         internal readonly Dictionary<string, Java.Lang.Object> m_aValues = new Dictionary<string, Java.Lang.Object>();
         internal readonly List<Android.Views.Surface> m_aTargets = new List<Android.Views.Surface>();
+        public CameraTemplate Template { get; private set; }
+        internal int GetInt(Key oKey) => m_aValues.TryGetValue(oKey.Name, out Java.Lang.Object o) && o is Java.Lang.Integer n ? n.IntValue() : 0;
+        /// <summary>A request's settings and targets; each Build gives a request of them as they are then.</summary>
         public class Builder : Java.Lang.Object
         {
             private readonly CaptureRequest m_o = new CaptureRequest();
+            internal Builder(CameraTemplate eTemplate) { m_o.Template = eTemplate; }
             public void AddTarget(Android.Views.Surface oSurface) => m_o.m_aTargets.Add(oSurface);
             public void Set(Key oKey, Java.Lang.Object oValue) => m_o.m_aValues[oKey.Name] = oValue;
-            public CaptureRequest Build() => m_o;
+            public CaptureRequest Build()
+            {
+                CaptureRequest o = new CaptureRequest { Template = m_o.Template };
+                foreach (KeyValuePair<string, Java.Lang.Object> oValue in m_o.m_aValues) o.m_aValues[oValue.Key] = oValue.Value;
+                o.m_aTargets.AddRange(m_o.m_aTargets);
+                return o;
+            }
         }
     }
 
@@ -273,6 +340,7 @@ namespace Android.Hardware.Camera2
         public static Key ControlAeState { get; } = new Key("android.control.aeState");
         public static Key ControlAfState { get; } = new Key("android.control.afState");
         private readonly Dictionary<string, Java.Lang.Object> m_aValues = new Dictionary<string, Java.Lang.Object>();
+        internal void Set(Key oKey, Java.Lang.Object oValue) => m_aValues[oKey.Name] = oValue;
         public Java.Lang.Object Get(Key oKey) => m_aValues.TryGetValue(oKey.Name, out Java.Lang.Object o) ? o : null;
     }
 
@@ -333,19 +401,39 @@ namespace Android.Media
 
     public enum ImageFormatType { Jpeg = 256 }
 
-    /// <summary>Images of a camera stream: none come on this host (no camera).</summary>
+    /// <summary>The images a camera captures into the reader's surface, JPEG frames of the reader's size; the listener is told of each on its handler.</summary>
     public class ImageReader : Java.Lang.Object
     {
         public interface IOnImageAvailableListener { void OnImageAvailable(ImageReader reader); }
         private readonly Queue<Image> m_aImages = new Queue<Image>();
-        private ImageReader(int nWidth, int nHeight) { Width = nWidth; Height = nHeight; Surface = new Android.Views.Surface(null); }
+        private IOnImageAvailableListener m_oListener;
+        private Handler m_oHandler;
+        private ImageReader(int nWidth, int nHeight) { Width = nWidth; Height = nHeight; Surface = new Android.Views.Surface(null) { Reader = this }; }
         public int Width { get; }
         public int Height { get; }
         public Android.Views.Surface Surface { get; }
         public static ImageReader NewInstance(int nWidth, int nHeight, ImageFormatType eFormat, int nMaxImages) => new ImageReader(nWidth, nHeight);
-        public void SetOnImageAvailableListener(IOnImageAvailableListener oListener, Handler oHandler) { }
+        public void SetOnImageAvailableListener(IOnImageAvailableListener oListener, Handler oHandler)
+        {
+            m_oListener = oListener;
+            m_oHandler = oHandler ?? new Handler(Looper.MyLooper() ?? Looper.MainLooper);
+        }
         public Image AcquireNextImage() { lock (m_aImages) return m_aImages.Count > 0 ? m_aImages.Dequeue() : null; }
-        public void Close() { }
+        public void Close() { lock (m_aImages) m_aImages.Clear(); }
+
+        /// <summary>A blank (black) frame of the reader's size, as a JPEG, for a still capture.</summary>
+        internal void Capture()
+        {
+            byte[] aJpeg;
+            using (SkiaSharp.SKBitmap oFrame = new SkiaSharp.SKBitmap(Width, Height))
+            {
+                oFrame.Erase(SkiaSharp.SKColors.Black);
+                using (SkiaSharp.SKData oData = oFrame.Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 95)) aJpeg = oData.ToArray();
+            }
+            lock (m_aImages) m_aImages.Enqueue(new Image(new Image.Plane(aJpeg)));
+            IOnImageAvailableListener oListener = m_oListener;
+            if (oListener != null) m_oHandler.Post(() => oListener.OnImageAvailable(this));
+        }
     }
 
     public class SoundPool : Java.Lang.Object { }

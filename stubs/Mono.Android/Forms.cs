@@ -5,8 +5,11 @@
 // registers the system resources and the [assembly: ExportRenderer] and [assembly: Dependency]
 // attributes of the loaded assemblies. LoadApplication sets Application.Current and shows its
 // MainPage: the registered renderer of each element of the page is created and given its element
-// (OnElementChanged), as Android does. The platform's own renderers (Button, Label, Image, Picker,
-// ListView) are registered by this assembly, as Xamarin.Forms' Android assembly does.
+// (OnElementChanged), as Android does; the page is laid out at the display's size (in dp) and each
+// renderer's view at its element's bounds (in px, window coordinates), again whenever they change.
+// The platform's own renderers (Button, Label, Image, Picker, ListView) are registered by this
+// assembly, as Xamarin.Forms' Android assembly does. Device.OpenUri and Launcher.OpenAsync start a
+// VIEW intent, as on Android (recorded in Android.Content.Intent.StartedIntents).
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -109,8 +112,11 @@ namespace Xamarin.Forms
             return oResponse.IsSuccessStatusCode ? await oResponse.Content.ReadAsStreamAsync(oCancel).ConfigureAwait(false) : null;
         }
         public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException("No isolated storage on this host.");
-        /// <summary>No other app (browser) is installed on this host.</summary>
-        public void OpenUriAction(Uri oUri) { }
+        /// <summary>Views the URI in the app that takes it (the browser), as Xamarin.Forms' Android platform does.</summary>
+        public void OpenUriAction(Uri oUri)
+        {
+            Forms.Context.StartActivity(new Intent(Intent.ActionView, Android.Net.Uri.Parse(oUri.ToString())).SetFlags(ActivityFlags.NewTask));
+        }
         public void StartTimer(TimeSpan oInterval, Func<bool> oCallback)
         {
             Timer oTimer = null;
@@ -205,6 +211,13 @@ namespace Xamarin.Forms.Platform.Android
             if (disposing && Control != null) { RemoveView(Control); Control.Dispose(); Control = null; }
             base.Dispose(disposing);
         }
+        /// <summary>The native control fills the renderer.</summary>
+        protected override void OnLayout(bool changed, int l, int t, int r, int b)
+        {
+            if (Control == null) return;
+            Control.Measure(MeasureSpec.MakeMeasureSpec(r - l, global::Android.Views.MeasureSpecMode.Exactly), MeasureSpec.MakeMeasureSpec(b - t, global::Android.Views.MeasureSpecMode.Exactly));
+            Control.Layout(0, 0, r - l, b - t);
+        }
     }
 
     public class ButtonRenderer : ViewRenderer<Button, global::Android.Widget.Button>
@@ -265,16 +278,80 @@ namespace Xamarin.Forms.Platform.Android
 
     public abstract class PlatformEffect : PlatformEffect<global::Android.Views.ViewGroup, AView> { }
 
-    /// <summary>Shows pages: creates the registered renderer of each element of the page shown.</summary>
+    /// <summary>Shows pages: creates the registered renderer of each element of the page shown, and lays them out.</summary>
     public static class Platform
     {
         internal static readonly ConditionalWeakTable<VisualElement, IVisualElementRenderer> Renderers = new ConditionalWeakTable<VisualElement, IVisualElementRenderer>();
+        private static readonly ConditionalWeakTable<VisualElement, object> g_aTracked = new ConditionalWeakTable<VisualElement, object>();
+        private static Page g_oShown;
+        private static int g_nLayoutPosted;
+
+        /// <summary>Shows the page: renders it and lays it out on the main looper.</summary>
+        internal static void Show(Page oPage, Context oContext)
+        {
+            Render(oPage, oContext);
+            g_oShown = oPage;
+            RequestLayout();
+        }
+
+        private static void RequestLayout()
+        {
+            if (Interlocked.Exchange(ref g_nLayoutPosted, 1) == 0) Looper.MainLooper.Post(LayoutShown);
+        }
+
+        /// <summary>
+        /// Lays the shown page out at the display's size in dp (Forms' Width and Height), then each
+        /// rendered element's view at the element's bounds in px, in window coordinates.
+        /// </summary>
+        private static void LayoutShown()
+        {
+            g_nLayoutPosted = 0;
+            Page oPage = g_oShown;
+            if (oPage == null) return;
+            try
+            {
+                global::Android.Util.DisplayMetrics oMetrics = global::Android.App.Application.Context.Resources.DisplayMetrics;
+                Rectangle oBounds = new Rectangle(0, 0, oMetrics.WidthPixels / oMetrics.Density, oMetrics.HeightPixels / oMetrics.Density);
+                if (oPage.Bounds != oBounds) oPage.Layout(oBounds);
+                LayoutViews(oPage, 0, 0, oMetrics.Density);
+            }
+            catch (Exception oEx)
+            {
+                global::Android.Util.Log.Error("Platform", "Layout of " + oPage.GetType().Name + ": " + oEx);
+            }
+        }
+
+        private static void LayoutViews(Element oElement, double x, double y, float dDensity)
+        {
+            if (oElement is VisualElement oVisual && !(oElement is Page))
+            {
+                x += oVisual.X;
+                y += oVisual.Y;
+                AView oView = GetRenderer(oVisual)?.View;
+                if (oView != null && oVisual.Width >= 0 && oVisual.Height >= 0)
+                {
+                    int l = (int)Math.Round(x * dDensity), t = (int)Math.Round(y * dDensity);
+                    int r = (int)Math.Round((x + oVisual.Width) * dDensity), b = (int)Math.Round((y + oVisual.Height) * dDensity);
+                    oView.Measure(AView.MeasureSpec.MakeMeasureSpec(r - l, global::Android.Views.MeasureSpecMode.Exactly), AView.MeasureSpec.MakeMeasureSpec(b - t, global::Android.Views.MeasureSpecMode.Exactly));
+                    oView.Layout(l, t, r, b);
+                }
+            }
+            foreach (Element oChild in ((IElementController)oElement).LogicalChildren.ToList()) LayoutViews(oChild, x, y, dDensity);
+        }
 
         public static IVisualElementRenderer GetRenderer(VisualElement oElement) => Renderers.TryGetValue(oElement, out IVisualElementRenderer o) ? o : null;
 
         /// <summary>Renders the element and its logical descendants; elements already rendered keep theirs.</summary>
         public static void Render(Element oElement, Context oContext)
         {
+            if (oElement is VisualElement oTrack && !g_aTracked.TryGetValue(oTrack, out _))
+            {
+                g_aTracked.Add(oTrack, null);
+                oTrack.PropertyChanged += (s, e) =>
+                {
+                    if (e.PropertyName == nameof(VisualElement.X) || e.PropertyName == nameof(VisualElement.Y) || e.PropertyName == nameof(VisualElement.Width) || e.PropertyName == nameof(VisualElement.Height)) RequestLayout();
+                };
+            }
             if (oElement is VisualElement oVisual && GetRenderer(oVisual) == null)
             {
                 oVisual.IsPlatformEnabled = true;
@@ -310,7 +387,7 @@ namespace Xamarin.Forms.Platform.Android
         {
             Page oPage = m_oApplication?.MainPage;
             if (oPage == null) return;
-            Platform.Render(oPage, this);
+            Platform.Show(oPage, this);
             oPage.DescendantAdded -= OnDescendantAdded;
             oPage.DescendantAdded += OnDescendantAdded;
         }
@@ -367,8 +444,13 @@ namespace Xamarin.Essentials
 
     public static class Launcher
     {
-        /// <summary>No other app (browser) is installed on this host: nothing opens.</summary>
-        public static Task<bool> OpenAsync(Uri oUri) => Task.FromResult(false);
+        /// <summary>Views the URI in the app that takes it (the browser), as Xamarin.Essentials does on Android.</summary>
+        public static Task<bool> OpenAsync(Uri oUri)
+        {
+            Intent oIntent = new Intent(Intent.ActionView, Android.Net.Uri.Parse(oUri.OriginalString)).SetFlags(ActivityFlags.ClearTop | ActivityFlags.NewTask);
+            Android.App.Application.Context.StartActivity(oIntent);
+            return Task.FromResult(true);
+        }
     }
 
     public readonly struct CompassData

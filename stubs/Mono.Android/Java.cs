@@ -70,6 +70,14 @@ namespace Java.Lang
     {
         public UnsupportedOperationException(string szMessage) : base(szMessage) { }
     }
+    public class IllegalArgumentException : RuntimeException
+    {
+        public IllegalArgumentException(string szMessage) : base(szMessage) { }
+    }
+    public class IllegalStateException : RuntimeException
+    {
+        public IllegalStateException(string szMessage) : base(szMessage) { }
+    }
 
     public sealed class String : Object, ICharSequence
     {

@@ -1,8 +1,11 @@
 // Stand-in for Mono.Android's view system: Android.Views (+ Autofill, InputMethods), Android.Widget
-// and Android.Webkit. Views keep their properties and measure themselves (TextView as fixed-pitch
-// text, see Paint.GetTextBounds); a window's decor view has the display's size. A WebView records
-// its URL, evaluated scripts and JS interfaces, and tells its clients a page has finished as Android
-// does, on the main looper.
+// and Android.Webkit. Views keep their properties, measure themselves (TextView with the host's
+// fonts) and are laid out as Android lays them out: a window's decor view has the display's size,
+// and a view added to it is measured and laid out on the main looper (FrameLayout, LinearLayout
+// with weights). Views draw their backgrounds and children. A TextureView's surface becomes
+// available once it is laid out in a window. A WebView renders no web content: it records its URL,
+// evaluated scripts and JS interfaces, and tells its clients a page has finished as Android does,
+// on the main looper; a PixelCopy of the window gives its blank (white) page.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -51,6 +54,8 @@ namespace Android.Views
     {
         public Surface(SurfaceTexture oTexture) { Texture = oTexture; }
         public SurfaceTexture Texture { get; }
+        /// <summary>The image reader whose surface this is, or null.</summary>
+        internal Android.Media.ImageReader Reader { get; set; }
     }
 
     public class MotionEvent : Java.Lang.Object
@@ -103,6 +108,7 @@ namespace Android.Views
         public int MeasuredWidth { get; private set; }
         public int MeasuredHeight { get; private set; }
         public ViewGroup Parent { get; internal set; }
+        public bool IsAttachedToWindow { get; private set; }
         public View RootView => Parent == null ? this : Parent.RootView;
         public Handler Handler => new Handler(Looper.MainLooper);
         public bool DrawingCacheEnabled { get; set; }
@@ -127,13 +133,41 @@ namespace Android.Views
             }
         }
         protected virtual void OnMeasure(int nWidthSpec, int nHeightSpec) => SetMeasuredDimension(DefaultSize(0, nWidthSpec), DefaultSize(0, nHeightSpec));
-        public void Layout(int l, int t, int r, int b) { Left = l; Top = t; Width = r - l; Height = b - t; }
-        public void Draw(Canvas oCanvas) { Background?.Draw(oCanvas); OnDraw(oCanvas); }
+        /// <summary>Places the view (in its parent's coordinates) and lays out its content.</summary>
+        public void Layout(int l, int t, int r, int b)
+        {
+            bool bChanged = l != Left || t != Top || r - l != Width || b - t != Height;
+            Left = l; Top = t; Width = r - l; Height = b - t;
+            OnLayout(bChanged, l, t, r, b);
+            OnLaidOut(bChanged);
+        }
+        protected virtual void OnLayout(bool changed, int left, int top, int right, int bottom) { }
+        internal virtual void OnLaidOut(bool bChanged) { }
+        /// <summary>Asks for a layout pass of the window the view is in (on the main looper).</summary>
+        public void RequestLayout() => (RootView as Android.Widget.FrameLayout)?.Window?.PostLayout();
+        /// <summary>Draws the background in the view's bounds, the content, then the children.</summary>
+        public void Draw(Canvas oCanvas)
+        {
+            if (Background != null)
+            {
+                Background.SetBounds(0, 0, Width, Height);
+                Background.Draw(oCanvas);
+            }
+            OnDraw(oCanvas);
+            DispatchDraw(oCanvas);
+        }
         protected virtual void OnDraw(Canvas oCanvas) { }
+        internal virtual void DispatchDraw(Canvas oCanvas) { }
         public void Invalidate() { }
         public void PostInvalidate() { }
         protected virtual void OnAttachedToWindow() { }
-        internal void Attach() => OnAttachedToWindow();
+        /// <summary>The view and its children are now in a window.</summary>
+        internal virtual void Attach()
+        {
+            IsAttachedToWindow = true;
+            OnAttachedToWindow();
+        }
+        internal virtual void Detach() => IsAttachedToWindow = false;
         public virtual bool OnTouchEvent(MotionEvent oEvent) => false;
         /// <summary>No key listener is set on this host's views: the event is not handled.</summary>
         public virtual bool DispatchKeyEvent(KeyEvent oEvent) => false;
@@ -171,28 +205,86 @@ namespace Android.Views
         private readonly List<View> m_aChildren = new List<View>();
         public int ChildCount => m_aChildren.Count;
         public View GetChildAt(int n) => m_aChildren[n];
-        public void AddView(View oChild) { m_aChildren.Add(oChild); oChild.Parent = this; oChild.Attach(); }
+        /// <summary>Adds the child; in a window, it is attached and the window is laid out again.</summary>
+        public void AddView(View oChild)
+        {
+            m_aChildren.Add(oChild);
+            oChild.Parent = this;
+            if (IsAttachedToWindow) oChild.Attach();
+            RequestLayout();
+        }
         public void AddView(View oChild, LayoutParams oParams) { oChild.LayoutParameters = oParams; AddView(oChild); }
-        public void RemoveView(View oChild) { m_aChildren.Remove(oChild); oChild.Parent = null; }
+        public void RemoveView(View oChild)
+        {
+            if (!m_aChildren.Remove(oChild)) return;
+            oChild.Parent = null;
+            oChild.Detach();
+            RequestLayout();
+        }
         internal override View FindViewTraversal(int nId) => Id == nId ? this : m_aChildren.Select(o => o.FindViewTraversal(nId)).FirstOrDefault(o => o != null);
+        internal override void Attach()
+        {
+            base.Attach();
+            foreach (View o in m_aChildren.ToList()) o.Attach();
+        }
+        internal override void Detach()
+        {
+            base.Detach();
+            foreach (View o in m_aChildren.ToList()) o.Detach();
+        }
+        internal override void DispatchDraw(Canvas oCanvas)
+        {
+            foreach (View o in m_aChildren.ToList())
+            {
+                oCanvas.Save();
+                oCanvas.Translate(o.Left, o.Top);
+                oCanvas.ClipRect(0, 0, o.Width, o.Height);
+                o.Draw(oCanvas);
+                oCanvas.Restore();
+            }
+        }
+
+        /// <summary>The child's measure spec for its layout size within the parent's spec, as Android's ViewGroup gives it.</summary>
+        public static int GetChildMeasureSpec(int nSpec, int nPadding, int nChildDimension)
+        {
+            int nSize = Math.Max(0, MeasureSpec.GetSize(nSpec) - nPadding);
+            MeasureSpecMode eMode = MeasureSpec.GetMode(nSpec);
+            if (nChildDimension >= 0) return MeasureSpec.MakeMeasureSpec(nChildDimension, MeasureSpecMode.Exactly);
+            if (eMode == MeasureSpecMode.Unspecified) return MeasureSpec.MakeMeasureSpec(0, MeasureSpecMode.Unspecified);
+            return MeasureSpec.MakeMeasureSpec(nSize, nChildDimension == LayoutParams.MatchParent && eMode == MeasureSpecMode.Exactly ? MeasureSpecMode.Exactly : MeasureSpecMode.AtMost);
+        }
     }
 
     internal class ColorDrawable : Drawable
     {
         public ColorDrawable(Color oColor) { Color = oColor; }
         public Color Color { get; }
+        public override void Draw(Canvas oCanvas) => oCanvas.DrawRect(Bounds, new Paint { Color = Color });
     }
 
-    /// <summary>The activity's window; its decor view has the display's size.</summary>
+    /// <summary>The activity's window: its decor view has the display's size and is laid out again, on the main looper, when its views change.</summary>
     public class Window : Java.Lang.Object
     {
+        private int m_nLayoutPosted;
         public Window(Context oContext)
         {
-            DecorView = new Android.Widget.FrameLayout(oContext);
-            var oMetrics = oContext.Resources.DisplayMetrics;
-            DecorView.Layout(0, 0, oMetrics.WidthPixels, oMetrics.HeightPixels);
+            var oDecor = new Android.Widget.FrameLayout(oContext) { Window = this };
+            DecorView = oDecor;
+            oDecor.Attach();
+            LayoutDecor();
         }
         public View DecorView { get; }
+        internal void PostLayout()
+        {
+            if (System.Threading.Interlocked.Exchange(ref m_nLayoutPosted, 1) == 0) Looper.MainLooper.Post(LayoutDecor);
+        }
+        private void LayoutDecor()
+        {
+            m_nLayoutPosted = 0;
+            DisplayMetrics oMetrics = DecorView.Resources.DisplayMetrics;
+            DecorView.Measure(View.MeasureSpec.MakeMeasureSpec(oMetrics.WidthPixels, MeasureSpecMode.Exactly), View.MeasureSpec.MakeMeasureSpec(oMetrics.HeightPixels, MeasureSpecMode.Exactly));
+            DecorView.Layout(0, 0, oMetrics.WidthPixels, oMetrics.HeightPixels);
+        }
         public Drawable BackgroundDrawable { get; private set; }
         public SoftInput SoftInputMode { get; private set; }
         public void SetBackgroundDrawable(Drawable o) => BackgroundDrawable = o;
@@ -204,10 +296,14 @@ namespace Android.Views
         public const int Success = 0;
         public const int ErrorSourceNoData = 3;
         public interface IOnPixelCopyFinishedListener { void OnPixelCopyFinished(int copyResult); }
-        /// <summary>Copies a window's pixels: this host composes no window, so the copy finds no data.</summary>
+        /// <summary>
+        /// Copies the window's pixels of the rectangle into the bitmap, then tells the listener on the
+        /// handler. Web views cover the window and no web content is rendered: the copy is their blank page, white.
+        /// </summary>
         public static void Request(Window oSource, Rect oSrcRect, Bitmap oDest, IOnPixelCopyFinishedListener oListener, Handler oHandler)
         {
-            oHandler.Post(() => oListener.OnPixelCopyFinished(ErrorSourceNoData));
+            oDest.EraseColor(Color.White);
+            oHandler.Post(() => oListener.OnPixelCopyFinished(Success));
         }
     }
 
@@ -222,11 +318,34 @@ namespace Android.Views
             void OnSurfaceTextureUpdated(SurfaceTexture surface);
         }
         public ISurfaceTextureListener SurfaceTextureListener { get; set; }
-        /// <summary>No camera or compositor on this host: the surface never becomes available.</summary>
         public bool IsAvailable => SurfaceTexture != null;
         public SurfaceTexture SurfaceTexture { get; private set; }
         public Matrix Transform { get; private set; }
         public void SetTransform(Matrix o) => Transform = o;
+        /// <summary>
+        /// Laid out in a window with a size, the view gets its surface, and the listener is told on
+        /// the main looper (available, then size changed on a new size), as Android does when it draws the view.
+        /// </summary>
+        internal override void OnLaidOut(bool bChanged)
+        {
+            if (!IsAttachedToWindow || Width <= 0 || Height <= 0 || (SurfaceTexture != null && !bChanged)) return;
+            int nWidth = Width, nHeight = Height;
+            bool bNew = SurfaceTexture == null;
+            SurfaceTexture oTexture = SurfaceTexture ?? (SurfaceTexture = new SurfaceTexture());
+            if (bNew) oTexture.SetDefaultBufferSize(nWidth, nHeight);
+            Looper.MainLooper.Post(() =>
+            {
+                if (bNew) SurfaceTextureListener?.OnSurfaceTextureAvailable(oTexture, nWidth, nHeight);
+                else SurfaceTextureListener?.OnSurfaceTextureSizeChanged(oTexture, nWidth, nHeight);
+            });
+        }
+        internal override void Detach()
+        {
+            base.Detach();
+            SurfaceTexture oTexture = SurfaceTexture;
+            SurfaceTexture = null;
+            if (oTexture != null) SurfaceTextureListener?.OnSurfaceTextureDestroyed(oTexture);
+        }
     }
 }
 
@@ -268,9 +387,12 @@ namespace Android.Widget
 {
     using Android.Views;
 
+    /// <summary>Children stacked at its top left, each at its layout size (by default the frame's).</summary>
     public class FrameLayout : ViewGroup
     {
         public FrameLayout(Context oContext) : base(oContext) { }
+        /// <summary>The window whose decor view this is, or null.</summary>
+        internal Window Window { get; set; }
         /// <summary>As big as its biggest child.</summary>
         protected override void OnMeasure(int nWidthSpec, int nHeightSpec)
         {
@@ -278,14 +400,24 @@ namespace Android.Widget
             for (int i = 0; i < ChildCount; i++)
             {
                 View oChild = GetChildAt(i);
-                oChild.Measure(nWidthSpec, nHeightSpec);
+                ViewGroup.LayoutParams oParams = oChild.LayoutParameters ?? new ViewGroup.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
+                oChild.Measure(GetChildMeasureSpec(nWidthSpec, PaddingLeft + PaddingRight, oParams.Width), GetChildMeasureSpec(nHeightSpec, PaddingTop + PaddingBottom, oParams.Height));
                 nWidth = Math.Max(nWidth, oChild.MeasuredWidth);
                 nHeight = Math.Max(nHeight, oChild.MeasuredHeight);
             }
-            SetMeasuredDimension(DefaultSize(nWidth, nWidthSpec), DefaultSize(nHeight, nHeightSpec));
+            SetMeasuredDimension(DefaultSize(nWidth + PaddingLeft + PaddingRight, nWidthSpec), DefaultSize(nHeight + PaddingTop + PaddingBottom, nHeightSpec));
+        }
+        protected override void OnLayout(bool changed, int left, int top, int right, int bottom)
+        {
+            for (int i = 0; i < ChildCount; i++)
+            {
+                View oChild = GetChildAt(i);
+                oChild.Layout(PaddingLeft, PaddingTop, PaddingLeft + oChild.MeasuredWidth, PaddingTop + oChild.MeasuredHeight);
+            }
         }
     }
 
+    /// <summary>Children in a row or a column, each at its layout size; the space left is shared by weight.</summary>
     public class LinearLayout : ViewGroup
     {
         public LinearLayout(Context oContext) : base(oContext) { }
@@ -298,6 +430,60 @@ namespace Android.Widget
             public LayoutParams(int nWidth, int nHeight, float dWeight) : base(nWidth, nHeight) { Weight = dWeight; }
             public float Weight { get; set; }
         }
+
+        protected override void OnMeasure(int nWidthSpec, int nHeightSpec)
+        {
+            bool bVertical = Orientation == Orientation.Vertical;
+            int nMainSpec = bVertical ? nHeightSpec : nWidthSpec, nCrossSpec = bVertical ? nWidthSpec : nHeightSpec;
+            int nMainPadding = bVertical ? PaddingTop + PaddingBottom : PaddingLeft + PaddingRight, nCrossPadding = bVertical ? PaddingLeft + PaddingRight : PaddingTop + PaddingBottom;
+            int nTotal = 0, nCross = 0;
+            float dWeights = 0;
+            var aChildren = Enumerable.Range(0, ChildCount).Select(GetChildAt).ToList();
+            (int, int, float) Params(View o)
+            {
+                ViewGroup.LayoutParams p = o.LayoutParameters ?? new ViewGroup.LayoutParams(bVertical ? ViewGroup.LayoutParams.MatchParent : ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
+                return (bVertical ? p.Height : p.Width, bVertical ? p.Width : p.Height, (p as LayoutParams)?.Weight ?? 0);
+            }
+            void MeasureChild(View o, int nMain, int nCrossSize)
+            {
+                if (bVertical) o.Measure(nCrossSize, nMain); else o.Measure(nMain, nCrossSize);
+            }
+            foreach (View o in aChildren)
+            {
+                (int nMain, int nCrossDim, float dWeight) = Params(o);
+                dWeights += dWeight;
+                if (dWeight > 0 && nMain == 0) continue;
+                MeasureChild(o, GetChildMeasureSpec(nMainSpec, nMainPadding + nTotal, nMain), GetChildMeasureSpec(nCrossSpec, nCrossPadding, nCrossDim));
+                nTotal += bVertical ? o.MeasuredHeight : o.MeasuredWidth;
+            }
+            int nSpace = MeasureSpec.GetSize(nMainSpec) - nMainPadding - nTotal;
+            if (dWeights > 0 && MeasureSpec.GetMode(nMainSpec) != MeasureSpecMode.Unspecified)
+            {
+                foreach (View o in aChildren)
+                {
+                    (int nMain, int nCrossDim, float dWeight) = Params(o);
+                    if (dWeight <= 0) continue;
+                    int nShare = (int)(Math.Max(0, nSpace) * dWeight / dWeights);
+                    int nSize = (nMain == 0 ? 0 : bVertical ? o.MeasuredHeight : o.MeasuredWidth) + nShare;
+                    MeasureChild(o, MeasureSpec.MakeMeasureSpec(nSize, MeasureSpecMode.Exactly), GetChildMeasureSpec(nCrossSpec, nCrossPadding, nCrossDim));
+                    nTotal += nShare;
+                }
+            }
+            foreach (View o in aChildren) nCross = Math.Max(nCross, bVertical ? o.MeasuredWidth : o.MeasuredHeight);
+            int nMainSize = DefaultSize(nTotal + nMainPadding, nMainSpec), nCrossSize = DefaultSize(nCross + nCrossPadding, nCrossSpec);
+            if (bVertical) SetMeasuredDimension(nCrossSize, nMainSize); else SetMeasuredDimension(nMainSize, nCrossSize);
+        }
+
+        protected override void OnLayout(bool changed, int left, int top, int right, int bottom)
+        {
+            int x = PaddingLeft, y = PaddingTop;
+            for (int i = 0; i < ChildCount; i++)
+            {
+                View oChild = GetChildAt(i);
+                oChild.Layout(x, y, x + oChild.MeasuredWidth, y + oChild.MeasuredHeight);
+                if (Orientation == Orientation.Vertical) y += oChild.MeasuredHeight; else x += oChild.MeasuredWidth;
+            }
+        }
     }
 
     public enum Orientation { Horizontal = 0, Vertical = 1 }
@@ -305,10 +491,11 @@ namespace Android.Widget
     public class TextView : View
     {
         public enum BufferType { Normal }
-        public TextView(Context oContext) : base(oContext) { }
+        /// <summary>Text of Android's default size, 14sp.</summary>
+        public TextView(Context oContext) : base(oContext) { TextSize = 14 * Resources.DisplayMetrics.Density; }
         public string Text { get; set; } = "";
         public Typeface Typeface { get; set; }
-        public float TextSize { get; private set; } = 14;
+        public float TextSize { get; private set; }
         public bool AllCaps { get; private set; }
         public Android.Content.Res.ColorStateList TextColors { get; private set; }
         public void SetText(string sz, BufferType eType) => Text = sz ?? "";
@@ -316,15 +503,14 @@ namespace Android.Widget
         public void SetAllCaps(bool b) => AllCaps = b;
         public void SetTextColor(Color o) => TextColors = new Android.Content.Res.ColorStateList(new[] { new int[0] }, new int[] { o });
         public void SetTextColor(Android.Content.Res.ColorStateList o) => TextColors = o;
-        /// <summary>Lines of fixed-pitch cells, wrapped at the width the spec allows.</summary>
+        /// <summary>The text in its typeface and size, wrapped at the width the spec allows.</summary>
         protected override void OnMeasure(int nWidthSpec, int nHeightSpec)
         {
-            float dCell = 0.6f * TextSize, dLine = 1.17f * TextSize;
-            int nLongest = Text.Split('\n').Max(sz => sz.Length);
-            int nWidth = DefaultSize((int)Math.Ceiling(nLongest * dCell) + PaddingLeft + PaddingRight, nWidthSpec);
-            int nPerLine = Math.Max(1, (int)((nWidth - PaddingLeft - PaddingRight) / dCell));
-            int nLines = Text.Split('\n').Sum(sz => Math.Max(1, (sz.Length + nPerLine - 1) / nPerLine));
-            SetMeasuredDimension(nWidth, DefaultSize((int)Math.Ceiling(nLines * dLine) + PaddingTop + PaddingBottom, nHeightSpec));
+            Android.Text.TextPaint oPaint = new Android.Text.TextPaint { TextSize = TextSize, Typeface = Typeface };
+            int nLongest = (int)Math.Ceiling(Text.Split('\n').Max(sz => oPaint.MeasureText(sz)));
+            int nWidth = DefaultSize(nLongest + PaddingLeft + PaddingRight, nWidthSpec);
+            var oLayout = new Android.Text.StaticLayout(Text, oPaint, Math.Max(1, nWidth - PaddingLeft - PaddingRight), Android.Text.Layout.Alignment.AlignNormal, 1, 0, true);
+            SetMeasuredDimension(nWidth, DefaultSize(oLayout.Height + PaddingTop + PaddingBottom, nHeightSpec));
         }
     }
 
@@ -333,6 +519,12 @@ namespace Android.Widget
     {
         public Button(Context oContext) : base(oContext) { }
         public event EventHandler Click;
+        /// <summary>A tap: the click listeners are told.</summary>
+        public bool PerformClick()
+        {
+            Click?.Invoke(this, EventArgs.Empty);
+            return Click != null;
+        }
     }
     public class ImageView : View { public ImageView(Context oContext) : base(oContext) { } }
     public class ListView : ViewGroup { public ListView(Context oContext) : base(oContext) { } }
