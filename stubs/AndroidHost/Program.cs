@@ -20,6 +20,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Android.OS;
 using PointManVS.Droid;
@@ -44,7 +45,7 @@ namespace AndroidHost
             Console.WriteLine("Data folder: " + System.Environment.GetEnvironmentVariable("POINTMAN_DATA"));
 
             Start(oPage => Console.WriteLine("Page shown: " + oPage.GetType().FullName + " \"" + oPage.Title + "\""));
-            Android.Content.Intent.Started += o => Console.WriteLine("Intent started: " + o
+            Android.Content.Intent.Started += o => Console.WriteLine("Intent started: " + Regex.Replace(o.ToString(), @"\s*\n\s*", " ")
                 + (o.HandledBy == null ? " (no installed app takes it)" : " -> " + o.HandledBy.FlattenToShortString()));
             string szLine;
             while ((szLine = Console.ReadLine()) != null)
