@@ -81,8 +81,9 @@ namespace PointManServer
         }
 
         /// <summary>
-        /// local/GetServers: "Local" (this server) and one server account on the same base URL
-        /// (db/AppSettings.cs SetServers).
+        /// local/GetServers: "Local" (this server) and two server accounts on the same base URL
+        /// (db/AppSettings.cs SetServers): "TE", and "AWS", whose users (those with "services")
+        /// get a services table at sign-in.
         /// </summary>
         private void OnGetServers(ServerRequest oRequest)
         {
@@ -90,7 +91,8 @@ namespace PointManServer
             {
                 ["servers"] = new JsonArray(
                     new JsonObject { ["name"] = "Local", ["url"] = BaseUrl },
-                    new JsonObject { ["name"] = "TE", ["url"] = BaseUrl })
+                    new JsonObject { ["name"] = "TE", ["url"] = BaseUrl },
+                    new JsonObject { ["name"] = "AWS", ["url"] = BaseUrl })
             });
         }
 
@@ -191,8 +193,8 @@ namespace PointManServer
 
         /// <summary>
         /// geo/AuthX (POST {user,password}): a new session for a server user with that password,
-        /// {"sessionId","principal"}; otherwise 401 authError. A user record may later hold a
-        /// "services" table (AWS mode); it is not sent yet.
+        /// {"sessionId","principal"}, and for a user whose record holds "services": true the
+        /// services table as a JSON string (AWS mode, Server.Aws.cs); otherwise 401 authError.
         /// </summary>
         private void OnAuthX(ServerRequest oRequest)
         {
@@ -210,7 +212,12 @@ namespace PointManServer
             oSessions[szSessionID] = new JsonObject { ["user"] = szUser, ["created"] = DateTime.UtcNow.ToString("o") };
             m_oStore.Write(oSessions, "sessions.json");
             oRequest.m_szUser = szUser;
-            oRequest.Json(new JsonObject { ["sessionId"] = szSessionID, ["principal"] = szUser });
+            JsonObject oReply = new JsonObject { ["sessionId"] = szSessionID, ["principal"] = szUser };
+            if (HasServices(szUser))
+            {
+                oReply["services"] = AwsServices().ToJsonString();
+            }
+            oRequest.Json(oReply);
         }
 
         /// <summary>

@@ -45,7 +45,8 @@ namespace PointManServer
         /// <summary>
         /// local (the templates of local mode) and geo/maps (the server account's maps):
         /// {"maps":[{id,uuid,name,description}],"acl":"","geoids":[…]} from the stored map files
-        /// and geoids.json.
+        /// and geoids.json. geo/maps gives the projects (maps naming a data dictionary,
+        /// Server.Aws.cs) to users with a services table and the other maps to the others.
         /// </summary>
         private void OnMapList(ServerRequest oRequest, string szFolder)
         {
@@ -58,6 +59,10 @@ namespace PointManServer
                 foreach (string szFile in aFiles)
                 {
                     JsonNode oMap = m_oStore.Read(szFolder, Path.GetFileName(szFile));
+                    if (szFolder == "maps" && (oMap["dataDictionaryId"] != null) != HasServices(oRequest.m_szUser))
+                    {
+                        continue;
+                    }
                     aMaps.Add(new JsonObject
                     {
                         ["id"] = (string)oMap["id"],
@@ -127,10 +132,15 @@ namespace PointManServer
             ReplyStored(oRequest, "map", "maps", oRequest.Param("mapId") + ".txt");
         }
 
-        /// <summary>geo/layers/{layerId}?MapID: {"id","name","datasourceType","datasources":[{"id"}]}.</summary>
+        /// <summary>
+        /// geo/layers/{layerId}?MapID: {"id","name","datasourceType","datasources":[{"id"}]}. With
+        /// a services table the client names the layer by its uuid (db/AppData.cs GetLayerUrl).
+        /// </summary>
         private void OnGetLayer(ServerRequest oRequest)
         {
-            ReplyStored(oRequest, "layer", "maps", oRequest.Query("MapID"), "layer", oRequest.Param("layerId") + ".txt");
+            string szMapID = oRequest.Query("MapID");
+            string szLayerID = LayerOfUuid(szMapID, oRequest.Param("layerId")) ?? oRequest.Param("layerId");
+            ReplyStored(oRequest, "layer", "maps", szMapID, "layer", szLayerID + ".txt");
         }
 
         /// <summary>geo/tables/{tableId}?mapid: {"bbox":[w,s,e,n],"schema":[{name,type}]}.</summary>

@@ -4,7 +4,8 @@
 // the client calls (shared/gaps/server.md). Renderers behind it get plain answers (a blank tile),
 // its licence route always refuses and its shop sells nothing. The routes live in a table that
 // the partial files fill (Server.Accounts.cs, Server.Maps.cs, Server.Files.cs, Server.Forms.cs,
-// Server.Search.cs, Server.Notifications.cs); a later route is one AddRoute call.
+// Server.Search.cs, Server.Notifications.cs, and the "AWS" mode's Server.Aws.cs and
+// Server.Dictionaries.cs); a later route is one AddRoute call.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -59,6 +60,8 @@ namespace PointManServer
             AddFormRoutes();
             AddSearchRoutes();
             AddNotificationRoutes();
+            AddAwsRoutes();
+            AddDictionaryRoutes();
         }
 
         /// <summary>

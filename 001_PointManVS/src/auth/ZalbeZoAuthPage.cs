@@ -832,6 +832,9 @@ namespace PointManVS.auth
                         // onGetServersComplete.
                         oStore.PutString (AUTH_LAST_SERVER, m_aServers[m_oServerDD.SelectedIndex]);
                         oStore.PutString ("Login_Last", m_szID);
+                        // Kept per server and user, as AppDataLogin reads them at login.
+                        oStore.PutString (AUTH_PRINCIPLE + ZalbeZoAuthData.getServerName(m_szID) + "_" + ZalbeZoAuthData.getUserName(m_szID), oReturn.OptString("principal", ""));
+                        oStore.PutString (AUTH_SERVICES + ZalbeZoAuthData.getServerName(m_szID) + "_" + ZalbeZoAuthData.getUserName(m_szID), oReturn.OptString("services", ""));
                         if (m_oArgs.m_bIsLocalAccount) {//need username for local accounts
                             // The index 0 part is the server and the index 1 part is the username.
                             // This relies on the backslash joining done in OnLoginButtonClicked; a
