@@ -66,7 +66,7 @@ namespace PointManVS.Tests
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
             {
                 ServerAccountJobTests.OpenServerMap(oApp);
-                JsonObject oSettings = OpenSettings(oApp);
+                JsonObject oSettings = SettingsAndExportJobTests.OpenSettings(oApp);
                 oApp.Send("call downloadGeoid [\"" + GEOID + "\", \"9f1b3d5e-7a2c-4e6f-8b0d-1c3e5a7b9d68\"]");
                 oApp.Expect("Script: QuataToAPI.GeoidDlg.onGeoidDownloadComplete(true);");
                 // The page lists the geoids the server gives with its map lists and picks one.
@@ -79,7 +79,7 @@ namespace PointManVS.Tests
                 // Saving set the app's geoid on the downloaded grid (a grid that does not load
                 // stops the save with "Invalid Geoid"); the model itself reads back as "None"
                 // behind the product-feature gate ("geoid"), the list is kept.
-                Assert.Contains("\"geoidid\":\"" + GEOID + "\"", OpenSettings(oApp)["aGeoidModels"].ToJsonString());
+                Assert.Contains("\"geoidid\":\"" + GEOID + "\"", SettingsAndExportJobTests.OpenSettings(oApp)["aGeoidModels"].ToJsonString());
 
                 // No fix reaches the host's GPS from here (its location manager gives only what is
                 // fed to it in its own process; receivers are behind the product-feature gate), so
@@ -115,7 +115,7 @@ namespace PointManVS.Tests
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
             {
                 LocalAccountJobTests.OpenLocalProject(oApp, oServer);
-                OpenSettings(oApp);
+                SettingsAndExportJobTests.OpenSettings(oApp);
                 // Four control points (GPS position and site northing/easting) about 200 m apart,
                 // the third a few centimetres off, on the ring of the calibration feature.
                 string[,] aPoints = { { "-104.9620", "39.7195", "5000.00", "1000.00" }, { "-104.9596", "39.7195", "5000.00", "1205.70" },
@@ -145,19 +145,6 @@ namespace PointManVS.Tests
                 Assert.StartsWith("+proj=helmert ", (string)oStored["Proj_String"]);
                 Assert.All(JsonNode.Parse((string)oStored["Meta_Data"])["pedigrees"].AsArray().Take(4), o => Assert.Matches(@"""CP_Residual"",""\d+(\.\d+)? m""", o.ToJsonString()));
             }
-        }
-
-        /// <summary>Opens settings from the map's menu and returns the settings the page is given.</summary>
-        private static JsonObject OpenSettings(HostSession oApp)
-        {
-            oApp.Tap("ic_slider_btn.png");
-            oApp.Tap("Settings");
-            oApp.Expect("Page shown: PointManVS.SettingsPage");
-            oApp.Expect("settings.html");
-            oApp.Send("call onLoad []");
-            string szScript = oApp.Expect("\"m_oSettings\": ");
-            Utf8JsonReader oReader = new Utf8JsonReader(Encoding.UTF8.GetBytes(szScript.Substring(szScript.IndexOf("\"m_oSettings\": ") + 15)));
-            return JsonNode.Parse(ref oReader).AsObject();
         }
 
         /// <summary>A static method of an internal class of the app's db namespace.</summary>

@@ -16,7 +16,7 @@ namespace PointManVS.Tests
     public class SettingsAndExportJobTests
     {
         /// <summary>Opens settings from the map's menu and returns the settings the page is given.</summary>
-        private static JsonObject OpenSettings(HostSession oApp)
+        internal static JsonObject OpenSettings(HostSession oApp)
         {
             oApp.Tap("ic_slider_btn.png");
             oApp.Tap("Settings");
