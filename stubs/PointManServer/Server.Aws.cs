@@ -248,30 +248,8 @@ namespace PointManServer
             string szFilter = oRequest.Query("cql_filter");
             Match oBox = Regex.Match(szFilter, @"^BBOX\(geom,(.*)\)$");
             Match oIn = Regex.Match(szFilter, @"^IN\('(.*)'\)$");
-            double[] aBox = oBox.Success ? ParseBox(oBox.Groups[1].Value) : null;
-            int nStart;
-            int nCount;
-            int.TryParse(oRequest.Query("startIndex"), out nStart);
-            if (!int.TryParse(oRequest.Query("count"), out nCount))
-            {
-                nCount = int.MaxValue;
-            }
-
-            JsonArray aFound = new JsonArray();
-            int nIndex = 0;
-            foreach (JsonNode oFeature in (JsonArray)oStored["features"])
-            {
-                if ((aBox != null && !InBox(oFeature?["geometry"]?["coordinates"], aBox)) || (oIn.Success && (string)oFeature?["id"] != oIn.Groups[1].Value))
-                {
-                    continue;
-                }
-                if (nIndex >= nStart && aFound.Count < nCount)
-                {
-                    aFound.Add(oFeature.DeepClone());
-                }
-                nIndex++;
-            }
-            oRequest.Json(new JsonObject { ["type"] = "FeatureCollection", ["features"] = aFound });
+            AnswerFeatures(oRequest, (JsonArray)oStored["features"], oBox.Success ? ParseBox(oBox.Groups[1].Value) : null,
+                oIn.Success ? (Func<JsonNode, bool>)(o => (string)o?["id"] == oIn.Groups[1].Value) : null);
         }
 
         /// <summary>

@@ -280,30 +280,7 @@ namespace PointManServer
         {
             string szMapID = oRequest.Param("mapId");
             JsonArray aStored = m_oStore.Read("formdata", szMapID, "predata.json")?["features"] as JsonArray ?? new JsonArray();
-            double[] aBox = ParseBox(oRequest.Query("bbox"));
-            int nStart;
-            int nCount;
-            int.TryParse(oRequest.Query("startIndex"), out nStart);
-            if (!int.TryParse(oRequest.Query("count"), out nCount))
-            {
-                nCount = int.MaxValue;
-            }
-
-            JsonArray aFound = new JsonArray();
-            int nIndex = 0;
-            foreach (JsonNode oFeature in aStored)
-            {
-                if (aBox != null && !InBox(oFeature?["geometry"]?["coordinates"], aBox))
-                {
-                    continue;
-                }
-                if (nIndex >= nStart && aFound.Count < nCount)
-                {
-                    aFound.Add(oFeature.DeepClone());
-                }
-                nIndex++;
-            }
-            oRequest.Json(new JsonObject { ["type"] = "FeatureCollection", ["features"] = aFound });
+            AnswerFeatures(oRequest, aStored, ParseBox(oRequest.Query("bbox")), null);
         }
     }
 }

@@ -227,18 +227,17 @@ namespace PointManServer
                 oRequest.Error(404, "notFound", "No table " + oRequest.Param("table"));
                 return;
             }
-            double[] aBox = null;
-            string[] aBoxParts = oRequest.Query("bbox").Split(',');
-            if (aBoxParts.Length == 4)
-            {
-                aBox = new double[4];
-                for (int i = 0; i < 4; i++)
-                {
-                    aBox[i] = double.Parse(aBoxParts[i], CultureInfo.InvariantCulture);
-                }
-            }
-            int nStart = 0;
-            int nCount = int.MaxValue;
+            AnswerFeatures(oRequest, (JsonArray)oStored["features"], ParseBox(oRequest.Query("bbox")), null);
+        }
+
+        /// <summary>
+        /// Answers the features that meet the box (all without one) and fnKeep (all without one),
+        /// paged by the request's startIndex and count, as a FeatureCollection.
+        /// </summary>
+        private static void AnswerFeatures(ServerRequest oRequest, JsonArray aFeatures, double[] aBox, Func<JsonNode, bool> fnKeep)
+        {
+            int nStart;
+            int nCount;
             int.TryParse(oRequest.Query("startIndex"), out nStart);
             if (!int.TryParse(oRequest.Query("count"), out nCount))
             {
@@ -247,9 +246,9 @@ namespace PointManServer
 
             JsonArray aFound = new JsonArray();
             int nIndex = 0;
-            foreach (JsonNode oFeature in (JsonArray)oStored["features"])
+            foreach (JsonNode oFeature in aFeatures)
             {
-                if (aBox != null && !InBox(oFeature?["geometry"]?["coordinates"], aBox))
+                if ((aBox != null && !InBox(oFeature?["geometry"]?["coordinates"], aBox)) || (fnKeep != null && !fnKeep(oFeature)))
                 {
                     continue;
                 }
