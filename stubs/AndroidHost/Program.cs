@@ -34,6 +34,7 @@ namespace AndroidHost
     {
         private static readonly Handler g_oHandler = new Handler(Looper.MainLooper);
         private static MainActivity g_oActivity;
+        private static Timer g_oPrinter;
 
         public static int Main(string[] aArgs)
         {
@@ -81,7 +82,7 @@ namespace AndroidHost
             HashSet<object> aSeen = new HashSet<object>();
             Dictionary<AWebView, int> aScripts = new Dictionary<AWebView, int>();
             Dictionary<AWebView, string> aUrls = new Dictionary<AWebView, string>();
-            new Timer(_ => g_oHandler.Post(() =>
+            g_oPrinter = new Timer(_ => g_oHandler.Post(() =>
             {
                 Page oPage = Xamarin.Forms.Application.Current?.MainPage;
                 if (oPage == null)

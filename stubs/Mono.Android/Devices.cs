@@ -1,10 +1,13 @@
 // Stand-in for Mono.Android's device services: Android.Locations, Android.Bluetooth,
 // Android.Hardware.Camera2, Android.Media and Android.Net. Plain behaviour: the location manager
 // delivers to its registered listeners what is fed to it (SetTestProviderLocation, as Android's
-// test providers do), on the main looper; Bluetooth has no paired devices; one back camera ("0")
-// opens, focuses and exposes at once, shows a blank preview and captures blank (black) JPEG
-// frames of the size asked of it, handed through its ImageReader as Camera2 does; media players
-// play nothing; the network is connected.
+// test providers do), on the main looper; Bluetooth's paired devices are those named in the data
+// folder's bluetooth/paired_devices.txt, one a line: NAME ADDRESS HOST:PORT (the name may hold
+// spaces), and a socket to such a device is a TCP connection to HOST:PORT, so that a receiver or
+// locator simulator on this machine stands on the other side; one back camera ("0") opens,
+// focuses and exposes at once, shows a blank preview and captures blank (black) JPEG frames of
+// the size asked of it, handed through its ImageReader as Camera2 does; media players play
+// nothing; the network is connected.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -139,14 +142,44 @@ namespace Android.Locations
 
 namespace Android.Bluetooth
 {
+    /// <summary>
+    /// An RFCOMM socket to a paired device: Connect opens a TCP connection to the device's
+    /// endpoint, whose stream is then both InputStream and OutputStream. Close ends it, which
+    /// breaks a read blocked on it, as on Android.
+    /// </summary>
     public class BluetoothSocket : Java.Lang.Object
     {
+        private readonly BluetoothDevice m_oDevice;
+        private System.Net.Sockets.TcpClient m_oClient;
+        internal BluetoothSocket(BluetoothDevice oDevice) { m_oDevice = oDevice; }
         public System.IO.Stream InputStream { get; private set; }
         public System.IO.Stream OutputStream { get; private set; }
         public bool IsConnected { get; private set; }
-        /// <summary>No device answers on this host.</summary>
-        public void Connect() => throw new Java.IO.IOException("read failed, socket might closed or timeout");
-        public void Close() => IsConnected = false;
+        /// <summary>A device that is not paired, or whose endpoint does not answer within 10 s, fails as on Android.</summary>
+        public void Connect()
+        {
+            System.Net.Sockets.TcpClient oClient = new System.Net.Sockets.TcpClient();
+            try
+            {
+                string szEndpoint = m_oDevice.Endpoint ?? throw new InvalidOperationException("not paired");
+                int nColon = szEndpoint.LastIndexOf(':');
+                if (!oClient.ConnectAsync(szEndpoint.Substring(0, nColon), int.Parse(szEndpoint.Substring(nColon + 1))).Wait(10000))
+                    throw new TimeoutException();
+            }
+            catch (Exception)
+            {
+                oClient.Dispose();
+                throw new Java.IO.IOException("read failed, socket might closed or timeout");
+            }
+            m_oClient = oClient;
+            InputStream = OutputStream = oClient.GetStream();
+            IsConnected = true;
+        }
+        public void Close()
+        {
+            IsConnected = false;
+            m_oClient?.Dispose();
+        }
     }
 
     public class BluetoothServerSocket : Java.Lang.Object
@@ -163,20 +196,37 @@ namespace Android.Bluetooth
     public class BluetoothDevice : Java.Lang.Object
     {
         public BluetoothDevice(string szName, string szAddress) { Name = szName; Address = szAddress; }
+        internal BluetoothDevice(string szName, string szAddress, string szEndpoint) : this(szName, szAddress) { Endpoint = szEndpoint; }
         public string Name { get; }
         public string Address { get; }
-        public BluetoothSocket CreateRfcommSocketToServiceRecord(Java.Util.UUID oUuid) => new BluetoothSocket();
-        public BluetoothSocket CreateInsecureRfcommSocketToServiceRecord(Java.Util.UUID oUuid) => new BluetoothSocket();
+        /// <summary>HOST:PORT of a paired device; null for any other.</summary>
+        internal string Endpoint { get; }
+        public BluetoothSocket CreateRfcommSocketToServiceRecord(Java.Util.UUID oUuid) => new BluetoothSocket(this);
+        public BluetoothSocket CreateInsecureRfcommSocketToServiceRecord(Java.Util.UUID oUuid) => new BluetoothSocket(this);
     }
 
-    /// <summary>An enabled adapter with no paired devices.</summary>
+    /// <summary>An enabled adapter; its paired devices are read from bluetooth/paired_devices.txt each time they are asked for.</summary>
     public class BluetoothAdapter : Java.Lang.Object
     {
         public static BluetoothAdapter DefaultAdapter { get; } = new BluetoothAdapter();
         public bool IsEnabled => true;
-        public ICollection<BluetoothDevice> BondedDevices => new List<BluetoothDevice>();
+        public ICollection<BluetoothDevice> BondedDevices
+        {
+            get
+            {
+                string szFile = System.IO.Path.Combine(Android.OS.Environment.Folder("bluetooth").AbsolutePath, "paired_devices.txt");
+                List<BluetoothDevice> aDevices = new List<BluetoothDevice>();
+                foreach (string szLine in System.IO.File.Exists(szFile) ? System.IO.File.ReadAllLines(szFile) : new string[0])
+                {
+                    string[] a = szLine.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                    if (a.Length >= 3)
+                        aDevices.Add(new BluetoothDevice(string.Join(" ", a.Take(a.Length - 2)), a[a.Length - 2], a[a.Length - 1]));
+                }
+                return aDevices;
+            }
+        }
         public bool CancelDiscovery() => true;
-        public BluetoothDevice GetRemoteDevice(string szAddress) => new BluetoothDevice(null, szAddress);
+        public BluetoothDevice GetRemoteDevice(string szAddress) => BondedDevices.FirstOrDefault(o => o.Address == szAddress) ?? new BluetoothDevice(null, szAddress);
         public BluetoothServerSocket ListenUsingInsecureRfcommWithServiceRecord(string szName, Java.Util.UUID oUuid) => new BluetoothServerSocket();
     }
 }

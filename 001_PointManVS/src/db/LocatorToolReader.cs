@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using PointManVS.model;
 using Xamarin.Forms;
@@ -82,12 +83,64 @@ namespace PointManVS.db
         }
 
         /// <summary>
-        /// Receives one trimmed line of the configured locator type. The line formats of the
-        /// locators are not known here (the code shows none of them), so no line gives a reading
-        /// yet and nothing is passed to the listener.
+        /// Receives one trimmed line of the configured locator type. Of the types, only Laser
+        /// Tech publishes its serial format (the TruPulse user's manual, "Serial Data Interface"):
+        /// a shot is sent as the horizontal vector message
+        /// $PLTIT,HV,HD,units,AZ,units,INC,units,SD,units*csum, distances in F (feet), Y (yards)
+        /// or M (meters), angles in D (degrees), csum the hex XOR of the characters between '$'
+        /// and '*'. It goes to the listener on the main thread as a logged LocatorDataLaser in
+        /// meters and degrees. A message without distances (inclination only), another message
+        /// type, a wrong checksum and the lines of the other types give no reading.
         /// </summary>
         public void Parse(string szLine)
         {
+            if (m_nLocType != LOCTYPE_LASERTECH || szLine == null || !szLine.StartsWith("$PLTIT,HV,"))
+                return;
+
+            int nStar = szLine.LastIndexOf('*');
+            int nCheck;
+            if (nStar < 0 || nStar + 3 != szLine.Length ||
+                !int.TryParse(szLine.Substring(nStar + 1, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out nCheck))
+                return;
+            int nSum = 0;
+            for (int i = 1; i < nStar; i++)
+                nSum ^= szLine[i];
+            string[] aFields = szLine.Substring(1, nStar - 1).Split(',');
+            if (nCheck != nSum || aFields.Length < 10)
+                return;
+
+            // A value with its unit field, in meters or degrees; NaN when empty or of another unit.
+            Func<int, bool, double> fnValue = (nField, bAngle) =>
+            {
+                double dValue;
+                string szUnit = aFields[nField + 1];
+                if (!double.TryParse(aFields[nField], NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
+                    return double.NaN;
+                if (bAngle)
+                    return szUnit == "D" ? dValue : double.NaN;
+                return szUnit == "M" ? dValue : szUnit == "F" ? dValue * 0.3048 : szUnit == "Y" ? dValue * 0.9144 : double.NaN;
+            };
+            double dHorizontalDistance = fnValue(2, false);
+            double dAzimuth = fnValue(4, true);
+            double dIncline = fnValue(6, true);
+            double dSlopeDistance = fnValue(8, false);
+            if (double.IsNaN(dHorizontalDistance) || double.IsNaN(dAzimuth) || double.IsNaN(dIncline) || double.IsNaN(dSlopeDistance))
+                return;
+
+            LocatorData oData = new LocatorDataLaser(dHorizontalDistance, dSlopeDistance, dAzimuth, dIncline, true);
+            LocatorToolReaderListener oListener = m_oListener;
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                try
+                {
+                    if (oListener != null)
+                        oListener.onUpdateLocator(oData);
+                }
+                catch (Exception ex)
+                {
+                    App.e("LocatorToolReader.Parse", ex);
+                }
+            });
         }
     }
 }
