@@ -163,7 +163,7 @@ namespace PointManVS.Tests
             oApp.Expect("Page shown: PointManVS.AddUserPage");
             oApp.Tap("Sign in to a server");
             oApp.Expect("Page shown: PointManVS.auth.ZalbeZoAuthPage");
-            oApp.Send("pick TE");
+            oApp.Pick("TE");
             oApp.Send("type User name = demo");
             oApp.Send("type Password = wrong");
             oApp.Tap("Sign in");
@@ -209,7 +209,7 @@ namespace PointManVS.Tests
                 oApp.Expect("Page shown: PointManVS.ProjectPage");
                 oApp.Tap("Close");
                 oApp.Expect("Page shown: PointManVS.LoginPage");
-                oApp.Send("pick Add user");
+                oApp.Pick("Add user");
                 AddServerAccount(oApp);
                 Assert.Contains("demo_te", oApp.Send("call getProjects []"));
                 oApp.Send("call onSelectProject [\"demo_te\"]");
@@ -217,7 +217,7 @@ namespace PointManVS.Tests
                 oApp.Tap("ic_slider_btn.png");
                 oApp.Tap("Log out");
                 oApp.Expect("Page shown: PointManVS.LoginPage");
-                oApp.Send("pick Local\\ann");
+                oApp.Pick("Local\\ann");
                 oApp.Tap("Sign in");
                 oApp.Tap("Close");
                 oApp.Expect("Page shown: PointManVS.ProjectPage");

@@ -22,7 +22,7 @@ namespace PointManVS.Tests
             oApp.Expect("Page shown: PointManVS.AddUserPage");
             oApp.Tap("Sign in to a server");
             oApp.Expect("Page shown: PointManVS.auth.ZalbeZoAuthPage");
-            oApp.Send("pick AWS");
+            oApp.Pick("AWS");
             oApp.Send("type User name = aws");
             oApp.Send("type Password = aws");
             oApp.Tap("Sign in");

@@ -64,13 +64,18 @@ namespace PointManVS.Tests
         }
 
         /// <summary>Taps szText once it is there and enabled, as a user waits for it.</summary>
-        public void Tap(string szText)
+        public void Tap(string szText) => Retry("tap " + szText, "Tapped.");
+
+        /// <summary>Picks szItem once a picker holds it, as a user waits for the list.</summary>
+        public void Pick(string szItem) => Retry("pick " + szItem, "Picked.");
+
+        private void Retry(string szCommand, string szDone)
         {
             DateTime dtEnd = DateTime.UtcNow.AddSeconds(30);
             string szAnswer;
-            while ((szAnswer = Send("tap " + szText)) != "Tapped." && DateTime.UtcNow < dtEnd)
+            while ((szAnswer = Send(szCommand)) != szDone && DateTime.UtcNow < dtEnd)
                 Thread.Sleep(250);
-            if (szAnswer != "Tapped.")
+            if (szAnswer != szDone)
                 throw new InvalidOperationException(szAnswer);
         }
 
