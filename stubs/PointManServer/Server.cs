@@ -167,7 +167,9 @@ namespace PointManServer
                 {
                     return;
                 }
-                ThreadPool.QueueUserWorkItem(_ => Handle(oContext));
+                // A thread of its own, so that a busy thread pool (as in a test process) does not
+                // hold requests back.
+                new Thread(() => Handle(oContext)) { IsBackground = true }.Start();
             }
         }
 

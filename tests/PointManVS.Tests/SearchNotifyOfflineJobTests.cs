@@ -82,7 +82,7 @@ namespace PointManVS.Tests
                 OpenMenuWith(oApp, "Go offline");
                 oApp.Tap("Go offline");
                 oApp.Expect("QuataToAPI.GoOfflineDlg.show()");
-                oApp.Send("call onGoOffline [\"{\\\"feature\\\":\\\"true\\\",\\\"feature_zoom\\\":\\\"0\\\",\\\"feature_files\\\":\\\"false\\\",\\\"form\\\":\\\"false\\\",\\\"form_data\\\":\\\"false\\\",\\\"feature_wms\\\":\\\"false\\\",\\\"feature_wms_zoom\\\":\\\"0\\\",\\\"report\\\":\\\"false\\\",\\\"report_list\\\":[]}\"]");
+                oApp.Send("call onGoOffline [\"{\\\"feature\\\":\\\"false\\\",\\\"feature_zoom\\\":\\\"0\\\",\\\"feature_files\\\":\\\"false\\\",\\\"form\\\":\\\"false\\\",\\\"form_data\\\":\\\"false\\\",\\\"feature_wms\\\":\\\"false\\\",\\\"feature_wms_zoom\\\":\\\"0\\\",\\\"report\\\":\\\"false\\\",\\\"report_list\\\":[]}\"]");
                 oApp.Expect("Go offline complete.");
                 oApp.Send("call getXHR [1, \"" + oServer.BaseUrl + "geo/FeaturesInsert?id=demo_te_p1&MapID=demo_te\", "
                     + LocalAccountJobTests.JsonString("{\"features\":[{\"type\":\"Feature\",\"id\":\"demo_te_p1.77\",\"geometry\":{\"type\":\"Point\",\"coordinates\":[-104.99,39.74]},\"properties\":{\"Title\":\"Offline oak\"}}]}") + "]");
