@@ -66,7 +66,8 @@ namespace AndroidHost
 
         /// <summary>
         /// Launches MainActivity on the main looper and reports every new page that the
-        /// application shows, then each popup shown on it and each script evaluated in its web views.
+        /// application shows, then each popup shown on it, and each page loaded and script
+        /// evaluated in its web views.
         /// </summary>
         public static void Start(Action<Page> fnOnPageShown)
         {
