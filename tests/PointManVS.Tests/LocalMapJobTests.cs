@@ -23,12 +23,7 @@ namespace PointManVS.Tests
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
             {
                 LocalAccountJobTests.OpenLocalProject(oApp, oServer);
-                oApp.Tap("ic_slider_btn.png");
-                oApp.Tap("Settings");
-                oApp.Expect("Page shown: PointManVS.SettingsPage");
-                oApp.Expect("Web page: file://");
-                oApp.Send("call onLoad []");
-                oApp.Expect("Script: var ConfigPM");
+                SettingsAndExportJobTests.OpenSettings(oApp);
                 string szUpdate = "{\"geo_styles\":[{\"id\":\"default\",\"color\":\"#FF0000\"}],"
                     + "\"systems\":[{\"name\":\"Survey\",\"uuid\":\"\",\"style\":\"default\",\"components\":[{\"name\":\"Point\",\"geo\":\"Point\"}]},"
                     + "{\"name\":\"Water\",\"uuid\":\"\",\"style\":\"default\",\"components\":[{\"name\":\"Valve\",\"geo\":\"Point\"}]}],"
