@@ -93,11 +93,7 @@ namespace PointManVS.Tests
                 AddAwsAccount(oApp);
                 oApp.Send("call onSelectProject [\"" + DEMO_MAP + "\"]");
                 oApp.Expect("Page shown: PointManVS.MapPage");
-                oApp.Tap("ic_slider_btn.png");
-                oApp.Tap("Settings");
-                oApp.Expect("Page shown: PointManVS.SettingsPage");
-                oApp.Expect("Web page: file://");
-                oApp.Send("call onLoad []");
+                SettingsAndExportJobTests.OpenSettings(oApp);
                 string szRest = oServer.BaseUrl + "rest/";
                 oApp.Send("call getXHR [1, \"" + szRest + "systems/create\", " + LocalAccountJobTests.JsonString("{\"id\":\"5a6b7c8d-9e0f-4a1b-8c2d-3e4f5a6b7c8d\",\"name\":\"Water\",\"dictionaryId\":\"" + DICTIONARY + "\"}") + "]");
                 Assert.Contains("Water", oApp.Expect("getXHRCallback(1,"));
