@@ -4,24 +4,28 @@
 // type and title) each time it changes, until it is stopped. It takes the user's input on stdin, a
 // command a line, as Android delivers touches on the UI thread and as the web page's script calls
 // the PointMan bridge (on a thread of its own), and prints what the user would see: pages, the
-// popups the app shows (dialogs, toasts), each web page loaded and each script the app evaluates
-// in a web view, and each intent it hands to another app.
-//   show                      lists the shown page's controls
+// popups the app shows (dialogs, toasts), each screen of Android views it adds over the page (a
+// fragment, such as the camera) as it opens and closes, each web page loaded and each script the
+// app evaluates in a web view, and each intent it hands to another app.
+//   show                      lists the shown page's controls, then those of the screens over it
 //   tap TEXT                  taps a button, menu or list item, dialog button or link by its text
-//                             (or an image button by its image's name)
+//                             (or an image button by its image's name), or a screen's button
 //   type PLACEHOLDER = TEXT   types into the entry with that placeholder
 //   pick ITEM                 picks the item of the picker that holds it
 //   call METHOD [ARGS]        calls the bridge method of the page's web view; ARGS a JSON array
+//   gps LON LAT [ALT]         gives the phone's GPS provider a fix, as an emulator's geo fix does
 //   back                      presses back
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Android.Locations;
 using Android.OS;
 using PointManVS.Droid;
 using PointManVS.ui;
@@ -80,6 +84,7 @@ namespace AndroidHost
             });
 
             Page oShown = null;
+            List<Android.App.Fragment> aScreens = new List<Android.App.Fragment>();
             HashSet<object> aSeen = new HashSet<object>();
             Dictionary<AWebView, int> aScripts = new Dictionary<AWebView, int>();
             Dictionary<AWebView, string> aUrls = new Dictionary<AWebView, string>();
@@ -93,6 +98,12 @@ namespace AndroidHost
                     oShown = oPage;
                     fnOnPageShown(oPage);
                 }
+                List<Android.App.Fragment> aNow = g_oActivity.FragmentManager.Fragments.ToList();
+                foreach (Android.App.Fragment o in aNow.Except(aScreens))
+                    Console.WriteLine("Screen shown: " + o.GetType().FullName);
+                foreach (Android.App.Fragment o in aScreens.Except(aNow))
+                    Console.WriteLine("Screen closed: " + o.GetType().FullName);
+                aScreens = aNow;
                 List<Element> aVisible = Visible(oPage).ToList();
                 foreach (PopupLayout oPopup in aVisible.OfType<PopupLayout>().Where(o => aSeen.Add(o)))
                 {
@@ -120,7 +131,7 @@ namespace AndroidHost
             {
                 case "show":
                     return OnUi(() => string.Join(System.Environment.NewLine,
-                        Visible(Xamarin.Forms.Application.Current.MainPage).Select(Describe).Where(o => o != null)));
+                        Visible(Xamarin.Forms.Application.Current.MainPage).Select(Describe).Concat(ScreenViews().Select(Describe)).Where(o => o != null)));
                 case "tap":
                     return OnUi(() => Tap(szArg));
                 case "type":
@@ -140,16 +151,32 @@ namespace AndroidHost
                     });
                 case "call":
                     return Call(szArg);
+                case "gps":
+                    return OnUi(() =>
+                    {
+                        double[] a = szArg.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(o => double.Parse(o, CultureInfo.InvariantCulture)).ToArray();
+                        Location oFix = new Location(LocationManager.GpsProvider) { Longitude = a[0], Latitude = a[1], Time = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
+                        if (a.Length > 2)
+                            oFix.Altitude = a[2];
+                        ((LocationManager)g_oActivity.GetSystemService(Android.Content.Context.LocationService)).SetTestProviderLocation(LocationManager.GpsProvider, oFix);
+                        return "Fix given.";
+                    });
                 case "back":
                     return OnUi(() => { g_oActivity.OnBackPressed(); return "Back."; });
                 default:
-                    return "Commands: show, tap TEXT, type PLACEHOLDER = TEXT, pick ITEM, call METHOD [ARGS], back";
+                    return "Commands: show, tap TEXT, type PLACEHOLDER = TEXT, pick ITEM, call METHOD [ARGS], gps LON LAT [ALT], back";
             }
         }
 
         /// <summary>Taps the first visible control whose text (or image) is szText, as a touch would.</summary>
         private static string Tap(string szText)
         {
+            // The screens lie over the page: their buttons take the touch first.
+            if (ScreenViews().OfType<Android.Widget.Button>().FirstOrDefault(o => Same(o.Text, szText)) is Android.Widget.Button oScreenBtn)
+            {
+                oScreenBtn.PerformClick();
+                return "Tapped.";
+            }
             foreach (Element o in Visible(Xamarin.Forms.Application.Current.MainPage))
             {
                 if (o is ButtonEx oImageBtn && string.IsNullOrWhiteSpace(oImageBtn.Text) && Same(oImageBtn.ImageRC, szText)
@@ -230,10 +257,15 @@ namespace AndroidHost
 
         private static IEnumerable<T> Controls<T>() => Visible(Xamarin.Forms.Application.Current.MainPage).OfType<T>();
 
+        /// <summary>The Android view and its descendants, in view-tree order.</summary>
+        private static IEnumerable<Android.Views.View> Tree(Android.Views.View o) => new[] { o }.Concat(o is Android.Views.ViewGroup g
+            ? Enumerable.Range(0, g.ChildCount).SelectMany(i => Tree(g.GetChildAt(i))) : Enumerable.Empty<Android.Views.View>());
+
+        /// <summary>The views of the screens the app adds over the page (the activity's fragments), in view-tree order.</summary>
+        private static IEnumerable<Android.Views.View> ScreenViews() => g_oActivity.FragmentManager.Fragments.Where(o => o.View != null).SelectMany(o => Tree(o.View));
+
         private static IEnumerable<AWebView> WebViews(List<Element> aElements)
         {
-            IEnumerable<Android.Views.View> Tree(Android.Views.View o) => new[] { o }.Concat(o is Android.Views.ViewGroup g
-                ? Enumerable.Range(0, g.ChildCount).SelectMany(i => Tree(g.GetChildAt(i))) : Enumerable.Empty<Android.Views.View>());
             return aElements.OfType<VisualElement>().Select(o => Xamarin.Forms.Platform.Android.Platform.GetRenderer(o)?.View)
                 .Where(o => o != null).SelectMany(Tree).OfType<AWebView>().Distinct();
         }
@@ -251,6 +283,17 @@ namespace AndroidHost
                 case Switch s: return "[switch] " + s.IsToggled;
                 case Layout _: return null;
                 default: return WebViews(new List<Element> { o }).FirstOrDefault() is AWebView w ? "[web] " + w.Url : null;
+            }
+        }
+
+        /// <summary>One line for a screen's button or text; null for other views and empty texts.</summary>
+        private static string Describe(Android.Views.View o)
+        {
+            switch (o)
+            {
+                case Android.Widget.Button b: return "[button] " + b.Text;
+                case Android.Widget.TextView t: return string.IsNullOrWhiteSpace(t.Text) ? null : "[text] " + t.Text.Trim().Replace("\n", " / ");
+                default: return null;
             }
         }
 

@@ -12,9 +12,10 @@ using Xunit;
 namespace PointManVS.Tests
 {
     /// <summary>
-    /// A form filled in on a collected feature, and the geoid and site calibration of settings, run
-    /// as a user runs them through the host against the server stand-in. The web pages have no
-    /// script engine, so the test makes the bridge calls their script would make.
+    /// A form, a photo and a map sketch added to a collected feature, and the geoid and site
+    /// calibration of settings, run as a user runs them through the host against the server
+    /// stand-in. The web pages have no script engine, so the test makes the bridge calls their
+    /// script would make.
     /// </summary>
     public class FormAndGeoidJobTests
     {
@@ -28,14 +29,9 @@ namespace PointManVS.Tests
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
             {
                 ServerAccountJobTests.OpenServerMap(oApp);
-                string szPoint = "{\"type\":\"Feature\",\"id\":\"demo_te_p1.9\",\"geometry\":{\"type\":\"Point\",\"coordinates\":[-104.9607,39.7203]},\"properties\":{\"Title\":\"Hydrant\"}}";
-                oApp.Send("call getXHR [1, \"" + oServer.BaseUrl + "geo/FeaturesInsert?id=demo_te_p1&MapID=demo_te\", " + LocalAccountJobTests.JsonString("{\"features\":[" + szPoint + "]}") + "]");
-                oApp.Expect("getXHRCallback(1,");
-
                 // The page adds the form to the feature under a new file id and opens it.
-                string szFileID = oApp.Send("call generateUUID []").Substring("Returned: ".Length);
-                string szFeature = szPoint.Replace("\"Title\":\"Hydrant\"", "\"Title\":\"Hydrant\",\"File\":\"Inspection.jdf\",\"File_ID\":\"" + szFileID
-                    + "\",\"File_Type\":\"Form\",\"MasterFormID\":\"" + MASTER_FORM + "\"");
+                string szFeature = NewPointWithFile(oApp, oServer, "Inspection.jdf", "Form", out string szFileID).Replace("\"File_Type\":\"Form\"",
+                    "\"File_Type\":\"Form\",\"MasterFormID\":\"" + MASTER_FORM + "\"");
                 oApp.Send("call onNewForm " + JsonSerializer.Serialize(new[] { "cbForm", "Inspection", "", "-1", szFeature }));
                 oApp.Expect("viewer0.html");
                 oApp.Send("call onLoad []");
@@ -53,9 +49,54 @@ namespace PointManVS.Tests
 
                 Assert.Contains("<TextField0 xfdf:original=\"Inspector\">Ann</TextField0>", File.ReadAllText(Path.Combine(oServer.DataDir, "formdata", "demo_te", szFileID + ".xml")));
                 Assert.Contains("\"masterform_id\":\"" + MASTER_FORM + "\"", File.ReadAllText(Path.Combine(oServer.DataDir, "files", szFileID)));
-                JsonNode oStored = JsonNode.Parse(File.ReadAllText(Path.Combine(oServer.DataDir, "features", "demo_te", "demo_te_p1.json")))["features"].AsArray()
-                    .Single(o => (string)o["id"] == "demo_te_p1.9")["properties"];
+                JsonNode oStored = StoredPoint(oServer);
                 Assert.Equal((szFileID, "Inspection.jdf", MASTER_FORM), ((string)oStored["File_ID"], (string)oStored["File"], (string)oStored["MasterFormID"]));
+            }
+        }
+
+        [Fact]
+        public void J8_APhotoTakenOnTheMapBecomesTheFeaturesMapFileWithItsNote()
+        {
+            using (Server oServer = LocalAccountJobTests.StartServer())
+            using (HostSession oApp = new HostSession(oServer.BaseUrl))
+            {
+                ServerAccountJobTests.OpenServerMap(oApp);
+                oApp.Send("call takePhoto [\"cbPhoto\"]");
+                oApp.Expect("Screen shown: PointManVS.Droid.ui.CameraFragmentEx");
+                oApp.Tap("Capture");
+                oApp.Expect("Screen closed: PointManVS.Droid.ui.CameraFragmentEx");
+                Assert.StartsWith("Script: cbPhoto(true, ", oApp.Expect("Script: cbPhoto("));
+
+                // The page adds the photo to the feature under a new file id and opens it.
+                string szFeature = NewPointWithFile(oApp, oServer, "photo.jpg", "Photo", out string szFileID);
+                oApp.Send("call onNewPhoto " + JsonSerializer.Serialize(new[] { "cbImage", "New Photo", "-1", szFeature }));
+                SaveImage(oApp, "Cracked cap", szFileID);
+
+                using (Android.Graphics.Bitmap oPhoto = Android.Graphics.BitmapFactory.DecodeFile(Path.Combine(oServer.DataDir, "files", szFileID)))
+                    Assert.Equal((2000, 1500), (oPhoto.Width, oPhoto.Height));
+                Assert.Equal("Cracked cap", (string)JsonNode.Parse((string)StoredPoint(oServer)["Meta_Data"])["note"]);
+            }
+        }
+
+        [Fact]
+        public void J9_AMapSketchBecomesTheFeaturesMapFile()
+        {
+            using (Server oServer = LocalAccountJobTests.StartServer())
+            using (HostSession oApp = new HostSession(oServer.BaseUrl))
+            {
+                ServerAccountJobTests.OpenServerMap(oApp);
+                string szFeature = NewPointWithFile(oApp, oServer, "sketch.jpg", "Sketch", out string szFileID);
+                oApp.Send("call onNewSketch " + JsonSerializer.Serialize(new[] { "cbImage", "map", "-1", szFeature }));
+                oApp.Expect("Page shown: PointManVS.BurnMapPage");
+                oApp.Tap("Capture");
+                SaveImage(oApp, "", szFileID);
+
+                // The map view as it is on the host's 1080 x 1920 screen, below the page's title.
+                using (Android.Graphics.Bitmap oSketch = Android.Graphics.BitmapFactory.DecodeFile(Path.Combine(oServer.DataDir, "files", szFileID)))
+                {
+                    Assert.Equal(1080, oSketch.Width);
+                    Assert.InRange(oSketch.Height, 1, 1920);
+                }
             }
         }
 
@@ -81,10 +122,9 @@ namespace PointManVS.Tests
                 // behind the product-feature gate ("geoid"), the list is kept.
                 Assert.Contains("\"geoidid\":\"" + GEOID + "\"", SettingsAndExportJobTests.OpenSettings(oApp)["aGeoidModels"].ToJsonString());
 
-                // No fix reaches the host's GPS from here (its location manager gives only what is
-                // fed to it in its own process; receivers are behind the product-feature gate), so
-                // the app's own geoid and location managers correct a height in this process, on
-                // the grid the host downloaded.
+                // Behind the gate the host's GPS fixes (its gps command) get no geoid correction,
+                // so the app's own geoid and location managers correct a height in this process,
+                // on the grid the host downloaded.
                 string szGrid = Path.Combine(oApp.DataFolder, "sdcard", "Documents", "PointMan", "Geoid", GEOID, "demo_denver.bin");
                 Directory.CreateDirectory(Path.Combine(AppData.getTopLevelGeoidDir(), GEOID));
                 File.Copy(szGrid, Path.Combine(AppData.getTopLevelGeoidDir(), GEOID, "demo_denver.bin"), true);
@@ -114,7 +154,7 @@ namespace PointManVS.Tests
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
             {
-                LocalAccountJobTests.OpenLocalProject(oApp, oServer);
+                ServerAccountJobTests.OpenServerMap(oApp);
                 SettingsAndExportJobTests.OpenSettings(oApp);
                 // Four control points (GPS position and site northing/easting) about 200 m apart,
                 // the third a few centimetres off, on the ring of the calibration feature.
@@ -129,23 +169,53 @@ namespace PointManVS.Tests
                         + "\"],[\"Site_Northing\",\"" + aPoints[i, 2] + "\"],[\"Site_Easting\",\"" + aPoints[i, 3] + "\"]]}");
                 }
                 oRing.Append("[" + aPoints[0, 0] + "," + aPoints[0, 1] + "]");
-                string szSite = "{\"type\":\"Feature\",\"id\":\"demo_local_p3.5\",\"geometry\":{\"type\":\"Polygon\",\"coordinates\":[[" + oRing + "]]},\"properties\":{\"Title\":\"Site A\","
+                string szSite = "{\"type\":\"Feature\",\"id\":\"demo_te_p3.5\",\"geometry\":{\"type\":\"Polygon\",\"coordinates\":[[" + oRing + "]]},\"properties\":{\"Title\":\"Site A\","
                     + "\"Base_EPSG_WKT\":\"EPSG:26913\",\"Units\":\"Metric\",\"Meta_Data\":" + LocalAccountJobTests.JsonString("{\"pedigrees\":[" + oPedigrees + "]}") + "}}";
 
                 string szCalibrated = oApp.Send("call getSiteCalibration " + JsonSerializer.Serialize(new[] { szSite, "EPSG:4326" })).Substring("Returned: ".Length);
-                oApp.Send("call getXHR [1, \"" + oServer.BaseUrl + "geo/FeaturesInsert?id=demo_local_p3&MapID=Park\", " + LocalAccountJobTests.JsonString("{\"features\":[" + szCalibrated + "]}") + "]");
+                oApp.Send("call getXHR [1, \"" + oServer.BaseUrl + "geo/FeaturesInsert?id=demo_te_p3&MapID=demo_te\", " + LocalAccountJobTests.JsonString("{\"features\":[" + szCalibrated + "]}") + "]");
                 oApp.Expect("getXHRCallback(1,");
                 oApp.Send("call updateSiteCalibration " + JsonSerializer.Serialize(new[] { szCalibrated }));
 
-                oApp.Send("call getXHR [2, \"" + oServer.BaseUrl + "geo/Features?id=demo_local_p3&MapID=Park&bbox=39,-106,40,-104&startIndex=0&count=100\", \"\"]");
+                oApp.Send("call getXHR [2, \"" + oServer.BaseUrl + "geo/Features?id=demo_te_p3&MapID=demo_te&bbox=39,-106,40,-104&startIndex=0&count=100\", \"\"]");
                 string szAnswer = oApp.Expect("getXHRCallback(2,");
                 JsonNode oStored = JsonNode.Parse(szAnswer.Substring(szAnswer.IndexOf('{'), szAnswer.LastIndexOf('}') - szAnswer.IndexOf('{') + 1))["features"].AsArray()
-                    .Single(o => (string)o["id"] == "demo_local_p3.5")["properties"];
+                    .Single(o => (string)o["id"] == "demo_te_p3.5")["properties"];
                 Assert.Matches(@"^\d+\.\d+ m$", (string)oStored["Residual"]);
                 Assert.StartsWith("+proj=helmert ", (string)oStored["Proj_String"]);
                 Assert.All(JsonNode.Parse((string)oStored["Meta_Data"])["pedigrees"].AsArray().Take(4), o => Assert.Matches(@"""CP_Residual"",""\d+(\.\d+)? m""", o.ToJsonString()));
             }
         }
+
+        /// <summary>
+        /// Inserts the point demo_te_p1.9 on the open server map and returns it as the page gives
+        /// it once a file is added: its File, a new File_ID (the bridge's generateUUID) and File_Type.
+        /// </summary>
+        private static string NewPointWithFile(HostSession oApp, Server oServer, string szFile, string szFileType, out string szFileID)
+        {
+            string szPoint = "{\"type\":\"Feature\",\"id\":\"demo_te_p1.9\",\"geometry\":{\"type\":\"Point\",\"coordinates\":[-104.9607,39.7203]},\"properties\":{\"Title\":\"Hydrant\"}}";
+            oApp.Send("call getXHR [1, \"" + oServer.BaseUrl + "geo/FeaturesInsert?id=demo_te_p1&MapID=demo_te\", " + LocalAccountJobTests.JsonString("{\"features\":[" + szPoint + "]}") + "]");
+            oApp.Expect("getXHRCallback(1,");
+            szFileID = oApp.Send("call generateUUID []").Substring("Returned: ".Length);
+            return szPoint.Replace("\"Title\":\"Hydrant\"", "\"Title\":\"Hydrant\",\"File\":\"" + szFile + "\",\"File_ID\":\"" + szFileID + "\",\"File_Type\":\"" + szFileType + "\"");
+        }
+
+        /// <summary>
+        /// Closes ImagePage with the note szNote, as the page's script answers the save; the map's
+        /// callback cbImage then names the saved file.
+        /// </summary>
+        private static void SaveImage(HostSession oApp, string szNote, string szFileID)
+        {
+            oApp.Expect("Page shown: PointManVS.ImagePage");
+            oApp.Tap("Close");
+            oApp.Expect("Script: QuataToAPI.FormToolbarDlg.onSave();");
+            oApp.Send("call onFormSaveComplete " + JsonSerializer.Serialize(new[] { "true", "[]", "", szNote }));
+            Assert.Contains(szFileID, oApp.Expect("Script: cbImage(true, "));
+        }
+
+        /// <summary>The properties of demo_te_p1.9 as the server keeps them.</summary>
+        private static JsonNode StoredPoint(Server oServer) => JsonNode.Parse(File.ReadAllText(Path.Combine(oServer.DataDir, "features", "demo_te", "demo_te_p1.json")))["features"]
+            .AsArray().Single(o => (string)o["id"] == "demo_te_p1.9")["properties"];
 
         /// <summary>A static method of an internal class of the app's db namespace.</summary>
         private static object Static(string szClass, string szMethod) => typeof(AppData).Assembly.GetType("PointManVS.db." + szClass).GetMethod(szMethod, Type.EmptyTypes).Invoke(null, null);

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -336,26 +335,41 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J24_J25_TheBrimetoDa1ReaderConnectsThePhoneGpsDriverAndPassesOnItsFixes()
+        public void J24_J25_ABrimetoDa1SavedInSettingsGivesTheMapThePhoneGpsDriversFixes()
         {
-            Listener oListener = new Listener();
+            // The test's own call behind the Brimeto login: what a completed login keeps, the
+            // account id and the time of the login.
+            AppSettings oSettings = App.get().getAppSettings();
+            oSettings.SaveBrimetoUserID("tid-ann");
+            BrimetoSensorReader.get().setBrimetoID("tid-ann");
+            oSettings.SaveBrimetoLoginRefreshTimestamp(StrUtils.ToUnixTimestamp(DateTime.UtcNow));
+            m_oApp.SaveSettings(o =>
+            {
+                o["szGpsList"] = "Brimeto DA1";
+                o["szGpsTypeList"] = "Brimeto DA1";
+            });
             try
             {
-                Assert.True(BrimetoSensorReader.get().start(BrimetoSensorReader.BrimetoConnectionType.AndroidService, "Brimeto DA1", oListener));
-                Assert.True(BrimetoSensorReader.get().isConnected());
-                Assert.IsType<Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android.Sensor>(BrimetoSensorReader.get().GetType()
-                    .GetField("m_oSensor", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(BrimetoSensorReader.get()));
+                m_oApp.SetFeatures(ProductFeaturesManager.PRODUCT_FEATURE_EXTERNAL_RECEIVER);
+                m_oApp.Send("call onStartZoomLocation [\"false\"]");
                 Location oFix = new Location(LocationManager.GpsProvider) { Latitude = 47.5, Longitude = 8.25, Altitude = 412.5, Time = 1781352000000 };
                 oFix.Extras = new Bundle();
                 oFix.Extras.PutInt("satellites", 9);
-                AppInProcess.Feed(oFix);
+                feedUntil(oFix, "Script: MapTE.onGpsLocation([8.25, 47.5]);");
 
-                Assert.True(oListener.Fixes.TryTake(out LocationEx oLocation, WAIT));
-                Assert.Equal((47.5, 8.25, 412.5, 9), (Math.Round(oLocation.getGpsLatitude(), 9), Math.Round(oLocation.getGpsLongitude(), 9), oLocation.getGpsElpsAltitude(), oLocation.m_nSatalites));
+                Assert.IsType<Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android.Sensor>(BrimetoSensorReader.get().GetType()
+                    .GetField("m_oSensor", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(BrimetoSensorReader.get()));
+                string szPoint = m_oApp.Send("call getGpsPoint [\"false\"]");
+                Assert.Contains("\"coordinates\":[8.25,47.5]", szPoint);
+                Assert.Contains("\"Elps_Altitude\":\"412.5 m\"", szPoint);
+                Assert.Contains("\"Satellites\":\"9\"", szPoint);
             }
             finally
             {
-                BrimetoSensorReader.get().stop();
+                m_oApp.Send("call onStopZoomLocation []");
+                m_oApp.SetFeatures();
+                oSettings.SaveBrimetoUserID("");
+                BrimetoSensorReader.get().setBrimetoID(null);
             }
         }
 
@@ -381,16 +395,6 @@ namespace PointManVS.Tests
                 Thread.Sleep(50);
             }
             return true;
-        }
-
-        /// <summary>The app's GPS listener interface, keeping the fixes it is given.</summary>
-        private sealed class Listener : LocationListener
-        {
-            public BlockingCollection<LocationEx> Fixes { get; } = new BlockingCollection<LocationEx>();
-            public void onLocationChanged(LocationEx oLocation) { if (oLocation != null) Fixes.Add(oLocation); }
-            public void onStatusChanged(string szProvider, int nStatus, object oExtras) { }
-            public void onProviderEnabled(string szProvider) { }
-            public void onProviderDisabled(string szProvider) { }
         }
 
         /// <summary>

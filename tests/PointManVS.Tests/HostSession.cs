@@ -50,7 +50,7 @@ namespace PointManVS.Tests
         {
             m_oHost.StandardInput.WriteLine(szCommand);
             string szAnswer = Expect(ref m_nAnswered, o => !o.StartsWith("Page shown: ") && !o.StartsWith("Popup: ") && !o.StartsWith("Script: ")
-                && !o.StartsWith("Intent started: ") && !o.StartsWith("Web page: ") && !o.StartsWith("Data folder: "), 60, "an answer");
+                && !o.StartsWith("Intent started: ") && !o.StartsWith("Web page: ") && !o.StartsWith("Data folder: ") && !o.StartsWith("Screen "), 60, "an answer");
             if (szCommand != "show")
                 return szAnswer;
             // The listing is one control a line, each starting with '['.

@@ -235,7 +235,7 @@ namespace PointManVS.Droid.brimeto
                     oLoc.m_nSatalites = oSatellites.SatellitesUsed;
                 GpsTimeObservation oTime = oObs.GetObservation<GpsTimeObservation>(ObservationType.GpsTime);
                 if (oTime != null)
-                    oLoc.setTime(new DateTimeOffset(oTime.Time.ToUniversalTime()).ToUnixTimeMilliseconds());
+                    oLoc.setTime(new DateTimeOffset(oTime.Time.ToUniversalTime()).ToUnixTimeSeconds());
                 DilutionOfPrecisionObservation oDop = oObs.GetObservation<DilutionOfPrecisionObservation>(ObservationType.DilutionOfPrecision);
                 if (oDop != null)
                 {
