@@ -143,9 +143,9 @@ namespace PointManVS
             // Notifications
             if (m_oOSNotificationMgr != null)                                                        
                 m_oOSNotificationMgr.Initialize();
-            // The event is subscribed even when the service lookup returned null, so a null
-            // manager throws here.
-            m_oOSNotificationMgr.NotificationReceived += onOSNotificationReceived;
+            // The event is subscribed only when the service lookup returned a manager.
+            if (m_oOSNotificationMgr != null)
+                m_oOSNotificationMgr.NotificationReceived += onOSNotificationReceived;
         }
         public static App get()
         {
@@ -314,6 +314,7 @@ namespace PointManVS
                 // page.
                 if (m_aPages.Count == 0)
                 {
+                    PointManVS.Droid.MainActivity.get()?.Finish();
                     System.Diagnostics.Process.GetCurrentProcess().CloseMainWindow();
                     System.Diagnostics.Process.GetCurrentProcess().Close();
                 }
@@ -743,10 +744,11 @@ namespace PointManVS
                         foreach (JSONObject oPageJSON in oPagesArray)
                         {
                             String szPageName = oPageJSON.GetString("pageName");
-                            // Single throws if no type or more than one type matches the saved
-                            // name. The outer catch then ends the whole restore, which may leave
-                            // m_aPages partly filled.
-                            Type curType = types.Single(t => t.FullName == szPageName);
+                            // SingleOrDefault gives null for an unknown name, and that page is
+                            // skipped. It throws if more than one type matches the saved name. The
+                            // outer catch then ends the whole restore, which may leave m_aPages
+                            // partly filled.
+                            Type curType = types.SingleOrDefault(t => t.FullName == szPageName);
                             // Image and burn-map pages are never recreated, so a saved stack that
                             // held them resumes at the page below.
                             if (curType != null && curType.ToString().Equals("PointManVS.ImagePage") == false  //dont allow the image page
@@ -786,11 +788,15 @@ namespace PointManVS
                         m_bOSNotificationReceived = false;
                     }
                 
-                    // Last throws if every saved page was skipped, leaving the stack empty. The
-                    // catch below only logs it.
-                    BasePage oLastPage = m_aPages.Last();
-                    MainPage = oLastPage;
-                    oLastPage.OnResume(null);    
+                    // If every saved page was skipped, the stack is empty and login is shown.
+                    if (m_aPages.Count == 0)
+                        push(new LoginPage(this)); //default back to login page
+                    else
+                    {
+                        BasePage oLastPage = m_aPages.Last();
+                        MainPage = oLastPage;
+                        oLastPage.OnResume(null);    
+                    }
                 }
             }
             catch (System.Exception e) {
@@ -1100,20 +1106,20 @@ namespace PointManVS
                 m_nWarnOfflineTime = nWarnOfflineTime;
                 if (m_nWarnOfflineTime > 0)
                 {
-                    // ToUnixTimestamp and getWentOfflineTime are in seconds here. That unit is
-                    // mixed below with m_nWarnOfflineTime, which Timer reads as milliseconds, so
-                    // the unit of nWarnOfflineTime decides both the comparison and the delay.
-                    long lUnixTime = (long)(StrUtils.ToUnixTimestamp(DateTime.UtcNow));
-                    long lWentOffline = oData.getWentOfflineTime(m_szStatusMapID);
+                    // ToUnixTimestamp and getWentOfflineTime are in seconds, so both are multiplied
+                    // by 1000 to compare with m_nWarnOfflineTime, which is in milliseconds as
+                    // Timer reads it.
+                    long lUnixTime = StrUtils.ToUnixTimestamp(DateTime.UtcNow) * 1000;
+                    long lWentOffline = oData.getWentOfflineTime(m_szStatusMapID) * 1000;
                     long lDueTime = 0;
                     // If no offline time is recorded, the first check waits a full warning period.
                     // If the device has been offline less than the period, the delay is the time
-                    // already spent offline, not the time left. If the period has already passed,
+                    // left in the period. If the period has already passed,
                     // the delay stays 0 and the timer fires at once.
                     if (lWentOffline == 0)
                         lDueTime = m_nWarnOfflineTime;
                     else if ((lUnixTime - lWentOffline) < m_nWarnOfflineTime)
-                        lDueTime = lUnixTime - lWentOffline;
+                        lDueTime = m_nWarnOfflineTime - (lUnixTime - lWentOffline);
                     m_oOfflineWarningTimer = new Timer(OnOfflineWarningTimer, this, lDueTime, m_nWarnOfflineTime);
                 }
                 // The daily licence timer exists only in local mode, which is the mode the licence
@@ -1170,17 +1176,24 @@ namespace PointManVS
                 App.e("App.EndTimmers", e);
             }
         }
+        private NetCallback m_oNetCallback = null;
         public void SetForceCellularData(bool bEnable)
         {
             try
             {
                 ConnectivityManager oConnectivityManager = (ConnectivityManager)Android.App.Application.Context.GetSystemService(Context.ConnectivityService);
+                if (m_oNetCallback != null)
+                {
+                    oConnectivityManager.UnregisterNetworkCallback(m_oNetCallback);
+                    m_oNetCallback = null;
+                }
                 if(bEnable)
                 {
                     NetworkRequest.Builder oNetRequest = new NetworkRequest.Builder();
                     oNetRequest.AddCapability(NetCapability.Internet);
                     oNetRequest.AddTransportType(TransportType.Cellular);
-                    oConnectivityManager.RequestNetwork(oNetRequest.Build(), new App.NetCallback());
+                    m_oNetCallback = new App.NetCallback();
+                    oConnectivityManager.RequestNetwork(oNetRequest.Build(), m_oNetCallback);
                 } else {
                     oConnectivityManager.BindProcessToNetwork(null);
                 }   
@@ -1240,8 +1253,8 @@ namespace PointManVS
             {
                 App oApp = App.get();
                 AppData oData = AppData.get();
-                long lUnixTime = (long)(StrUtils.ToUnixTimestamp(DateTime.UtcNow));
-                long lWentOffline = (long)oData.getWentOfflineTime(oApp.m_szStatusMapID);
+                long lUnixTime = StrUtils.ToUnixTimestamp(DateTime.UtcNow) * 1000;
+                long lWentOffline = oData.getWentOfflineTime(oApp.m_szStatusMapID) * 1000;
                 // A period of 0 means warnings are off. A went-offline value of 0 means the map is
                 // online, so there is nothing to warn about.
                 if (oApp.m_nWarnOfflineTime == 0)
@@ -1266,9 +1279,9 @@ namespace PointManVS
                 }
                 else {  
                     // If the period has not yet passed, the timer is replaced by a new one whose
-                    // delay is the time spent offline so far. The old timer is disposed first, so
+                    // delay is the time left in the period. The old timer is disposed first, so
                     // only one offline timer is ever running.
-                    long lDueTime = (long)(lUnixTime - lWentOffline);
+                    long lDueTime = oApp.m_nWarnOfflineTime - (lUnixTime - lWentOffline);
                     if (oApp.m_oOfflineWarningTimer != null)
                         oApp.m_oOfflineWarningTimer.Dispose();
                     oApp.m_oOfflineWarningTimer = null;

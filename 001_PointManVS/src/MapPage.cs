@@ -571,8 +571,9 @@ namespace PointManVS
 				{
 					return;
 				}
-				long nOffline = nCurTime - nWentOfflineTime;
-				// The difference is treated as milliseconds and shown in the largest whole unit.
+				long nOffline = (nCurTime - nWentOfflineTime) * 1000;
+				// Both times are in seconds, so the difference is turned into milliseconds and shown
+				// in the largest whole unit.
 				// For example, 90,000,000 gives 1 day; 5,400,000 gives 1 hour.
 				long nDays = nOffline / (24l * 3600l * 1000l);
 				long nHours = nOffline / (3600l * 1000l);

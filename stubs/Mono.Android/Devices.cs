@@ -536,7 +536,13 @@ namespace Android.Net
         public NetworkInfo ActiveNetworkInfo { get; } = new NetworkInfo();
         public Network BoundNetwork { get; private set; }
         public bool BindProcessToNetwork(Network oNetwork) { BoundNetwork = oNetwork; return true; }
-        public void RequestNetwork(NetworkRequest oRequest, NetworkCallback oCallback) => Looper.MainLooper.Post(() => oCallback.OnAvailable(m_oNetwork));
+        private readonly HashSet<NetworkCallback> m_aCallbacks = new HashSet<NetworkCallback>();
+        public void RequestNetwork(NetworkRequest oRequest, NetworkCallback oCallback)
+        {
+            lock (m_aCallbacks) m_aCallbacks.Add(oCallback);
+            Looper.MainLooper.Post(() => { lock (m_aCallbacks) if (!m_aCallbacks.Contains(oCallback)) return; oCallback.OnAvailable(m_oNetwork); });
+        }
+        public void UnregisterNetworkCallback(NetworkCallback oCallback) { lock (m_aCallbacks) m_aCallbacks.Remove(oCallback); }
         public class NetworkCallback : Java.Lang.Object
         {
             public virtual void OnAvailable(Network network) { }
