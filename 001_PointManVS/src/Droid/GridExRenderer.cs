@@ -49,10 +49,10 @@ namespace PointManVS.Droid
 
                         if(!oElement.CornerRadiusLeftTop) { aryRadii[0] = aryRadii[1] = 0; }
                         if(!oElement.CornerRadiusRightTop) { aryRadii[2] = aryRadii[3] = 0; }
-                        // Index 4-5 is the bottom-right pair in RoundRectShape order, so this flag
-                        // controls that corner; 6-7 are governed by CornerRadiusRightBottom.
-                        if(!oElement.CornerRadiusLeftBottom) { aryRadii[4] = aryRadii[5] = 0; }
-                        if(!oElement.CornerRadiusRightBottom) { aryRadii[6] = aryRadii[7] = 0; }
+                        // Index 6-7 is the bottom-left pair in RoundRectShape order, so this flag
+                        // controls that corner; 4-5 are governed by CornerRadiusRightBottom.
+                        if(!oElement.CornerRadiusLeftBottom) { aryRadii[6] = aryRadii[7] = 0; }
+                        if(!oElement.CornerRadiusRightBottom) { aryRadii[4] = aryRadii[5] = 0; }
 
                         var shapeDrawable = new ShapeDrawable(
                               new RoundRectShape(aryRadii, 
