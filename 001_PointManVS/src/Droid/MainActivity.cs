@@ -292,8 +292,8 @@ namespace PointManVS.Droid
             try
             {
                 // The result is true only if every permission in the request was granted. An empty
-                // result array, for example when a request is interrupted, also counts as true.
-                bool bResult = true;
+                // result array, for example when a request is interrupted, counts as false.
+                bool bResult = aGrantResults.Length > 0;
                 for (int x = 0; x < aGrantResults.Length; x++)
                 {
                     bResult &= (aGrantResults[x] == Permission.Granted);
