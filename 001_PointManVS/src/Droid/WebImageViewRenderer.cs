@@ -626,7 +626,7 @@ namespace PointManVS.Droid
             {
                 // Latitude, longitude and accuracy are inserted as bare numbers, so the JS side
                 // gets numbers, not strings.
-                string szJS = "QuataToAPI.FormFieldGPSDlg.onUpdateGPS(" + oLocation.getGpsLatitude() + ", " + oLocation.getGpsLongitude() + ", " + oLocation.getAccuracy().ToString()    + ");";
+                string szJS = "QuataToAPI.FormFieldGPSDlg.onUpdateGPS(" + Convert.ToString(oLocation.getGpsLatitude(), System.Globalization.CultureInfo.InvariantCulture) + ", " + Convert.ToString(oLocation.getGpsLongitude(), System.Globalization.CultureInfo.InvariantCulture) + ", " + Convert.ToString(oLocation.getAccuracy(), System.Globalization.CultureInfo.InvariantCulture)    + ");";
 
                 Main.EvaluateJavaScriptAsync(szJS);
             }
@@ -891,10 +891,9 @@ namespace PointManVS.Droid
 
                     // Copy to Local Cache
                     string szLocalFile = Path.Combine( State.m_oTempDir, szRemoteFileName);
-                    // File.Copy without overwrite throws when the destination exists. If a file
-                    // with this annotation ID was already copied, the call lands in the catch and
-                    // the page gets no callback.
-                    File.Copy(oArgs.m_szDataFile, szLocalFile);
+                    // A file with this annotation ID that was already copied is overwritten, so a
+                    // redone sketch replaces the earlier image.
+                    File.Copy(oArgs.m_szDataFile, szLocalFile, true);
 
                     string szUri2 = "file://" + szLocalFile;
                     // The result file is named after the annotation ID, so the page can find it

@@ -1705,9 +1705,9 @@ namespace PointManVS.Droid
             //IGpsListener
             public void onUpdateFormGPS( LocationEx oLocation, string szStatus )
             {   //tell the WebView to execute a function with this data
-                // The status is quoted with quoteStr. The numbers use ToString, which follows the
-                // current culture, so a comma decimal separator would split the arguments.
-                string szCmd = "QuataToAPI.FormFieldGPSDlg.onUpdateGPS("+oLocation.getGpsLatitude().ToString()+", "+oLocation.getGpsLongitude().ToString()+", "+oLocation.getAccuracy().ToString()+", " + JSONTokener.quoteStr(szStatus) + ");";
+                // The status is quoted with quoteStr. The numbers use the invariant culture, so a
+                // comma decimal separator cannot split the arguments.
+                string szCmd = "QuataToAPI.FormFieldGPSDlg.onUpdateGPS("+Convert.ToString(oLocation.getGpsLatitude(), System.Globalization.CultureInfo.InvariantCulture)+", "+Convert.ToString(oLocation.getGpsLongitude(), System.Globalization.CultureInfo.InvariantCulture)+", "+Convert.ToString(oLocation.getAccuracy(), System.Globalization.CultureInfo.InvariantCulture)+", " + JSONTokener.quoteStr(szStatus) + ");";
                 this.Main.EvaluateJavaScriptAsync(szCmd);
             }
 
