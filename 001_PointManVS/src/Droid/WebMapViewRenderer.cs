@@ -35,6 +35,8 @@ namespace PointManVS.Droid
         {
             public WebMapViewRenderer m_oWebMapViewRenderer;
 
+            private System.Threading.ManualResetEventSlim m_oPixelCopyDone = new System.Threading.ManualResetEventSlim(false);
+
             public JSBridge(WebMapViewRenderer oRenderer)
             {
                 this.m_oWebMapViewRenderer = oRenderer;
@@ -371,12 +373,17 @@ namespace PointManVS.Droid
                                                    aLocationInWindow[0] + nWidth, aLocationInWindow[1] + nHeight);
 
                         // PixelCopy needs API 26. This bridge is passed as the finished listener,
-                        // and the callback is posted on the WebView's handler.
+                        // and the callback is posted on a separate handler thread, which is
+                        // waited on before the bitmap is used.
                         if ((int)global::Android.OS.Build.VERSION.SdkInt >= 26)
                         {
-
+                            Android.OS.HandlerThread oCopyThread = new Android.OS.HandlerThread("PixelCopy");
+                            oCopyThread.Start();
+                            m_oPixelCopyDone.Reset();
                             Android.Views.PixelCopy.Request(oWindow, oSourceRect, oBitmap, this,
-                                                 oWebView.Handler);
+                                                 new Android.OS.Handler(oCopyThread.Looper));
+                            m_oPixelCopyDone.Wait();
+                            oCopyThread.QuitSafely();
                         }
                         else
                         {
@@ -469,6 +476,7 @@ namespace PointManVS.Droid
                 {
                     App.e("WebMapViewRenderer.OnPixelCopyFinished", "Pixel Copy Unsuccessful");
                 }
+                m_oPixelCopyDone.Set();
             }
 
             public void onSendProject()
