@@ -604,7 +604,7 @@ namespace Android.Webkit
             Url = szUrl;
             Looper.MainLooper.Post(() => { m_oChrome.OnProgressChanged(this, 100); m_oClient.OnPageFinished(this, szUrl); });
         }
-        public void LoadData(string szData, string szMimeType, string szEncoding)
+        public void LoadDataWithBaseURL(string szBaseUrl, string szData, string szMimeType, string szEncoding, string szHistoryUrl)
         {
             Data = szData;
             Url = "data:" + szMimeType;

@@ -101,6 +101,8 @@ namespace PointManVS.Droid
                         // onReloadClick reach the live element rather than a disposed renderer.
                         m_oState = Element.PreservedSettingsState as WebShopStateRenderer;
                         m_oState.m_oBridge.m_oWebViewRenderer = this;
+                        ((WebShopViewClientEx)m_oState.m_oClient).m_oWebViewRenderer = this;
+                        ((WebShopChromeClientEx)m_oState.m_oChrome).m_oWebViewRenderer = this;
                         SetNativeControl(m_oState.m_oWebView);
                     }
                     else
@@ -341,7 +343,7 @@ namespace PointManVS.Droid
 
                     // This replaces the failed page in the same view; its Reload button goes back
                     // through the JS bridge.
-                    oView.LoadData(sbHtml.ToString(), "text/html", null);
+                    oView.LoadDataWithBaseURL(null, sbHtml.ToString(), "text/html", "UTF-8", null);
                 }
                 catch (Exception e) {
                     App.e("WebShopViewRenderer.onReload", e);
