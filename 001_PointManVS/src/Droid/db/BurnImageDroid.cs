@@ -53,10 +53,8 @@ namespace PointManVS.Droid.db
                 Android.Graphics.Bitmap decodedBmp = null;
                 if (nScale > 1)
                 {
-                    // The scale is stepped back by one, so the sample size used is one less than
-                    // the value the loop found. In the 4000 x 3000 example, InSampleSize becomes 1
-                    // and the image is decoded at full size.
-                    nScale--;
+                    // The sample size used is the value the loop found. In the 4000 x 3000
+                    // example, InSampleSize becomes 2 and the image is decoded at 2000 x 1500.
                     options = new Android.Graphics.BitmapFactory.Options();
                     options.InSampleSize = nScale;
                     decodedBmp = Android.Graphics.BitmapFactory.DecodeFile(szImageFileIn, options);
@@ -438,9 +436,9 @@ namespace PointManVS.Droid.db
                             }
 
                             JdfHtmlTag oCheckboxTag = oJdfHtml.m_oTags.get(oField.m_szID);
-                            // A break here does not skip just this field. It leaves the whole
-                            // field loop, so no later field on this page is drawn.
-                            if (oCheckboxTag == null) break;
+                            // A continue here skips just this field, so later fields on this page
+                            // are still drawn.
+                            if (oCheckboxTag == null) continue;
                             String szStyleName = "." + oCheckboxTag.m_szClass + ":checked + label";
                             JdfHtmlStyle oStyle = oJdfHtml.m_oStyles.get(szStyleName);
                             if (oStyle == null)
@@ -448,10 +446,10 @@ namespace PointManVS.Droid.db
                                 szStyleName = "." + oCheckboxTag.m_szClass + ":checked+label";
                                 oStyle = oJdfHtml.m_oStyles.get(szStyleName);
                             }
-                            if (oStyle == null || oStyle.m_oRect == null || oStyle.m_aBackground == null) break;
+                            if (oStyle == null || oStyle.m_oRect == null || oStyle.m_aBackground == null) continue;
 
                             JdfHtmlStyle oPageStyle = oJdfHtml.m_oStyles.get(".stl_page" + nPage);
-                            if (oPageStyle == null || oPageStyle.m_oRect == null) break;
+                            if (oPageStyle == null || oPageStyle.m_oRect == null) continue;
 
                             Android.Graphics.Bitmap oCheckboxImage = Android.Graphics.BitmapFactory.DecodeByteArray(oStyle.m_aBackground, 0, oStyle.m_aBackground.Length);
                             RectF imageToDraw = oStyle.m_oRect;
