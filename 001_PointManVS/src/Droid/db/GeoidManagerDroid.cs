@@ -45,6 +45,8 @@ namespace PointManVS.Droid.db
             catch (Exception e)
             {
                 App.e("GeoidManagerDroid.setManagerGeoid", e);
+                bRet = false;
+                m_bHasUserGeoid = false;
             }
             return bRet;
         }
