@@ -78,10 +78,10 @@ namespace PointManVS.Droid.db {
             try {
                 if (oFile != null)
                 {
-                    String szPath = oFile.Parent;
+                    String szPath = oFile.CanonicalFile.Parent;
 
                     // Make sure we're looking into the SD card (emulated or not).
-                    String szSDCard = Android.OS.Environment.ExternalStorageDirectory.Path;
+                    String szSDCard = Android.OS.Environment.ExternalStorageDirectory.CanonicalPath;
 
                     if (szPath.StartsWith(szSDCard))
                         return;
