@@ -70,6 +70,7 @@ namespace PointManVS.Droid.ui
                         // waiting for a focus lock.
                         if (afState == null)
                         {
+                            m_oThis.m_nState = CameraFragmentEx.STATE_PICTURE_TAKEN;
                             m_oThis.CaptureStillPicture();
                         }
                         else if ((CameraFragmentEx.CONTROL_AF_STATE_FOCUSED_LOCKED == afState.IntValue()) || (CameraFragmentEx.CONTROL_AF_STATE_NOT_FOCUSED_LOCKED == afState.IntValue()) || (CameraFragmentEx.CONTROL_AF_STATE_PASSIVE_FOCUSED == afState.IntValue()))
