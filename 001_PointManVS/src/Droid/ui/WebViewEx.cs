@@ -94,8 +94,8 @@ namespace PointManVS.Droid.ui
                         return oConn;
                     }
                     else  if("gpslatlong".CompareTo(m_szKeyboardFieldSubType) == 0) {
-                        // Coordinate fields get plain digits with no sign or decimal flag.
-                        oAttrs.InputType = Android.Text.InputTypes.ClassNumber;
+                        // Coordinate fields get digits with sign and decimal flags.
+                        oAttrs.InputType = Android.Text.InputTypes.ClassNumber | Android.Text.InputTypes.NumberFlagSigned | Android.Text.InputTypes.NumberFlagDecimal;
                         return oConn;
                     }
                 }
