@@ -324,6 +324,7 @@ namespace PointManVS
                     // This is set last, so an exception while building the footer leaves the page
                     // unloaded and OnResize keeps skipping the sizing code.
                     m_bLoaded = true;
+                    OnResize();
                 }
                 else
                 {
