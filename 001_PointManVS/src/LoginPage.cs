@@ -687,6 +687,7 @@ namespace PointManVS
                 else
                 {
                     m_oProgDlg.Hide();
+                    this.m_oLoginBtn.IsEnabled = true;
                     Toast.Show(App.r("txt_get_servers_fail"));
                 }
 
@@ -694,6 +695,11 @@ namespace PointManVS
             catch (Exception ex)
             {
                 App.e("LoginPage.OnLoginButtonClicked", ex);
+                m_oProgDlg?.Hide();
+                if (this.m_oLoginBtn != null)
+                {
+                    this.m_oLoginBtn.IsEnabled = true;
+                }
             }
 
         }//OnLoginButtonClicked
