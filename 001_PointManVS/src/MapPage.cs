@@ -1093,6 +1093,7 @@ namespace PointManVS
 				// Timer callbacks run on a thread-pool thread. AnimateMenu touches views, so each
 				// tick is marshalled to the main thread. The selected item runs only once the
 				// close animation reaches 0.
+				m_oAnnMenuTimer?.Dispose();
 				m_oAnnMenuTimer = new System.Threading.Timer (o => 
 					{
 						// Invoke UI thread again
@@ -1471,6 +1472,7 @@ namespace PointManVS
 					m_bAnnMenuOpen = false;
 					m_dAnnMenuX = SliderWidth;
 					m_dAnnMenuStep = SliderWidth * 16 / SliderDurationClose;
+					m_oAnnMenuTimer?.Dispose();
 					m_oAnnMenuTimer = new System.Threading.Timer (o => 
 					{
 						// Invoke UI thread again
