@@ -416,7 +416,7 @@ namespace PointManVS.auth
 					m_oConfirmBtn.IsEnabled = false;
 
 					// Company and referral are optional; the other five must all be present,
-					// otherwise registration fails and the progress dialog shown above stays open.
+					// otherwise registration fails, the progress dialog is hidden and the button enabled.
 					if (string.IsNullOrEmpty(m_szUsername) == false &&
 						string.IsNullOrEmpty(m_szFirstName) == false &&
 						string.IsNullOrEmpty(m_szLastName) == false &&
@@ -428,6 +428,8 @@ namespace PointManVS.auth
 					}
 					else
 					{
+						m_oProgDlg.Hide();
+						m_oConfirmBtn.IsEnabled = true;
 						Toast.Show(App.r("txt_user_reg_failed"));
 					}
 				}
