@@ -302,7 +302,7 @@ namespace PointManVS.auth
 
                 //Assemble above widgets together into vertical layout
                 StackLayout oLogin = new StackLayout {
-                    Children = {oTopLogo, m_oHeaderTxt, m_oServerDD, m_oUserTxt, m_oFirstNameTxt, m_oLastNameTxt, m_oEmailTxt, m_oPhoneTxt, m_oCompanyTxt,
+                    Children = {oTopLogo, m_oHeaderTxt, m_oServerDD, m_oUserTxt, m_oFirstNameTxt, m_oLastNameTxt, m_oEmailTxt, m_oPhoneTxt,
                         //company, referral
                         m_oCompanyTxt, m_oReferralDD, m_oPassTxt, m_oLoginBtn },
                     Spacing = 10,
