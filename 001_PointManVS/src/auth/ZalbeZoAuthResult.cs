@@ -421,11 +421,15 @@ namespace PointManVS.auth
 							if ((iCode == 401 || iCode == 221) && "authError".Equals (szReason))
 							{
 								App.e ("Auth.SendRequest", "Invalid user name or password");
+								sStream.Close();
+								response.Close();
 								return null;
 							}
 							else if ("invalid".Equals (szReason) && "PointMan user registration failed".Equals (szMessage))
 							{
 								App.e ("Auth.SendRequest", "PointMan user registration failed");
+								sStream.Close();
+								response.Close();
 								return null;
 							}
 						}
