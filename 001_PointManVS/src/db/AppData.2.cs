@@ -475,7 +475,8 @@ namespace PointManVS.db
             double dMaxY = (nY + 1) * TILE_SIZE * dResolution - ORIGIN_SHIFT;
 
             // The order is minX,minY,maxX,maxY, in the metres of the CRS requested below.
-            string szBBoxStr = dMinX.ToString() + "," + dMinY.ToString() + "," + dMaxX.ToString() + "," + dMaxY.ToString();
+            System.Globalization.CultureInfo oInv = System.Globalization.CultureInfo.InvariantCulture;
+            string szBBoxStr = dMinX.ToString(oInv) + "," + dMinY.ToString(oInv) + "," + dMaxX.ToString(oInv) + "," + dMaxY.ToString(oInv);
 
             // The project and layer UUIDs and the styles used in the path all come from this
             // source, not from szLayerID itself.
@@ -846,6 +847,7 @@ namespace PointManVS.db
                 JSONObject oOutObj = new JSONObject();
 
                 oOutObj.Add("id", szProjectUUID);
+                oOutObj.Add("name", szProjectName);
                 oOutObj.Add("description", szDescription);
 
                 byte[] aData = System.Text.Encoding.UTF8.GetBytes(oOutObj.ToString());
