@@ -5,6 +5,7 @@ using System.Net;
 using PointManVS.model;
 using PointManVS.utils;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace PointManVS.db
 {
@@ -27,9 +28,9 @@ namespace PointManVS.db
                     double f2 = Math.Min(oHit.m_oBBox1.getLon(), oHit.m_oBBox2.getLon());
                     double f3 = Math.Max(oHit.m_oBBox1.getLat(), oHit.m_oBBox2.getLat());
                     double f4 = Math.Max(oHit.m_oBBox1.getLon(), oHit.m_oBBox2.getLon());
-                    // double.ToString uses the current culture, so a locale with a comma decimal
-                    // separator would put extra commas into this comma-separated box.
-                    szBBox = f1.ToString() + "," + f2.ToString() + "," + f3.ToString() + "," + f4.ToString();
+                    // The invariant culture keeps a dot decimal separator, so no extra commas
+                    // enter this comma-separated box.
+                    szBBox = f1.ToString(CultureInfo.InvariantCulture) + "," + f2.ToString(CultureInfo.InvariantCulture) + "," + f3.ToString(CultureInfo.InvariantCulture) + "," + f4.ToString(CultureInfo.InvariantCulture);
                 }
                 else if (oTile != null)
                 {
@@ -37,7 +38,7 @@ namespace PointManVS.db
                     double f2 = Math.Min(oTile.m_oBBox1.getLon(), oTile.m_oBBox2.getLon());
                     double f3 = Math.Max(oTile.m_oBBox1.getLat(), oTile.m_oBBox2.getLat());
                     double f4 = Math.Max(oTile.m_oBBox1.getLon(), oTile.m_oBBox2.getLon());
-                    szBBox = f1.ToString() + "," + f2.ToString() + "," + f3.ToString() + "," + f4.ToString();
+                    szBBox = f1.ToString(CultureInfo.InvariantCulture) + "," + f2.ToString(CultureInfo.InvariantCulture) + "," + f3.ToString(CultureInfo.InvariantCulture) + "," + f4.ToString(CultureInfo.InvariantCulture);
                 }
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(GetTableFeaturesUrl(oProject, oSource, szBBox, nCount, nStartIndex)));
                 AddCompression(oRequest);
@@ -130,10 +131,10 @@ namespace PointManVS.db
                     // same order built in GetTableFeatures. Fewer than four parts throws
                     // IndexOutOfRange, which goes to the catch.
                     String[] aBBox = szTileBox.Split(',');
-                    oBox.m_nLatMin = double.Parse(aBBox[0]);
-                    oBox.m_nLonMin = double.Parse(aBBox[1]);
-                    oBox.m_nLatMax = double.Parse(aBBox[2]);
-                    oBox.m_nLonMax = double.Parse(aBBox[3]);
+                    oBox.m_nLatMin = double.Parse(aBBox[0], CultureInfo.InvariantCulture);
+                    oBox.m_nLonMin = double.Parse(aBBox[1], CultureInfo.InvariantCulture);
+                    oBox.m_nLatMax = double.Parse(aBBox[2], CultureInfo.InvariantCulture);
+                    oBox.m_nLonMax = double.Parse(aBBox[3], CultureInfo.InvariantCulture);
 
                     // If the geo cache already holds this source and box up to startIndex plus
                     // count, no network request is made and 499 is returned so the caller can tell
@@ -516,9 +517,9 @@ namespace PointManVS.db
             try
             {
                 DateTime time = DateTime.Now;
-                // "hh" is the 12-hour clock with no AM/PM marker, so 09:00 and 21:00 both format
-                // as "09:00:00". DateTime.Now is local device time.
-                String szTime = time.ToString("yyyy'-'MM'-'dd hh':'mm':'ss");
+                // "HH" is the 24-hour clock, so 09:00 and 21:00 format as "09:00:00" and
+                // "21:00:00". DateTime.Now is local device time.
+                String szTime = time.ToString("yyyy'-'MM'-'dd HH':'mm':'ss");
                 String szDevice = getDeviceName();
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(GetLocationUrl(szDevice, szTime, dLon, dLat)));
                 oRequest.Method = HTTP_POST;
@@ -554,7 +555,7 @@ namespace PointManVS.db
             try
             {
                 DateTime time = DateTime.Now;
-                String szTime = time.ToString("yyyy'-'MM'-'dd hh':'mm':'ss");
+                String szTime = time.ToString("yyyy'-'MM'-'dd HH':'mm':'ss");
                 String szDevice = getDeviceName();
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(GetStatusUrl(szMapID, szDevice, szTime, dLon, dLat)));
                 oRequest.Method = HTTP_POST;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using PointManVS.json;
 using PointManVS.model;
@@ -513,10 +514,10 @@ namespace PointManVS.db
 								geoBBox = new GeoBBox();
 								string[] boxParts = StrUtils.split(szTileBox, ',');
 								// TileBox order is latMin,lonMin,latMax,lonMax.
-								geoBBox.m_nLatMin = double.Parse(boxParts[0]);
-								geoBBox.m_nLonMin = double.Parse(boxParts[1]);
-								geoBBox.m_nLatMax = double.Parse(boxParts[2]);
-								geoBBox.m_nLonMax = double.Parse(boxParts[3]);
+								geoBBox.m_nLatMin = double.Parse(boxParts[0], CultureInfo.InvariantCulture);
+								geoBBox.m_nLonMin = double.Parse(boxParts[1], CultureInfo.InvariantCulture);
+								geoBBox.m_nLatMax = double.Parse(boxParts[2], CultureInfo.InvariantCulture);
+								geoBBox.m_nLonMax = double.Parse(boxParts[3], CultureInfo.InvariantCulture);
 								m_oGeoCacheDB.UpdateCache(szLayerID, geoBBox, updateCache ? 1 : 0, nStartIndex + nFound);
 							}
 						}
@@ -1045,10 +1046,10 @@ namespace PointManVS.db
 							string[] bboxParts = oDataRequest.m_oArgs.get("BBox").Split(',');
 							GeoBBox extent = new GeoBBox
 							{
-								m_nLatMin = double.Parse(bboxParts[0]),
-								m_nLonMin = double.Parse(bboxParts[1]),
-								m_nLatMax = double.Parse(bboxParts[2]),
-								m_nLonMax = double.Parse(bboxParts[3])
+								m_nLatMin = double.Parse(bboxParts[0], CultureInfo.InvariantCulture),
+								m_nLonMin = double.Parse(bboxParts[1], CultureInfo.InvariantCulture),
+								m_nLatMax = double.Parse(bboxParts[2], CultureInfo.InvariantCulture),
+								m_nLonMax = double.Parse(bboxParts[3], CultureInfo.InvariantCulture)
 							};
 							oResult = m_oCacheReader.ReadFeatures(getGeoCacheDB(), szLayerID, cacheDir, nStartIndex, nMax, extent, oDataRequest);
 							return oResult;
@@ -1072,10 +1073,10 @@ namespace PointManVS.db
 						string[] tileBoxParts = StrUtils.split(oDataRequest.m_oArgs.get("TileBox"), ',');
 						GeoBBox tileExtent = new GeoBBox
 						{
-							m_nLatMin = double.Parse(tileBoxParts[0]),
-							m_nLonMin = double.Parse(tileBoxParts[1]),
-							m_nLatMax = double.Parse(tileBoxParts[2]),
-							m_nLonMax = double.Parse(tileBoxParts[3])
+							m_nLatMin = double.Parse(tileBoxParts[0], CultureInfo.InvariantCulture),
+							m_nLonMin = double.Parse(tileBoxParts[1], CultureInfo.InvariantCulture),
+							m_nLatMax = double.Parse(tileBoxParts[2], CultureInfo.InvariantCulture),
+							m_nLonMax = double.Parse(tileBoxParts[3], CultureInfo.InvariantCulture)
 						};
 						oResult = m_oCacheReader.ReadFeatures(getGeoCacheDB(), szLayerID, cacheDir, nTileStartIndex, nTileMax, tileExtent, oDataRequest);
 						// Online, outside local mode, with m_nUseCache 1, features cached before
