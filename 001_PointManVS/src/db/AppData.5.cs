@@ -3,6 +3,7 @@ using PointManVS.model;
 using PointManVS.utils;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -150,7 +151,7 @@ namespace PointManVS.db
                     double lon1 = Math.Min(oTile.m_oBBox1.getLon(), oTile.m_oBBox2.getLon());
                     double lat2 = Math.Max(oTile.m_oBBox1.getLat(), oTile.m_oBBox2.getLat());
                     double lon2 = Math.Max(oTile.m_oBBox1.getLon(), oTile.m_oBBox2.getLon());
-                    bbox = "" + lat1 + "," + lon1 + "," + lat2 + "," + lon2;
+                    bbox = lat1.ToString(CultureInfo.InvariantCulture) + "," + lon1.ToString(CultureInfo.InvariantCulture) + "," + lat2.ToString(CultureInfo.InvariantCulture) + "," + lon2.ToString(CultureInfo.InvariantCulture);
                 }
 
                 String szUrl = GetSearchUrl(szReportID, szMapID, szQueryJson, szPickListID, nStartIndex, nCount, bbox);
