@@ -400,18 +400,20 @@ namespace PointManVS.db
 
                     // The request body is written before its ID is added to the log. If the app
                     // dies in between, the log never points at a file that does not exist yet.
-                    string szTxID = m_oTxLog.nextID();
-                    string szMapID = oDataRequest.m_oArgs.get("MapID");
+                    lock (m_oTxLog) {
+                        string szTxID = m_oTxLog.nextID();
+                        string szMapID = oDataRequest.m_oArgs.get("MapID");
 
-                    string szTxFile = getTxRequestFile(szMapID, szTxID);
-                    string szTxDataFile = getTxRequestDataFile(szMapID, szTxID);
-                    m_oCacheWriter.WriteRequest(szTxFile, szTxDataFile, oDataRequest);
+                        string szTxFile = getTxRequestFile(szMapID, szTxID);
+                        string szTxDataFile = getTxRequestDataFile(szMapID, szTxID);
+                        m_oCacheWriter.WriteRequest(szTxFile, szTxDataFile, oDataRequest);
 
-                    string szTxLogFile = getTxLogFile(szMapID);
-                    // The log is persisted after every add, so a queued change survives the app
-                    // being killed while offline.
-                    m_oTxLog.add(szTxID);
-                    m_oCacheWriter.WriteTxLog(szTxLogFile, m_oTxLog);
+                        string szTxLogFile = getTxLogFile(szMapID);
+                        // The log is persisted after every add, so a queued change survives the app
+                        // being killed while offline.
+                        m_oTxLog.add(szTxID);
+                        m_oCacheWriter.WriteTxLog(szTxLogFile, m_oTxLog);
+                    }
                 }
 
                 // The caller gets an empty success object, or for map files an OK with Error
@@ -453,7 +455,10 @@ namespace PointManVS.db
                 // been updated, the result of pushing our changes up might not mean that that was true.   This last
                 // transaction the user made is kind of risky, so we don't want to pop the transaction off the stack until
                 // we know that the result was accepted by the server.
-                string szTxID = m_oTxLog.peek();
+                string szTxID;
+                lock (m_oTxLog) {
+                    szTxID = m_oTxLog.peek();
+                }
                 string szTxFile = getTxRequestFile(m_oTxLog.m_szMapID, szTxID);
                 string szTxDataFile = getTxRequestDataFile(m_oTxLog.m_szMapID, szTxID);
                 string szTxLogFile = getTxLogFile(m_oTxLog.m_szMapID);
@@ -462,8 +467,10 @@ namespace PointManVS.db
                 // lets the loop move on instead of stalling on an entry that can never be
                 // replayed.
                 if (!System.IO.File.Exists(szTxFile)) {
-                    m_oTxLog.pop();
-                    m_oCacheWriter.WriteTxLog(szTxLogFile, m_oTxLog);
+                    lock (m_oTxLog) {
+                        m_oTxLog.pop();
+                        m_oCacheWriter.WriteTxLog(szTxLogFile, m_oTxLog);
+                    }
                     App.e("AppDataCacheTx.ProcessTxLog", "Missing tx file: " + szTxFile);
                     return true;
                 }
@@ -639,8 +646,10 @@ namespace PointManVS.db
                 // The entry is popped and the log rewritten before the request files are deleted.
                 // If the app dies between the two steps, the files are left behind but the entry
                 // is not replayed twice.
-                m_oTxLog.pop();
-                m_oCacheWriter.WriteTxLog(szTxLogFile, m_oTxLog);
+                lock (m_oTxLog) {
+                    m_oTxLog.pop();
+                    m_oCacheWriter.WriteTxLog(szTxLogFile, m_oTxLog);
+                }
                 System.IO.FileInfo oFile = new System.IO.FileInfo(szTxFile);
                 oFile.Delete();
                 oFile = new System.IO.FileInfo(szTxDataFile);
