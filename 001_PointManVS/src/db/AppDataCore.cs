@@ -146,6 +146,7 @@ namespace PointManVS.db
                     oHttpReq.KeepAlive = true;
                     oHttpRes = (HttpWebResponse)oHttpReq.GetResponse();
                     nStatus = (int)oHttpRes.StatusCode;
+                    oHttpRes.Close();
                     if (oDataRequest.m_oRawResult != null)
                     {
                         oDataRequest.m_oRawResult.m_nStatus = nStatus;
@@ -178,6 +179,8 @@ namespace PointManVS.db
                     oDataRequest.m_oBucketRequest = null;
                 }
 
+                AddAuthorization(oDataRequest.m_oRequest);
+
                 // The body has to be written before GetResponse. An HttpWebRequest cannot be
                 // reused after its stream is written or its response is read, which is why retries
                 // build a new one with CloneHttpWebRequest.
@@ -187,8 +190,6 @@ namespace PointManVS.db
                     requestStream.Write(oDataRequest.m_aPostData, 0, oDataRequest.m_aPostData.Length);
                     requestStream.Close();
                 }
-
-                AddAuthorization(oDataRequest.m_oRequest);
 
                 // The request is stored per managed thread id so abortRequest can cancel it from
                 // another thread. Every exit path calls clearRequest on the same thread to drop
@@ -653,6 +654,8 @@ namespace PointManVS.db
                     {
                         responseStream.CopyTo(fileStream);
                     }
+                    responseStream.Close();
+                    oHttpResp.Close();
 
                     clearRequest();
 
