@@ -736,12 +736,13 @@ namespace PointManVS.db
         }
 
         /// <summary>
-        /// This releases once on every path. On success OnRefreshTokenReSendComplete releases
-        /// again, so a successful refresh adds two permits and only one is consumed. The spare
-        /// permit lets a later WaitOne pass early.
+        /// This releases only when no resend was started. When a resend starts,
+        /// OnRefreshTokenReSendComplete releases once it finishes, so each refresh adds one
+        /// permit.
         /// </summary>
         private void OnRefreshTokenComplete(bool bOK, bool bNetworkError)
         {
+            bool bResent = false;
             try
             {
                 if (bOK)
@@ -749,6 +750,7 @@ namespace PointManVS.db
                     // Resend post that failed last time.
                     App.e("AppData.OnRefreshTokenComplete", "Resend");
                     SendNestedRequestAsync(m_oPostRefreshTokenRequest, OnRefreshTokenReSendComplete);
+                    bResent = true;
                     App.e("AppData.OnRefreshTokenComplete", "Resend Done");
                 }
                 else
@@ -764,8 +766,11 @@ namespace PointManVS.db
                 App.e("AppData.OnRefreshTokenComplete", e);
             }
 
-            App.e("AppData.OnRefreshTokenComplete", "Release A");
-            m_oRefreshTokenMutex.Release();
+            if (!bResent)
+            {
+                App.e("AppData.OnRefreshTokenComplete", "Release A");
+                m_oRefreshTokenMutex.Release();
+            }
         }
 
         private void OnRefreshTokenReSendComplete(JSONObject o)
