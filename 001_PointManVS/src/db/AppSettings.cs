@@ -741,10 +741,10 @@ namespace PointManVS.db
 					m_szBluetoothTagReader = settings.GetString(AppSettings.APP_BLUETOOTH_READER, m_szBluetoothTagReader);
 					m_szBluetoothTagReaderType = settings.GetString(AppSettings.APP_BLUETOOTH_READER_TYPE, m_szBluetoothTagReaderType);
 
-					// Unlike its neighbours this falls back to "" rather than the current field. A
-					// missing key therefore clears any name LoadLegacy brought in, and the check
-					// below then selects a server.
-					m_szServerName = settings.GetString(AppSettings.APP_SERVER_NAME, "");
+					// Like its neighbours this falls back to the current field. A missing key
+					// therefore keeps any name LoadLegacy brought in, and the check below then
+					// validates it.
+					m_szServerName = settings.GetString(AppSettings.APP_SERVER_NAME, m_szServerName);
 
 					m_szSearchReportName = settings.GetString(AppSettings.APP_SEARCH_NAME, m_szSearchReportName);
 					m_nSearchReportResultsPerPage = settings.GetInt(AppSettings.APP_SEARCH_RESULTS_PER_PAGE, m_nSearchReportResultsPerPage);
