@@ -266,8 +266,8 @@ namespace PointManVS.db
                 JSONArray aColumnsStorage = new JSONArray();
                 JSONArray aInserts = new JSONArray();
                 JSONArray aUpdates = new JSONArray();
-                // The three arrays are rebuilt in the order of the incoming edit. Any entry whose
-                // id is not in the edit is dropped, including hidden fields that were kept above.
+                // The three arrays are rebuilt in the order of the incoming edit. Hidden fields
+                // kept above, whose id is not in the edit, follow in their existing order.
                 // For example, existing shown fields [a, b] with edit [c, a] end up as [c, a].
                 for(int i = 0; i < aTypeEdits.Count; i++)
                 {
@@ -299,6 +299,21 @@ namespace PointManVS.db
                             break;
                         }
                     }
+                }
+                for(int j = 0; j < aColumns.Count; j++)
+                {
+                    JSONObject oColumn = aColumns.GetJSONObject(j);
+                    if(!aTypesInHash.containsKey(JsonUtils.getString(oColumn, "id"))) aColumnsStorage.Put(oColumn);
+                }
+                for(int j = 0; j < aTypesInsert.Count; j++)
+                {
+                    JSONObject oInsert = aTypesInsert.GetJSONObject(j);
+                    if(!aTypesInHash.containsKey(JsonUtils.getString(oInsert, "id"))) aInserts.Put(oInsert);
+                }
+                for(int j = 0; j < aTypesUpdate.Count; j++)
+                {
+                    JSONObject oUpdate = aTypesUpdate.GetJSONObject(j);
+                    if(!aTypesInHash.containsKey(JsonUtils.getString(oUpdate, "id"))) aUpdates.Put(oUpdate);
                 }
 
                 // Update the report config
