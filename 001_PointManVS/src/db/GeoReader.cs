@@ -769,7 +769,7 @@ namespace PointManVS.db
                         // The first two picklist values are joined with a caret. The picklist
                         // parser guarantees at least one value per entry, since entries need at
                         // least two items.
-                        aTitle.Add(aValues[0] + "^" + aValues[1]);
+                        aTitle.Add(aValues.Count > 1 ? aValues[0] + "^" + aValues[1] : aValues[0]);
                         continue;
                     }
 
@@ -1451,9 +1451,8 @@ namespace PointManVS.db
         {
 
             JSONObject oData = null;
-            // One pedigree hash is shared across all features. ParseMeta clears it for each
-            // feature that has metadata, so a feature without metadata can still see the previous
-            // feature's pedigrees.
+            // One pedigree hash is shared across all features. It is cleared before each
+            // feature, so no feature sees the previous feature's pedigrees.
             Dictionary<int, ListHash<string>> oPedegreeHash = new Dictionary<int, ListHash<string>>();
 
             for (int i = 0; i < aFeatures.Length(); i++)
@@ -1464,6 +1463,7 @@ namespace PointManVS.db
                     if (oData == null)
                         continue;
 
+                    oPedegreeHash.Clear();
                     PlaceMarkData oPlacemarkData = ParsePlacemark(oGmeSource, oProject, oData, oStyleHash, oPedegreeHash);
                     if (oPlacemarkData == null)
                         continue;
@@ -2487,10 +2487,10 @@ namespace PointManVS.db
 
                         // All four coordinates are required. A missing one gives an empty string,
                         // float.Parse throws, and the annotation list for this file is lost.
-                        oAnnot.m_oRectNative.Left = float.Parse(JsonUtils.getString(oAnnotNode, "x1"));
-                        oAnnot.m_oRectNative.Top = float.Parse(JsonUtils.getString(oAnnotNode, "y1"));
-                        oAnnot.m_oRectNative.Right = float.Parse(JsonUtils.getString(oAnnotNode, "x2"));
-                        oAnnot.m_oRectNative.Bottom = float.Parse(JsonUtils.getString(oAnnotNode, "y2"));
+                        oAnnot.m_oRectNative.Left = float.Parse(JsonUtils.getString(oAnnotNode, "x1"), CultureInfo.InvariantCulture);
+                        oAnnot.m_oRectNative.Top = float.Parse(JsonUtils.getString(oAnnotNode, "y1"), CultureInfo.InvariantCulture);
+                        oAnnot.m_oRectNative.Right = float.Parse(JsonUtils.getString(oAnnotNode, "x2"), CultureInfo.InvariantCulture);
+                        oAnnot.m_oRectNative.Bottom = float.Parse(JsonUtils.getString(oAnnotNode, "y2"), CultureInfo.InvariantCulture);
 
                         if (bLines)
                         {
