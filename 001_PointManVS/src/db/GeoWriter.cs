@@ -106,12 +106,11 @@ public class GeoWriter : AppDataWriter
 				return false;
 			}
 
-			// Defaults to JPEG; extension matching is case-sensitive, so ".JPG" also falls back to
-			// image/jpeg.
+			// Defaults to JPEG; extension matching ignores case.
 			String szMimeType = "image/jpeg";
-			if     ( szFileName.EndsWith( ".jpeg" ) || szFileName.EndsWith( ".jpg" ) ){ szMimeType = "image/jpeg"; }
-			else if( szFileName.EndsWith( ".pdf" ) ){ szMimeType = "application/pdf"; }
-			else if( szFileName.EndsWith( ".jdf" ) ){ szMimeType = "text/plain"; }
+			if     ( szFileName.EndsWith( ".jpeg", StringComparison.OrdinalIgnoreCase ) || szFileName.EndsWith( ".jpg", StringComparison.OrdinalIgnoreCase ) ){ szMimeType = "image/jpeg"; }
+			else if( szFileName.EndsWith( ".pdf", StringComparison.OrdinalIgnoreCase ) ){ szMimeType = "application/pdf"; }
+			else if( szFileName.EndsWith( ".jdf", StringComparison.OrdinalIgnoreCase ) ){ szMimeType = "text/plain"; }
 
 			AppData oDB = AppData.get( );
 			oDB.NewMapFile( oSource, szNewID, szFileName, oFile, szMimeType, false, fnCallback );
@@ -158,9 +157,9 @@ public class GeoWriter : AppDataWriter
 
 			String szMimeType = "image/jpeg";
 			String szFileName = Path.GetFileName( oFile );
-			if     ( szFileName.EndsWith( ".jpeg" ) || szFileName.EndsWith( ".jpg" ) ){ szMimeType = "image/jpeg"; }
-			else if( szFileName.EndsWith( ".pdf" ) ){ szMimeType = "application/pdf"; }
-			else if( szFileName.EndsWith( ".jdf" ) ){ szMimeType = "text/plain"; }
+			if     ( szFileName.EndsWith( ".jpeg", StringComparison.OrdinalIgnoreCase ) || szFileName.EndsWith( ".jpg", StringComparison.OrdinalIgnoreCase ) ){ szMimeType = "image/jpeg"; }
+			else if( szFileName.EndsWith( ".pdf", StringComparison.OrdinalIgnoreCase ) ){ szMimeType = "application/pdf"; }
+			else if( szFileName.EndsWith( ".jdf", StringComparison.OrdinalIgnoreCase ) ){ szMimeType = "text/plain"; }
 
 			AppData oDB = AppData.get( );
 			oDB.UpdateMapFile( oSource, szMapFileID, szFileName, oFile, szMimeType, false, fnCallback );
