@@ -329,12 +329,12 @@ namespace PointManVS.db {
                             dUndulationHeight = System.BitConverter.ToSingle(m_oBinReader.ReadBytes(4), 0);
                         }
                     }
-                    else if (nRefLat_row >= 3 && nRefLat_row < (nNzLat - 2) && 
-                        nRefLon_col >= 3 && nRefLon_col < (nNzLon - 2)) {
+                    else if (nRefLat_row >= 3 && nRefLat_row < (nNzLat - 3) && 
+                        nRefLon_col >= 3 && nRefLon_col < (nNzLon - 3)) {
                         dUndulationHeight = splineGridInterpolate(6, dCurLat, dCurLon, nRefLat_row, nRefLon_col);
                     }
-                    else if (nRefLat_row >= 2 && nRefLat_row < (nNzLat - 1) && 
-                        nRefLon_col >= 2 && nRefLon_col < (nNzLon - 1)) {
+                    else if (nRefLat_row >= 2 && nRefLat_row < (nNzLat - 2) && 
+                        nRefLon_col >= 2 && nRefLon_col < (nNzLon - 2)) {
                         dUndulationHeight = splineGridInterpolate(4, dCurLat, dCurLon, nRefLat_row, nRefLon_col);
                     }
                     else {
