@@ -234,7 +234,8 @@ namespace PointManVS.db
                         aStyleIDs.Add(szStyleID);
                         if (!oPointStyles.ContainsKey(szStyleID))
                         {
-                            AddPointStyle(oWriter, oKmlStyle, oIconsFound);
+                            if (!AddPointStyle(oWriter, oKmlStyle, oIconsFound))
+                            { return false; }
                             oPointStyles[szStyleID] = "";
                         }
                     }
@@ -292,7 +293,8 @@ namespace PointManVS.db
                     string szStyleID = aStyleIDs[i];
                     KmlStyle oKmlStyle = oKmlStyleHash.get(szStyleID);
 
-                    AddPlaceMark(oWriter, oData, oKmlStyle, oKmlFilesHash, oReportHash, oReportDetailsHash, bFreeMode);
+                    if (!AddPlaceMark(oWriter, oData, oKmlStyle, oKmlFilesHash, oReportHash, oReportDetailsHash, bFreeMode))
+                    { return false; }
 
                     // write pedigree place marks
                     if (!oData.isPoint())
@@ -742,9 +744,8 @@ namespace PointManVS.db
             try
             {
                 // A non-empty icon URL that is neither PNG nor JPEG base64 never got an
-                // oIconsFound entry, so get() returns nothing, indexing it throws, and this method
-                // returns false. Save does not check that return value.
-                bool bUseCustomIcon = ((oKmlStyle.m_oGeoStyle.m_szIconUrl != null) && (oKmlStyle.m_oGeoStyle.m_szIconUrl.Length > 0));
+                // oIconsFound entry, so such a style uses the default placemark icon.
+                bool bUseCustomIcon = ((oKmlStyle.m_oGeoStyle.m_szIconUrl != null) && (oKmlStyle.m_oGeoStyle.m_szIconUrl.Length > 0) && oIconsFound.containsKey(oKmlStyle.m_szSrcStyleID));
 
                 oWriter.WriteStartElement("Style");
                 oWriter.WriteAttributeString("id", oKmlStyle.m_szSrcStyleID);
