@@ -400,9 +400,9 @@ namespace PointManVS.db
                     {
                         var oItem = new ProjectDataLocal();
                         oItem.m_szID = oFile.GetString(0);
-                        oItem.m_szName = oFile.GetString(1);
-                        oItem.m_szDesc = oFile.GetString(2);
-                        oItem.m_szProjectDate = oFile.GetString(3);
+                        oItem.m_szName = oFile.IsDBNull(1) ? null : oFile.GetString(1);
+                        oItem.m_szDesc = oFile.IsDBNull(2) ? null : oFile.GetString(2);
+                        oItem.m_szProjectDate = oFile.IsDBNull(3) ? null : oFile.GetString(3);
 
                         aItems.Add(oItem);
                     }
