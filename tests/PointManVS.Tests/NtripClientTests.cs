@@ -135,6 +135,44 @@ namespace PointManVS.Tests
             }
         }
 
+        [Fact]
+        public void StreamsAVersion1CasterAcrossReadsAndReportsItsClose()
+        {
+            byte[] aChunk = Enumerable.Range(0, 200).Select(o => (byte)(o % 10 + 1)).ToArray();
+            using Caster oCaster = new Caster((szRequest, oStream) =>
+            {
+                // A version-1 caster: no blank line after ICY 200 OK, its data in several reads,
+                // then the connection closed.
+                write(oStream, Encoding.ASCII.GetBytes("ICY 200 OK\r\n"));
+                Thread.Sleep(300);
+                write(oStream, aChunk);
+                Thread.Sleep(300);
+                write(oStream, aChunk);
+                oStream.Close();
+            });
+            DiffProfile oProfile = profile(oCaster.Port);
+            oProfile.m_szMount = "MOUNT1";
+
+            var aData = new List<byte>();
+            var oErrors = new BlockingCollection<int>();
+            NtripClient oClient = new NtripClient();
+            try
+            {
+                oClient.start(oProfile, false, (aBytes, szFormat, nError) =>
+                {
+                    if (aBytes == null) { oErrors.Add(nError); return; }
+                    lock (aData) { aData.AddRange(aBytes); }
+                });
+                Assert.True(oErrors.TryTake(out int nError, WAIT));
+                Assert.Equal(NtripClient.NTRIP_ERR_NETWORK, nError);
+                lock (aData) { Assert.Equal(aChunk.Concat(aChunk), aData); }
+            }
+            finally
+            {
+                oClient.stop();
+            }
+        }
+
         /// <summary>
         /// The profile as the settings page sends it to getNtripMountPoints.
         /// </summary>

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -236,12 +237,17 @@ namespace PointManVS.db
 					int nHeaderIndex = -1;
 					int nDataSize = -1;
 					int nReadSize = -1;
+					MemoryStream oReceived = new MemoryStream ();
 					string szContent = "";
 					byte[] aBytes = new byte[2048];
 					while (m_bRun && nHeaderIndex == -1) {
 						int nRead = 0;
 						try {
 							nRead = m_oSocket.Receive (aBytes);
+							if (nRead == 0) {
+								break;
+							}
+							oReceived.Write (aBytes, 0, nRead);
 						} catch (SocketException ex) {
 							if (ex.SocketErrorCode != SocketError.WouldBlock && ex.SocketErrorCode != SocketError.TimedOut) {
 								throw ex;
@@ -283,7 +289,7 @@ namespace PointManVS.db
 
 					if (nDataSize > 0) {
 						byte[] aBytes2 = new byte[nDataSize];
-						Buffer.BlockCopy (aBytes, nReadSize, aBytes2, 0, nDataSize);
+						Buffer.BlockCopy (oReceived.ToArray (), nHeaderIndex, aBytes2, 0, nDataSize);
 						onCorrectionData (aBytes2, NtripClient.NTRIP_ERR_NONE);
 					}
 
@@ -306,6 +312,11 @@ namespace PointManVS.db
 						int nRead = 0;
 						try {
 							nRead = m_oSocket.Receive (aBytes);
+							if (nRead == 0) {
+								App.e ("NtripSocketThread.RunCorrection", "Connection closed");
+								onCorrectionData (null, NtripClient.NTRIP_ERR_NETWORK);
+								break;
+							}
 							lLastReceived = Environment.TickCount & Int32.MaxValue;
 						} catch (SocketException ex) {
 							if (ex.SocketErrorCode != SocketError.WouldBlock && ex.SocketErrorCode != SocketError.TimedOut) {
@@ -362,6 +373,11 @@ namespace PointManVS.db
 						int nRead = 0;
 						try {
 							nRead = m_oSocket.Receive (aBytes);
+							if (nRead == 0 && m_bTestConnection == false) {
+								App.e ("NtripSocketThread.RunDipCorrection", "Connection closed");
+								onCorrectionData (null, NtripClient.NTRIP_ERR_NETWORK);
+								break;
+							}
 							lLastReceived = Environment.TickCount & Int32.MaxValue;
 						} catch (SocketException ex) {
 							if (ex.SocketErrorCode != SocketError.WouldBlock && ex.SocketErrorCode != SocketError.TimedOut) {
