@@ -263,7 +263,7 @@ namespace PointManVS.db
                         int nColType = rdr.GetInt32(1);
                         string szFormat = rdr.GetString(2);
                         SearchReportColumn oColInfo = aColumns.get(nCheck);
-                        if (szColName.CompareTo(oColInfo.m_szColumnID) != 0
+                        if (szColName.CompareTo(toColumnName(oColInfo.m_szColumnID)) != 0
                             || nColType != oColInfo.m_nType
                             || szFormat.CompareTo(oColInfo.m_szFormat) != 0)
                         {
@@ -761,6 +761,7 @@ namespace PointManVS.db
                         JSONObject oTerm = JsonUtils.getChild(aTerms, nT);
                         addTerm(oTerm, nT == 0, oWhere, aWhere, aColType, aColDataFmt);
                     }
+                    if (oWhere.Length == 0) { oWhere.Append("1 = 1"); }
                     var szSort = toColumnName(JsonUtils.getString(oSrchReq, "sort"));
                     var szSDir = JsonUtils.getString(oSrchReq, "sort_dir");
                     // Any sort direction other than exactly "asc" sorts descending.
@@ -966,7 +967,7 @@ namespace PointManVS.db
                         else if (nType == SearchReportColumnBase.TYPE_DOUBLE)
                         {
                             double dV = double.Parse(szTerm);
-                            oWhere.Append(dV);
+                            oWhere.Append(dV.ToString(System.Globalization.CultureInfo.InvariantCulture));
                         }
                     }
                 }
