@@ -544,9 +544,9 @@ namespace PointManVS.db
                 if ("LineString".Equals(szType)
                     || "Polygon".Equals(szType))
                 {
-                    // For a single line or polygon only the first ring or part is counted, so
-                    // polygon holes are not included.
-                    oCoords = JsonUtils.getArray(oCoords, 0);
+                    // For a polygon only the first ring is counted, so polygon holes are not
+                    // included.
+                    if ("Polygon".Equals(szType)) oCoords = JsonUtils.getArray(oCoords, 0);
                     if (oCoords == null) return 0;
 
                     nCount += oCoords.Length();
