@@ -51,6 +51,7 @@ namespace PointManVS.Tests
                     + "<Placemark><name>Oak</name><ExtendedData><Data name=\"Height\"><value>12</value></Data></ExtendedData><Point><coordinates>-104.99,39.74,0</coordinates></Point></Placemark>\n"
                     + "<Placemark><name>Elm</name><ExtendedData><Data name=\"Height\"><value>9</value></Data></ExtendedData><Point><coordinates>-104.98,39.75,0</coordinates></Point></Placemark>\n"
                     + "<Placemark><name>Path</name><ExtendedData><Data name=\"Surface\"><value>Gravel</value></Data></ExtendedData><LineString><coordinates>-104.99,39.74,0 -104.98,39.75,0</coordinates></LineString></Placemark>\n"
+                    + "<Placemark><name>Trail</name><LineString><coordinates>\n\t-104.97,39.76,0\n\t-104.96,39.77,0\n\t-104.95,39.78,0\n</coordinates></LineString></Placemark>\n"
                     + "</Document></kml>\n");
                 LocalAccountJobTests.OpenLocalProject(oApp, oServer);
                 oApp.Send("call onShowFileDlg [\"f1\", \".kml,.kmz\", \"cbFile\"]");
@@ -83,6 +84,7 @@ namespace PointManVS.Tests
                 Assert.Contains("\"type\":\"Point\"},\"properties\":{\"Title\":\"Oak\",\"Name\":\"Oak\",\"Height\":\"12\"}", szFeatures);
                 Assert.Contains("\"type\":\"Point\"},\"properties\":{\"Title\":\"Elm\",\"Name\":\"Elm\",\"Height\":\"9\"}", szFeatures);
                 Assert.Contains("\"type\":\"LineString\"},\"properties\":{\"Title\":\"Path\",\"Name\":\"Path\",\"Surface\":\"Gravel\"}", szFeatures);
+                Assert.Contains("[[-104.97,39.76],[-104.96,39.77],[-104.95,39.78]]", szFeatures);
             }
         }
 

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Xml;
 
 namespace PointManVS.db
@@ -149,13 +150,22 @@ namespace PointManVS.db
                                 bFound = true;
                             }
 
-                            // Each MultiGeometry child adds one level of nesting, [[x,y],...]. For
-                            // MultiPolygon this is one level short of the single-Polygon shape
-                            // above, and rings are read straight from the child.
+                            // Each MultiGeometry child adds one level of nesting, [[x,y],...]. A
+                            // Polygon child adds one more level for its outer ring, matching the
+                            // single-Polygon shape above.
                             JSONArray aCoor2 = new JSONArray();
                             aCoor.Put(aCoor2);
 
-                            string szText = GetChildValue(eGeomMultChild, "coordinates");
+                            XmlNode eCoorParent = eGeomMultChild;
+                            if ("Polygon".Equals(Name))
+                            {
+                                JSONArray aRing = new JSONArray();
+                                aCoor2.Put(aRing);
+                                aCoor2 = aRing;
+                                eCoorParent = GetChild(GetChild(eGeomMultChild, "outerBoundaryIs"), "LinearRing");
+                            }
+
+                            string szText = GetChildValue(eCoorParent, "coordinates");
 
                             GetCoordinatesKml(aCoor2, szText, false);
                         }
@@ -282,7 +292,7 @@ namespace PointManVS.db
 
                 XmlNodeList oNodes = oDoc.SelectNodes("//*[local-name() = 'Placemark']");
 
-                foreach (XmlNode oChild in oNodes)
+                foreach (XmlNode oChild in oNodes.Cast<XmlNode>().ToList())
                 {
                     // POINT
                     {
@@ -438,9 +448,9 @@ namespace PointManVS.db
 
         protected void GetCoordinatesKml(JSONArray aCoor, string szKmlList, bool bPoint)
         {
-            // The coordinates are split on single spaces only, so tuples separated by newlines or
-            // tabs stay joined. Empty pieces and pieces with fewer than two parts are skipped.
-            string[] aSplit = szKmlList.Split(" ");
+            // The coordinates are split on spaces, tabs and newlines. Empty pieces and pieces with
+            // fewer than two parts are skipped.
+            string[] aSplit = szKmlList.Split(new char[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
             for (int j = 0; j < aSplit.Length; j++)
             {
