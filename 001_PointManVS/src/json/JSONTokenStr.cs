@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace PointManVS.json
 {
@@ -41,8 +42,8 @@ namespace PointManVS.json
         public static explicit operator double(JSONTokenStr o)
         {
             // The numeric casts drop only the first and last characters (the quotes) and parse the
-            // rest as is, without resolving escapes and with the current culture.
-            return Double.Parse(o.m_szToken.Substring(1, o.m_szToken.Length - 2));
+            // rest as is, without resolving escapes; double and float use the invariant culture.
+            return Double.Parse(o.m_szToken.Substring(1, o.m_szToken.Length - 2), CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -51,7 +52,7 @@ namespace PointManVS.json
         /// <param name="o"></param>
         public static explicit operator float(JSONTokenStr o)
         {
-            return float.Parse(o.m_szToken.Substring(1, o.m_szToken.Length - 2));
+            return float.Parse(o.m_szToken.Substring(1, o.m_szToken.Length - 2), CultureInfo.InvariantCulture);
         }
 
         /// <summary>
