@@ -108,13 +108,14 @@ namespace PointManVS.Tests
             {
                 OpenLocalProject(oApp, oServer);
                 string szPoint = oApp.Send("call getManualPoint [-104.99, 39.74]").Substring("Returned: ".Length);
-                string szFeature = szPoint.Replace("\"properties\":{}", "\"properties\":{\"Title\":\"Oak\"}").Insert(1, "\"type\":\"Feature\",\"id\":\"demo_local_p1.7\",");
+                string szFeature = szPoint.Replace("\"properties\":{}", "\"properties\":{\"Title\":\"Oak\",\"Folder\":\"C:\\\\trees\\\\\"}").Insert(1, "\"type\":\"Feature\",\"id\":\"demo_local_p1.7\",");
                 oApp.Send("call getXHR [1, \"" + oServer.BaseUrl + "geo/FeaturesInsert?id=demo_local_p1&MapID=Park\", " + JsonString("{\"features\":[" + szFeature + "]}") + "]");
                 oApp.Expect("getXHRCallback(1,");
                 oApp.Send("call getXHR [2, \"" + oServer.BaseUrl + "geo/Features?id=demo_local_p1&MapID=Park&bbox=39,-106,40,-104&startIndex=0&count=100\", \"\"]");
                 string szAnswer = oApp.Expect("getXHRCallback(2,");
                 Assert.Contains("demo_local_p1.7", szAnswer);
                 Assert.Contains("Oak", szAnswer);
+                Assert.Contains("trees", szAnswer);
             }
         }
 

@@ -80,9 +80,9 @@ namespace PointManVS.json
             {
                 char c = m_szJSON[m_nAt];
 
-                // A quote counts as escaped when the character before it is a backslash, so a
-                // string ending in an escaped backslash, such as "a\\", is not seen as closed
-                // here.
+                // A quote counts as escaped when the character before it is an unescaped
+                // backslash, so a string ending in an escaped backslash, such as "a\\", is seen
+                // as closed here.
                 if (c == q && pc != '\\')
                 {
                     // The token keeps both quotes, and m_nAt is left on the closing quote so the
@@ -90,7 +90,7 @@ namespace PointManVS.json
                     return new JSONTokenStr(m_szJSON.Substring(nb, m_nAt + 1 - nb));
                 }
 
-                pc = c;
+                pc = (pc == '\\') ? '\0' : c;
             }
 
             throw new JSONException("Unterminated string at " + nb.ToString());
@@ -119,7 +119,7 @@ namespace PointManVS.json
                     return unquote(m_szJSON.Substring(nb, m_nAt + 1 - nb));
                 }
 
-                pc = c;
+                pc = (pc == '\\') ? '\0' : c;
             }
 
             throw new JSONException("Unterminated name at " + nb.ToString());
@@ -145,9 +145,8 @@ namespace PointManVS.json
 
                     if (x < 1)
                     {
-                        // The exception is only created and never thrown, so an empty token comes
-                        // back instead of failing.
-                        new JSONException("Missing token at " + nb.ToString());
+                        // An empty token is reported as an error rather than returned.
+                        throw new JSONException("Missing token at " + nb.ToString());
                     }
 
                     // Stepping back one leaves m_nAt on the token's last character, because every
