@@ -172,11 +172,11 @@ namespace PointManVS.model
 						oLocation.m_nType 			= oFormField.m_oLocation.m_nType;
 						oLocation.m_nPageIndex 		= oFormField.m_oLocation.m_nPageIndex;
 						oLocation.m_oRectNative.Left= (float)JsonUtils.getDouble( oItem, 1 );
-						// Unlike the main rectangle, this y flip is applied even when the page
-						// height is zero or less.
-						oLocation.m_oRectNative.Top	= nPageY - (float)JsonUtils.getDouble( oItem, 2 );
+						// Like the main rectangle, this y flip is applied only when the page
+						// height is above zero.
+						oLocation.m_oRectNative.Top	= nPageY > 0 ? nPageY - (float)JsonUtils.getDouble( oItem, 2 ) : (float)JsonUtils.getDouble( oItem, 2 );
 						oLocation.m_oRectNative.Right= (float)JsonUtils.getDouble( oItem, 3 );
-						oLocation.m_oRectNative.Bottom= nPageY - (float)JsonUtils.getDouble( oItem, 4 );
+						oLocation.m_oRectNative.Bottom= nPageY > 0 ? nPageY - (float)JsonUtils.getDouble( oItem, 4 ) : (float)JsonUtils.getDouble( oItem, 4 );
 						oLocation.m_szExportValue 	= JsonUtils.getString( oItem, 0 );
 						oFormField.m_aRadioLocations.Add( oLocation );
 					}
