@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using PointManVS.utils;
 
@@ -49,10 +50,10 @@ namespace PointManVS.model
 				FormLocation oLocation = new FormLocation();
 				oLocation.m_nType = nType;
 				oLocation.m_nPageIndex = int.Parse( aop[0] );
-				oLocation.m_oRectNative.Left	= float.Parse( aop[1] );
-				oLocation.m_oRectNative.Top		= float.Parse( aop[2] );
-				oLocation.m_oRectNative.Right	= float.Parse( aop[3] );
-				oLocation.m_oRectNative.Bottom	= float.Parse( aop[4] );
+				oLocation.m_oRectNative.Left	= float.Parse( aop[1], CultureInfo.InvariantCulture );
+				oLocation.m_oRectNative.Top		= float.Parse( aop[2], CultureInfo.InvariantCulture );
+				oLocation.m_oRectNative.Right	= float.Parse( aop[3], CultureInfo.InvariantCulture );
+				oLocation.m_oRectNative.Bottom	= float.Parse( aop[4], CultureInfo.InvariantCulture );
 
 				return oLocation;
 			}
