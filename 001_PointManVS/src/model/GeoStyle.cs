@@ -29,7 +29,7 @@ namespace PointManVS.model
 			m_nLineStrokeColor = nColor;
 			// The polygon fill keeps the RGB and XORs alpha 0x00 with 0x4c, giving about 30%
 			// opacity, e.g. 0xffff0000 becomes 0x4cff0000.
-			m_nPolyFillColor = ((nColor & 0xffffff) ^ 0x4cffffff);
+			m_nPolyFillColor = ((nColor & 0xffffff) ^ 0x4c000000);
 			m_nPolyStrokeColor = nColor;
 		}
 	};
