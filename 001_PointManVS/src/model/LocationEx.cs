@@ -374,8 +374,8 @@ namespace PointManVS.model
 		public string getDiffAge()
 		{
 			// A zero, negative or unset age is shown as empty. An unset age is double.MaxValue,
-			// which is positive, so it is printed as a number.
-			if( m_dDiffAge <= 0 )
+			// which is positive, so it is checked separately.
+			if( m_dDiffAge <= 0 || m_dDiffAge == NO_VALUE_DOUBLE )
 			{
 				return "";
 			}
