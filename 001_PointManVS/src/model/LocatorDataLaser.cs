@@ -35,13 +35,12 @@ namespace PointManVS.model
 			const double laser_dist = 0.1; //the distance of test base laser error amounts
 			const double angle_delta = 0.5; //the angle of incidence added
 
-			// Uses the azimuth reading, not the incline, as the angle fed to the height
-			// calculation.
-			double dLaserAzimuth = Math.Abs( m_dAzimuth ); //absolute val of the laser angle
-			double dLaserHeight = GeoUtils.Height( dLaserAzimuth, m_dHorizontalDistance );  //the height of the object
+			// Uses the incline reading as the angle fed to the height calculation.
+			double dLaserIncline = Math.Abs( m_dIncline ); //absolute val of the laser angle
+			double dLaserHeight = GeoUtils.Height( dLaserIncline, m_dHorizontalDistance );  //the height of the object
 
 			//the difference in height given a change in angle and a change in base distance
-			double dLaserHeightErroring = GeoUtils.Height( dLaserAzimuth + angle_delta, m_dHorizontalDistance + laser_dist ) - dLaserHeight;
+			double dLaserHeightErroring = GeoUtils.Height( dLaserIncline + angle_delta, m_dHorizontalDistance + laser_dist ) - dLaserHeight;
 			//build the final accuracy with gps accuracy and the laser accuracy
 			double dVertError = Math.Sqrt( dGpsAccuracy * dGpsAccuracy + laser_error * laser_error + dLaserHeightErroring * dLaserHeightErroring );
 
