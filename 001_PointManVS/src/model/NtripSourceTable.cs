@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net;
 
 using Brimeto.Ssi.NtripClient.Describe;
@@ -89,10 +90,10 @@ namespace PointManVS.model
                 ret.NavSystem     = aSplit[6];
                 ret.NetWork       = aSplit[7];
                 ret.Country       = aSplit[8];
-                // The coordinates are parsed with the current culture, so a decimal-comma locale
-                // may reject "48.12".
-                ret.Latitude      = float.Parse(aSplit[9]);
-                ret.Longitude     = float.Parse(aSplit[10]);
+                // The coordinates are parsed with the invariant culture, so "48.12" reads the same
+                // in any locale.
+                ret.Latitude      = float.Parse(aSplit[9], CultureInfo.InvariantCulture);
+                ret.Longitude     = float.Parse(aSplit[10], CultureInfo.InvariantCulture);
                 ret.NMEA          = int.Parse(aSplit[11]);
                 ret.Solution      = int.Parse(aSplit[12]);
                 ret.Generator     = aSplit[13];
