@@ -339,9 +339,8 @@ namespace PointManVS.model
             m_oAnnList = o.DupAnnList();
             m_szNote = o.m_szNote;
             m_oMetaExtra = (o.m_oMetaExtra == null) ? null : o.m_oMetaExtra.Dup();
-            // Unlike Dup, this copies the file list with ListHash.Dup rather than duplicating each
-            // file.
-            m_oFileList = (o.m_oFileList == null) ? null : o.m_oFileList.Dup();
+            // As in Dup, each file is duplicated.
+            m_oFileList = o.DupFileList();
             m_szTableID = o.m_szTableID;
             m_szPlaceMarkID = o.m_szPlaceMarkID;
             m_szStyle = o.m_szStyle;
