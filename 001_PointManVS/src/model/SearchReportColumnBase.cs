@@ -147,18 +147,18 @@ namespace PointManVS.model
         }
 
         /// <summary>
-        /// The computed format is not passed to DateTime.Parse; parsing relies only on the en-US
-        /// culture.
+        /// The computed format is used for exact parsing with the en-US culture; without a format,
+        /// parsing relies only on the en-US culture.
         /// </summary>
         public DateTime parseDate(String szDate)
         {
             String szFormat = this.getDateFormat();
-            return DateTime.Parse(szDate, m_oEnUS);
+            return szFormat != null ? DateTime.ParseExact(szDate, szFormat, m_oEnUS) : DateTime.Parse(szDate, m_oEnUS);
         }
         public static DateTime parseDate(String szDate, String szFormat, int nType)
         {
             szFormat = SearchReportColumnBase.getDateFormat(szFormat, nType);
-            return DateTime.Parse(szDate, m_oEnUS);
+            return szFormat != null ? DateTime.ParseExact(szDate, szFormat, m_oEnUS) : DateTime.Parse(szDate, m_oEnUS);
         }
 
         /// <summary>
