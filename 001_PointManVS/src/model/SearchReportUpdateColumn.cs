@@ -77,6 +77,7 @@ namespace PointManVS.model
             oCol.m_oPickListHashFiltered = (m_oPickListHashFiltered == null) ? null : m_oPickListHashFiltered.Dup();
             oCol.m_oPickListSearchFilterHash = (m_oPickListSearchFilterHash == null) ? null : m_oPickListSearchFilterHash.Dup();
             oCol.m_oEnableColumnsHash = (m_oEnableColumnsHash == null) ? null : m_oEnableColumnsHash.Dup();
+            oCol.m_aSetRules = (m_aSetRules == null) ? null : new List<SearchReportColumnSetRule>(m_aSetRules);
 
             return oCol;
         }
