@@ -36,7 +36,8 @@ namespace PointManVS.ui {
                     Text = szText,
                     FontSize = 16,
                     HeightRequest = oSize.Height,
-                    LineBreakMode = LineBreakMode.NoWrap
+                    WidthRequest = oSize.Width,
+                    LineBreakMode = LineBreakMode.WordWrap
                 };
                 oBox.Children.Add(oLbl, Constraint.Constant(17), Constraint.Constant(17));
                 RelativeLayout oBack = new RelativeLayout();
