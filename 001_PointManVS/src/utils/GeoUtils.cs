@@ -224,10 +224,10 @@ namespace PointManVS.utils
             double lat1 = ToRadians(p.getLat());
             double lon1 = ToRadians(p.getLon());
             
-            lat1 = Math.Asin(Math.Sin(lat1) * Math.Cos(dDistanceInMeters / R) + Math.Cos(lat1) * Math.Sin(dDistanceInMeters / R) * Math.Cos(brng));
-            lon1 += Math.Atan2(Math.Sin(brng) * Math.Sin(dDistanceInMeters / R) * Math.Cos(lat1), Math.Cos(dDistanceInMeters / R) - Math.Sin(lat1) * Math.Sin(lat1));
+            double lat2 = Math.Asin(Math.Sin(lat1) * Math.Cos(dDistanceInMeters / R) + Math.Cos(lat1) * Math.Sin(dDistanceInMeters / R) * Math.Cos(brng));
+            lon1 += Math.Atan2(Math.Sin(brng) * Math.Sin(dDistanceInMeters / R) * Math.Cos(lat1), Math.Cos(dDistanceInMeters / R) - Math.Sin(lat1) * Math.Sin(lat2));
 
-            return new GeoPointEx(ToDegrees(lat1), ToDegrees(lon1));
+            return new GeoPointEx(ToDegrees(lat2), ToDegrees(lon1));
         }
 
         /// <summary>
@@ -299,10 +299,10 @@ namespace PointManVS.utils
                 }
                 else
                 {
-                    a = x_min + dBufferMargin;
+                    a = x_min - dBufferMargin;
                     g = y_min - dBufferMargin;
 
-                    b = x_min + dBufferMargin;
+                    b = x_min - dBufferMargin;
                     h = y_min + dBufferMargin;
 
                     c = x_max1 + dBufferMargin;
@@ -798,6 +798,8 @@ namespace PointManVS.utils
             }
 
             double dArea = GeoUtils.PolyArea(vD1_X, vD1_Y, nCount);
+            if (GeoUtils.IsPolyClockwise(vp))
+                dArea = -dArea;
             
             double dLat = GeoUtils.PolyCentroidCy(vD1_X, vD1_Y, nCount, dArea);
             double dLon = GeoUtils.PolyCentroidCx(vD1_X, vD1_Y, nCount, dArea);
@@ -857,7 +859,7 @@ namespace PointManVS.utils
 
             for (int i = 1, j = 0; i < nCount; ++i, j++)
             {
-                dCoordY += (Y[j] + Y[i]) * (Y[j] * X[i] - Y[i] * X[j]);
+                dCoordY += (Y[j] + Y[i]) * (X[j] * Y[i] - X[i] * Y[j]);
             }
 
             return dCoordY / (6 * dArea);
@@ -1117,10 +1119,10 @@ namespace PointManVS.utils
                 // arcseconds) and scale ≈ 0.9999.
                 string strRotationRule = bIsClockwise ? "coordinate_frame" : "position_vector";
 
-                string strTX = c.ToString("#0.0000########");
-                string strTY = d.ToString("#0.0000########");
-                string strScale = scale.ToString("#0.0000########");
-                string strRotationRad = ToArcSeconds(rotation).ToString("#0.0000########");
+                string strTX = c.ToString("#0.0000########", CultureInfo.InvariantCulture);
+                string strTY = d.ToString("#0.0000########", CultureInfo.InvariantCulture);
+                string strScale = scale.ToString("#0.0000########", CultureInfo.InvariantCulture);
+                string strRotationRad = ToArcSeconds(rotation).ToString("#0.0000########", CultureInfo.InvariantCulture);
 
                 string strProj4 = "+proj=helmert +convention=" + strRotationRule + " +x=" + strTX + " +y=" + strTY + " +s=" + strScale + " +theta=" + strRotationRad;
 
