@@ -92,7 +92,7 @@ namespace PointManVS.utils
 
                 string name;
                 // A segment without '=' gets a null name and its whole text as the value.
-                // Dictionary.Add rejects a null key with ArgumentNullException.
+                // Such segments are skipped, since Dictionary.Add rejects a null key.
                 if (valuePos == -1)
                 {
                     name = null;
@@ -115,7 +115,8 @@ namespace PointManVS.utils
 
                 // Add throws ArgumentException on a repeated name, so each name may appear only
                 // once.
-                result.Add(name, value);
+                if (name != null)
+                    result.Add(name, value);
                 if (namePos == -1)
                     break;
             }
