@@ -74,12 +74,27 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
 
 			try
 			{
-				RunInHandlerThread( () =>
+				Action lookup = () =>
 				{
 					lm = (LocationManager) context.GetSystemService( Context.LocationService );
 
-					evt.Set();
-				} );
+					try
+					{
+						evt.Set();
+					}
+					catch ( ObjectDisposedException )
+					{
+					}
+				};
+
+				if ( context.MainLooper.Equals( Looper.MyLooper() ) )
+				{
+					lookup();
+				}
+				else
+				{
+					RunInHandlerThread( lookup );
+				}
 
 				// The lookup runs on the main looper; if that looper is blocked for 5 seconds the
 				// service field stays unset and connecting fails with a timeout instead of using
@@ -389,7 +404,7 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
 				location.HasAltitude ? location.Altitude : 0 );
 
 			// Fixes without a "satellites" extra report zero satellites used.
-			var satellitesUsed = location.Extras.ContainsKey( "satellites" ) ? location.Extras.GetInt( "satellites" ) : 0;
+			var satellitesUsed = location.Extras?.ContainsKey( "satellites" ) == true ? location.Extras.GetInt( "satellites" ) : 0;
 
 			var handler = newPositioningObservations;
 
