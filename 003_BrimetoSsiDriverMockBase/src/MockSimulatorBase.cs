@@ -494,7 +494,7 @@ namespace Brimeto.Ssi.Driver.MockBase
         /// <param name="disposing">True when called from <see cref="Dispose()"/>.</param>
         private void Dispose(bool disposing)
         {
-            if (!disposing)
+            if (!disposing || _isDisposing)
             {
                 return;
             }

@@ -149,6 +149,15 @@ namespace PointManVS.Tests
         }
 
         [Fact]
+        public void Simulator_DisposedTwice_Returns()
+        {
+            var oSimulator = new MockSimulator();
+            oSimulator.Dispose();
+
+            Assert.True(Task.Run(() => oSimulator.Dispose()).Wait(5000));
+        }
+
+        [Fact]
         public void Joystick_TurnsUntilStopped()
         {
             using (var oSensor = (MockSensor)connectMockGnss())
