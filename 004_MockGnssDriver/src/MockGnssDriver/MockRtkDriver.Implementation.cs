@@ -252,6 +252,8 @@ namespace MockGnssDriver
 			// wait is released by CancelStartSurvey, so the state stays Starting for the whole
 			// wait.
 			_MockSensor.Simulator.WaitForReferenceStation(settings.CorrectionDataSource.Type.ToString());
+			if (SurveyState != SurveyState.Starting)
+				throw new Brimeto.Ssi.OperationCanceledException("Start survey was canceled.");
 			SurveyState = SurveyState.Running;
 			// Settings are stored only after the wait returns; a start that throws or blocks
 			// leaves SurveySettings at its previous value.
