@@ -10,10 +10,12 @@ using Brimeto.Ssi.Driver.MockBase.Features;
 using Brimeto.Ssi.Driver.MockGnss;
 using Brimeto.Ssi.DriverCommon.Interfaces.Gnss.Positioning;
 using Brimeto.Ssi.DriverCommon.Interfaces.Gnss.Rtk;
+using Brimeto.Ssi.DriverCommon.Interfaces.Gnss.Satellites;
 using Brimeto.Ssi.DriverCommon.Interfaces.Power;
 using Brimeto.Ssi.DriverManagement.Android;
 using Brimeto.Ssi.Interfaces.Gnss.Positioning;
 using Brimeto.Ssi.Interfaces.Gnss.Rtk;
+using Brimeto.Ssi.Interfaces.Gnss.Satellites;
 using Brimeto.Ssi.Interfaces.Joystick;
 using Brimeto.Ssi.Interfaces.Power;
 using Xunit;
@@ -96,6 +98,25 @@ namespace PointManVS.Tests
                 Assert.Throws<Brimeto.Ssi.OperationCanceledException>(() => oRtk.CancelStartSurvey());
                 AggregateException oError = Assert.Throws<AggregateException>(() => oStart.Wait(5000));
                 Assert.IsType<Brimeto.Ssi.OperationCanceledException>(oError.InnerException);
+            }
+        }
+
+        [Fact]
+        public void SatelliteMask_KeepsBeiDouApartFromQzss()
+        {
+            using (ISensor oSensor = connectMockGnss())
+            {
+                SsiSatellitesBase oSatellites = oSensor.GetInterface<SsiSatellitesBase>();
+
+                oSatellites.SetSatelliteMask(new SatelliteMask(new ISatelliteMaskParameter[]
+                {
+                    new SatelliteMaskParameterTrackBeiDou { TrackBeiDou = false },
+                    new SatelliteMaskParameterTrackQZSS { TrackQZSS = true },
+                }));
+
+                IEnumerable<ISatelliteMaskParameter> aMask = oSatellites.GetSatelliteMask().Parameters;
+                Assert.False(aMask.OfType<ISatelliteMaskParameterTrackBeiDou>().Single().TrackBeiDou);
+                Assert.True(aMask.OfType<ISatelliteMaskParameterTrackQZSS>().Single().TrackQZSS);
             }
         }
 

@@ -146,7 +146,7 @@ namespace MockGnssDriver
                 }
             }
 
-            _sensor.Simulator.SetSatelliteFilter(minElevation, trackGPS, trackGlonass, trackGalileo, trackQZSS);
+            _sensor.Simulator.SetSatelliteFilter(minElevation, trackGPS, trackGlonass, trackGalileo, trackBeiDou, trackQZSS);
         }
 
         public override void StartSatelliteStreaming()

@@ -393,15 +393,14 @@ namespace Brimeto.Ssi.Driver.MockGnss
 
         public event EventHandler<SatelliteUpdateEventArgs> NewSatelliteValues;
 
-        internal void SetSatelliteFilter(double elevation, bool trackGPS, bool trackGlonass, bool trackGalieo, bool trackQZSS)
+        internal void SetSatelliteFilter(double elevation, bool trackGPS, bool trackGlonass, bool trackGalieo, bool trackBeiDou, bool trackQZSS)
         {
             this.currentMinElevation = elevation;
             this.isTrackGPS = trackGPS;
             this.isTrackGlonass = trackGlonass;
             this.isTrackGalileo = trackGalieo;
             this.isTrackQzss = trackQZSS;
-            // BeiDou tracking takes its value from the trackQZSS argument.
-            this.isTrackBeiDou = trackQZSS;
+            this.isTrackBeiDou = trackBeiDou;
         }
 
         internal void GetSatelliteFilter(out double minElevation, out double maxPdop, out bool trackGPS, out bool trackGlonass, out bool trackGalileo, out bool trackBeiDou, out bool trackQZSS)
