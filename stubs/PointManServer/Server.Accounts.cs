@@ -1,7 +1,7 @@
 // Stand-in for the app's server (none can be had here): its account routes, as the client calls
-// them (shared/gaps/server.md, "Accounts, registration, licence"): the server list, e-mail
-// registration of local users (the code is "sent" to the outbox), sign-in of server users with
-// session ids, the licence route (always refused) and the shop page (sells nothing).
+// them: the server list, e-mail registration of local users (the code is "sent" to the outbox),
+// sign-in of server users with session ids, the licence route (always refused) and the shop page
+// (sells nothing).
 using System;
 using System.Collections.Generic;
 using System.Net;

@@ -1,14 +1,14 @@
-// Stand-in for the app's server (none can be had here): the per-service routes of its "AWS" mode
-// (shared/gaps/server.md, "AWS mode"; shared/gaps/jobs.md §4 rows 10-17 and 23-24). A user whose
-// record in users.json holds "services": true gets a services table at sign-in, every base on
-// this server, and the client then calls these routes: projects and their workspaces
-// (ui/WebProjectsView.cs, db/AppData.2.cs), the WFS feature query and the WMS tile query of a
-// project's layer (db/AppData.2.cs), features and filled forms (rest/features), the forms of a
-// project (db/AppData.5.cs), and the feature search (search/features…, db/AppData.5.cs). A
-// project is a map of maps/ that names its data dictionary ("dataDictionaryId"); its features are
-// kept as the TE maps' are (features/<map>/<table>.json), its filled forms in
-// formdata/<map>/records.json, its workspace in workspaces.json. The tile is blank, as for TE.
-// The data dictionary routes are in Server.Dictionaries.cs.
+// Stand-in for the app's server (none can be had here): the per-service routes of its "AWS" mode. A
+// user whose record in users.json holds "services": true gets a services table at sign-in, every
+// base on this server, and the client then calls these routes: projects and their workspaces
+// (ui/WebProjectsView.cs, db/AppData.UrlsAndProjects.cs), the WFS feature query and the WMS tile
+// query of a project's layer (db/AppData.UrlsAndProjects.cs), features and filled forms
+// (rest/features), the forms of a project (db/AppData.SearchNotificationsForms.cs), and the feature
+// search (search/features…, db/AppData.SearchNotificationsForms.cs). A project is a map of maps/
+// that names its data dictionary ("dataDictionaryId"); its features are kept as the TE maps' are
+// (features/<map>/<table>.json), its filled forms in formdata/<map>/records.json, its workspace in
+// workspaces.json. The tile is blank, as for TE. The data dictionary routes are in
+// Server.Dictionaries.cs.
 using System;
 using System.Collections.Generic;
 using System.IO;

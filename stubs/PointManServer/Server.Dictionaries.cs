@@ -1,9 +1,10 @@
 // Stand-in for the app's server (none can be had here): the data dictionary routes of its "AWS"
-// mode, as the client calls them (shared/gaps/jobs.md §4 row 24; db/AppData.cs, db/AppData.2.cs,
-// db/AppData.3.cs, reached from the settings page's bridge, Droid/WebSettingsViewRenderer.cs):
-// the dictionary list, a dictionary, its copy and update, and the create, update, delete and
-// reorder of its systems, components, component attributes and pick lists. A dictionary is kept
-// whole, its items nested in it, in dictionaries/<uuid>.json: {id,name,description,
+// mode, as the client calls them (db/AppData.cs, db/AppData.UrlsAndProjects.cs,
+// db/AppData.Dictionaries.cs, reached from the settings page's bridge,
+// Droid/WebSettingsViewRenderer.cs): the dictionary list, a dictionary, its copy and update, and
+// the create, update, delete and reorder of its systems, components, component attributes and pick
+// lists. A dictionary is kept whole, its items nested in it, in dictionaries/<uuid>.json:
+// {id,name,description,
 // systems:[{id,name,dictionaryId,…,components:[{id,name,systemId,…,attributes:[{id,name,
 // componentId,…,pickLists:[{id,name,attributeId,…}]}]}]}]}. A new item names its parent by that
 // key; the client picks every item's uuid.

@@ -1,10 +1,10 @@
 // Stand-in for the app's server (none can be had here): its map file routes, as the client calls
-// them (shared/gaps/server.md, "Files, forms, search, notifications, geoids"; db/AppData.6.cs,
-// db/AppDataCore.cs): MapFile/Create, Update, Rotate, Delete, GetFile, the bucket upload
-// (MapFile/GetFileBucket, a PUT to the bucket URL, then the POST that carries the token) and
-// Local/GetFile for local mode (geoid zips). Files are stored by id (files/<id>, beside it
-// files/<id>.json with name, type, map and table) and answered as stored; the MapFile replies are
-// {"Error":false,"Message":"OK",…}, a missing file {"Error":true,"Message":"File not found."}.
+// them (db/AppData.FilesAndTiles.cs, db/AppDataCore.cs): MapFile/Create, Update, Rotate, Delete,
+// GetFile, the bucket upload (MapFile/GetFileBucket, a PUT to the bucket URL, then the POST that
+// carries the token) and Local/GetFile for local mode (geoid zips). Files are stored by id
+// (files/<id>, beside it files/<id>.json with name, type, map and table) and answered as stored;
+// the MapFile replies are {"Error":false,"Message":"OK",…}, a missing file
+// {"Error":true,"Message":"File not found."}.
 using System;
 using System.IO;
 using System.Security.Cryptography;

@@ -1,11 +1,11 @@
-// Stand-in for the app's server (none can be had here): its form routes, as the client calls
-// them (shared/gaps/server.md, "Files, forms, search, notifications, geoids"; db/AppData.5.cs,
-// db/AppData.6.cs, db/GeoReader.cs ParseForms): the master form list and form, pdf/ToHtml and
-// pdf/ToJdf, and the form data of features (FormData/Update, Delete, Features). The PDF to HTML
-// renderer is not rebuilt: a master form is stored as its HTML, in the map file its "fileId"
-// names, and pdf/ToHtml serves it as stored. Kept per map: forms/<map>/list.json (the master
-// forms), formdata/<map>/records.json (one record per filled form), formdata/<map>/<file>.xml
-// (its field values) and formdata/<map>/predata.json (the form pre-data features).
+// Stand-in for the app's server (none can be had here): its form routes, as the client calls them
+// (db/AppData.SearchNotificationsForms.cs, db/AppData.FilesAndTiles.cs, db/GeoReader.cs
+// ParseForms): the master form list and form, pdf/ToHtml and pdf/ToJdf, and the form data of
+// features (FormData/Update, Delete, Features). The PDF to HTML renderer is not rebuilt: a master
+// form is stored as its HTML, in the map file its "fileId" names, and pdf/ToHtml serves it as
+// stored. Kept per map: forms/<map>/list.json (the master forms), formdata/<map>/records.json (one
+// record per filled form), formdata/<map>/<file>.xml (its field values) and
+// formdata/<map>/predata.json (the form pre-data features).
 using System;
 using System.Globalization;
 using System.IO;

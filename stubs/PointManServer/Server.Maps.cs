@@ -1,8 +1,9 @@
 // Stand-in for the app's server (none can be had here): its map routes, as the client calls them
-// (shared/gaps/server.md, "Maps — TE mode", and db/ProjectReader.cs, db/AppData.2-4.cs). The
-// template maps of local mode (templates/) are listed and zipped; the server account's maps
-// (maps/) are answered file by file from the same layout; features are kept per map and table
-// (features/<map>/<table>.json) and answered by box. Tiles are blank: the renderer is not rebuilt.
+// (db/ProjectReader.cs, db/AppData.UrlsAndProjects.cs, db/AppData.Dictionaries.cs,
+// db/AppData.Features.cs). The template maps of local mode (templates/) are listed and zipped; the
+// server account's maps (maps/) are answered file by file from the same layout; features are kept
+// per map and table (features/<map>/<table>.json) and answered by box. Tiles are blank: the
+// renderer is not rebuilt.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,8 +1,8 @@
 // Stand-in for the app's server (none can be had here): its notification routes, as the client
-// calls them (shared/gaps/server.md, "Files, forms, search, notifications, geoids"; db/AppData.5.cs,
-// db/NotificationDB.cs, model/Notification.cs, db/GeoReader.cs SyncNotifications): the signed-in
-// user's messages, paged and newest first, marked read or unread, deleted. They are kept in
-// notifications/<user>.json ({"notifications":[{id,featureID,subject,message,additionalData,
+// calls them (db/AppData.SearchNotificationsForms.cs, db/NotificationDB.cs, model/Notification.cs,
+// db/GeoReader.cs SyncNotifications): the signed-in user's messages, paged and newest first, marked
+// read or unread, deleted. They are kept in notifications/<user>.json
+// ({"notifications":[{id,featureID,subject,message,additionalData,
 // additionalData2,createDate,modifyDate,type,read}]}), which geo/Status counts (Server.Maps.cs).
 using System;
 using System.Globalization;
@@ -32,7 +32,7 @@ namespace PointManServer
         }
 
         /// <summary>
-        /// A message time (ISO, or the "yyyy-MM-dd h:mm:ss tt" form db/AppData.2.cs names) as UTC,
+        /// A message time (ISO, or the "yyyy-MM-dd h:mm:ss tt" form db/AppData.UrlsAndProjects.cs names) as UTC,
         /// or null.
         /// </summary>
         private static DateTime? ParseTime(string szTime)

@@ -1,12 +1,11 @@
 // Stand-in for the app's server (none can be had here): its search report routes, as the client
-// calls them (shared/gaps/server.md, "Files, forms, search, notifications, geoids"; db/AppData.5.cs,
-// db/GeoReader.cs GetSearchReport, db/GeoWriter.cs, and db/SearchReportDB.cs, the client's own copy
-// of the same queries): the report list and report, the query (filtered by its terms, sorted and
-// paged) and the record writes. Kept per map: search/<map>/reports.json ({"reports":[…]}, each
-// report with its "columns") and search/<map>/<report>.json ({"rows":[[…]],"pickrows":[[…]]}, a
-// row's cells in column order, the first cell its key); a pick list's rows in
-// search/<map>/<report>.<picklist>.json, its columns in the report column's "picklist_qry".
-// A query's bbox is not used: report rows carry no geometry.
+// calls them (db/AppData.SearchNotificationsForms.cs, db/GeoReader.cs GetSearchReport,
+// db/GeoWriter.cs, and db/SearchReportDB.cs, the client's own copy of the same queries): the report
+// list and report, the query (filtered by its terms, sorted and paged) and the record writes. Kept
+// per map: search/<map>/reports.json ({"reports":[…]}, each report with its "columns") and
+// search/<map>/<report>.json ({"rows":[[…]],"pickrows":[[…]]}, a row's cells in column order, the
+// first cell its key); a pick list's rows in search/<map>/<report>.<picklist>.json, its columns in
+// the report column's "picklist_qry". A query's bbox is not used: report rows carry no geometry.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,11 +1,11 @@
 // Stand-in for the app's server (none can be had here): a small working replacement on
 // HttpListener, serving http://localhost:<port>/api/ (and the shop page at /shop/). It keeps its
 // data in a folder (DataStore), stores what is posted and answers what is stored, for the routes
-// the client calls (shared/gaps/server.md). Renderers behind it get plain answers (a blank tile),
-// its licence route always refuses and its shop sells nothing. The routes live in a table that
-// the partial files fill (Server.Accounts.cs, Server.Maps.cs, Server.Files.cs, Server.Forms.cs,
-// Server.Search.cs, Server.Notifications.cs, and the "AWS" mode's Server.Aws.cs and
-// Server.Dictionaries.cs); a later route is one AddRoute call.
+// the client calls. Renderers behind it get plain answers (a blank tile), its licence route always
+// refuses and its shop sells nothing. The routes live in a table that the partial files fill
+// (Server.Accounts.cs, Server.Maps.cs, Server.Files.cs, Server.Forms.cs, Server.Search.cs,
+// Server.Notifications.cs, and the "AWS" mode's Server.Aws.cs and Server.Dictionaries.cs); a later
+// route is one AddRoute call.
 using System;
 using System.Collections.Generic;
 using System.IO;
