@@ -63,7 +63,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J1_SignUpConfirmsTheEmailWithTheMailedCode()
+        public void SignUpConfirmsTheEmailWithTheMailedCode()
         {
             using (Server oServer = StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
@@ -75,7 +75,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J4_LocalProjectsAreCreatedEditedDeletedAndOpened()
+        public void LocalProjectsAreCreatedEditedDeletedAndOpened()
         {
             using (Server oServer = StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
@@ -101,7 +101,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J6_APointCollectedInLocalModeIsKeptInTheMapCache()
+        public void APointCollectedInLocalModeIsKeptInTheMapCache()
         {
             using (Server oServer = StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
@@ -120,7 +120,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public async System.Threading.Tasks.Task J21_TheLicenceServersRefusalLeavesTheFreeProductAndTheShopSellsNothing()
+        public async System.Threading.Tasks.Task TheLicenceServersRefusalLeavesTheFreeProductAndTheShopSellsNothing()
         {
             using (Server oServer = StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
@@ -137,7 +137,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J22_AboutShowsTheVersionAndTheDeviceId()
+        public void AboutShowsTheVersionAndTheDeviceId()
         {
             using (Server oServer = StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
@@ -187,7 +187,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J2_AServerAccountIsAddedWithItsPassword()
+        public void AServerAccountIsAddedWithItsPassword()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
@@ -200,7 +200,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J3_EachAccountLogsInToItsProjectsAndLogsOutFromTheMap()
+        public void EachAccountLogsInToItsProjectsAndLogsOutFromTheMap()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
@@ -226,7 +226,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J5_TheMapLoadsItsConfigAndFeaturesThroughTheBridge()
+        public void TheMapLoadsItsConfigAndFeaturesThroughTheBridge()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
@@ -240,7 +240,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J6_APointCollectedWithAServerAccountIsStoredOnTheServer()
+        public void APointCollectedWithAServerAccountIsStoredOnTheServer()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))

@@ -50,7 +50,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J2_AnAccountWithServicesKeepsItsPrincipalAndServices()
+        public void AnAccountWithServicesKeepsItsPrincipalAndServices()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
@@ -65,7 +65,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J4_ProjectsAreCreatedEditedAndDeletedOnTheServer()
+        public void ProjectsAreCreatedEditedAndDeletedOnTheServer()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
@@ -85,7 +85,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J17_TheDataDictionaryGainsASystemAndAComponentFromTheSettingsPage()
+        public void TheDataDictionaryGainsASystemAndAComponentFromTheSettingsPage()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))

@@ -23,7 +23,7 @@ namespace PointManVS.Tests
         private const string GEOID = "2d4f6a8c-5e7b-4c1d-9f3a-6b8d0e2f4a57";
 
         [Fact]
-        public void J7_AFormFilledInOnACollectedFeatureReachesTheServerAndItsFileList()
+        public void AFormFilledInOnACollectedFeatureReachesTheServerAndItsFileList()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
@@ -55,7 +55,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J8_APhotoTakenOnTheMapBecomesTheFeaturesMapFileWithItsNote()
+        public void APhotoTakenOnTheMapBecomesTheFeaturesMapFileWithItsNote()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
@@ -79,7 +79,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J9_AMapSketchBecomesTheFeaturesMapFile()
+        public void AMapSketchBecomesTheFeaturesMapFile()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
@@ -101,7 +101,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J16_AGeoidDownloadedFromSettingsCorrectsTheHeight()
+        public void AGeoidDownloadedFromSettingsCorrectsTheHeight()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
@@ -149,7 +149,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J16_TheSiteCalibrationFromSettingsStoresItsResidualsAndProjString()
+        public void TheSiteCalibrationFromSettingsStoresItsResidualsAndProjString()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))

@@ -235,7 +235,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J14_TheInternalGpsStartedFromTheMapGivesTheFedFixWithItsPedigree()
+        public void TheInternalGpsStartedFromTheMapGivesTheFedFixWithItsPedigree()
         {
             try
             {
@@ -255,7 +255,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J14_J15_ABluetoothNmeaReceiverGivesTheMapItsFixesAndGetsTheCastersCorrections()
+        public void ABluetoothNmeaReceiverGivesTheMapItsFixesAndGetsTheCastersCorrections()
         {
             byte[] aCorrection = { 0xD3, 0x00, 0x13, 0x3E, 0xD0, 0x0D, 0x0A, 0xFF, 0x42 };
             using (Device oReceiver = new Device())
@@ -301,7 +301,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J19_ALaserTechShotReachesTheMapAsALaserReading()
+        public void ALaserTechShotReachesTheMapAsALaserReading()
         {
             using (Device oLaser = new Device())
             {
@@ -335,7 +335,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J24_J25_ABrimetoDa1SavedInSettingsGivesTheMapThePhoneGpsDriversFixes()
+        public void ABrimetoDa1SavedInSettingsGivesTheMapThePhoneGpsDriversFixes()
         {
             // The test's own call behind the Brimeto login: what a completed login keeps, the
             // account id and the time of the login.

@@ -17,7 +17,7 @@ namespace PointManVS.Tests
     public class LocalMapJobTests
     {
         [Fact]
-        public void J17_AMapConfigUpdateFromSettingsAddsASystemToTheDataDictionary()
+        public void AMapConfigUpdateFromSettingsAddsASystemToTheDataDictionary()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
@@ -41,7 +41,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J18_AKmlOfPointsAndALineBecomesTwoUserLayersWithTheirFeatures()
+        public void AKmlOfPointsAndALineBecomesTwoUserLayersWithTheirFeatures()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
@@ -89,7 +89,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J23_AnAnalyticsEventFromTheBridgeReachesTheAnalyticsSink()
+        public void AnAnalyticsEventFromTheBridgeReachesTheAnalyticsSink()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))

@@ -15,7 +15,7 @@ using Xunit;
 namespace PointManVS.Tests
 {
     /// <summary>
-    /// The NTRIP client (J15) against a caster on 127.0.0.1, with the profile made as the settings
+    /// The NTRIP client against a caster on 127.0.0.1, with the profile made as the settings
     /// page makes it and the client started as the app starts it.
     /// </summary>
     public class NtripClientTests

@@ -25,7 +25,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J10_AReportSearchGivesTheMatchingRowsAndANewRecordIsStored()
+        public void AReportSearchGivesTheMatchingRowsAndANewRecordIsStored()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
@@ -49,7 +49,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J11_TheUnreadMessageIsCountedListedMarkedReadAndDeleted()
+        public void TheUnreadMessageIsCountedListedMarkedReadAndDeleted()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
@@ -73,7 +73,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J20_AFeatureInsertedOfflineReachesTheServerWhenOnline()
+        public void AFeatureInsertedOfflineReachesTheServerWhenOnline()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))

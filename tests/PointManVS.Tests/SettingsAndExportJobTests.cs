@@ -29,7 +29,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J12_ASettingSavedOnTheSettingsPageIsReadBackAfterARestart()
+        public void ASettingSavedOnTheSettingsPageIsReadBackAfterARestart()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             {
@@ -57,7 +57,7 @@ namespace PointManVS.Tests
         }
 
         [Fact]
-        public void J13_FeaturesAreExportedAsKmlKmzShpAndCsvAndSentAsAttachments()
+        public void FeaturesAreExportedAsKmlKmzShpAndCsvAndSentAsAttachments()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
