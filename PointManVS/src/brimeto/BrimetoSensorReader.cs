@@ -44,7 +44,7 @@ namespace PointManVS.brimeto {
         /// Only used by the secure attempt in connectDeviceSecure; the insecure attempt uses
         /// BLUETOOTH_UUID.
         /// </summary>
-        protected static readonly Java.Util.UUID BLUETOOTH_BASE_UUID = Java.Util.UUID.FromString("00001101-0000-1000-8000-00805F9B34FB");
+        protected static readonly Java.Util.UUID BLUETOOTH_SECURE_UUID = Java.Util.UUID.FromString("00001101-0000-1000-8000-00805F9B34FB");
         /// <summary>
         /// Serial Port Profile service UUID, used for the insecure RFCOMM socket.
         /// </summary>
@@ -236,7 +236,7 @@ namespace PointManVS.brimeto {
 
                 if (m_oBTDevice != null)
                 {
-                    m_oBTSocket = m_oBTDevice.CreateRfcommSocketToServiceRecord(BLUETOOTH_BASE_UUID);
+                    m_oBTSocket = m_oBTDevice.CreateRfcommSocketToServiceRecord(BLUETOOTH_SECURE_UUID);
                     m_oBTAdapter.CancelDiscovery();
 
                     bSuccess = connectBluetoothSocket();
