@@ -46,7 +46,7 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, 28, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, AppDataRequest.OBJECT_DICTIONARY, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 // The copied dictionary's UUID is stored in the args so that whatever handles the
                 // reply can find it. It does not go in the body.
@@ -91,7 +91,7 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, 28, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_DICTIONARY, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("DictUUID", szDictUUID);
                 oDataRequest.m_oData = oData;
@@ -131,7 +131,7 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, 29, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, AppDataRequest.OBJECT_SYSTEM, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("SystemUUID", szSystemUUID);
                 oDataRequest.m_oData = oData;
@@ -169,7 +169,7 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, 29, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_SYSTEM, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("SystemUUID", szSystemUUID);
                 oDataRequest.m_oData = oData;
@@ -215,7 +215,7 @@ namespace PointManVS.db
 
                 // Reorder requests use their own request-type number, separate from the one used
                 // for creating, updating or deleting the same kind of item.
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, 33, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_SYSTEM_ORDER, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("DictUUID", szDictUUID);
                 oDataRequest.m_oData = oData;
@@ -252,7 +252,7 @@ namespace PointManVS.db
 
                 // Delete reuses the same request-type number as new and update for systems. Only
                 // the method constant tells them apart.
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, 29, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, AppDataRequest.OBJECT_SYSTEM, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("SystemUUID", szSystemUUID);
                 oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
@@ -284,7 +284,7 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, 30, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, AppDataRequest.OBJECT_COMPONENT, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("ComponentUUID", szComponentUUID);
                 oDataRequest.m_oData = oData;
@@ -320,7 +320,7 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, 30, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_COMPONENT, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("ComponentUUID", szComponentUUID);
                 oDataRequest.m_oData = oData;
@@ -359,7 +359,7 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, 34, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_COMPONENT_ORDER, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("SystemUUID", szSystemUUID);
                 oDataRequest.m_oData = oData;
@@ -390,7 +390,7 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, 30, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, AppDataRequest.OBJECT_COMPONENT, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("ComponentUUID", szComponentUUID);
                 oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
@@ -422,7 +422,7 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, 31, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, AppDataRequest.OBJECT_ATTRIBUTE, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("AttributeUUID", szAttributeUUID);
                 oDataRequest.m_oData = oData;
@@ -458,7 +458,7 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, 31, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_ATTRIBUTE, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("AttributeUUID", szAttributeUUID);
                 oDataRequest.m_oData = oData;
@@ -497,7 +497,7 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, 35, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_ATTRIBUTE_ORDER, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("ComponentUUID", szComponentUUID);
                 oDataRequest.m_oData = oData;
@@ -528,7 +528,7 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, 31, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, AppDataRequest.OBJECT_ATTRIBUTE, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("AttributeUUID", szAttributeUUID);
                 oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
@@ -564,7 +564,7 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, 32, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, AppDataRequest.OBJECT_ATTRIBUTE_PICKLIST, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("PickListUUID", szPickListUUID);
                 oDataRequest.m_oData = oData;
@@ -600,7 +600,7 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, 32, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_ATTRIBUTE_PICKLIST, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("PickListUUID", szPickListUUID);
                 oDataRequest.m_oData = oData;
@@ -631,7 +631,7 @@ namespace PointManVS.db
                 AddAuthorization(request);
                 AddCompression(request);
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, 32, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, AppDataRequest.OBJECT_ATTRIBUTE_PICKLIST, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("PickListUUID", szPickListUUID);
                 oDataRequest.m_nUseCache = AppDataRequest.USE_CACHE_NEVER;
@@ -668,7 +668,7 @@ namespace PointManVS.db
                     // is removed once it has been read.
                     string szZipDestinationAbsolutePath = Path.Combine(getDocumentsDir(), szZipDestinationRelativePath);
 
-                    AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, 20, null, null);
+                    AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_LOCALMAPZIPFILE, null, null);
                     oDataRequest.m_oArgs.put("MapID", szMapID);
                     oDataRequest.m_oArgs.put("URL", szURL);
                     // For this request m_oData holds the destination path of the zip rather than
@@ -697,7 +697,7 @@ namespace PointManVS.db
                 // local mode, this presumably reads from the files just unpacked.
                 var request = (HttpWebRequest)WebRequest.Create(new Uri(GetMapUrl(szMapID)));
 
-                AppDataRequest oDataRequest2 = new AppDataRequest(AppDataRequest.ACTION_READ, 1, request, null);
+                AppDataRequest oDataRequest2 = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_MAP, request, null);
                 oDataRequest2.m_oArgs.put("MapID", szMapID);
                 oData = SendRequest(oDataRequest2);
             }
@@ -725,7 +725,7 @@ namespace PointManVS.db
 
                 var request = (HttpWebRequest)WebRequest.Create(new Uri(GetMapUrl(szMapID)));
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, 1, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_MAP, request, null);
                 oDataRequest.m_oRawResult = oRawResult;
                 oDataRequest.m_oArgs.put("MapID", szMapID);
                 SendRequest(oDataRequest);
@@ -756,7 +756,7 @@ namespace PointManVS.db
             {
                 var request = (HttpWebRequest)WebRequest.Create(new Uri(GetLayerUrl(szLayerID, szLayerUUID, szMapID)));
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, 2, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_LAYER, request, null);
                 oDataRequest.m_oArgs.put("MapID", szMapID);
                 oDataRequest.m_oArgs.put("LayerID", szLayerID);
                 oDataRequest.m_oArgs.put("LayerUUID", szLayerUUID);
@@ -780,7 +780,7 @@ namespace PointManVS.db
             {
                 var request = (HttpWebRequest)WebRequest.Create(new Uri(GetTableUrl(oSource.m_szTableID, oSource.m_szUUID, oSource.m_szMapID)));
 
-                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, 3, request, null);
+                AppDataRequest oDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_TABLE, request, null);
                 // AddSource copies the source's identifying fields into the request args, which
                 // the caching layer needs to file the reply.
                 AddSource(oSource, oDataRequest);

@@ -43,7 +43,7 @@ namespace PointManVS.db
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(GetTableFeaturesUrl(oProject, oSource, szBBox, nCount, nStartIndex)));
                 AddCompression(oRequest);
 
-                AppDataRequest oAppReq = new AppDataRequest(3, 4, oRequest, null);
+                AppDataRequest oAppReq = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, AppDataRequest.OBJECT_FEATURE, oRequest, null);
                 AddSource(oSource, oAppReq);
                 oAppReq.m_oArgs.put("Age", nAge.ToString());
                 if (nCount != null)
@@ -97,7 +97,7 @@ namespace PointManVS.db
                 int nCount = int.Parse(oArgs["count"]);
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(GetTableFeaturesUrl(oProject, oSource, szTileBox, nCount, nStartIndex));
                 AddCompression(oRequest);
-                AppDataRequest oAppReq = new AppDataRequest(3, 4, oRequest, null);
+                AppDataRequest oAppReq = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, AppDataRequest.OBJECT_FEATURE, oRequest, null);
                 oAppReq.m_oRawResult = oRR;
                 oAppReq.m_oArgs.put("WorkspaceID", szWorkspaceID);
                 oAppReq.m_oArgs.put("MapID", oArgs["MapID"]);
@@ -169,7 +169,7 @@ namespace PointManVS.db
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(szUrl));
                 AddCompression(oRequest);
 
-                AppDataRequest oAppReq = new AppDataRequest(2, 4, oRequest, null);
+                AppDataRequest oAppReq = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_FEATURE, oRequest, null);
                 AddSource(oSource, oAppReq);
                 oAppReq.m_oArgs.put("FeatureID", szFeatureID);
                 oAppReq.m_oArgs.put("Age", nAge.ToString());
@@ -195,7 +195,7 @@ namespace PointManVS.db
                 GeoSource oSource = oProject.getSource(szSourceID);
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(GetTableFeatureUrl(oProject, oSource, szFeatureID, oSource.m_szMapID));
                 AddCompression(oRequest);
-                AppDataRequest oAppReq = new AppDataRequest(2, 4, oRequest, null);
+                AppDataRequest oAppReq = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_FEATURE, oRequest, null);
                 oAppReq.m_oRawResult = oRR;
                 oAppReq.m_oArgs.put("WorkspaceID", szWorkspaceID);
                 oAppReq.m_oArgs.put("MapID", oArgs["MapID"]);
@@ -237,7 +237,7 @@ namespace PointManVS.db
                 oRequest.ContentLength = data.Length;
                 AddAuthorization(oRequest);
                 AddCompression(oRequest);
-                AppDataRequest oAppReq = new AppDataRequest(1, 4, oRequest, fnCallback);
+                AppDataRequest oAppReq = new AppDataRequest(AppDataRequest.ACTION_CREATE, AppDataRequest.OBJECT_FEATURE, oRequest, fnCallback);
                 oAppReq.m_oArgs.put("MapID", oSource.m_szMapID);
                 oAppReq.m_oArgs.put("FeatureID", szFeatureID);
                 oAppReq.m_oData = oNewFeature;
@@ -301,7 +301,7 @@ namespace PointManVS.db
                 oRequest.ContentLength = data.Length;
                 AddAuthorization(oRequest);
                 AddCompression(oRequest);
-                AppDataRequest oAppRequest = new AppDataRequest(1, 4, oRequest, null);
+                AppDataRequest oAppRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, AppDataRequest.OBJECT_FEATURE, oRequest, null);
                 oAppRequest.m_oRawResult = oRR;
                 oAppRequest.m_oArgs.put("WorkspaceID", szWorkspaceID);
                 oAppRequest.m_oArgs.put("MapID", szClientMapID);
@@ -340,7 +340,7 @@ namespace PointManVS.db
                 oRequest.ContentLength = data.Length;
                 AddAuthorization(oRequest);
                 AddCompression(oRequest);
-                AppDataRequest oAppReq = new AppDataRequest(4, 4, oRequest, fnCallback);
+                AppDataRequest oAppReq = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_FEATURE, oRequest, fnCallback);
                 oAppReq.m_oArgs.put("MapID", oSource.m_szMapID);
                 oAppReq.m_oArgs.put("FeatureID", szFeatureID);
                 oAppReq.m_oData = oFeature;
@@ -400,7 +400,7 @@ namespace PointManVS.db
                 AddAuthorization(oRequest);
                 AddCompression(oRequest);
                 App.e("debug", "update url: " + url);
-                AppDataRequest oAppRequest = new AppDataRequest(4, 4, oRequest, null);
+                AppDataRequest oAppRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_FEATURE, oRequest, null);
                 oAppRequest.m_oRawResult = oRR;
                 oAppRequest.m_oArgs.put("WorkspaceID", szWorkspaceID);
                 oAppRequest.m_oArgs.put("MapID", szClientMapID);
@@ -436,7 +436,7 @@ namespace PointManVS.db
                 AddAuthorization(oRequest);
                 AddCompression(oRequest);
                 App.e("debug", "delete url: " + szUrl);
-                AppDataRequest oAppReq = new AppDataRequest(6, 4, oRequest, fnCallback);
+                AppDataRequest oAppReq = new AppDataRequest(AppDataRequest.ACTION_DELETE, AppDataRequest.OBJECT_FEATURE, oRequest, fnCallback);
                 oAppReq.m_oArgs.put("MapID", oSource.m_szMapID);
                 oAppReq.m_oArgs.put("FeatureID", szFeatureID);
                 oAppReq.m_oData = oFeature;
@@ -493,7 +493,7 @@ namespace PointManVS.db
                 AddAuthorization(oRequest);
                 AddCompression(oRequest);
                 App.e("debug", "delete url: " + szUrl);
-                AppDataRequest oAppRequest = new AppDataRequest(6, 4, oRequest, null);
+                AppDataRequest oAppRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, AppDataRequest.OBJECT_FEATURE, oRequest, null);
                 oAppRequest.m_oRawResult = oRR;
                 oAppRequest.m_oArgs.put("MapID", oSource.m_szMapID);
                 oAppRequest.m_oArgs.put("FeatureID", szFeatureID);
@@ -526,7 +526,7 @@ namespace PointManVS.db
                 oRequest.ContentType = MIME_JSON;
                 // Everything is sent in the URL, so the POST has an empty body.
                 oRequest.ContentLength = 0;   
-                AppDataRequest oAppReq = new AppDataRequest(4, 14, oRequest, fnCallback);
+                AppDataRequest oAppReq = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_LOCATION, oRequest, fnCallback);
                 oAppReq.m_bTransaction = bIsTransaction;
                 if (fnCallback != null)
                 {
@@ -561,7 +561,7 @@ namespace PointManVS.db
                 oRequest.Method = HTTP_POST;
                 oRequest.ContentType = MIME_JSON;
                 oRequest.ContentLength = 0;
-                AppDataRequest oAppReq = new AppDataRequest(4, 14, oRequest, fnCallback);
+                AppDataRequest oAppReq = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_LOCATION, oRequest, fnCallback);
                 oAppReq.m_oArgs.put("MapID", szMapID);
                 oAppReq.m_bTransaction = bIsTransaction;
                 // A refresh request goes through the token refresh path instead of being sent
@@ -597,7 +597,7 @@ namespace PointManVS.db
             try
             {
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(GetMapConfigUrl(szMapID)));
-                AppDataRequest oAppReq = new AppDataRequest(2, 12, oRequest, fnCallback);
+                AppDataRequest oAppReq = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_MAPCONFIG, oRequest, fnCallback);
                 oAppReq.m_oArgs.put("MapID", szMapID);
                 if (fnCallback != null)
                 {
@@ -630,7 +630,7 @@ namespace PointManVS.db
                 Dictionary<String, String> oArgs = HttpUtility.ParseQueryString(oUrl.Query);
 
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(oUrl);
-                AppDataRequest oAppRequest = new AppDataRequest(2, 12, oRequest, null);
+                AppDataRequest oAppRequest = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_MAPCONFIG, oRequest, null);
                 oAppRequest.m_oRawResult = oRR;
                 oAppRequest.m_oArgs.put("MapID", oArgs["MapID"]);
                 SendRequest(oAppRequest);
@@ -778,7 +778,7 @@ namespace PointManVS.db
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(GetSearchReportsUrl(szMapID)));
                 // The second argument here is TILE_DATA_ZOOM_MAIN, where the other calls pass
                 // fixed numbers.
-                AppDataRequest oAppReq = new AppDataRequest(3, TILE_DATA_ZOOM_MAIN, oRequest, fnCallback);
+                AppDataRequest oAppReq = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, TILE_DATA_ZOOM_MAIN, oRequest, fnCallback);
                 oAppReq.m_oArgs.put("MapID", szMapID);
                 if (fnCallback != null)
                 {

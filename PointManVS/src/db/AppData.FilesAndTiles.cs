@@ -28,7 +28,7 @@ namespace PointManVS.db
                 // original host unchanged.
                 string szHost = oUrl.ToString().Replace(QUATATO_API_URL, EFORM_SERVICE_URL);
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(szHost));
-                AppDataRequest oAppDataRequest = new AppDataRequest(3, 4, oRequest, null);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, AppDataRequest.OBJECT_FEATURE, oRequest, null);
 				oAppDataRequest.m_oRawResult = oRaw;
                 oAppDataRequest.m_oArgs.put("WorkspaceID", szWorkspaceID);
                 oAppDataRequest.m_oArgs.put("MapID", oQuery["MapID"]);
@@ -89,7 +89,7 @@ namespace PointManVS.db
                 AddAuthorization(oRequest);
                 AddCompression(oRequest);
 
-                AppDataRequest oAppDataRequest = new AppDataRequest(4, 11, oRequest, fnCallback);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_FORM_DATA, oRequest, fnCallback);
                 oAppDataRequest.m_oArgs.put("MapID", szMapID);
                 oAppDataRequest.m_oArgs.put("MapFileID", szMapFileID);
                 oAppDataRequest.m_oArgs.put("MasterFormID", szMasterFormID);
@@ -138,7 +138,7 @@ namespace PointManVS.db
                     oRequest.Method = HTTP_DELETE;
                 }
 
-                AppDataRequest oAppDataRequest = new AppDataRequest(6, 11, oRequest, fnCallback);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, AppDataRequest.OBJECT_FORM_DATA, oRequest, fnCallback);
                 oAppDataRequest.m_oArgs.put("MapID", szMapID);
                 oAppDataRequest.m_oArgs.put("MasterFormID", szMasterFormID);
                 oAppDataRequest.m_oArgs.put("FID", szFID);
@@ -184,7 +184,7 @@ namespace PointManVS.db
                 {
                     oRequest.Method = HTTP_DELETE;
                 }
-                AppDataRequest oAppDataRequest = new AppDataRequest(6, 11, oRequest, null);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, AppDataRequest.OBJECT_FORM_DATA, oRequest, null);
 				oAppDataRequest.m_oRawResult = oRaw;
                 oAppDataRequest.m_oArgs.put("MapID", oQuery["MapID"]);
                 oAppDataRequest.m_oArgs.put("MasterFormID", oQuery["MasterFormID"]);
@@ -207,7 +207,7 @@ namespace PointManVS.db
                 string szUrl = GetHelpFilesUrl(szMapID);
 
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(szUrl));
-                AppDataRequest oAppDataRequest = new AppDataRequest(3, 18, oRequest, fnCallback);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, AppDataRequest.OBJECT_HELPFILE, oRequest, fnCallback);
                 oAppDataRequest.m_oArgs.put("MapID", szMapID);
 				if (fnCallback != null) {
 					SendRequestAsync(oAppDataRequest);
@@ -251,7 +251,7 @@ namespace PointManVS.db
                 AddAuthorization(oRequest);
                 AddCompression(oRequest);
 
-                AppDataRequest oAppDataRequest = new AppDataRequest(1, 5, oRequest, fnCallback);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, AppDataRequest.OBJECT_MAPFILE, oRequest, fnCallback);
                 oAppDataRequest.m_oArgs.put("NewID", szNewID);
                 oAppDataRequest.m_oArgs.put("FileName", szFileName);
 				oAppDataRequest.m_oArgs.put("MimeType", szMimeType);
@@ -268,7 +268,7 @@ namespace PointManVS.db
                     string szBucketUrl = GetBucketMapFileUrl(oSource.m_szTableID, oSource.m_szMapID);
                     HttpWebRequest oBucketRequest = (HttpWebRequest)WebRequest.Create(new Uri(szBucketUrl));
                     AddCompression(oBucketRequest);
-                    AppDataRequest oAppDataBuketRequest = new AppDataRequest(4, 5, oBucketRequest, fnCallback);
+                    AppDataRequest oAppDataBuketRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_MAPFILE, oBucketRequest, fnCallback);
                     oAppDataBuketRequest.m_bTransaction = bIsTransaction;
                     AddSource(oSource, oAppDataBuketRequest);
                     oAppDataRequest.m_oBucketRequest = oAppDataBuketRequest;
@@ -307,7 +307,7 @@ namespace PointManVS.db
                 AddAuthorization(oRequest);
                 AddCompression(oRequest);
 
-                AppDataRequest oAppDataRequest = new AppDataRequest(5, 5, oRequest, fnCallback);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE_ROTATE, AppDataRequest.OBJECT_MAPFILE, oRequest, fnCallback);
                 oAppDataRequest.m_oArgs.put("MapFileID", szMapFileID);
 				oAppDataRequest.m_oArgs.put("Degrees", szDegrees);
                 oAppDataRequest.m_oData = oFile;
@@ -351,7 +351,7 @@ namespace PointManVS.db
                 AddAuthorization(oRequest);
                 AddCompression(oRequest);
 
-                AppDataRequest oAppDataRequest = new AppDataRequest(4, 5, oRequest, fnCallback);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_MAPFILE, oRequest, fnCallback);
                 oAppDataRequest.m_oArgs.put("MapFileID", szMapFileID);
 				oAppDataRequest.m_oArgs.put("FileName", szFileName);
 				oAppDataRequest.m_oArgs.put("MimeType", szMimeType);
@@ -368,7 +368,7 @@ namespace PointManVS.db
                     string szBucketUrl = GetBucketMapFileUrl(oSource.m_szTableID, oSource.m_szMapID);
                     HttpWebRequest oBucketRequest = (HttpWebRequest)WebRequest.Create(new Uri(szBucketUrl));
                     AddCompression(oBucketRequest);
-                    AppDataRequest oAppDataBuketRequest = new AppDataRequest(4, 5, oBucketRequest, fnCallback);
+                    AppDataRequest oAppDataBuketRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_MAPFILE, oBucketRequest, fnCallback);
                     oAppDataBuketRequest.m_bTransaction = bIsTransaction;
                     AddSource(oSource, oAppDataBuketRequest);
                     oAppDataRequest.m_oBucketRequest = oAppDataBuketRequest;
@@ -404,7 +404,7 @@ namespace PointManVS.db
                 oRequest.Method = HTTP_POST;
                 oRequest.ContentLength = 0;
 
-                AppDataRequest oAppDataRequest = new AppDataRequest(6, 5, oRequest, fnCallback);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, AppDataRequest.OBJECT_MAPFILE, oRequest, fnCallback);
                 oAppDataRequest.m_oArgs.put("MapFileID", szMapFileID);
                 oAppDataRequest.m_bTransaction = bIsTransaction;
                 AddSource(oSource, oAppDataRequest);
@@ -440,7 +440,7 @@ namespace PointManVS.db
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(szUrl));
                 oRequest.Method = HTTP_POST;
                 oRequest.ContentLength = 0;
-                AppDataRequest oAppDataRequest = new AppDataRequest(6, 5, oRequest, null);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, AppDataRequest.OBJECT_MAPFILE, oRequest, null);
 				oAppDataRequest.m_oRawResult = oRaw;
                 oAppDataRequest.m_oArgs.put("MapFileID", szMapFileID);
                 oAppDataRequest.m_oArgs.put("WorkspaceID", szWorkspaceID);
@@ -481,7 +481,7 @@ namespace PointManVS.db
 
                 // No HttpWebRequest is built here. ReadMapFile works from the URL arg and the
                 // cache settings.
-                AppDataRequest oAppDataRequest = new AppDataRequest(2, 5, null, null);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_MAPFILE, null, null);
                 oAppDataRequest.m_oArgs.put("URL", szUrl);
                 oAppDataRequest.m_oArgs.put("DeleteFileOnCache", bDeleteFileOnCache ? "true" : "false");
                 oAppDataRequest.m_oData = oFile;
@@ -523,7 +523,7 @@ namespace PointManVS.db
                         szUrl = GetMapFileUrlFromID(szMapFileID, oSource.m_szMapID);
                     }
                 }
-                AppDataRequest oAppDataRequest = new AppDataRequest(2, 5, null, null);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_MAPFILE, null, null);
                 oAppDataRequest.m_oArgs.put("URL", szUrl);
 				oAppDataRequest.m_oArgs.put("DeleteFileOnCache", "false");
                 oAppDataRequest.m_oArgs.put("LayerID", "Geoid");
@@ -552,7 +552,7 @@ namespace PointManVS.db
             {
                 string szUrl = GetMasterFormHtmlUrl(oSource.m_szMapID, szMasterFormID, szFileID);
 
-                AppDataRequest oAppDataRequest = new AppDataRequest(2, 24, null, null);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_MASTERFORM_HTML_FILE, null, null);
                 oAppDataRequest.m_oArgs.put("URL", szUrl);
                 oAppDataRequest.m_oArgs.put("MasterFormID", szMasterFormID);
                 oAppDataRequest.m_oArgs.put("FileID", szFileID);
@@ -587,7 +587,7 @@ namespace PointManVS.db
 
                 string szUrl = GetMasterFormHtmlUrl(oQuery["MapID"], oQuery["MasterFormID"], oQuery["FileID"]);
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(szUrl));
-                AppDataRequest oAppDataRequest = new AppDataRequest(2, 24, oRequest, null);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_MASTERFORM_HTML_FILE, oRequest, null);
 				oAppDataRequest.m_oRawResult = oRaw;
                 // The cache URL key is the caller's original URL, not the rebuilt szUrl, so cached
                 // entries stay keyed by the form as the caller asked for it.
@@ -621,7 +621,7 @@ namespace PointManVS.db
             {
                 string szUrl = GetPdfToJdfFormlUrl(oSource.m_szMapID, szMasterFormID, szFileID);
 
-                AppDataRequest oAppDataRequest = new AppDataRequest(2, 25, null, null);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_UPGRADE_PDF_TO_JDF_FILE, null, null);
                 oAppDataRequest.m_oArgs.put("URL", szUrl);
                 oAppDataRequest.m_oArgs.put("MasterFormID", szMasterFormID);
                 oAppDataRequest.m_oArgs.put("FileID", szFileID);
@@ -662,7 +662,7 @@ namespace PointManVS.db
                 AddAuthorization(oRequest);
                 AddCompression(oRequest);
 
-                AppDataRequest oAppDataRequest = new AppDataRequest(2, 25, oRequest, null);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_UPGRADE_PDF_TO_JDF_FILE, oRequest, null);
                 oAppDataRequest.m_oArgs.put("URL", szUrl);
 				oAppDataRequest.m_oArgs.put("MasterFormID", szMasterFormID);
 				oAppDataRequest.m_oArgs.put("FileID", szFileID);
@@ -696,7 +696,7 @@ namespace PointManVS.db
             {
                 string szUrl = GetAssetUrl(szAssetID);
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(szUrl));
-                AppDataRequest oAppDataRequest = new AppDataRequest(2, 6, oRequest, null);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_ASSET, oRequest, null);
                 oAppDataRequest.m_oArgs.put("AssetID", szAssetID);
                 oResult = SendRequest(oAppDataRequest);
             }
@@ -718,7 +718,7 @@ namespace PointManVS.db
             {
                 string szUrl = GetRastersUrl(szRasterCollectionID);
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(szUrl));
-                AppDataRequest oAppDataRequest = new AppDataRequest(3, 7, oRequest, null);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, AppDataRequest.OBJECT_RASTER, oRequest, null);
                 oAppDataRequest.m_oArgs.put("RasterCollectionID", szRasterCollectionID);
                 oResult = SendRequest(oAppDataRequest);
             }
@@ -737,7 +737,7 @@ namespace PointManVS.db
             {
                 string szUrl = GetRasterUrl(szRasterID);
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(szUrl));
-                AppDataRequest oAppDataRequest = new AppDataRequest(3, 7, oRequest, null);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, AppDataRequest.OBJECT_RASTER, oRequest, null);
                 oAppDataRequest.m_oArgs.put("RasterID", szRasterID);
                 oResult = SendRequest(oAppDataRequest);
             }
@@ -757,7 +757,7 @@ namespace PointManVS.db
                 // The URL depends only on the layer ID. MapID is passed only as a request arg.
                 string szUrl = GetLayerTilesUrl(szLayerID);
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(szUrl));
-                AppDataRequest oAppDataRequest = new AppDataRequest(3, 8, oRequest, null);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, AppDataRequest.OBJECT_LAYER_TILE, oRequest, null);
                 oAppDataRequest.m_oArgs.put("MapID", szMapID);
                 oAppDataRequest.m_oArgs.put("LayerID", szLayerID);
                 oResult = SendRequest(oAppDataRequest);
@@ -782,7 +782,7 @@ namespace PointManVS.db
                 
 				string szUrl = GetLayerTileUrl(oSource, x, y, z);
                 HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(new Uri(szUrl));
-                AppDataRequest oAppDataRequest = new AppDataRequest(2, 8, oRequest, null);
+                AppDataRequest oAppDataRequest = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_LAYER_TILE, oRequest, null);
                 oAppDataRequest.m_oArgs.put("MapID", oSource.m_szMapID);
                 oAppDataRequest.m_oArgs.put("LayerID", oSource.m_szLayerID);
                 oAppDataRequest.m_oArgs.put("TileID", szTileID);

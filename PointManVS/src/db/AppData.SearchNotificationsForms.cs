@@ -27,7 +27,7 @@ namespace PointManVS.db
                 // A query without MapID throws here, and only the result ID is returned.
                 string szMapID = HttpUtility.ParseQueryString(oUrl.Query)["MapID"];
                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(GetSearchReportsUrl(szMapID)));
-                AppDataRequest oRequest = new AppDataRequest(3, TILE_DATA_ZOOM_MAIN, request, null);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, TILE_DATA_ZOOM_MAIN, request, null);
                 oRequest.m_oRawResult = oResult;
 
                 // MapID is stored in the request arguments as well as the URL, so whatever handles
@@ -51,7 +51,7 @@ namespace PointManVS.db
             {
                 // The report URL is built from both IDs, and the same pair is stored in m_oArgs.
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(GetSearchReportUrl(szReportID, szMapID)));
-                AppDataRequest oRequest = new AppDataRequest(2, TILE_DATA_ZOOM_MAIN, request, fnCallback);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_READ, TILE_DATA_ZOOM_MAIN, request, fnCallback);
 
                 oRequest.m_oArgs.put("MapID", szMapID);
                 oRequest.m_oArgs.put("ReportID", szReportID);
@@ -100,7 +100,7 @@ namespace PointManVS.db
                 // an empty one, is ignored.
                 bool bLocalMode = query.ContainsKey("LocalMode");
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(GetSearchReportUrl(szReportID, szMapID)));
-                AppDataRequest oRequest = new AppDataRequest(2, TILE_DATA_ZOOM_MAIN, request, null);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_READ, TILE_DATA_ZOOM_MAIN, request, null);
                 oRequest.m_oRawResult = oResult;
 
                 oRequest.m_oArgs.put("MapID", szMapID);
@@ -157,7 +157,7 @@ namespace PointManVS.db
                 String szUrl = GetSearchUrl(szReportID, szMapID, szQueryJson, szPickListID, nStartIndex, nCount, bbox);
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(szUrl));
                 App.e("debug", szUrl);
-                AppDataRequest oRequest = new AppDataRequest(3, 16, request, fnCallback);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, AppDataRequest.OBJECT_SEARCH, request, fnCallback);
 
                 oRequest.m_oArgs.put("MapID", szMapID);
                 oRequest.m_oArgs.put("ReportID", szReportID);
@@ -255,7 +255,7 @@ namespace PointManVS.db
                     App.e("debug", szUrl);
                 }
 
-                AppDataRequest oRequest = new AppDataRequest(3, 16, request, null);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, AppDataRequest.OBJECT_SEARCH, request, null);
                 oRequest.m_oRawResult = oResult;
 
                 oRequest.m_oArgs.put("MapID", szMapID);
@@ -307,7 +307,7 @@ namespace PointManVS.db
                 AddCompression(request);
                 // Create, update, bulk update and delete share the second constructor argument 19
                 // and differ only in the first.
-                AppDataRequest oRequest = new AppDataRequest(1, 19, request, fnCallback);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, AppDataRequest.OBJECT_SEARCHREPORT_RECORD, request, fnCallback);
                 oRequest.m_oArgs.put("MapID", szMapID);
                 oRequest.m_oArgs.put("ReportID", szReportID);
                 oRequest.m_oData = oRow;
@@ -360,7 +360,7 @@ namespace PointManVS.db
 
                 AddAuthorization(request);
                 AddCompression(request);
-                AppDataRequest oRequest = new AppDataRequest(1, 19, request, null);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_CREATE, AppDataRequest.OBJECT_SEARCHREPORT_RECORD, request, null);
                 oRequest.m_oRawResult = oResult;
                 oRequest.m_oArgs.put("MapID", szMapID);
                 oRequest.m_oArgs.put("ReportID", szReportID);
@@ -398,7 +398,7 @@ namespace PointManVS.db
 
                 AddAuthorization(request);
                 AddCompression(request);
-                AppDataRequest oRequest = new AppDataRequest(4, 19, request, fnCallback);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_SEARCHREPORT_RECORD, request, fnCallback);
                 oRequest.m_oArgs.put("MapID", szMapID);
                 oRequest.m_oArgs.put("ReportID", szReportID);
                 oRequest.m_oData = oRow;
@@ -448,7 +448,7 @@ namespace PointManVS.db
 
                 AddAuthorization(request);
                 AddCompression(request);
-                AppDataRequest oRequest = new AppDataRequest(4, 19, request, null);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_SEARCHREPORT_RECORD, request, null);
                 oRequest.m_oRawResult = oResult;
                 oRequest.m_oArgs.put("MapID", szMapID);
                 oRequest.m_oArgs.put("ReportID", szReportID);
@@ -485,7 +485,7 @@ namespace PointManVS.db
 
                 AddAuthorization(request);
                 AddCompression(request);
-                AppDataRequest oRequest = new AppDataRequest(7, 19, request, fnCallback);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE_LIST, AppDataRequest.OBJECT_SEARCHREPORT_RECORD, request, fnCallback);
                 oRequest.m_oArgs.put("MapID", szMapID);
                 oRequest.m_oArgs.put("ReportID", szReportID);
                 oRequest.m_oData = oUpdateData;
@@ -529,7 +529,7 @@ namespace PointManVS.db
 
                 AddAuthorization(request);
                 AddCompression(request);
-                AppDataRequest oRequest = new AppDataRequest(6, 19, request, fnCallback);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, AppDataRequest.OBJECT_SEARCHREPORT_RECORD, request, fnCallback);
                 oRequest.m_oArgs.put("MapID", szMapID);
                 oRequest.m_oArgs.put("ReportID", szReportID);
                 oRequest.m_oData = oRow;
@@ -579,7 +579,7 @@ namespace PointManVS.db
 
                 AddAuthorization(request);
                 AddCompression(request);
-                AppDataRequest oRequest = new AppDataRequest(6, 19, request, null);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, AppDataRequest.OBJECT_SEARCHREPORT_RECORD, request, null);
                 oRequest.m_oRawResult = oResult;
                 oRequest.m_oArgs.put("MapID", szMapID);
                 oRequest.m_oArgs.put("ReportID", szReportID);
@@ -606,7 +606,7 @@ namespace PointManVS.db
             {
                 String szUrl = GetNotificationUrl(szMapID, nStartIndex, nCount, szLastTime);
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(szUrl));
-                AppDataRequest oRequest = new AppDataRequest(3, 17, request, fnCallback);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, AppDataRequest.OBJECT_NOTIFICATION, request, fnCallback);
 
                 oRequest.m_oArgs.put("MapID", szMapID);
                 // Notification lists use cache mode 2 in both the typed and Raw forms.
@@ -646,7 +646,7 @@ namespace PointManVS.db
                 // the result carries only the ID.
                 String szUrl = GetNotificationUrl(query["MapID"], Int32.Parse(query["StartIndex"]), Int32.Parse(query["Count"]), szLastTime);
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(szUrl));
-                AppDataRequest oRequest = new AppDataRequest(3, 17, request, null);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, AppDataRequest.OBJECT_NOTIFICATION, request, null);
                 oRequest.m_oRawResult = oResult;
 
                 oRequest.m_oArgs.put("MapID", query["MapID"]);
@@ -673,7 +673,7 @@ namespace PointManVS.db
 
                 String szUrl = GetNotificationUpdateUrl(szMapID, szMessageID, szRead);
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(szUrl));
-                AppDataRequest oRequest = new AppDataRequest(4, 17, request, fnCallback);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_NOTIFICATION, request, fnCallback);
                 oRequest.m_oArgs.put("MapID", szMapID);
                 oRequest.m_oArgs.put("MessageID", szMessageID);
                 oRequest.m_oArgs.put("Read", szRead);
@@ -709,7 +709,7 @@ namespace PointManVS.db
                 // supply the server's "1" or "0" form.
                 String szUrl = GetNotificationUpdateUrl(query["MapID"], query["MessageID"], query["Read"]);
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(szUrl));
-                AppDataRequest oRequest = new AppDataRequest(4, 17, request, null);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_UPDATE, AppDataRequest.OBJECT_NOTIFICATION, request, null);
                 oRequest.m_oRawResult = oResult;
 
                 oRequest.m_oArgs.put("MapID", query["MapID"]);
@@ -733,7 +733,7 @@ namespace PointManVS.db
             {
                 String szUrl = GetNotificationDeleteUrl(szMapID, szMessageID);
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(szUrl));
-                AppDataRequest oRequest = new AppDataRequest(6, 17, request, fnCallback);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, AppDataRequest.OBJECT_NOTIFICATION, request, fnCallback);
                 oRequest.m_oArgs.put("MapID", szMapID);
                 oRequest.m_oArgs.put("MessageID", szMessageID);
                 if (fnCallback != null)
@@ -766,7 +766,7 @@ namespace PointManVS.db
                 Dictionary<string, string> query = HttpUtility.ParseQueryString(oUrl.Query);
                 String szUrl = GetNotificationDeleteUrl(query["MapID"], query["MessageID"]);
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(szUrl));
-                AppDataRequest oRequest = new AppDataRequest(6, 17, request, null);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_DELETE, AppDataRequest.OBJECT_NOTIFICATION, request, null);
 
                 oRequest.m_oRawResult = oResult;
                 oRequest.m_oArgs.put("MapID", query["MapID"]);
@@ -792,7 +792,7 @@ namespace PointManVS.db
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(GetFormsUrl(szMapID)));
                 // The list of forms and a single form use different first arguments, 3 and 2, with
                 // the same second argument, 9.
-                AppDataRequest oRequest = new AppDataRequest(3, 9, request, fnCallback);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, AppDataRequest.OBJECT_MASTERFORM, request, fnCallback);
                 oRequest.m_oArgs.put("MapID", szMapID);
 
                 if (fnCallback != null)
@@ -824,7 +824,7 @@ namespace PointManVS.db
             {
                 Dictionary<string, string> query = HttpUtility.ParseQueryString(oUrl.Query);
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(GetFormsUrl(query["MapID"])));
-                AppDataRequest oRequest = new AppDataRequest(3, 9, request, null);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, AppDataRequest.OBJECT_MASTERFORM, request, null);
                 oRequest.m_oRawResult = oResult;
 
                 oRequest.m_oArgs.put("MapID", query["MapID"]);
@@ -845,7 +845,7 @@ namespace PointManVS.db
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(GetFormUrl(szMapID, szMasterFormID)));
-                AppDataRequest oRequest = new AppDataRequest(2, 9, request, fnCallback);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_READ, AppDataRequest.OBJECT_MASTERFORM, request, fnCallback);
                 oRequest.m_oArgs.put("MapID", szMapID);
                 oRequest.m_oArgs.put("MasterFormID", szMasterFormID);
 

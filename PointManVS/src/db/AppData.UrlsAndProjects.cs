@@ -894,7 +894,7 @@ namespace PointManVS.db
 
                 AddAuthorization(oRequest);
                 AddCompression(oRequest as HttpWebRequest);
-                AppDataRequest oPkg = new AppDataRequest(6, AppDataRequest.OBJECT_PROJECT, oRequest, null);
+                AppDataRequest oPkg = new AppDataRequest(AppDataRequest.ACTION_DELETE, AppDataRequest.OBJECT_PROJECT, oRequest, null);
                 oPkg.m_nUseCache = AppDataRequest.USE_CACHE_SESSION;
                 oPkg.m_nSaveCache = AppDataRequest.SAVE_CACHE;
 

@@ -238,7 +238,7 @@ namespace PointManVS.db
 				string szFile = null;
 				switch (oDataRequest.m_nObject)
 				{
-				case 1:
+				case AppDataRequest.OBJECT_MAP:
 				{
 					int nAction = oDataRequest.m_nAction;
 					if (nAction != 2)
@@ -257,7 +257,7 @@ namespace PointManVS.db
 					m_oCacheWriter.WriteRecord(szFile, oResponse);
 					break;
 				}
-				case 28:
+				case AppDataRequest.OBJECT_DICTIONARY:
 				{
 					int nAction = oDataRequest.m_nAction;
 					if (nAction != 2)
@@ -273,14 +273,14 @@ namespace PointManVS.db
 					m_oCacheWriter.WriteRecord(szFile, oResponse);
 					break;
 				}
-				case 21:
-					if (oDataRequest.m_nAction == 3)
+				case AppDataRequest.OBJECT_SERVER:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ_LIST)
 					{
 						szFile = System.IO.Path.Combine(getSysMapDir(), "servers.txt");
 						m_oCacheWriter.WriteRecord(szFile, oResponse);
 					}
 					break;
-				case 23:
+				case AppDataRequest.OBJECT_APKUPDATE:
 				{
 					int nAction = oDataRequest.m_nAction;
 					if (nAction != 2)
@@ -297,23 +297,23 @@ namespace PointManVS.db
 					FileUtils.CopyFile((string)oDataRequest.m_oData, szFile);
 					break;
 				}
-				case 12:
-					if (oDataRequest.m_nAction == 2)
+				case AppDataRequest.OBJECT_MAPCONFIG:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ)
 					{
 						szFile = System.IO.Path.Combine(getMapDir(oDataRequest.m_oArgs.get("MapID")), "config.txt");
 						m_oCacheWriter.WriteRecord(szFile, oResponse);
 					}
 					break;
-				case 2:
-					if (oDataRequest.m_nAction == 2)
+				case AppDataRequest.OBJECT_LAYER:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ)
 					{
 						string szMapID = oDataRequest.m_oArgs.get("MapID");
 						szFile = CombineInDir(getLayerDir(szMapID), oDataRequest.m_oArgs.get("LayerID") + ".txt");
 						m_oCacheWriter.WriteRecord(szFile, oResponse);
 					}
 					break;
-				case 3:
-					if (oDataRequest.m_nAction == 2)
+				case AppDataRequest.OBJECT_TABLE:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ)
 					{
 						string szMapID = oDataRequest.m_oArgs.get("MapID");
 						string szLayerID = oDataRequest.m_oArgs.get("LayerID");
@@ -321,8 +321,8 @@ namespace PointManVS.db
 						m_oCacheWriter.WriteRecord(szFile, oResponse);
 					}
 					break;
-				case 8:
-					if (oDataRequest.m_nAction == 3)
+				case AppDataRequest.OBJECT_LAYER_TILE:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ_LIST)
 					{
 						string szMapID = oDataRequest.m_oArgs.get("MapID");
 						string szLayerID = oDataRequest.m_oArgs.get("LayerID");
@@ -330,7 +330,7 @@ namespace PointManVS.db
 						m_oCacheWriter.WriteRecord(szFile, oResponse);
 					}
 					break;
-				case 15:
+				case AppDataRequest.OBJECT_SEARCHREPORT:
 				{
 					int nAction = oDataRequest.m_nAction;
 					if (nAction != 2)
@@ -369,15 +369,15 @@ namespace PointManVS.db
 					}
 					break;
 				}
-				case 16:
-					if (oDataRequest.m_nAction == 3)
+				case AppDataRequest.OBJECT_SEARCH:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ_LIST)
 					{
 						string szReportID = oDataRequest.m_oArgs.get("ReportID");
 						string szPickListID = oDataRequest.m_oArgs.get("PickListID");
 						(oDataRequest.m_bLocalModeServerRequest ? AppData.get().getLocalSearchReportDB() : AppData.get().getSearchReportDB()).UpdateResult(szReportID, szPickListID, oResponse);
 					}
 					break;
-				case 19:
+				case AppDataRequest.OBJECT_SEARCHREPORT_RECORD:
 				{
 					string reportID = oDataRequest.m_oArgs.get("ReportID");
 					int nAction = oDataRequest.m_nAction;
@@ -398,7 +398,7 @@ namespace PointManVS.db
 					}
 					break;
 				}
-				case 17:
+				case AppDataRequest.OBJECT_NOTIFICATION:
 				{
 					int nAction = oDataRequest.m_nAction;
 					switch (nAction)
@@ -424,7 +424,7 @@ namespace PointManVS.db
 					}
 					break;
 				}
-				case 9:
+				case AppDataRequest.OBJECT_MASTERFORM:
 				{
 					int nAction = oDataRequest.m_nAction;
 					if (nAction != 2)
@@ -443,16 +443,16 @@ namespace PointManVS.db
 					m_oCacheWriter.WriteRecord(szFile, oResponse);
 					break;
 				}
-				case 18:
-					if (oDataRequest.m_nAction == 3)
+				case AppDataRequest.OBJECT_HELPFILE:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ_LIST)
 					{
 						string szMapID = oDataRequest.m_oArgs.get("MapID");
 						szFile = System.IO.Path.Combine(getHelpFileDir(szMapID), "list.txt");
 						m_oCacheWriter.WriteRecord(szFile, oResponse);
 					}
 					break;
-				case 20:
-					if (oDataRequest.m_nAction == 2)
+				case AppDataRequest.OBJECT_LOCALMAPZIPFILE:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ)
 					{
 						string mapDir = getMapDir();
 						string szMapID = oDataRequest.m_oArgs.get("MapID");
@@ -472,7 +472,7 @@ namespace PointManVS.db
 						App.e("debug", "unzip: " + File.Exists(szInfoFile));
 					}
 					break;
-				case 4:
+				case AppDataRequest.OBJECT_FEATURE:
 				{
 					GeoCacheDB geoCacheDB = getGeoCacheDB();
 					string szMapID = oDataRequest.m_oArgs.get("MapID");
@@ -571,7 +571,7 @@ namespace PointManVS.db
 					}
 					break;
 				}
-				case 11:
+				case AppDataRequest.OBJECT_FORM_DATA:
 				{
 					int nAction = oDataRequest.m_nAction;
 					switch (nAction)
@@ -608,29 +608,29 @@ namespace PointManVS.db
 					}
 					break;
 				}
-				case 5:
-				case 10:
-				case 24:
-				case 25:
-					if (oDataRequest.m_nAction == 2 || oDataRequest.m_nAction == 1 || oDataRequest.m_nAction == 5 || oDataRequest.m_nAction == 4)
+				case AppDataRequest.OBJECT_MAPFILE:
+				case AppDataRequest.OBJECT_MASTERFORM_FILE:
+				case AppDataRequest.OBJECT_MASTERFORM_HTML_FILE:
+				case AppDataRequest.OBJECT_UPGRADE_PDF_TO_JDF_FILE:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ || oDataRequest.m_nAction == AppDataRequest.ACTION_CREATE || oDataRequest.m_nAction == AppDataRequest.ACTION_UPDATE_ROTATE || oDataRequest.m_nAction == AppDataRequest.ACTION_UPDATE)
 					{
 						string szFileID;
 						// The file ID source depends on the action. Downloads take it from the
 						// URL, or from MasterFormID or FileID for objects 24 and 25. Inserts use
 						// NewID, and the other actions use MapFileID.
-						if (oDataRequest.m_nAction == 2)
+						if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ)
 						{
 							szFileID = AppDataLogin.GetMapFileID(oDataRequest.m_oArgs.get("URL"));
-							if (oDataRequest.m_nObject == 24)
+							if (oDataRequest.m_nObject == AppDataRequest.OBJECT_MASTERFORM_HTML_FILE)
 							{
 								szFileID = oDataRequest.m_oArgs.get("MasterFormID");
 							}
-							if (oDataRequest.m_nObject == 25)
+							if (oDataRequest.m_nObject == AppDataRequest.OBJECT_UPGRADE_PDF_TO_JDF_FILE)
 							{
 								szFileID = oDataRequest.m_oArgs.get("FileID");
 							}
 						}
-						else if (oDataRequest.m_nAction == 1)
+						else if (oDataRequest.m_nAction == AppDataRequest.ACTION_CREATE)
 						{
 							szFileID = oDataRequest.m_oArgs.get("NewID");
 						}
@@ -645,15 +645,15 @@ namespace PointManVS.db
 							string szTableID = oDataRequest.m_oArgs.get("TableID");
 							// Object 5 files are images under the table's mapfile folder. Objects
 							// 10, 25 and 24 go to the map's form folder as pdf, jdf and html.
-							if (oDataRequest.m_nObject == 5)
+							if (oDataRequest.m_nObject == AppDataRequest.OBJECT_MAPFILE)
 							{
 								szFile = CombineInDir(getMapFileDir(szMapID, szLayerID, szTableID), szFileID + ".jpg");
 							}
-							else if (oDataRequest.m_nObject == 10)
+							else if (oDataRequest.m_nObject == AppDataRequest.OBJECT_MASTERFORM_FILE)
 							{
 								szFile = CombineInDir(getFormDir(szMapID), szFileID + ".pdf");
 							}
-							else if (oDataRequest.m_nObject == 25)
+							else if (oDataRequest.m_nObject == AppDataRequest.OBJECT_UPGRADE_PDF_TO_JDF_FILE)
 							{
 								szFile = CombineInDir(getFormDir(szMapID), szFileID + ".jdf");
 							}
@@ -697,7 +697,7 @@ namespace PointManVS.db
 				}
 				switch (oDataRequest.m_nObject)
 				{
-				case 1:
+				case AppDataRequest.OBJECT_MAP:
 				{
 					int nAction = oDataRequest.m_nAction;
 					if (nAction != 2)
@@ -722,7 +722,7 @@ namespace PointManVS.db
 					oResult = m_oCacheReader.ReadRecord(szFile, oDataRequest);
 					return oResult;
 				}
-				case 28:
+				case AppDataRequest.OBJECT_DICTIONARY:
 				{
 					int nAction = oDataRequest.m_nAction;
 					if (nAction != 2)
@@ -747,8 +747,8 @@ namespace PointManVS.db
 					oResult = m_oCacheReader.ReadRecord(szFile, oDataRequest);
 					return oResult;
 				}
-				case 21:
-					if (oDataRequest.m_nAction == 3)
+				case AppDataRequest.OBJECT_SERVER:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ_LIST)
 					{
 						szFile = System.IO.Path.Combine(getSysMapDir(), "servers.txt");
 						if (!CheckLocalCacheControl(oDataRequest, szFile))
@@ -759,7 +759,7 @@ namespace PointManVS.db
 						return oResult;
 					}
 					break;
-				case 23:
+				case AppDataRequest.OBJECT_APKUPDATE:
 				{
 					int nAction = oDataRequest.m_nAction;
 					if (nAction != 2)
@@ -792,8 +792,8 @@ namespace PointManVS.db
 					}
 					break;
 				}
-				case 12:
-					if (oDataRequest.m_nAction == 2)
+				case AppDataRequest.OBJECT_MAPCONFIG:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ)
 					{
 						szFile = System.IO.Path.Combine(getMapDir(oDataRequest.m_oArgs.get("MapID")), "config.txt");
 						if (!CheckLocalCacheControl(oDataRequest, szFile))
@@ -804,8 +804,8 @@ namespace PointManVS.db
 						return oResult;
 					}
 					break;
-				case 2:
-					if (oDataRequest.m_nAction == 2)
+				case AppDataRequest.OBJECT_LAYER:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ)
 					{
 						string szMapID = oDataRequest.m_oArgs.get("MapID");
 						szFile = CombineInDir(getLayerDir(szMapID), oDataRequest.m_oArgs.get("LayerID") + ".txt");
@@ -817,8 +817,8 @@ namespace PointManVS.db
 						return oResult;
 					}
 					break;
-				case 3:
-					if (oDataRequest.m_nAction == 2)
+				case AppDataRequest.OBJECT_TABLE:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ)
 					{
 						string szMapID = oDataRequest.m_oArgs.get("MapID");
 						string szLayerID = oDataRequest.m_oArgs.get("LayerID");
@@ -831,8 +831,8 @@ namespace PointManVS.db
 						return oResult;
 					}
 					break;
-				case 8:
-					if (oDataRequest.m_nAction == 3)
+				case AppDataRequest.OBJECT_LAYER_TILE:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ_LIST)
 					{
 						string szMapID = oDataRequest.m_oArgs.get("MapID");
 						string szLayerID = oDataRequest.m_oArgs.get("LayerID");
@@ -844,7 +844,7 @@ namespace PointManVS.db
 						oResult = m_oCacheReader.ReadRecord(szFile, oDataRequest);
 						return oResult;
 					}
-					if (oDataRequest.m_nAction == 2)
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ)
 					{
 						string szMapID = oDataRequest.m_oArgs.get("MapID");
 						string szLayerID = oDataRequest.m_oArgs.get("LayerID");
@@ -861,7 +861,7 @@ namespace PointManVS.db
 						return oResult;
 					}
 					break;
-				case 15:
+				case AppDataRequest.OBJECT_SEARCHREPORT:
 				{
 					int nAction = oDataRequest.m_nAction;
 					if (nAction != 2)
@@ -907,8 +907,8 @@ namespace PointManVS.db
 					}
 					return oResult;
 				}
-				case 16:
-					if (oDataRequest.m_nAction == 3)
+				case AppDataRequest.OBJECT_SEARCH:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ_LIST)
 					{
 						// Stored search results are used offline, in local mode, or when
 						// m_nUseCache is 0. Otherwise the server is asked.
@@ -929,8 +929,8 @@ namespace PointManVS.db
 						return oResult;
 					}
 					break;
-				case 17:
-					if (oDataRequest.m_nAction == 3)
+				case AppDataRequest.OBJECT_NOTIFICATION:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ_LIST)
 					{
 						// szFile is still null here, so this check always fails and notifications
 						// are never served from the cache.
@@ -943,7 +943,7 @@ namespace PointManVS.db
 						return oResult;
 					}
 					break;
-				case 9:
+				case AppDataRequest.OBJECT_MASTERFORM:
 				{
 					int nAction = oDataRequest.m_nAction;
 					if (nAction != 2)
@@ -971,8 +971,8 @@ namespace PointManVS.db
 					oResult = m_oCacheReader.ReadRecord(szFile, oDataRequest);
 					return oResult;
 				}
-				case 18:
-					if (oDataRequest.m_nAction == 3)
+				case AppDataRequest.OBJECT_HELPFILE:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ_LIST)
 					{
 						string szMapID = oDataRequest.m_oArgs.get("MapID");
 						szFile = System.IO.Path.Combine(getHelpFileDir(szMapID), "list.txt");
@@ -984,8 +984,8 @@ namespace PointManVS.db
 						return oResult;
 					}
 					break;
-				case 20:
-					if (oDataRequest.m_nAction == 2)
+				case AppDataRequest.OBJECT_LOCALMAPZIPFILE:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ)
 					{
 						string mapDir = getMapDir();
 						string szMapID = oDataRequest.m_oArgs.get("MapID");
@@ -1008,7 +1008,7 @@ namespace PointManVS.db
 						}
 					}
 					break;
-				case 4:
+				case AppDataRequest.OBJECT_FEATURE:
 				{
 					string szMapID = oDataRequest.m_oArgs.get("MapID");
 					string szLayerID = oDataRequest.m_oArgs.get("LayerID");
@@ -1113,18 +1113,18 @@ namespace PointManVS.db
 					}
 					break;
 				}
-				case 5:
-				case 10:
-				case 24:
-				case 25:
-					if (oDataRequest.m_nAction == 2)
+				case AppDataRequest.OBJECT_MAPFILE:
+				case AppDataRequest.OBJECT_MASTERFORM_FILE:
+				case AppDataRequest.OBJECT_MASTERFORM_HTML_FILE:
+				case AppDataRequest.OBJECT_UPGRADE_PDF_TO_JDF_FILE:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ)
 					{
 						string szFileID = AppDataLogin.GetMapFileID(oDataRequest.m_oArgs.get("URL"));
-						if (oDataRequest.m_nObject == 24)
+						if (oDataRequest.m_nObject == AppDataRequest.OBJECT_MASTERFORM_HTML_FILE)
 						{
 							szFileID = oDataRequest.m_oArgs.get("MasterFormID");
 						}
-						if (oDataRequest.m_nObject == 25)
+						if (oDataRequest.m_nObject == AppDataRequest.OBJECT_UPGRADE_PDF_TO_JDF_FILE)
 						{
 							szFileID = oDataRequest.m_oArgs.get("FileID");
 						}
@@ -1133,15 +1133,15 @@ namespace PointManVS.db
 							string szMapID = oDataRequest.m_oArgs.get("MapID");
 							string szLayerID = oDataRequest.m_oArgs.get("LayerID");
 							string szTableID = oDataRequest.m_oArgs.get("TableID");
-							if (oDataRequest.m_nObject == 5)
+							if (oDataRequest.m_nObject == AppDataRequest.OBJECT_MAPFILE)
 							{
 								szFile = CombineInDir(getMapFileDir(szMapID, szLayerID, szTableID), szFileID + ".jpg");
 							}
-							else if (oDataRequest.m_nObject == 10)
+							else if (oDataRequest.m_nObject == AppDataRequest.OBJECT_MASTERFORM_FILE)
 							{
 								szFile = CombineInDir(getFormDir(szMapID), szFileID + ".pdf");
 							}
-							else if (oDataRequest.m_nObject == 25)
+							else if (oDataRequest.m_nObject == AppDataRequest.OBJECT_UPGRADE_PDF_TO_JDF_FILE)
 							{
 								szFile = CombineInDir(getFormDir(szMapID), szFileID + ".jdf");
 							}
@@ -1252,18 +1252,18 @@ namespace PointManVS.db
 				}
 				switch (oDataRequest.m_nObject)
 				{
-				case 5:
-				case 10:
-				case 24:
-				case 25:
-					if (oDataRequest.m_nAction == 2)
+				case AppDataRequest.OBJECT_MAPFILE:
+				case AppDataRequest.OBJECT_MASTERFORM_FILE:
+				case AppDataRequest.OBJECT_MASTERFORM_HTML_FILE:
+				case AppDataRequest.OBJECT_UPGRADE_PDF_TO_JDF_FILE:
+					if (oDataRequest.m_nAction == AppDataRequest.ACTION_READ)
 					{
 						string szFileID = AppDataLogin.GetMapFileID(oDataRequest.m_oArgs.get("URL"));
-						if (oDataRequest.m_nObject == 24)
+						if (oDataRequest.m_nObject == AppDataRequest.OBJECT_MASTERFORM_HTML_FILE)
 						{
 							szFileID = oDataRequest.m_oArgs.get("MasterFormID");
 						}
-						if (oDataRequest.m_nObject == 25)
+						if (oDataRequest.m_nObject == AppDataRequest.OBJECT_UPGRADE_PDF_TO_JDF_FILE)
 						{
 							szFileID = oDataRequest.m_oArgs.get("FileID");
 						}
@@ -1272,15 +1272,15 @@ namespace PointManVS.db
 							string szMapID = oDataRequest.m_oArgs.get("MapID");
 							string szLayerID = oDataRequest.m_oArgs.get("LayerID");
 							string szTableID = oDataRequest.m_oArgs.get("TableID");
-							if (oDataRequest.m_nObject == 5)
+							if (oDataRequest.m_nObject == AppDataRequest.OBJECT_MAPFILE)
 							{
 								szFile = CombineInDir(getMapFileDir(szMapID, szLayerID, szTableID), szFileID + ".jpg");
 							}
-							else if (oDataRequest.m_nObject == 10)
+							else if (oDataRequest.m_nObject == AppDataRequest.OBJECT_MASTERFORM_FILE)
 							{
 								szFile = CombineInDir(getFormDir(szMapID), szFileID + ".pdf");
 							}
-							else if (oDataRequest.m_nObject == 25)
+							else if (oDataRequest.m_nObject == AppDataRequest.OBJECT_UPGRADE_PDF_TO_JDF_FILE)
 							{
 								szFile = CombineInDir(getFormDir(szMapID), szFileID + ".jdf");
 							}

@@ -385,7 +385,7 @@ namespace PointManVS.db
                     // If the cache can't find it just give up and try to do it
                     oResult = ReadFromCache(oDataRequest);
                     return oResult;
-                } else if (oDataRequest.m_nObject == 14 || oDataRequest.m_nObject == 16 || oDataRequest.m_nObject == 15) {
+                } else if (oDataRequest.m_nObject == AppDataRequest.OBJECT_LOCATION || oDataRequest.m_nObject == AppDataRequest.OBJECT_SEARCH || oDataRequest.m_nObject == AppDataRequest.OBJECT_SEARCHREPORT) {
                     return null;
                 }
 

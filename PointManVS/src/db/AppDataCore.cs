@@ -264,7 +264,7 @@ namespace PointManVS.db
 
                     clearRequest();
 
-                    if (oDataRequest.m_nObject == 5)
+                    if (oDataRequest.m_nObject == AppDataRequest.OBJECT_MAPFILE)
                     {
                         // For object 5, a missing "Error" key counts as an error because the
                         // default is true. Only an explicit false lets the result through to the
@@ -489,7 +489,7 @@ namespace PointManVS.db
                 {
                     // For object 5 with action 2, the request is a file download and goes through
                     // ReadMapFile, synced to the cache.
-                    if ((m_oDataRequest.m_nObject == 5) && (m_oDataRequest.m_nAction == 2))
+                    if ((m_oDataRequest.m_nObject == AppDataRequest.OBJECT_MAPFILE) && (m_oDataRequest.m_nAction == AppDataRequest.ACTION_READ))
                     {
                         m_oReturn = m_oCore.ReadMapFile(m_oDataRequest, false, true);
                     }
@@ -583,9 +583,10 @@ namespace PointManVS.db
                 // Only certain object types with action 2, a target path and a URL argument are
                 // accepted. Anything else returns null before the attempt counts against the
                 // network.
-                if (((oDataRequest.m_nObject != 5) && (oDataRequest.m_nObject != 10) &&
-                            (oDataRequest.m_nObject != 20) && (oDataRequest.m_nObject != 23) && (oDataRequest.m_nObject != 24) && (oDataRequest.m_nObject != 25)) || 
-                            (oDataRequest.m_nAction != 2) || 
+                if (((oDataRequest.m_nObject != AppDataRequest.OBJECT_MAPFILE) && (oDataRequest.m_nObject != AppDataRequest.OBJECT_MASTERFORM_FILE) &&
+                            (oDataRequest.m_nObject != AppDataRequest.OBJECT_LOCALMAPZIPFILE) && (oDataRequest.m_nObject != AppDataRequest.OBJECT_APKUPDATE) &&
+                            (oDataRequest.m_nObject != AppDataRequest.OBJECT_MASTERFORM_HTML_FILE) && (oDataRequest.m_nObject != AppDataRequest.OBJECT_UPGRADE_PDF_TO_JDF_FILE)) || 
+                            (oDataRequest.m_nAction != AppDataRequest.ACTION_READ) || 
                             (oDataRequest.m_oData == null) || (oDataRequest.m_oArgs.containsKey("URL") == false))
                 {
                     return null;

@@ -447,7 +447,7 @@ namespace PointManVS.db
                 HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(new Uri(GetMapsUrl()));
                 // Sent asynchronously. The m_bLocalModeServerRequest flag is set on the request,
                 // and the login callback fires only from onGetMapsComplete.
-                AppDataRequest oRequest = new AppDataRequest(3, 1, httpRequest, null);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, AppDataRequest.OBJECT_MAP, httpRequest, null);
                 oRequest.m_fnCallback = new AppDataListener_onComplete(onGetMapsComplete);
                 oRequest.m_bLocalModeServerRequest = true;
                 SendRequestAsync(oRequest);
@@ -473,7 +473,7 @@ namespace PointManVS.db
             try
             {
                 HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(new Uri(GetMapsUrl()));
-                AppDataRequest oRequest = new AppDataRequest(3, 1, httpRequest, null);
+                AppDataRequest oRequest = new AppDataRequest(AppDataRequest.ACTION_READ_LIST, AppDataRequest.OBJECT_MAP, httpRequest, null);
                 oRequest.m_bLocalModeServerRequest = true;
                 oRequest.m_nUseCache = 2;
                 JSONObject oReturn = SendRequest(oRequest);
