@@ -1415,7 +1415,7 @@ namespace PointManVS.Droid
                         // Type 1 profiles use startDIP, which also maps error 4 to "No Data". The
                         // callback is only sent when nError is not 0, so a successful test never
                         // calls szCallback.
-                        if(oProfile.m_nType == 1)
+                        if(oProfile.m_nType == DiffProfile.DIFF_TYPE_DIP)
                         {
                             oNtrip.startDIP(oProfile, true, (aData, szFormat, nError) => {
                                 if(nError != 0)

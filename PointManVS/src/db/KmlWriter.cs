@@ -395,7 +395,7 @@ namespace PointManVS.db
                     {
                         SearchReportUpdateColumn oCol = oReport.m_aUpdate.get(i);
                         string szColName = oCol.m_szName;
-                        if ((oCol.m_nDisplay == 2) && !oKmlStyle.m_oDetails.containsKey(szColName))
+                        if ((oCol.m_nDisplay == SearchReportColumnBase.DISPLAY_SHOW) && !oKmlStyle.m_oDetails.containsKey(szColName))
                         {
                             oKmlStyle.m_oDetails.put(szColName, szColName);
                         }
@@ -1127,12 +1127,12 @@ namespace PointManVS.db
                         SearchReportUpdateColumn oCol = oReport.m_aUpdate.get(i);
                         string szColName = oCol.m_szName;
                         string szValue = JsonUtils.getString(oReportDetail, i);
-                        if (oCol.m_nDisplay == 2)
+                        if (oCol.m_nDisplay == SearchReportColumnBase.DISPLAY_SHOW)
                         {
                             // For subtype 2 the value may hold a prefix before '^', and only the
                             // part after it is shown; for example "12^Valve" becomes "Valve". A
                             // '^' at position 0 is kept as is.
-                            if (oCol.m_nSubType == 2)
+                            if (oCol.m_nSubType == SearchReportColumnBase.SUBTYPE_PICKLIST_SEARCH)
                             {
                                 int nIndex = szValue.IndexOf('^');
                                 if (nIndex > 0)

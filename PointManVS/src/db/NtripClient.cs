@@ -185,7 +185,7 @@ namespace PointManVS.db
 			OnCorrectionData = onCorrectionData;
 			m_bGetSourceTable = false;
 			m_bTestConnection = bTestConnection;
-			if (oProfile.m_nType == 0) {
+			if (oProfile.m_nType == DiffProfile.DIFF_TYPE_NTRIP) {
 				for (int i = 0; i < oProfile.m_aDataStreams.Count; i++) {
 					NtripDataStream dataStream = oProfile.m_aDataStreams[i];
 					if (oProfile.m_szMount.CompareTo (dataStream.MountPoint) == 0) {
@@ -203,7 +203,7 @@ namespace PointManVS.db
 			try {
 				if (m_bGetSourceTable == true) {
 					return RunGetSourceTable ();
-				} else if (m_oProfile.m_nType == 1) {
+				} else if (m_oProfile.m_nType == DiffProfile.DIFF_TYPE_DIP) {
 					return RunDipCorrection ();
 				} else {
 					return RunCorrection ();

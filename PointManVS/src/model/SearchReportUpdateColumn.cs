@@ -111,7 +111,7 @@ namespace PointManVS.model
         public void filterPickList(String szFilter, int nColumn, bool bNew)
         {
             // for pick list with hash value
-            if (m_nSubType == 1)
+            if (m_nSubType == SUBTYPE_PICKLIST)
             {
                 // Without a base picklist there is nothing to filter, and the filtered list keeps
                 // whatever it held before.
@@ -156,7 +156,7 @@ namespace PointManVS.model
         public void filterSearchPickList(String szFilter, String szColumnID, bool bNew)
         {
             // for pick list with hash value
-            if (m_nSubType == 2)
+            if (m_nSubType == SUBTYPE_PICKLIST_SEARCH)
             {
                 // create a new filter hash
                 if (bNew || m_oPickListSearchFilterHash == null)

@@ -284,8 +284,8 @@ namespace PointManVS.ui
                     if (oSource.m_bDisplayLayer)
                     {
                         // These are the m_nType values that this phase treats as feature layers.
-                        if ((oSource.m_nType == 4) ||
-                            (oSource.m_nType == 2))
+                        if ((oSource.m_nType == GeoSource.TYPE_TABLE_IMAGERY) ||
+                            (oSource.m_nType == GeoSource.TYPE_TABLE))
                         {
                             if (!oSource.m_bIsView)
                             {
@@ -935,7 +935,7 @@ namespace PointManVS.ui
                 for (int ii = 0; ii < m_oProject.m_oGeoSources.Count; ii++)
                 {
                     oSource = m_oProject.m_oGeoSources[ii];
-                    if (oSource.m_nType == 3)
+                    if (oSource.m_nType == GeoSource.TYPE_IMAGERY)
                     {
                         for (int zz = 0; zz < m_nZoomLevels; zz++)
                         {
@@ -1214,7 +1214,7 @@ namespace PointManVS.ui
                     oSource = m_oProject.m_oGeoSources[ii];
                     if (oSource.m_bDisplayLayer)
                     {
-                        if (oSource.m_nType == 4)
+                        if (oSource.m_nType == GeoSource.TYPE_TABLE_IMAGERY)
                         {
                             for (int zz = 0; zz < m_nFeatureZoomLevels; zz++)
                             {
@@ -1420,7 +1420,7 @@ namespace PointManVS.ui
                     for (int ii2 = 0; ii2 < oReport.m_aColumns.size(); ii2++)
                     {
                         SearchReportColumn oColumn = oReport.m_aColumns.get(ii2);
-                        if (oColumn.m_nSubType == 2)
+                        if (oColumn.m_nSubType == SearchReportColumnBase.SUBTYPE_PICKLIST_SEARCH)
                         {
                             if (IsCancelled)
                             {
@@ -1465,7 +1465,7 @@ namespace PointManVS.ui
                     for (int ii2 = 0; ii2 < oReport.m_aInsert.size(); ii2++)
                     {
                         SearchReportUpdateColumn oColumn = oReport.m_aInsert.get(ii2);
-                        if (oColumn.m_nSubType == 2)
+                        if (oColumn.m_nSubType == SearchReportColumnBase.SUBTYPE_PICKLIST_SEARCH)
                         {
                             if (IsCancelled)
                             {
@@ -1506,7 +1506,7 @@ namespace PointManVS.ui
                     for (int ii2 = 0; ii2 < oReport.m_aUpdate.size(); ii2++)
                     {
                         SearchReportUpdateColumn oColumn = oReport.m_aUpdate.get(ii2);
-                        if (oColumn.m_nSubType == 2)
+                        if (oColumn.m_nSubType == SearchReportColumnBase.SUBTYPE_PICKLIST_SEARCH)
                         {
                             if (IsCancelled)
                             {

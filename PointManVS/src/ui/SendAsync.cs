@@ -307,9 +307,9 @@ namespace PointManVS.ui
 								string szPropValue				= JsonUtils.getString(oRow, n);
 								// Only update columns with display mode 2 are exported. Row values
 								// are matched to columns by position.
-								if (oCol.m_nDisplay == 2)
+								if (oCol.m_nDisplay == SearchReportColumnBase.DISPLAY_SHOW)
 								{
-									if (oCol.m_nSubType == 2 || oCol.m_nSubType == 1)
+									if (oCol.m_nSubType == SearchReportColumnBase.SUBTYPE_PICKLIST_SEARCH || oCol.m_nSubType == SearchReportColumnBase.SUBTYPE_PICKLIST)
 									{
 										// For subtypes 1 and 2, text before the first '^' is
 										// dropped, so "12^Oak" becomes "Oak". A '^' at index 0
@@ -920,9 +920,9 @@ namespace PointManVS.ui
 								SearchReportUpdateColumn oCol	= oReport.m_aUpdate.get(m);
 								string szPropKey				= oCol.m_szName;
 								string szPropValue				= JsonUtils.getString(oAwsRowDD, m);
-								if (oCol.m_nDisplay == 2)
+								if (oCol.m_nDisplay == SearchReportColumnBase.DISPLAY_SHOW)
 								{
-									if (oCol.m_nSubType == 2 || oCol.m_nSubType == 1)
+									if (oCol.m_nSubType == SearchReportColumnBase.SUBTYPE_PICKLIST_SEARCH || oCol.m_nSubType == SearchReportColumnBase.SUBTYPE_PICKLIST)
 									{
 										int nCut = szPropValue.IndexOf('^');
 										if (nCut > 0)

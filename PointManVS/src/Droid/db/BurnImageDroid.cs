@@ -748,7 +748,7 @@ namespace PointManVS.Droid.db
                             rr = inner[2];
                             b = inner[3];
 
-                            if (oAnn.m_nType == 5)
+                            if (oAnn.m_nType == Annotation.TYPE_CIRC_VALVE)
                             {
                                 float dCX = (rr - l) / 2.0f;
                                 float dOffset = (rr - l) * 0.1f;
@@ -759,7 +759,7 @@ namespace PointManVS.Droid.db
                                 path.LineTo(rr - dOffset, t);
                                 oCanvas.DrawPath(path, paint);
                             }
-                            else if (oAnn.m_nType == 7)
+                            else if (oAnn.m_nType == Annotation.TYPE_CIRC_TEE)
                             {
                                 float dCX = (rr - l) / 2.0f;
                                 float dOffset = (rr - l) * 0.15f;
@@ -771,7 +771,7 @@ namespace PointManVS.Droid.db
                                 path.LineTo(l + dCX, b);
                                 oCanvas.DrawPath(path, paint);
                             }
-                            else if (oAnn.m_nType == 8)
+                            else if (oAnn.m_nType == Annotation.TYPE_CIRC_ELBOW)
                             {
                                 float dCX = (rr - l) * 0.3f;
                                 float dOffset = (rr - l) * 0.15f;
@@ -783,7 +783,7 @@ namespace PointManVS.Droid.db
                                 path.LineTo(rr - dOffset, b);
                                 oCanvas.DrawPath(path, paint);
                             }
-                            else if (oAnn.m_nType == 6)
+                            else if (oAnn.m_nType == Annotation.TYPE_CIRC_METER)
                             {
                                 float dCX = (rr - l) / 2f;
                                 float dOffset = (rr - l) * 0.05f;

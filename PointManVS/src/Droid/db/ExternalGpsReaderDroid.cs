@@ -407,7 +407,7 @@ namespace PointManVS.Droid.db
                         DiffProfile oProfile = oSettings.m_oDiffProfileHash.get(oSettings.szDiffProfile);
                         // Profile type 1 starts through startDIP; any other type goes through
                         // start.
-                        if(oProfile.m_nType == 1)
+                        if(oProfile.m_nType == DiffProfile.DIFF_TYPE_DIP)
                         {
                             m_oNtripClient.startDIP(oProfile, false, onCorrectionData);
                         }
