@@ -388,8 +388,8 @@ namespace PointManVS.db
                 oTablePack.Put("name", "Data "+szSystem+" "+szComponent);
                 oTablePack.Put("mapit_layer", "");
                 // The flags are stored as the strings "true" and "false", not as booleans.
-                oTablePack.Put("is_custom", (string)"true");
-                oTablePack.Put("take_offline", (string)"false");
+                oTablePack.Put("is_custom", "true");
+                oTablePack.Put("take_offline", "false");
                 oTablePack.Put("default_sort", "Data_ID");
 
                 // The index entry repeats the same header fields as the report file but carries no
@@ -399,8 +399,8 @@ namespace PointManVS.db
                 oReportItem.Put("group", "Meta");
                 oReportItem.Put("name", "Data "+szSystem+" "+szComponent);
                 oReportItem.Put("mapit_layer", "");
-                oReportItem.Put("is_custom", (string)"true");
-                oReportItem.Put("take_offline", (string)"false");
+                oReportItem.Put("is_custom", "true");
+                oReportItem.Put("take_offline", "false");
                 oReportItem.Put("default_sort", "Data_ID");
 
                 SearchReport oSearchReport = m_oReader.GetSearchReport(oTablePack, false);
