@@ -1,7 +1,8 @@
 // Stand-in for the core of Mono.Android: Android (Manifest, Resource), Android.OS, Android.Content
 // (+ PM, Res), Android.App, Android.Accounts, Android.Database, Android.Util, Android.Provider and
 // the namespaces the app only imports. Plain behaviour: one data folder (POINTMAN_DATA, or a temp
-// folder when unset) holds every storage folder; one main looper thread runs what is posted to it;
+// folder when unset) holds every storage folder; one main looper thread runs what is posted to it,
+// and what an await on it resumes;
 // shared preferences are kept as Android keeps them, a file a store under
 // data/com.lorvadex.pointman/shared_prefs, and accounts in the data folder too; every permission is
 // granted; the app's resources are read from the assembly that declares their ids. An intent the
@@ -113,11 +114,13 @@ namespace Android.OS
     {
         private readonly BlockingCollection<Action> m_aQueue = new BlockingCollection<Action>();
         private readonly Thread m_oThread;
-        private static readonly Lazy<Looper> g_oMain = new Lazy<Looper>(() => new Looper("main"));
+        private static readonly Lazy<Looper> g_oMain = new Lazy<Looper>(() => new Looper("main", true));
         [ThreadStatic] private static Looper g_oCurrent;
+        private readonly bool m_bMain;
 
-        internal Looper(string szName)
+        internal Looper(string szName, bool bMain = false)
         {
+            m_bMain = bMain;
             m_oThread = new Thread(Loop) { IsBackground = true, Name = szName };
             m_oThread.Start();
         }
@@ -138,12 +141,24 @@ namespace Android.OS
         private void Loop()
         {
             g_oCurrent = this;
+            // As on Android, an await on the main thread resumes there.
+            if (m_bMain)
+                SynchronizationContext.SetSynchronizationContext(new LooperContext(this));
             foreach (Action oAction in m_aQueue.GetConsumingEnumerable())
             {
                 try { oAction(); }
                 catch (System.Exception oEx) { Android.Util.Log.Error("Looper", oEx.ToString()); }
             }
         }
+    }
+
+    /// <summary>Posts a continuation to its looper, as the main thread's context does on Android.</summary>
+    internal sealed class LooperContext : SynchronizationContext
+    {
+        private readonly Looper m_oLooper;
+        public LooperContext(Looper oLooper) { m_oLooper = oLooper; }
+        public override void Post(SendOrPostCallback fnCallback, object oState) => m_oLooper.Post(() => fnCallback(oState));
+        public override SynchronizationContext CreateCopy() => this;
     }
 
     public class Handler : Java.Lang.Object
