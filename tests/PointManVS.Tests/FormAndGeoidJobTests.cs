@@ -207,6 +207,8 @@ namespace PointManVS.Tests
         private static void SaveImage(HostSession oApp, string szNote, string szFileID)
         {
             oApp.Expect("Page shown: PointManVS.ImagePage");
+            // As a user waits for the image to load before closing the page.
+            oApp.Expect("photo.html");
             oApp.Tap("Close");
             oApp.Expect("Script: QuataToAPI.FormToolbarDlg.onSave();");
             oApp.Send("call onFormSaveComplete " + JsonSerializer.Serialize(new[] { "true", "[]", "", szNote }));
