@@ -141,11 +141,13 @@ namespace PointManVS
             m_bOSNotificationReceived = bNotificationReceived;
 
             // Notifications
+            // The manager is set up and its event subscribed only when the service lookup returned
+            // one.
             if (m_oOSNotificationMgr != null)                                                        
+            {
                 m_oOSNotificationMgr.Initialize();
-            // The event is subscribed only when the service lookup returned a manager.
-            if (m_oOSNotificationMgr != null)
                 m_oOSNotificationMgr.NotificationReceived += onOSNotificationReceived;
+            }
         }
         public static App get()
         {
