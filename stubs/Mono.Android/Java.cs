@@ -156,7 +156,7 @@ namespace Java.IO
         public File(string szParent, string szChild) : this(System.IO.Path.Combine(szParent, szChild)) { }
         public string Path { get; }
         public string AbsolutePath => System.IO.Path.GetFullPath(Path);
-        public string CanonicalPath => System.IO.Path.GetFullPath(Path);
+        public string CanonicalPath => AbsolutePath;
         public File CanonicalFile => new File(CanonicalPath);
         public string Name => System.IO.Path.GetFileName(Path.TrimEnd('/'));
         public string Parent => System.IO.Path.GetDirectoryName(AbsolutePath.TrimEnd('/'));
