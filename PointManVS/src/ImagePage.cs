@@ -508,9 +508,9 @@ namespace PointManVS
 
                     if (!m_oArgs.m_bImageIsNewAlwaysSave)
                     {
-                        // The URL is built from the form data source's map id, not from the
-                        // record's own source.
-                        string szDataUrl = AppDataLogin.GetMapFileUrlFromID(szFileID, oFormSource.m_szMapID);
+                        // The URL is built from the record's own source, which the file is read
+                        // through.
+                        string szDataUrl = AppDataLogin.GetMapFileUrlFromID(szFileID, oSource.m_szMapID);
                         // A form stored as a PDF goes through a conversion read into the .jdf
                         // path. Any other file name is downloaded from its map file URL as it is.
                         // The check is case-sensitive, so ".PDF" takes the download path.
