@@ -37,6 +37,12 @@ namespace PointManVS.Tests
                 Assert.Contains("\"id\":\"water-valve\"", File.ReadAllText(Path.Combine(szMap, "search", "search.txt")));
                 Assert.Contains("Size", File.ReadAllText(Directory.GetFiles(Path.Combine(szMap, "search"), "*water-valve*").Single()));
                 Assert.Contains(Directory.GetFiles(oApp.DataFolder, "search.db", SearchOption.AllDirectories), o => tables(o).Contains("Twater_valve"));
+
+                // A later update that deletes the report takes its table out of the search database.
+                string szDelete = szUpdate.Substring(0, szUpdate.IndexOf("\"new_reports\"")) + "\"new_reports\":[],\"edit_reports\":[],\"delete_reports\":[\"water-valve\"]}";
+                oApp.Send("call getXHR [2, \"" + oServer.BaseUrl + "MapConfig/Update?MapID=Park\", " + LocalAccountJobTests.JsonString(szDelete) + "]");
+                oApp.Expect("getXHRCallback(2,");
+                Assert.DoesNotContain(Directory.GetFiles(oApp.DataFolder, "search.db", SearchOption.AllDirectories), o => tables(o).Contains("Twater_valve"));
             }
         }
 

@@ -425,8 +425,8 @@ namespace PointManVS.db
         }
 
         /// <summary>
-        /// Removes only the first index entry with a matching id, then deletes the file. A missing
-        /// file or entry is not an error.
+        /// Removes only the first index entry with a matching id, then deletes the file and the
+        /// report's search table. A missing file or entry is not an error.
         /// </summary>
         public void DeleteReport(string szMapID, string szDeleteID, JSONObject oReports)
         {
@@ -447,6 +447,7 @@ namespace PointManVS.db
 
                 // Remove from disk
                 if(File.Exists(szEditPath)) File.Delete(szEditPath);
+                m_oSearchDB.deleteSearchReport(szDeleteID);
             }
             catch (Exception oException)
             {

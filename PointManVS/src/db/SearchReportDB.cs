@@ -154,6 +154,33 @@ namespace PointManVS.db
         }
 
         /// <summary>
+        /// Drops a deleted report's main table with its meta rows, so a report created again under
+        /// the same ID starts empty.
+        /// </summary>
+        public void deleteSearchReport(string szReportID)
+        {
+            try
+            {
+                string szTable = "T" + toTableName(szReportID);
+                using (SqliteCommand cmd = m_oDB.CreateCommand())
+                {
+                    cmd.Parameters.AddWithValue("@n1", szTable);
+                    cmd.CommandText = "DELETE FROM \"TableMeta\" WHERE \"Name\" = @n1";
+                    cmd.ExecuteNonQuery();
+                    cmd.CommandText = "DELETE FROM \"TableTimeMeta\" WHERE \"Name\" = @n1";
+                    cmd.ExecuteNonQuery();
+                    cmd.Parameters.Clear();
+                    cmd.CommandText = "DROP TABLE IF EXISTS " + szTable;
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            catch (Exception ex)
+            {
+                App.e("SearchReportDB.deleteSearchReport", ex);
+            }
+        }
+
+        /// <summary>
         /// Rebuilds the report's main table for a new column set and keeps the data of every column
         /// whose name and type are unchanged. Pick list tables are not touched here.
         /// </summary>
