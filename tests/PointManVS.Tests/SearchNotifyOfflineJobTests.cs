@@ -73,6 +73,17 @@ namespace PointManVS.Tests
         }
 
         [Fact]
+        public void ADateRoundsToTheNearestQuarterHour()
+        {
+            DateTime dtDate = new DateTime(2026, 12, 17, 10, 52, 40);
+            PointManVS.model.SearchReportColumnBase.getDateTime15m(ref dtDate);
+            Assert.Equal(new DateTime(2026, 12, 17, 10, 45, 0), dtDate);
+            dtDate = new DateTime(2026, 12, 17, 10, 53, 10);
+            PointManVS.model.SearchReportColumnBase.getDateTime15m(ref dtDate);
+            Assert.Equal(new DateTime(2026, 12, 17, 11, 0, 0), dtDate);
+        }
+
+        [Fact]
         public void AFeatureInsertedOfflineReachesTheServerWhenOnline()
         {
             using (Server oServer = LocalAccountJobTests.StartServer())

@@ -280,10 +280,10 @@ namespace PointManVS.model
             return sz;
         }
 
-        public static void getDateTime15m(DateTime oDate)
+        public static void getDateTime15m(ref DateTime oDate)
         {
-            Int64 lSec = StrUtils.ToUnixTimestamp(oDate);
-            // Treats the timestamp as milliseconds: it adds 500 ms, converts to whole minutes and
+            Int64 lSec = oDate.ToUTCTimeStamp();
+            // The timestamp is in milliseconds: it adds 500 ms, converts to whole minutes and
             // keeps the minute within the hour.
             Int64 lMin = ((lSec + 500) / 1000 / 60) % 60; // rounding seconds to minute
             Int64 lHr = lSec / 1000 / 3600;
@@ -298,9 +298,8 @@ namespace PointManVS.model
                 lMin = 0;
                 lHr += 1;
             }
-            // Reassigns only the local parameter. DateTime is a value type, so the caller's date
-            // does not change.
-            oDate = StrUtils.ToDateTime(lHr * 1000 * 3600 + lMin * 1000 * 60);
+            // The caller's date is replaced; ToDateTime takes seconds.
+            oDate = StrUtils.ToDateTime((lHr * 1000 * 3600 + lMin * 1000 * 60) / 1000);
         }
     }
 }
