@@ -379,7 +379,7 @@ namespace PointManVS.ui
 
                 // With an empty tile list nothing is queued and no callback will ever arrive.
                 // Waiting is skipped so the thread does not block forever.
-                if (m_nFetchAt < m_nFetchCount)
+                if (m_nFetchCount > 0)
                 {
                     Wait();
                 }
@@ -454,7 +454,7 @@ namespace PointManVS.ui
 
                         oRequest2.m_nPriority = oRequest.m_nPriority;
                         oRequest2.m_nPage = oRequest.m_nPage + 1;
-                        m_nFetchCount += 1;
+                        Interlocked.Increment(ref m_nFetchCount);
                         m_oGoOfflineReader.addToRequestQueue(oRequest2);
                     }
                 }
@@ -492,8 +492,7 @@ namespace PointManVS.ui
         {
             try
             {
-                m_nFetchAt += 1;
-                if (m_nFetchAt >= m_nFetchCount)
+                if (Interlocked.Increment(ref m_nFetchAt) >= m_nFetchCount)
                 {
                     Wake();
                 }
@@ -506,8 +505,7 @@ namespace PointManVS.ui
 
         /// <summary>
         /// Queues one meta request for each report ID of each stored feature page, reusing that
-        /// page's source, tile and age. The count grows per request, so a cancel partway through
-        /// leaves the phase before it waits.
+        /// page's source, tile and age. A cancel partway through leaves the phase before it waits.
         /// </summary>
         protected bool getFeatureMeta()
         {
@@ -518,6 +516,12 @@ namespace PointManVS.ui
                 m_nFetchAt = 0;
                 m_nFetchCount = 0;
                 m_nFetchType = TYPE_FEATURE_META;
+                // Every request is counted before any is queued, as in getFeatures, so an early
+                // completion cannot reach the total and wake the thread too soon.
+                foreach (FetchOfflineFeatureMeta oMeta in m_oFeatureMetaList)
+                {
+                    m_nFetchCount += oMeta.m_oReportIDHash.size();
+                }
 
                 for (int jj = 0; jj < m_oFeatureMetaList.Count; jj++)
                 {
@@ -528,7 +532,6 @@ namespace PointManVS.ui
                         {
                             return false;
                         }
-                        m_nFetchCount += 1;
 
                         // The same report ID can be requested once for each page that contained
                         // it, because the de-duplication is per page and not across pages.
@@ -541,7 +544,7 @@ namespace PointManVS.ui
                 }
 
                 // Without any feature meta, nothing is queued and no wait happens.
-                if (m_nFetchAt < m_nFetchCount)
+                if (m_nFetchCount > 0)
                 {
                     Wait();
                 }
@@ -576,7 +579,7 @@ namespace PointManVS.ui
 
                     oRequest2.m_nPriority = oRequest.m_nPriority;
                     oRequest2.m_nPage = oRequest.m_nPage + 1;
-                    m_nFetchCount += 1;
+                    Interlocked.Increment(ref m_nFetchCount);
                     m_oGoOfflineReader.addToRequestQueue(oRequest2);
                 }
 
@@ -611,6 +614,11 @@ namespace PointManVS.ui
                 m_nFetchAt = 0;
                 m_nFetchCount = 0;
                 m_nFetchType = TYPE_PHOTO;
+                // Counted before any is queued, as in getFeatureMeta.
+                foreach (FetchOfflineFiles oFiles in m_oFileList)
+                {
+                    m_nFetchCount += oFiles.m_aFileUrls.Count;
+                }
 
                 for (int jj = 0; jj < m_oFileList.Count; jj++)
                 {
@@ -621,7 +629,6 @@ namespace PointManVS.ui
                         {
                             return false;
                         }
-                        m_nFetchCount += 1;
 
                         szUrl = oFullFiles.m_aFileUrls[ii];
                         oRequest =
@@ -632,7 +639,7 @@ namespace PointManVS.ui
                     }
                 }
 
-                if (m_nFetchAt < m_nFetchCount)
+                if (m_nFetchCount > 0)
                 {
                     Wait();
                 }
@@ -722,7 +729,7 @@ namespace PointManVS.ui
                     m_oGoOfflineReader.addToRequestQueue(oRequest);
                 }
 
-                if (m_nFetchAt < m_nFetchCount)
+                if (m_nFetchCount > 0)
                 {
                     Wait();
                 }
@@ -858,7 +865,7 @@ namespace PointManVS.ui
                     m_oGoOfflineReader.addToRequestQueue(oRequest);
                 }
 
-                if (m_nFetchAt < m_nFetchCount)
+                if (m_nFetchCount > 0)
                 {
                     Wait();
                 }
@@ -891,7 +898,7 @@ namespace PointManVS.ui
 
                         oRequest2.m_nPriority = oRequest.m_nPriority;
                         oRequest2.m_nPage = oRequest.m_nPage + 1;
-                        m_nFetchCount += 1;
+                        Interlocked.Increment(ref m_nFetchCount);
                         m_oGoOfflineReader.addToRequestQueue(oRequest2);
                     }
                 }
@@ -1022,7 +1029,7 @@ namespace PointManVS.ui
                     m_oGoOfflineReader.addToRequestQueue(oRequest);
                 }
 
-                if (m_nFetchAt < m_nFetchCount)
+                if (m_nFetchCount > 0)
                 {
                     Wait();
                 }
@@ -1109,7 +1116,7 @@ namespace PointManVS.ui
                     m_oGoOfflineReader.addToRequestQueue(oRequest);
                 }
 
-                if (m_nFetchAt < m_nFetchCount)
+                if (m_nFetchCount > 0)
                 {
                     Wait();
                 }
@@ -1143,7 +1150,7 @@ namespace PointManVS.ui
 
                     oRequest2.m_nPriority = oRequest.m_nPriority;
                     oRequest2.m_nPage = oRequest.m_nPage + 1;
-                    m_nFetchCount += 1;
+                    Interlocked.Increment(ref m_nFetchCount);
                     m_oGoOfflineReader.addToRequestQueue(oRequest2);
                 }
 
@@ -1298,7 +1305,7 @@ namespace PointManVS.ui
                     m_oGoOfflineReader.addToRequestQueue(oRequest);
                 }
 
-                if (m_nFetchAt < m_nFetchCount)
+                if (m_nFetchCount > 0)
                 {
                     Wait();
                 }
