@@ -87,16 +87,16 @@ namespace PointManVS.db
         }
 
         /// <summary>
-        /// Whatever the request type, the callback runs only when no exception was thrown; a failed
-        /// request is logged and its callback never fires.
+        /// Whatever the request type, the callback runs once. A request that throws is logged and
+        /// handed back with no result rows, so its phase counts it as a failed read.
         /// </summary>
         public void runRequest(Object o)
         {
+            GoOfflineRequest oRequest = (o as GoOfflineRequest);
             try
             {
                 AppData oAppData = AppData.get();
 
-                GoOfflineRequest oRequest = (o as GoOfflineRequest);
                 GeoSource oSource = oRequest.m_oSource;
                 if (oRequest.m_nType == GoOfflineRequest.TYPE_TABLE_FEATURES)
                 {
@@ -154,8 +154,7 @@ namespace PointManVS.db
                     if (oRequest.m_aResultRows != null)
                     {
                         JSONArray oFeatures = JsonUtils.getArray(oRequest.m_aResultRows, "rows");
-                        // Throws if the result has no "rows" array; the exception skips the
-                        // callback.
+                        // Throws if the result has no "rows" array; the request then fails.
                         oRequest.m_bMoreData = oFeatures.Length() > nRows;
                     }
                 }
@@ -165,6 +164,8 @@ namespace PointManVS.db
             catch (Exception e)
             {
                 App.e("GoOfflineReader.runRequest", e);
+                oRequest.m_aResultRows = null;
+                oRequest.m_oCallback.onMapTileRequestComplete(oRequest);
             }
         }
 
