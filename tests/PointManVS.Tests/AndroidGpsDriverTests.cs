@@ -32,6 +32,8 @@ namespace PointManVS.Tests
             ISensor oSensor = DriverManager.CreateDriver(oInfo.UniqueId, null).CreateSensor();
             var oParameter = (ConnectionParameterAndroidServiceSettings)oSensor.CreateConnectionParameter(ConnectionParameterType.AndroidServiceSettings);
             oParameter.Context = Android.App.Application.Context;
+            // A connect without parameters is refused and leaves the sensor free to connect.
+            Assert.Throws<ArgumentException>(() => oSensor.Connect(new ConnectionSettings { ConnectionParameters = new IConnectionParameter[0] }));
             oSensor.Connect(new ConnectionSettings { ConnectionParameters = new IConnectionParameter[] { oParameter } });
             oLocationManager = (LocationManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.LocationService);
             return oSensor;

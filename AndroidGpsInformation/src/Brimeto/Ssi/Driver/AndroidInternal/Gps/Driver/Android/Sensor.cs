@@ -196,7 +196,6 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
             {
                 return;
             }
-            ConnectionState = ConnectionState.Connecting;
 
             if (!connectionSettings.ConnectionParameters.Any())
             {
@@ -217,6 +216,9 @@ namespace Brimeto.Ssi.Driver.AndroidInternal.Gps.Driver.Android
                 throw new ArgumentException("Application context missing", nameof(connectionSettings));
             }
 
+            // Connecting is set only once the settings are checked, so a rejected call leaves the
+            // sensor Disconnected and free to connect later.
+            ConnectionState = ConnectionState.Connecting;
             try
             {
                 _implementation.Connect(_context);
