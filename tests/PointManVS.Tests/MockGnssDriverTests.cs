@@ -121,6 +121,30 @@ namespace PointManVS.Tests
         }
 
         [Fact]
+        public void SatelliteStreaming_LeavesOutASystemTheMaskTurnsOff()
+        {
+            using (ISensor oSensor = connectMockGnss())
+            {
+                SsiSatellitesBase oSatellites = oSensor.GetInterface<SsiSatellitesBase>();
+                var aUpdates = new BlockingCollection<ISatelliteContainer>();
+                oSatellites.SatellitesUpdate += (s, e) => aUpdates.Add(e.SatelliteContainer);
+                oSatellites.SetSatelliteMask(new SatelliteMask(new ISatelliteMaskParameter[]
+                {
+                    new SatelliteMaskParameterTrackGPS { TrackGPS = false },
+                    new SatelliteMaskParameterTrackGlonass { TrackGlonass = true },
+                    new SatelliteMaskParameterTrackGalileo { TrackGalileo = true },
+                    new SatelliteMaskParameterTrackBeiDou { TrackBeiDou = true },
+                }));
+
+                oSatellites.StartSatelliteStreaming();
+
+                Assert.True(aUpdates.TryTake(out ISatelliteContainer oUpdate, 5000));
+                Assert.NotEmpty(oUpdate.Satellites);
+                Assert.DoesNotContain(oUpdate.Satellites, o => o.SatelliteType == SatelliteType.GPS);
+            }
+        }
+
+        [Fact]
         public void Battery_DrainsFromAToBThenCharger()
         {
             using (var oSensor = (MockSensor)connectMockGnss())

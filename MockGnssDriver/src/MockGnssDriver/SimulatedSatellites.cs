@@ -157,7 +157,7 @@ namespace MockGnssDriver
             // Forcing Stopped first means updates arriving while the simulator is being prepared
             // are dropped by OnNewSatellites.
             CurrentStreamingState = StreamingState.Stopped;
-            _sensor.Simulator.SuspendSatelliteUpdates();
+            _sensor.Simulator.EndSatelliteSuspension();
             CurrentStreamingState = StreamingState.Started;
         }
 

@@ -110,7 +110,6 @@ namespace Brimeto.Ssi.Driver.MockGnss
                             || (sat.SatelliteType == SatelliteType.GPS && this.isTrackGPS)
                             || (sat.SatelliteType == SatelliteType.Beidou && this.isTrackBeiDou)
                             || (sat.SatelliteType == SatelliteType.QZSS && this.isTrackQzss)
-                            || sat.SatelliteType == SatelliteType.GPS
                             || sat.SatelliteType == SatelliteType.OmniSTAR
                             || sat.SatelliteType == SatelliteType.Sbas)
                         {
@@ -221,6 +220,8 @@ namespace Brimeto.Ssi.Driver.MockGnss
 
         internal void StartTiltCalibration()
         {
+            // A new calibration forgets the cancel of an earlier one.
+            this.isTiltCalibrationCanceled = false;
             MockSimulatorBase.WaitTimeOut(200);
             this.hasTiltSensor = true;
         }
@@ -418,13 +419,13 @@ namespace Brimeto.Ssi.Driver.MockGnss
         internal void EndSatelliteSuspension()
         {
             MockSimulatorBase.WaitTimeOut(200);
-            this.hasSatellites = false;
+            // hasSatellites true is the state in which the tick sends satellite updates.
+            this.hasSatellites = true;
         }
 
         internal void SuspendSatelliteUpdates()
         {
-            // hasSatellites true is the state in which the tick sends satellite updates.
-            this.hasSatellites = true;
+            this.hasSatellites = false;
             MockSimulatorBase.WaitTimeOut(200);
         }
 
@@ -519,10 +520,10 @@ namespace Brimeto.Ssi.Driver.MockGnss
                 });
             }
             // randomize number of tracking satellites from removing for the min 
-            if (rnd > 0.8)
+            if (rnd > 0.8 && this.satellites.Count > 1)
             {
-                // This always removes the element at index 1, so the list needs at least two
-                // satellites at this point.
+                // This always removes the element at index 1, so it waits for at least two
+                // satellites.
                 this.satellites.RemoveRange(1, 1);
             }
         }
