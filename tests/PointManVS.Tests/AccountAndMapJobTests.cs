@@ -236,6 +236,9 @@ namespace PointManVS.Tests
                 Assert.Contains("\"write\":true", oApp.Expect("getXHRCallback(1,"));
                 oApp.Send("call getXHR [2, \"" + oServer.BaseUrl + "geo/Features?id=demo_te_p1&MapID=demo_te&bbox=39,-106,40,-104&startIndex=0&count=100\", \"\"]");
                 Assert.Contains("demo_te_p1.1", oApp.Expect("getXHRCallback(2,"));
+                // A name given twice, as a multi-value field is, leaves the request whole.
+                oApp.Send("call getXHR [3, \"" + oServer.BaseUrl + "geo/Features?id=demo_te_p1&MapID=demo_te&bbox=38,-106,40,-104&startIndex=0&count=100&fields=Title&fields=Type\", \"\"]");
+                Assert.Contains("demo_te_p1.1", oApp.Expect("getXHRCallback(3,"));
             }
         }
 

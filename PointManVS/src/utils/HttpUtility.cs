@@ -113,10 +113,9 @@ namespace PointManVS.utils
                 }
                 string value = System.Net.WebUtility.UrlDecode(decoded.Substring(valuePos, valueEnd - valuePos));
 
-                // Add throws ArgumentException on a repeated name, so each name may appear only
-                // once.
+                // A repeated name keeps all its values, joined by commas in their order.
                 if (name != null)
-                    result.Add(name, value);
+                    result[name] = result.ContainsKey(name) ? result[name] + "," + value : value;
                 if (namePos == -1)
                     break;
             }
