@@ -85,11 +85,16 @@ namespace PointManVS.Tests
             using (HostSession oApp = new HostSession(oServer.BaseUrl))
             {
                 ServerAccountJobTests.OpenServerMap(oApp);
-                string szFeature = NewPointWithFile(oApp, oServer, "sketch.jpg", "Sketch", out string szFileID);
+                // The feature is an area of two separate parts.
+                string szFeature = NewPointWithFile(oApp, oServer, "sketch.jpg", "Sketch", out string szFileID).Replace("{\"type\":\"Point\",\"coordinates\":[-104.9607,39.7203]}",
+                    "{\"type\":\"MultiPolygon\",\"coordinates\":[[[[-104.961,39.72],[-104.96,39.72],[-104.96,39.721],[-104.961,39.72]]],[[[-104.95,39.72],[-104.949,39.72],[-104.949,39.721],[-104.95,39.72]]]]}");
                 oApp.Send("call onNewSketch " + JsonSerializer.Serialize(new[] { "cbImage", "map", "-1", szFeature }));
                 oApp.Expect("Page shown: PointManVS.BurnMapPage");
                 oApp.Tap("Capture");
-                SaveImage(oApp, "", szFileID);
+                string szScript = SaveImage(oApp, "", szFileID);
+                // Each part comes back as a polygon of its own.
+                JsonArray aPolygons = JsonNode.Parse(szScript.Substring(szScript.IndexOf('{'), szScript.LastIndexOf('}') - szScript.IndexOf('{') + 1))["geometry"]["coordinates"].AsArray();
+                Assert.Equal(new[] { 1, 1 }, aPolygons.Select(o => o.AsArray().Count));
 
                 // The map view as it is on the host's 1080 x 1920 screen, below the page's title.
                 using (Android.Graphics.Bitmap oSketch = Android.Graphics.BitmapFactory.DecodeFile(Path.Combine(oServer.DataDir, "files", szFileID)))
@@ -204,7 +209,7 @@ namespace PointManVS.Tests
         /// Closes ImagePage with the note szNote, as the page's script answers the save; the map's
         /// callback cbImage then names the saved file.
         /// </summary>
-        private static void SaveImage(HostSession oApp, string szNote, string szFileID)
+        private static string SaveImage(HostSession oApp, string szNote, string szFileID)
         {
             oApp.Expect("Page shown: PointManVS.ImagePage");
             // As a user waits for the image to load before closing the page.
@@ -212,7 +217,9 @@ namespace PointManVS.Tests
             oApp.Tap("Close");
             oApp.Expect("Script: QuataToAPI.FormToolbarDlg.onSave();");
             oApp.Send("call onFormSaveComplete " + JsonSerializer.Serialize(new[] { "true", "[]", "", szNote }));
-            Assert.Contains(szFileID, oApp.Expect("Script: cbImage(true, "));
+            string szScript = oApp.Expect("Script: cbImage(true, ");
+            Assert.Contains(szFileID, szScript);
+            return szScript;
         }
 
         /// <summary>The properties of demo_te_p1.9 as the server keeps them.</summary>

@@ -520,10 +520,15 @@ public class GeoWriter : AppDataWriter
 				}
 				else
 				{
-					// All parts become rings of one polygon inside the MultiPolygon: [[ring1,
-					// ring2, ...]].
+					// Each part becomes its own polygon inside the MultiPolygon, with the part as
+					// its only ring: [[ring1], [ring2], ...].
 					JSONArray aCoord2 = new JSONArray();
-					aCoord2.Put( aCoord1 );
+					for( int i = 0; i < aCoord1.Length( ); i++ )
+					{
+						JSONArray aPolygon = new JSONArray();
+						aPolygon.Put( aCoord1.GetJSONArray( i ) );
+						aCoord2.Put( aPolygon );
+					}
 					oGeometry.Put( "coordinates", aCoord2 );
 					oGeometry.Put( "type", "MultiPolygon" );
 				}
