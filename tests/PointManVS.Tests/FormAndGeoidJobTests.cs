@@ -93,7 +93,7 @@ namespace PointManVS.Tests
                 oApp.Tap("Capture");
                 string szScript = SaveImage(oApp, "", szFileID);
                 // Each part comes back as a polygon of its own.
-                JsonArray aPolygons = JsonNode.Parse(szScript.Substring(szScript.IndexOf('{'), szScript.LastIndexOf('}') - szScript.IndexOf('{') + 1))["geometry"]["coordinates"].AsArray();
+                JsonArray aPolygons = JsonIn(szScript)["geometry"]["coordinates"].AsArray();
                 Assert.Equal(new[] { 1, 1 }, aPolygons.Select(o => o.AsArray().Count));
 
                 // The map view as it is on the host's 1080 x 1920 screen, below the page's title.
@@ -184,7 +184,7 @@ namespace PointManVS.Tests
 
                 oApp.Send("call getXHR [2, \"" + oServer.BaseUrl + "geo/Features?id=demo_te_p3&MapID=demo_te&bbox=39,-106,40,-104&startIndex=0&count=100\", \"\"]");
                 string szAnswer = oApp.Expect("getXHRCallback(2,");
-                JsonNode oStored = JsonNode.Parse(szAnswer.Substring(szAnswer.IndexOf('{'), szAnswer.LastIndexOf('}') - szAnswer.IndexOf('{') + 1))["features"].AsArray()
+                JsonNode oStored = JsonIn(szAnswer)["features"].AsArray()
                     .Single(o => (string)o["id"] == "demo_te_p3.5")["properties"];
                 Assert.Matches(@"^\d+\.\d+ m$", (string)oStored["Residual"]);
                 Assert.StartsWith("+proj=helmert ", (string)oStored["Proj_String"]);
@@ -221,6 +221,9 @@ namespace PointManVS.Tests
             Assert.Contains(szFileID, szScript);
             return szScript;
         }
+
+        /// <summary>The JSON object a script line carries, from its first '{' to its last '}'.</summary>
+        private static JsonNode JsonIn(string szLine) => JsonNode.Parse(szLine.Substring(szLine.IndexOf('{'), szLine.LastIndexOf('}') - szLine.IndexOf('{') + 1));
 
         /// <summary>The properties of demo_te_p1.9 as the server keeps them.</summary>
         private static JsonNode StoredPoint(Server oServer) => JsonNode.Parse(File.ReadAllText(Path.Combine(oServer.DataDir, "features", "demo_te", "demo_te_p1.json")))["features"]
